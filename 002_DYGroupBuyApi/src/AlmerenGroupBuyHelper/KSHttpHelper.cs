@@ -1,0 +1,302 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json;
+using System.Threading;
+using Microsoft.Win32;
+
+namespace AlmerenGroupBuyHelper
+{ 
+    /// <summary>
+    /// 快手帮助类
+    /// </summary>
+    public class KSHttpHelper
+    {
+        /// <summary>
+        /// 回调地址URL
+        /// </summary>
+        private static string getToken = "https://token.example/Service/Callback.ashx?code=GetToken";
+        /// <summary>
+        /// AppKey
+        /// </summary>
+        public static string AppKey = "";
+        /// <summary>
+        /// AppSecret
+        /// </summary>
+        public static string AppSecret = "";
+        /// <summary>
+        /// AccessToken
+        /// </summary>
+        public static string accessToken = "";
+        public static DateTime apptoken_expires = DateTime.MinValue;
+        /// <summary>
+        /// 获取APPtoken
+        /// </summary>
+        public static string GetAppToken(ref string strMsg)
+        {
+            AppKey = "YOUR_APP_KEY";
+            AppSecret = "YOUR_APP_SECRET";
+            return accessToken = "YOUR_ACCESS_TOKEN";
+          
+        }
+        /// <summary>
+        /// 获取时间戳
+        /// </summary>
+        /// <param name="dateTime"></param>
+        /// <returns></returns>
+        public static long GetTimestamp(DateTime dateTime)
+        {
+            TimeSpan ts = dateTime - new DateTime(1970, 1, 1, 0, 0, 0);
+            long timestamp = Convert.ToInt64(ts.TotalSeconds);
+            return timestamp;
+        }
+       
+        public static string GenerateSignature(Dictionary<string, string> parameters)
+        {
+            SortedDictionary<string, string> sortedParameters = new SortedDictionary<string, string>(parameters);
+            StringBuilder stringMake = new StringBuilder();
+
+            foreach (KeyValuePair<string, string> item in sortedParameters)
+            {
+                stringMake.Append(item.Key).Append(item.Value);
+            }
+
+            stringMake.Append(AppSecret);
+            // 计算MD5签名
+            using (MD5 md5 = MD5.Create())
+            {
+                byte[] data = Encoding.UTF8.GetBytes(stringMake.ToString());
+                byte[] hashBytes = md5.ComputeHash(data);
+                StringBuilder sb = new StringBuilder();
+                for (int i = 0; i < hashBytes.Length; i++)
+                {
+                    sb.Append(hashBytes[i].ToString("x2"));
+                }
+                return sb.ToString();
+            }
+        }
+        /// <summary>
+        /// 自定义加密算法
+        /// </summary>
+        /// <param name="body"></param>
+        /// <returns></returns>
+        public static string GenerateSign(string body = "")
+        {
+            long timestamp = DateTimeOffset.UtcNow.ToUniversalTime().Ticks;
+            string stringToSign = "";
+            if (string.IsNullOrEmpty(body))
+            {
+                stringToSign = string.Format("{0}&client_key ={1}&timestamp ={2}", AppSecret, AppKey, timestamp).TrimEnd('&');
+            }
+            else
+                stringToSign = string.Format("{0}&client_key ={1}&timestamp ={2}&http_body ={3}", AppSecret, AppKey, timestamp, body).TrimEnd('&');
+            // 计算SHA256签名
+            using (SHA256 sha256 = SHA256.Create())
+            {
+                byte[] data = Encoding.UTF8.GetBytes(stringToSign);
+                byte[] hashBytes = sha256.ComputeHash(data);
+                StringBuilder sb = new StringBuilder();
+                for (int i = 0; i < hashBytes.Length; i++)
+                {
+                    sb.Append(hashBytes[i].ToString("x2"));
+                }
+                return sb.ToString();
+            }
+        }
+
+        #region 调用快手接口
+        public static string HttpPost(string url, string data)
+        {
+            try
+            {
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                // 创建POST请求
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request.ContentType = "application/json";
+                request.Method = "POST";
+                request.Timeout = 20000;
+                request.Headers.Add("access-token", accessToken);
+
+                // 添加POST参数
+                byte[] bytes = Encoding.UTF8.GetBytes(data);
+                request.ContentLength = bytes.Length;
+                Stream requestStream = request.GetRequestStream();
+                requestStream.Write(bytes, 0, bytes.Length);
+                requestStream.Close();
+
+                // 获取响应结果
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                StreamReader sr = new StreamReader(response.GetResponseStream());
+                string result = sr.ReadToEnd();
+                response.Close();
+                sr.Close();
+
+                request.Abort();
+                response.Close();
+                return result;
+            }
+            catch (Exception ex)
+            {
+                // 捕获异常
+                Console.WriteLine("接口调用异常");
+                return "error";
+            }
+        }
+        public static string HttpGet(string url, Dictionary<string, string> query)
+        {
+            try
+            {
+                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                string sign = GenerateSign("");
+                UriBuilder builder = new UriBuilder(url);
+                if (query != null && query.Count > 0)
+                {
+                    builder.Query = httpBuildQuery(query);
+                }
+                // 创建GET请求
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(builder.ToString()));
+                request.ContentType = "application/json";
+                request.Method = "Get";
+                request.Timeout = 20000;
+                request.Headers.Add("access-token", accessToken);
+                request.Headers.Add("x-life-clientkey", AppKey);
+                request.Headers.Add("x-life-sign", sign);
+                // 获取响应结果
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                StreamReader sr = new StreamReader(response.GetResponseStream());
+                string result = sr.ReadToEnd();
+                response.Close();
+                sr.Close();
+
+                request.Abort();
+                response.Close();
+                return result;
+            }
+            catch (Exception ex)
+            {
+                // 捕获异常
+                Console.WriteLine("抖音接口调用异常");
+                return "error";
+            }
+        }
+
+
+        public static string HttpGet(string url, Dictionary<string, object> query)
+        {
+            try
+            {
+                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                string sign = GenerateSign("");
+                UriBuilder builder = new UriBuilder(url);
+                if (query != null && query.Count > 0)
+                {
+                    builder.Query = httpBuildQuery(query);
+                }
+                // 创建GET请求
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(builder.ToString()));
+                request.ContentType = "application/json";
+                request.Method = "Get";
+                request.Timeout = 20000;
+                request.Headers.Add("access-token", accessToken);
+                request.Headers.Add("x-life-clientkey", AppKey);
+                request.Headers.Add("x-life-sign", sign);
+                // 获取响应结果
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                StreamReader sr = new StreamReader(response.GetResponseStream());
+                string result = sr.ReadToEnd();
+                response.Close();
+                sr.Close();
+
+                request.Abort();
+                response.Close();
+                return result;
+            }
+            catch (Exception ex)
+            {
+                // 捕获异常
+                Console.WriteLine("抖音接口调用异常");
+                return "error";
+            }
+        }
+
+        public static string GetUrl(string shortLinkUrl)
+        {
+          
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(shortLinkUrl);
+            request.Method = "GET";
+
+           
+            try
+            {
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+               
+                response.Close();
+            }
+            catch (WebException)
+            {
+                // 发生异常表示请求失败，即无法获取实际地址
+                if(request.Address.Segments.Length>= 5)
+                return request.Address.Segments[4].TrimEnd('/');
+               //获取失败
+                return "";
+            }
+            return "error";
+          
+        }
+
+
+        public static string httpBuildQuery(Dictionary<string, string> query)
+        {
+            StringBuilder queryString = new StringBuilder();
+            bool isFirst = true;
+
+            foreach (KeyValuePair<string, string> pair in query)
+            {
+                if (!isFirst)
+                {
+                    queryString.Append("&");
+                }
+                else
+                {
+                    isFirst = false;
+                }
+
+                queryString.Append(pair.Key).Append("=").Append(WebUtility.UrlEncode(pair.Value));
+            }
+
+            return queryString.ToString();
+        }
+        /// <summary>
+        /// QueryString
+        /// </summary>
+        /// <param name="query"></param>
+        /// <returns></returns>
+        public static string httpBuildQuery(Dictionary<string, object> query)
+        {
+            StringBuilder queryString = new StringBuilder();
+            bool isFirst = true;
+
+            foreach (KeyValuePair<string, object> pair in query)
+            {
+                if (!isFirst)
+                {
+                    queryString.Append("&");
+                }
+                else
+                {
+                    isFirst = false;
+                }
+
+                queryString.Append(pair.Key).Append("=").Append(WebUtility.UrlEncode(pair.Value.ToString()));
+            }
+
+            return queryString.ToString();
+        }
+        #endregion
+
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Data;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using Normetro.Frame.WebUI;
+using Normetro.Frame.Common;
+
+namespace Normetro.Frame.WebUI
+{
+    public class VipExgEdt : WXBase
+    {
+        protected string OrdId, Remark, ItemName;
+        protected string Hidden, Hidden2, RemarkTag;
+        public override void OnLoad()
+        {
+            if (!IsPostBack)
+            {
+                OrdId = QueryString("ID");
+                string IsUse = QueryString("IsUse");
+                DataRow dd = DB.ExecuteDataRow("WXVipExgDt_Get", OrdId, IsUse);
+                ItemName = dd[0].ToString();
+                Remark = Func.ConvertStr(dd[1]);
+                RemarkTag = Func.ConvertInt(dd[3]) == 4 ? "验收评价" : "会员留言";
+                Hidden = IsUse == "2" ? @"style=""display:none""" : "";
+                Hidden2 = !(Func.ConvertFlg(dd[2]) && Func.ConvertInt(dd[3]) != 4) ? @"style=""display:none""" : "";
+            }
+        }
+
+    }
+}
