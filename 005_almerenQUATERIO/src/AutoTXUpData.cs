@@ -7,9 +7,6 @@ using System.Windows.Forms;
 using Normetro.Frame.WinUI;
 using Normetro.Frame.Common;
 using System.Data.SqlClient;
-using Normetro.Frame.Parser;
-using Normetro.Frame.Parser.Model;
-using Normetro.Frame.Parser.Statement;
 using System.Linq.Expressions;
 
 namespace almerenQUATERIO
@@ -39,7 +36,7 @@ namespace almerenQUATERIO
         /// </summary>
         public int TXUpData(DateTime start, DateTime end)
         {
-            string connectionString = "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["MIDDATA"]?.ConnectionString ?? "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
             int insertCount = 0;
 
             using (SqlConnection connection = new SqlConnection(connectionString))
@@ -119,7 +116,7 @@ where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH
 
         public int TXUpDataBusBox(DateTime start, DateTime end)
         {
-            string connectionString = "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["MIDDATA"]?.ConnectionString ?? "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
             int insertCount = 0;
 
             using (SqlConnection connection = new SqlConnection(connectionString))
@@ -203,7 +200,7 @@ where a.id=b.masterid and b.skuid=c.id and a.outid=d.id and d.status>1 and a.cid
 
         public static int AutoUpData(int CID,DateTime last,int autoId, IDataProvider DB)
         {
-            string connectionString = "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["MIDDATA"]?.ConnectionString ?? "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
             int insertCount = 0;
 
             using (SqlConnection connection = new SqlConnection(connectionString))
@@ -285,7 +282,7 @@ where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH
         /// </summary>
         public static int AutoBusBox(int CID, DateTime last, int autoId, IDataProvider DB)
         {
-            string connectionString = "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["MIDDATA"]?.ConnectionString ?? "Server=erp-server.example,1433;Database=MIDDATA;User Id=<db-user>;Password=<db-password>;";
             int insertCount = 0;
 
             using (SqlConnection connection = new SqlConnection(connectionString))

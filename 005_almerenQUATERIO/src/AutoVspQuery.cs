@@ -3,9 +3,6 @@ using System.Windows.Forms;
 using Normetro.Frame.WinUI;
 using Normetro.Frame.Common;
 using System.Data.SqlClient;
-using Normetro.Frame.Parser;
-using Normetro.Frame.Parser.Model;
-using Normetro.Frame.Parser.Statement;
 using System.Linq.Expressions;
 
 namespace almerenQUATERIO

@@ -25,12 +25,12 @@ namespace almerenQUATERIO
          System.Data.DataTable dtgzh = DB.GetSysVars("4802", CID);
 
          string mchid = DB.GetSysVar(4802,CID);
-            string sql = @"select 1  stype, a.trafficid,a.trafficno,a.masterid,a.id,a.cid, a.mobil, d.applet_openid as openid from WSORDER a,defvip d where a.vipid=d.id(+) and a.cid=:1 and  a.status!=2 and (a.WXSENDSTATUS=0 or a.WXSENDSTATUS is null)";
+            string sql = @"select 1  stype, a.trafficid,a.trafficno,a.masterid,a.id,a.cid, a.mobil, d.applet_openid as openid from WSORDER a left join defvip d on a.vipid=d.id where a.cid=:1 and  a.status!=2 and (a.WXSENDSTATUS=0 or a.WXSENDSTATUS is null)";
                  SendExpressMode1(mchid ,sql , CID , DB);
                  sql = @"
-select  3  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil,  d.applet_openid as openid  from  BUSAMOUNTADJ a ,defvip d where   submiter=1 and a.vipid=d.id(+) and a.cid=:1 and (a.WXSENDSTATUS=0 or a.WXSENDSTATUS is null) 
+select  3  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil,  d.applet_openid as openid  from  BUSAMOUNTADJ a left join defvip d on a.vipid=d.id where   submiter=1 and a.cid=:1 and (a.WXSENDSTATUS=0 or a.WXSENDSTATUS is null) 
 union all
-select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil,  d.applet_openid as openid  from WSGIFTSALEDT  a ,defvip d where a.vipid=d.id(+) and a.cid=:1 and (a.WXSENDSTATUS=0 or a.WXSENDSTATUS is null)
+select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil,  d.applet_openid as openid  from WSGIFTSALEDT  a left join defvip d on a.vipid=d.id where a.cid=:1 and (a.WXSENDSTATUS=0 or a.WXSENDSTATUS is null)
 ";
          SendExpressMode1(mchid ,sql , CID , DB);
 	

@@ -1,0 +1,30 @@
+using System;
+using System.Windows.Forms;
+using Normetro.Frame.Common;
+
+namespace Normetro.Frame.WinUI
+{
+    /// <summary>
+    /// The base of every plug-in window. CID and DB come from the signed-in session, so they are
+    /// there right after construction; the host calls OnLoad() once it has created the window.
+    /// </summary>
+    public class FormBase : Form
+    {
+        /// <summary>The company signed in and its database, set by the start program.</summary>
+        public static int LoginCID { get; set; }
+        public static IDataProvider LoginDB { get; set; }
+
+        public int CID { get; set; } = LoginCID;
+        public IDataProvider DB { get; set; } = LoginDB;
+
+        public virtual void OnLoad()
+        {
+        }
+
+        public void ShowMessage(string msg) => MessageBox.Show(this, msg, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+        public void ShowWarning(string msg) => MessageBox.Show(this, msg, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
+        public void ShowWarning(Exception ex) => ShowWarning(ex.GetErrMsg());
+    }
+}

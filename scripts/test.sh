@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Builds everything and runs all tests: starts the services the tests need, and stops them afterwards.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+export MONO_IOMAP=all
+dotnet build Enterprise.sln -nologo -v q
+bash scripts/services.sh start
+trap 'bash scripts/services.sh stop' EXIT
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+  tests/Enterprise.Tests/bin/Debug/net48/Enterprise.Tests.dll
