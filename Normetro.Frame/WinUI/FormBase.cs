@@ -8,7 +8,7 @@ namespace Normetro.Frame.WinUI
     /// The base of every plug-in window. CID and DB come from the signed-in session, so they are
     /// there right after construction; the host calls OnLoad() once it has created the window.
     /// </summary>
-    public class FormBase : Form
+    public partial class FormBase : Form
     {
         /// <summary>The company signed in and its database, set by the start program.</summary>
         public static int LoginCID { get; set; }
