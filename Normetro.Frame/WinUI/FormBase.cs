@@ -21,9 +21,12 @@ namespace Normetro.Frame.WinUI
         {
         }
 
-        public void ShowMessage(string msg) => MessageBox.Show(this, msg, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        /// <summary>Shows a window's message box; tests put their own here to see what a window says without a modal box.</summary>
+        public static Action<FormBase, string, MessageBoxIcon> Box { get; set; } = (f, msg, icon) => MessageBox.Show(f, msg, f.Text, MessageBoxButtons.OK, icon);
 
-        public void ShowWarning(string msg) => MessageBox.Show(this, msg, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        public void ShowMessage(string msg) => Box(this, msg, MessageBoxIcon.Information);
+
+        public void ShowWarning(string msg) => Box(this, msg, MessageBoxIcon.Warning);
 
         public void ShowWarning(Exception ex) => ShowWarning(ex.GetErrMsg());
     }

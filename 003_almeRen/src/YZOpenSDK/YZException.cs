@@ -4,7 +4,7 @@ namespace YZOpenSDK
 {
     public class YZException : Exception
     {
-        public YZException(string message)
+        public YZException(string message) : base(message)
         {
             this.message = message;
         }

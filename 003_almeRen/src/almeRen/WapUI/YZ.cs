@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Windows.Forms;
 using Normetro.Frame.Common;
-using Normetro.Frame.Data;
 
 namespace almeRen.WapUI
 {

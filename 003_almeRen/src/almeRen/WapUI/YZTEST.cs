@@ -3,9 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Normetro.Frame.Common;
-using Normetro.Frame.Data;
 using Normetro.Frame.WinUI;
-using Normetro.Frame.BLL;
 
 namespace almeRen.WapUI
 {

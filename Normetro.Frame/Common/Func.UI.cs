@@ -1,0 +1,63 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace Normetro.Frame.Common
+{
+    public static partial class Func
+    {
+        /// <summary>
+        /// The local work folder (downloads and the like), ending in a separator: the LOCAL setting, or Local/ beside
+        /// the program. Made when first asked for.
+        /// </summary>
+        public static string Local
+        {
+            get
+            {
+                string dir = ConfigurationManager.AppSettings["LOCAL"];
+                if (string.IsNullOrEmpty(dir)) dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Local");
+                Directory.CreateDirectory(dir);
+                return dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            }
+        }
+
+        /// <summary>What the helpers outside a window show and open through (a test may put its own in).</summary>
+        public static FuncUI UI { get; set; } = new FuncUI();
+
+        /// <summary>An object as XML text (XmlSerializer: its public fields and properties), for logs.</summary>
+        public static string Serialize(object o)
+        {
+            if (o == null) return "";
+            var sw = new StringWriter();
+            using (var xw = XmlWriter.Create(sw, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                new XmlSerializer(o.GetType()).Serialize(xw, o);
+            return sw.ToString();
+        }
+    }
+
+    /// <summary>Warnings and file opening for code that has no window at hand.</summary>
+    public class FuncUI
+    {
+        public virtual void ShowWarning(string msg) =>
+            MessageBox.Show(msg, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
+        public void ShowWarning(Exception x) => ShowWarning(x.GetErrMsg());
+
+        /// <summary>Opens a file with the program the desktop associates with it; a failure is shown as a warning.</summary>
+        public virtual void ProcessStart(string path)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            }
+            catch (Exception x)
+            {
+                ShowWarning(x);
+            }
+        }
+    }
+}
