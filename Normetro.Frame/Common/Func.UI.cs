@@ -11,15 +11,15 @@ namespace Normetro.Frame.Common
     public static partial class Func
     {
         /// <summary>
-        /// The local work folder (downloads and the like), ending in a separator: the LOCAL setting, or Local/ beside
-        /// the program. Made when first asked for.
+        /// The local work folder (downloads and the like), ending in a separator: the LOCAL setting, or Normetro/ in the
+        /// user's local application data. Made when first asked for.
         /// </summary>
         public static string Local
         {
             get
             {
                 string dir = ConfigurationManager.AppSettings["LOCAL"];
-                if (string.IsNullOrEmpty(dir)) dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Local");
+                if (string.IsNullOrEmpty(dir)) dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Normetro");
                 Directory.CreateDirectory(dir);
                 return dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             }

@@ -79,8 +79,14 @@ namespace CefSharp.WinForms
 
         private void Show(string text)
         {
-            if (IsHandleCreated)
-                BeginInvoke((MethodInvoker)delegate { page.Text = text; });
+            try
+            {
+                if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { page.Text = text; });
+            }
+            catch (InvalidOperationException)
+            {
+                // the window was closed meanwhile
+            }
         }
     }
 }

@@ -155,5 +155,35 @@ namespace Enterprise.Tests.AlmeRen
                 Sql("update yz_basein set appsecret='yz-secret-1' where cid=1");
             }
         }
+    
+
+        private class Recorder : FuncUI
+        {
+            public string Opened;
+            public override void ProcessStart(string path) => Opened = path;
+        }
+
+        [Fact]
+        public void The_browser_saves_a_download_under_Local_with_a_unique_name_then_opens_it()
+        {
+            var ui = new Recorder();
+            FuncUI old = Func.UI;
+            Func.UI = ui;
+            try
+            {
+                using (var browser = WapFunc.ChromiumWeb("http://127.0.0.1:18201/download/items.csv"))
+                {
+                    browser.CreateControl();
+                    for (int i = 0; i < 100 && ui.Opened == null; i++) System.Threading.Thread.Sleep(50);
+                }
+                Assert.Matches("^" + System.Text.RegularExpressions.Regex.Escape(Func.Local) + "items-[0-9]{17,}\\.csv$", ui.Opened);
+                Assert.Contains("S2401,羊毛大衣,6901000000011", System.IO.File.ReadAllText(ui.Opened));
+                System.IO.File.Delete(ui.Opened);
+            }
+            finally
+            {
+                Func.UI = old;
+            }
+        }
     }
 }
