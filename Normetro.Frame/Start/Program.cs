@@ -35,6 +35,7 @@ namespace Normetro.Frame.WinUI
             }
             Application.EnableVisualStyles();
             Application.Run(Open(type));
+            PosMain.Instance?.Submitted(true);
             return 0;
         }
 
@@ -49,9 +50,11 @@ namespace Normetro.Frame.WinUI
         public static Type FindType(Assembly assembly, string name) =>
             assembly.GetType(name) ?? assembly.GetTypes().First(t => t.Name == name);
 
-        /// <summary>Creates the window and calls its OnLoad(), as the host does.</summary>
+        /// <summary>Creates the window and calls its OnLoad(), as the host does (a payment card on the POS of the config).</summary>
         public static FormBase Open(Type type)
         {
+            if (typeof(PosCard).IsAssignableFrom(type) && PosMain.Instance == null)
+                PosMain.Instance = PosMain.FromConfig(ConfigurationManager.AppSettings);
             var form = (FormBase)Activator.CreateInstance(type);
             form.OnLoad();
             return form;

@@ -19,7 +19,7 @@ namespace AlmerenGroupBuyHelper
         /// <summary>
         /// 回调地址URL
         /// </summary>
-        private static string getToken = "https://token.example/Service/Callback.ashx?code=GetToken";
+        private static string getToken = (System.Configuration.ConfigurationManager.AppSettings["TokenRelay"] ?? "https://token.example") + "/Service/Callback.ashx?code=GetToken";
         /// <summary>
         /// AppKey
         /// </summary>
@@ -50,7 +50,7 @@ namespace AlmerenGroupBuyHelper
         /// <returns></returns>
         public static long GetTimestamp(DateTime dateTime)
         {
-            TimeSpan ts = dateTime - new DateTime(1970, 1, 1, 0, 0, 0);
+            TimeSpan ts = dateTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0);
             long timestamp = Convert.ToInt64(ts.TotalSeconds);
             return timestamp;
         }

@@ -9,9 +9,9 @@ namespace AlmerenGroupBuyHelper
 {
     public class KSVerify
     {
-        static string verifyUrl = "https://lbs-open.kuaishou.com/goodlife/v1/fulfilment/certificate/verify";
-        static string parpareUrl = "https://lbs-open.kuaishou.com/goodlife/v1/fulfilment/certificate/prepare";
-        static string cancelUrl = "https://lbs-open.kuaishou.com/goodlife/v1/fulfilment/certificate/cancel";
+        static string verifyUrl = (System.Configuration.ConfigurationManager.AppSettings["KuaishouOpenApi"] ?? "https://lbs-open.kuaishou.com") + "/goodlife/v1/fulfilment/certificate/verify";
+        static string parpareUrl = (System.Configuration.ConfigurationManager.AppSettings["KuaishouOpenApi"] ?? "https://lbs-open.kuaishou.com") + "/goodlife/v1/fulfilment/certificate/prepare";
+        static string cancelUrl = (System.Configuration.ConfigurationManager.AppSettings["KuaishouOpenApi"] ?? "https://lbs-open.kuaishou.com") + "/goodlife/v1/fulfilment/certificate/cancel";
         public static string parpareVerify(Dictionary<string, string> parpares)
         {
             try

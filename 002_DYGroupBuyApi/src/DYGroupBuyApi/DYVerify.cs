@@ -9,9 +9,9 @@ namespace DYGroupBuyApi
 { 
     public class DYVerify
     {
-        static string verifyUrl = "https://open.douyin.com/goodlife/v1/fulfilment/certificate/verify/";
-        static string parpareUrl = "https://open.douyin.com/goodlife/v1/fulfilment/certificate/prepare/";
-        static string cancelUrl = "https://open.douyin.com/goodlife/v1/fulfilment/certificate/cancel/";
+        static string verifyUrl = (System.Configuration.ConfigurationManager.AppSettings["DouyinOpenApi"] ?? "https://open.douyin.com") + "/goodlife/v1/fulfilment/certificate/verify/";
+        static string parpareUrl = (System.Configuration.ConfigurationManager.AppSettings["DouyinOpenApi"] ?? "https://open.douyin.com") + "/goodlife/v1/fulfilment/certificate/prepare/";
+        static string cancelUrl = (System.Configuration.ConfigurationManager.AppSettings["DouyinOpenApi"] ?? "https://open.douyin.com") + "/goodlife/v1/fulfilment/certificate/cancel/";
         public static string parpareVerify(Dictionary<string, string> parpares)
         {
             try

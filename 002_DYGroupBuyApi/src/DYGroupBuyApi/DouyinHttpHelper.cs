@@ -20,7 +20,7 @@ namespace DYGroupBuyApi
         /// <summary>
         /// 回调地址URL
         /// </summary>
-        private static string getToken = "https://token.example/Service/GetToken.ashx";
+        private static string getToken = (System.Configuration.ConfigurationManager.AppSettings["TokenRelay"] ?? "https://token.example") + "/Service/GetToken.ashx";
         /// <summary>
         /// AppKey
         /// </summary>
@@ -72,7 +72,7 @@ namespace DYGroupBuyApi
         /// <returns></returns>
         public static long GetTimestamp( DateTime dateTime)
         {
-            TimeSpan ts = dateTime - new DateTime(1970, 1, 1, 0, 0, 0);
+            TimeSpan ts = dateTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0);
             long timestamp = Convert.ToInt64(ts.TotalSeconds);
             return timestamp;
         }

@@ -12,7 +12,7 @@ namespace DYGroupBuyApi
     {
         string account_ids = "";
         Page<RecordsItem> page = new Page<RecordsItem>();
-        string compositeQuery = "https://open.douyin.com/goodlife/v1/trade/order/query/";
+        string compositeQuery = (System.Configuration.ConfigurationManager.AppSettings["DouyinOpenApi"] ?? "https://open.douyin.com") + "/goodlife/v1/trade/order/query/";
         public GetOrderInfo()
         {
             account_ids = DB.GetSysVar(5102, CID);
@@ -24,6 +24,7 @@ namespace DYGroupBuyApi
             string[] accountids = account_ids.Split(',');
             foreach (var account_id in accountids)
             {
+                page.PageIndex = 1;
                 GetOrderInfos(account_id);
             }
 
