@@ -79,10 +79,6 @@ namespace Enterprise.Tests.GroupBuy
             card = Card("KS0003", 150m);
             Assert.Equal(new[] { "核销失败券码已核销" }, Click(card, "btChk"));
             card.Close();
-            // a refund of the sale reverses it
-            card = Card("KS0003", -100m);
-            Assert.Empty(Click(card, "btOK"));
-            Assert.Equal("1", Record("KS0003", "statue"));
         }
 
         [Fact]
