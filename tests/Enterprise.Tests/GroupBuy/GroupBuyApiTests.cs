@@ -9,6 +9,7 @@ using static Enterprise.Tests.GroupBuy.StandIn;
 namespace Enterprise.Tests.GroupBuy
 {
     /// <summary>The library calls: the Douyin order sync and the Douyin/Kuaishou voucher wrappers.</summary>
+    [Collection("GroupBuy")]
     public class GroupBuyApiTests
     {
         private const string Orders = "select count(*) from dyorders where cid=1 and order_id like :1";

@@ -10,6 +10,7 @@ using static Enterprise.Tests.GroupBuy.StandIn;
 namespace Enterprise.Tests.GroupBuy
 {
     /// <summary>The Kuaishou voucher card as the POS uses it: opened by the start on the running POS.</summary>
+    [Collection("GroupBuy")]
     public class GroupBuyCardTests
     {
         private const int KsPayType = 31;
