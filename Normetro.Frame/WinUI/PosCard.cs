@@ -9,9 +9,10 @@ namespace Normetro.Frame.WinUI
     /// The POS payment-card dialog: the cashier types or scans a code, checks it (btChk), and OK
     /// (btOK) posts the payment through GetVerify(amount, code) to the POS's payment panel. On a
     /// refund (amount due below zero) OK reverses with the negative amount. A plain card takes the
-    /// amount due; a card of a platform overrides the check and the verify.
+    /// amount due; a card of a platform overrides the check and the verify, and one that implements IPosCard
+    /// also gets the POS's submit hooks for the payments it posted.
     /// </summary>
-    public class PosCard : FormBase, IPosCard
+    public class PosCard : FormBase
     {
         protected Label lbDocNo;
         protected TextBox txDocNo;
@@ -82,7 +83,7 @@ namespace Normetro.Frame.WinUI
             string docNo = txDocNo.Text;
             if (!GetVerify(amt, docNo))
                 return;
-            posPay.AddPayed(amt, docNo, this);
+            posPay.AddPayed(amt, docNo, this as IPosCard);
             DialogResult = DialogResult.OK;
             if (Visible && !Modal)
                 Close();
@@ -90,10 +91,6 @@ namespace Normetro.Frame.WinUI
 
         /// <summary>Verifies the payment of amt with the code docNo; a negative amt reverses it.</summary>
         public virtual bool GetVerify(decimal amt, string docNo) => true;
-
-        public virtual bool GetSubmitSuccessVerify(decimal amt, string docNo) => true;
-
-        public virtual bool GetSubmitFailedVerify(decimal amt, string docNo) => true;
 
         private void Try(Action act)
         {
