@@ -15,12 +15,19 @@ namespace Enterprise.Tests.GroupBuy
     {
         private const int KsPayType = 31;
 
-        /// <summary>Opens the card (through the start) on a sale of the amount at the store, with the code typed.</summary>
-        private static KSVerification Card(string code, decimal amount, int store = 1, string master = "T-SALE")
+        /// <summary>
+        /// Opens the card (through the start) on a sale of the amount at the store, with the code typed; without
+        /// an amount, on the POS of the start's config.
+        /// </summary>
+        private static KSVerification Card(string code, decimal? amount, int store = 1, string master = "T-SALE")
         {
-            PosMain.Instance = new PosMain { StoreId = store, MasterId = master };
-            PosMain.Instance.Pay.Amount = amount;
-            PosMain.Instance.Pay.SelPayType = new Triobject("快手团购券", null, null, KsPayType);
+            PosMain.Instance = null;
+            if (amount != null)
+            {
+                PosMain.Instance = new PosMain { StoreId = store, MasterId = master };
+                PosMain.Instance.Pay.Amount = amount.Value;
+                PosMain.Instance.Pay.SelPayType = new Triobject("快手团购券", null, null, KsPayType);
+            }
             var card = (KSVerification)Program.Open(typeof(KSVerification));
             card.Show();
             Get<TextBox>(card, "txDocNo").Text = code;
@@ -42,7 +49,8 @@ namespace Enterprise.Tests.GroupBuy
         [Fact]
         public void Check_shows_the_face_value_of_a_code_or_a_short_link_capped_at_the_amount_due()
         {
-            KSVerification card = Card("KS0001", 100m);
+            KSVerification card = Card("KS0001", null);
+            Assert.Equal((1, "S20261214-0001", 100m, (object)KsPayType), (PosMain.Instance.StoreId, PosMain.Instance.MasterId, PosMain.Instance.Pay.NeedPay, PosMain.Instance.Pay.SelPayType.Tag));
             Assert.Equal("核销", Get<Button>(card, "btChk").Text);
             Assert.Empty(Click(card, "btChk"));
             Assert.Equal(29.90m, Get<NumericUpDown>(card, "nPrice").Value);
