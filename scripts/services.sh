@@ -27,7 +27,7 @@ start() {
       CREATE DATABASE erp CHARACTER SET utf8mb4;
       CREATE USER 'erp'@'%' IDENTIFIED BY 'erp';
       GRANT ALL ON erp.* TO 'erp'@'%';"
-    for f in "$top"/db/erp*.sql; do
+    for f in "$top"/db/erp.sql "$top"/db/erp_*.sql; do
       mariadb --no-defaults -S "$run/mariadb.sock" -u "$(id -un)" --default-character-set=utf8mb4 erp <"$f"
     done
   fi

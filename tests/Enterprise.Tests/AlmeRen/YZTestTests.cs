@@ -12,6 +12,7 @@ using Youzan = OpenApiServer.Youzan;
 namespace Enterprise.Tests.AlmeRen
 {
     /// <summary>003's Youzan console: each button through the window the start opens, against the stand-in (YZURL).</summary>
+    [Collection("Message boxes")]
     public class YZTestTests
     {
         private static string shown;
