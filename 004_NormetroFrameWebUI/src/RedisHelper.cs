@@ -1,5 +1,4 @@
 using LitJson;
-using ServiceStack.Caching;
 using ServiceStack.Redis;
 using System;
 using System.Collections.Generic;
@@ -213,8 +212,8 @@ namespace Normetro.Frame.WebUI
                         if (redis != null)
                         {
                             redis.SendTimeout = 1000;
-                            redis.ExpireEntryIn(key, new TimeSpan(0, cache, 0));
                             redis.SetRangeInHash(key, value);
+                            redis.ExpireEntryIn(key, new TimeSpan(0, cache, 0));
                         }
                     }
                 }

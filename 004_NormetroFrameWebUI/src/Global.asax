@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="Normetro.Frame.WebUI.Global" %>
