@@ -7,6 +7,7 @@ DROP PROCEDURE IF EXISTS ytzapi;
 DROP PROCEDURE IF EXISTS yzmsg_add;
 DROP PROCEDURE IF EXISTS yzmsg_addcode;
 DROP PROCEDURE IF EXISTS getsysdate;
+DROP FUNCTION IF EXISTS xmlval;
 
 -- members (query.ashx looks them up by mobile number)
 CREATE TABLE IF NOT EXISTS defvip (
@@ -79,6 +80,11 @@ BEGIN
   INSERT INTO apilog (cid, req, resp, createtime) VALUES (p_cid, p_req, p_resp, NOW());
 END //
 
+-- ExtractValue() leaves the five XML entities as written: the text of a node with them decoded.
+CREATE FUNCTION xmlval(p_xml MEDIUMTEXT, p_path VARCHAR(200)) RETURNS MEDIUMTEXT DETERMINISTIC
+  RETURN REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(ExtractValue(p_xml, p_path),
+    '&lt;', '<'), '&gt;', '>'), '&quot;', '"'), '&apos;', ''''), '&amp;', '&') //
+
 -- The carrier's push: <UpdateInfo><txLogisticID/><mailNo/><infoType/><infoContent/><remark/><acceptTime/></UpdateInfo>
 CREATE PROCEDURE ytzapi(p_cid INT, p_xml MEDIUMTEXT)
 BEGIN
@@ -86,9 +92,9 @@ BEGIN
     SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '缺少物流单号';
   END IF;
   INSERT INTO ytzlog (cid, txlogisticid, mailno, infotype, infocontent, remark, accepttime, xml, createtime)
-  VALUES (p_cid, ExtractValue(p_xml, '/*/txLogisticID'), ExtractValue(p_xml, '/*/mailNo'),
-          ExtractValue(p_xml, '/*/infoType'), ExtractValue(p_xml, '/*/infoContent'),
-          ExtractValue(p_xml, '/*/remark'), ExtractValue(p_xml, '/*/acceptTime'), p_xml, NOW());
+  VALUES (p_cid, xmlval(p_xml, '/*/txLogisticID'), xmlval(p_xml, '/*/mailNo'),
+          xmlval(p_xml, '/*/infoType'), xmlval(p_xml, '/*/infoContent'),
+          xmlval(p_xml, '/*/remark'), xmlval(p_xml, '/*/acceptTime'), p_xml, NOW());
 END //
 
 -- A Youzan push, kept once per (client_id, message id).

@@ -5,6 +5,8 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build Enterprise.sln -nologo -v q
 bash scripts/services.sh start
-trap 'bash scripts/services.sh stop' EXIT
+trap 'bash scripts/site.sh stop; bash scripts/services.sh stop' EXIT
+# the web site (redis, the outside-API stand-in, fastcgi-mono-server4, nginx on 127.0.0.1:8080)
+bash scripts/site.sh start
 xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
   tests/Enterprise.Tests/bin/Debug/net48/Enterprise.Tests.dll
