@@ -40,7 +40,7 @@ XML
   fi
 
   cat >"$run/nginx/nginx.conf" <<CONF
-$( [ "$(id -u)" = 0 ] && echo "user root;" )
+$( [ "$(id -u)" = 0 ] && echo "user root;" || true )
 worker_processes 1;
 pid $run/nginx/nginx.pid;
 error_log $run/nginx/error.log;
