@@ -3,8 +3,6 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
-using System.Xml;
-using System.Xml.Serialization;
 
 namespace Normetro.Frame.Common
 {
@@ -27,16 +25,6 @@ namespace Normetro.Frame.Common
 
         /// <summary>What the helpers outside a window show and open through (a test may put its own in).</summary>
         public static FuncUI UI { get; set; } = new FuncUI();
-
-        /// <summary>An object as XML text (XmlSerializer: its public fields and properties), for logs.</summary>
-        public static string Serialize(object o)
-        {
-            if (o == null) return "";
-            var sw = new StringWriter();
-            using (var xw = XmlWriter.Create(sw, new XmlWriterSettings { OmitXmlDeclaration = true }))
-                new XmlSerializer(o.GetType()).Serialize(xw, o);
-            return sw.ToString();
-        }
     }
 
     /// <summary>Warnings and file opening for code that has no window at hand.</summary>
