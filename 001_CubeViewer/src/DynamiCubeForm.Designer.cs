@@ -88,7 +88,6 @@ namespace CubeViewer
             this.axDCube1.Enabled = true;
             this.axDCube1.Location = new System.Drawing.Point(3, 28);
             this.axDCube1.Name = "axDCube1";
-            this.axDCube1.OcxState = ((System.Windows.Forms.AxHost.State)(resources.GetObject("axDCube1.OcxState")));
             this.axDCube1.Size = new System.Drawing.Size(820, 560);
             this.axDCube1.TabIndex = 0;
             this.axDCube1.FetchAttributes += new AxDynamiCubeLib.IDCubeEvents_FetchAttributesEventHandler(this.axDCube1_FetchAttributes);

@@ -265,6 +265,7 @@ namespace CubeViewer
             DynamiCubeLib.Field field = null;
             // Clearing the fields lets ReloadCube call this handler again for another file.
             axDCube1.Fields.DeleteAll();
+            fieldInfos.Clear();
             GetConfig();
             if (filePath == null)
             {
@@ -354,6 +355,8 @@ namespace CubeViewer
             }
             else
             {
+                waitForm.Close();
+                CloseDB();
                 MessageBox.Show("数据文件有误！", "系统提示！", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
@@ -548,7 +551,7 @@ namespace CubeViewer
                         else if (!"".Equals(footerVarName))
                         {
                             field.Calculated = true;
-                            footerExpression = getMeasureExpr(da.GetString(3), footerVarName);
+                            footerExpression = getMeasureExpr(varAlias, footerVarName);
                             for (int i = 0; i < axDCube1.Fields.Count(); i++)
                             {
                                 DynamiCubeLib.Field f = axDCube1.Fields.Item(i);
@@ -592,9 +595,7 @@ namespace CubeViewer
             int rowsCount = 0;
 
             da = DynamiCubeForm.GetDataReader(ad_cxtab_sql);
-            // The column count is taken from the commas in the SQL text. For "select a,b,c from t"
-            // this gives 3, so a comma inside a select expression would change the row width.
-            int fieldLength = ad_cxtab_sql.Split(new char[] { ',' }).Length;
+            int fieldLength = da.FieldCount;
             object[] row = new object[fieldLength];
             while (da.Read())
             {
@@ -898,9 +899,8 @@ namespace CubeViewer
         /// <summary>
         /// Wraps every non-numeric word of a measure expression in method(...), after dropping one
         /// leading "=". The input must not be empty after Trim, or Substring(0, 1) throws. Example
-        /// with method "groupsum" (mathLength 10): "=a+b*2" becomes "a+b*2", then "groupsum(a)+b*2"
-        /// (varLength = 1 + 10 = 11), then "groupsum(a)+groupsum(b)*2". The 2 parses as an int and
-        /// stays as it is.
+        /// with method "groupsum": "=a+b*2" becomes "groupsum(a)+groupsum(b)*2". The 2 parses as an
+        /// int and stays as it is.
         /// </summary>
         private string getMeasureExpr(string s, string method)
         {
@@ -910,29 +910,9 @@ namespace CubeViewer
                 s = s.Substring(1);
             }
             Regex r = new Regex(@"(\w+)", (RegexOptions.IgnoreCase));
-            MatchCollection mm = r.Matches(s);
-            string rs = string.Empty;
-            rs = s;
-            int varLength;
-            int ii = 0;
-            varLength = 0;
-            int mathLength = method.Length + 2;
-            foreach (Match m in mm)
-            {
-                int foo;
-                if (!int.TryParse(m.Value, out foo))
-                {
-                    // Only the text after varLength is searched, so the wrapper just inserted is
-                    // not matched again. Replace still changes every later occurrence of the same
-                    // word in that remainder.
-                    rs = rs.Substring(0, varLength) + rs.Substring(varLength).Replace(m.Value, method + "(" + m.Value + ")");
-                    ii++;
-                    // This is the current word's length plus one wrapper per word handled so far.
-                    // Later words are searched from this offset on.
-                    varLength = m.Value.Length + mathLength * ii;
-                }
-            }
-            return rs;
+            int foo;
+            // Each word is wrapped once, where it stands.
+            return r.Replace(s, m => int.TryParse(m.Value, out foo) ? m.Value : method + "(" + m.Value + ")");
         }
         /// <summary>
         /// 检查文件格式
