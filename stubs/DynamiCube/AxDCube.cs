@@ -38,7 +38,7 @@ namespace AxDynamiCubeLib
         private Point mouse;
         private int anchorRow = -1;
 
-        public AxDCube() { AutoScroll = true; DoubleBuffered = true; BackColor = Color.White; }
+        public AxDCube() { AutoScroll = true; DoubleBuffered = true; BackColor = Color.White; Fields.changed = () => { if (AutoDataRefresh) Refresh(); }; }
 
         public event EventHandler FetchData, Pivot;
         public event IDCubeEvents_FetchAttributesEventHandler FetchAttributes;
@@ -325,20 +325,40 @@ namespace AxDynamiCubeLib
         }
 
         // ---- printing ----
+        /// <summary>With no printer installed (as under Xvfb) the pages are drawn to pictures and shown in a window.</summary>
         public void PrintPreview()
         {
-            int next = 0;
-            var doc = new PrintDocument { DocumentName = HeaderCaption };
-            doc.BeginPrint += (s, e) => next = 0;
-            doc.PrintPage += (s, e) =>
+            if (PrinterSettings.InstalledPrinters.Count > 0)
             {
-                int per = Math.Max(1, (e.MarginBounds.Height - Top0) / RH);
-                e.Graphics.TranslateTransform(e.MarginBounds.Left, e.MarginBounds.Top);
-                Draw(e.Graphics, next, Math.Min(RowCount, next + per));
-                next += per;
-                e.HasMorePages = next < RowCount;
-            };
-            using (var dlg = new PrintPreviewDialog { Document = doc, Text = HeaderCaption }) dlg.ShowDialog(FindForm());
+                int next = 0;
+                var doc = new PrintDocument { DocumentName = HeaderCaption };
+                doc.BeginPrint += (s, e) => next = 0;
+                doc.PrintPage += (s, e) => { next = Page(e.Graphics, e.MarginBounds, next); e.HasMorePages = next < RowCount; };
+                using (var dlg = new PrintPreviewDialog { Document = doc, Text = HeaderCaption }) dlg.ShowDialog(FindForm());
+                return;
+            }
+            var pages = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+            for (int next = 0; next == 0 || next < RowCount;)
+            {
+                var bmp = new Bitmap(850, 1100);
+                using (var g = Graphics.FromImage(bmp)) { g.Clear(Color.White); next = Page(g, new Rectangle(50, 50, 750, 1000), next); }
+                pages.Controls.Add(new PictureBox { Image = bmp, Size = bmp.Size, BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle });
+            }
+            using (var f = new Form { Text = HeaderCaption + " - 打印预览", Size = new Size(900, 700), StartPosition = FormStartPosition.CenterParent })
+            {
+                f.Controls.Add(pages);
+                f.ShowDialog(FindForm());
+            }
+        }
+
+        private int Page(Graphics g, Rectangle margin, int next)
+        {
+            int per = Math.Max(1, (margin.Height - Top0) / RH);
+            var state = g.Save();
+            g.TranslateTransform(margin.Left, margin.Top);
+            Draw(g, next, Math.Min(RowCount, next + per));
+            g.Restore(state);
+            return next + per;
         }
 
         // ---- local cube file ----

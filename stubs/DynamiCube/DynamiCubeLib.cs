@@ -57,7 +57,9 @@ namespace DynamiCubeLib
         public OrientationConstants Orientation { get; set; }
         public short Position { get; set; }
         public string GroupFooterCaption { get; set; } = "Total";
-        public bool GroupFooterVisible { get; set; }
+        public bool GroupFooterVisible { get => footerVisible; set { footerVisible = value; Changed?.Invoke(); } }
+        private bool footerVisible;
+        internal Action Changed;
         public string NumberFormat { get; set; } = "";
         public AggregateFunctions AggregateFunc { get; set; }
         public bool Calculated { get; set; }
@@ -75,6 +77,7 @@ namespace DynamiCubeLib
     public class Fields
     {
         internal readonly List<Field> list = new List<Field>();
+        internal Action changed;
         internal Fields() { }
         internal Fields(IEnumerable<Field> fields) { list.AddRange(fields); }
 
@@ -83,6 +86,7 @@ namespace DynamiCubeLib
             var f = new Field(name, caption, orientation);
             f.Position = (short)list.Count(x => x.Orientation == orientation);
             f.index = list.Count;
+            f.Changed = changed;
             list.Add(f);
             return f;
         }
