@@ -1,7 +1,10 @@
 // The CubeViewer jobs, each from the start on a sample report, then the rules they rest on.
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Threading;
 using System.Windows.Forms;
 using global::CubeViewer;
 using NPOI.HSSF.UserModel;
@@ -17,6 +20,31 @@ namespace Enterprise.Tests.CubeViewerTests
         private static readonly string[] Styles = { "A100-红", "B200-蓝", "C300-黑", "合计" };
 
         public CubeViewerTests() { Config(); DynamiCubeForm.isFirstCheckimg = true; DynamiCubeForm.isExportImage = false; }
+
+        [Fact]
+        public void OpensCusGivenOnCommandLineThenExits()
+        {
+            string cus = Sample();
+            var c = Config();
+            var p = Process.Start(new ProcessStartInfo("mono", "CubeViewer.exe \"" + cus + "\"") { WorkingDirectory = Bin, UseShellExecute = false });
+            try
+            {
+                // Menu 文件 > 退出, clicked on the window (no window manager: the client area starts at the window's origin).
+                string w = Run("xdotool", "search --sync --onlyvisible --name V2.0").Split('\n')[0];
+                Thread.Sleep(1500);
+                var geometry = Run("xdotool", "getwindowgeometry --shell " + w).Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
+                Assert.Equal("127.0.0.1:" + Port, ConfigurationManager.OpenExeConfiguration(Path.Combine(Bin, "CubeViewer.exe")).AppSettings.Settings["serverAddr"].Value);
+                Run("xdotool", $"mousemove {geometry["X"] + 20} {geometry["Y"] + 12} click 1");
+                Thread.Sleep(500);
+                Run("xdotool", $"mousemove {geometry["X"] + 30} {geometry["Y"] + 82} click 1");
+                Assert.True(p.WaitForExit(10000));
+                Assert.Equal(0, p.ExitCode);
+            }
+            finally
+            {
+                if (!p.HasExited) p.Kill();
+            }
+        }
 
         [Fact]
         public void OpensCusChosenInDialog() => Ui(() =>

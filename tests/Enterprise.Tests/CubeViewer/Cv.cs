@@ -49,12 +49,13 @@ namespace Enterprise.Tests.CubeViewerTests
             return cus;
         }
 
-        private static void Run(string exe, string args, string dir)
+        public static string Run(string exe, string args, string dir = null)
         {
-            var p = Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
+            var p = Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = dir ?? Bin, UseShellExecute = false, RedirectStandardOutput = true });
+            var output = p.StandardOutput.ReadToEndAsync();
+            Assert.True(p.WaitForExit(30000), exe + " " + args + " did not end");
             Assert.Equal(0, p.ExitCode);
+            return output.Result;
         }
 
         /// <summary>Starts stubs/OpenApiServer on a free port, once per test run.</summary>
