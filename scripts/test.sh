@@ -8,5 +8,6 @@ bash scripts/services.sh start
 trap 'bash scripts/site.sh stop; bash scripts/services.sh stop' EXIT
 # the web site (redis, the outside-API stand-in, fastcgi-mono-server4, nginx on 127.0.0.1:8080)
 bash scripts/site.sh start
-xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+# a window test that hangs ends the run rather than the CI job
+timeout -k 10 1200 xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
   tests/Enterprise.Tests/bin/Debug/net48/Enterprise.Tests.dll

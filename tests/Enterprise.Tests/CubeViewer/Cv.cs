@@ -118,6 +118,8 @@ namespace Enterprise.Tests.CubeViewerTests
             // BaseDirectory has no trailing separator, so these are two folders here.
             Directory.CreateDirectory(Bin + "temp");
             Directory.CreateDirectory(Path.Combine(Bin, "temp"));
+            // Mono's file dialog opens on the desktop folder, and stops on a message box where there is none.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             Static("filePath", null);
             Static("style_columnID", null);
             var f = new DynamiCubeForm(args);
