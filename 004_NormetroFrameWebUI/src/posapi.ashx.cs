@@ -5,11 +5,9 @@ using System.IO;
 using System.Xml;
 using Normetro.Frame.Common;
 using System.Data;
-using RestSharp;
 using Normetro.Frame.WinUI;
 using Normetro.Frame.WebUI;
 using LitJson;
-using F2FPayDll;
 using log4net;
 using ServiceStack.Redis;
 

@@ -1,26 +1,18 @@
 using System;
 using System.Web;
 using System.Web.Services;
-using Normetro.Frame.BPF;
 using Normetro.Frame.Common;
-using Normetro.Frame.Common.ADO;
 using System.Data;
 using LitJson;
 using System.Xml;
 using System.Collections.Generic;
 using Normetro.Frame.WinUI;
-using Normetro.Frame.QYWX;
 using System.Web.SessionState;
-using Normetro.Frame.Common.Dcs;
-using Normetro.Frame.Common.Plc;
 using System.Text;
 using System.Security.Cryptography;
 using System.IO;
 using Newtonsoft.Json.Linq;
-using Normetro.Frame.BPF.WSC;
-using ThoughtWorks.QRCode.Codec;
 using log4net;
-using Normetro.Frame.RedisTool;
 
 namespace Normetro.Frame.WebUI
 {
