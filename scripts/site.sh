@@ -29,6 +29,9 @@ start() {
 <appSettings>
   <add key="RateApiUrl" value="http://127.0.0.1:$API_PORT/onebox/exchange/currency" />
   <add key="RateApiKey" value="stand-in" />
+  <add key="WeChatApi" value="http://127.0.0.1:$API_PORT/api.weixin.qq.com" />
+  <add key="AliyunExpressApi" value="http://127.0.0.1:$API_PORT/wuliu.market.alicloudapi.com/kdi" />
+  <add key="AliyunAppCode" value="stand-in" />
   <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
   <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
 </appSettings>
