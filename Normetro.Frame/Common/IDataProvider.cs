@@ -19,7 +19,7 @@ namespace Normetro.Frame.Common
         DataSet ExecuteDataSet(string proc, params object[] args);
         DataSet ExecuteDataSetMT(string proc, int tables, params object[] args);
         DataSet ExecuteDataSetStr(string sql, params object[] args);
-        DataSet ExecuteDataSetStrMT(string sql, int tables, params object[] args);
+        DataSet ExecuteDataSetStrMT(string sql, int tables = 0, params object[] args);
         DataSet ExecuteDataSetSql(string sql, params object[] args);
         DataSet ExecuteDataSetSqlMT(string sql, int tables, params object[] args);
         DataTable ExecuteDataTable(string proc, params object[] args);

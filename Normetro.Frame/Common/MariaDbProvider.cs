@@ -30,7 +30,7 @@ namespace Normetro.Frame.Common
         public DataSet ExecuteDataSet(string proc, params object[] args) => Fill(Call(proc, args), args, false);
         public DataSet ExecuteDataSetMT(string proc, int tables, params object[] args) => Fill(Call(proc, args), args, false);
         public DataSet ExecuteDataSetStr(string sql, params object[] args) => Fill(sql, args, false);
-        public DataSet ExecuteDataSetStrMT(string sql, int tables, params object[] args) => Fill(sql, args, false);
+        public DataSet ExecuteDataSetStrMT(string sql, int tables = 0, params object[] args) => Fill(sql, args, false);
         public DataSet ExecuteDataSetSql(string sql, params object[] args) => Fill(sql, args, false);
         public DataSet ExecuteDataSetSqlMT(string sql, int tables, params object[] args) => Fill(sql, args, false);
         public DataTable ExecuteDataTable(string proc, params object[] args) => First(Fill(Call(proc, args), args, false));

@@ -39,12 +39,23 @@ namespace Normetro.Frame.WinUI
             return 0;
         }
 
-        /// <summary>Signs in the company of the config (CID) on the ERP database it names.</summary>
+        /// <summary>
+        /// Signs in the company of the config (CID) on the ERP database it names, or, with no ERP connection, through
+        /// the site's data API at POSTURL as the user CCODE/USERCODE/PASSWORD.
+        /// </summary>
         public static void SignIn()
         {
             var settings = ConfigurationManager.AppSettings;
             FormBase.LoginCID = int.Parse(settings["CID"]);
-            FormBase.LoginDB = new MariaDbProvider(ConfigurationManager.ConnectionStrings["ERP"].ConnectionString, settings["POSTURL"]);
+            string erp = ConfigurationManager.ConnectionStrings["ERP"]?.ConnectionString;
+            if (!erp.IsNull())
+            {
+                FormBase.LoginDB = new MariaDbProvider(erp, settings["POSTURL"]);
+                return;
+            }
+            var site = new HttpProvider(settings["POSTURL"]);
+            site.ExecuteDataRow("CheckLogin", settings["CCODE"], settings["USERCODE"], Func.Encrypt(settings["PASSWORD"]), Environment.MachineName, "WINUI");
+            FormBase.LoginDB = site;
         }
 
         public static Type FindType(Assembly assembly, string name) =>
