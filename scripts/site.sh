@@ -34,6 +34,7 @@ start() {
   <add key="AliyunAppCode" value="stand-in" />
   <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
   <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
+  <add key="YZApiUrl" value="http://127.0.0.1:$API_PORT/yz" />
 </appSettings>
 XML
 

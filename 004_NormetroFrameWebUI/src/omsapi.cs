@@ -48,7 +48,7 @@ namespace Normetro.Frame.WebUI
                 }
                 if (context.Request["api"] == "door") //门禁，旧RFID接口，将被兼容
                 {
-                    String xmldata = "{\"ccode\":" + context.Request["ccode"] + ", \"data\":" + req + "}";
+                    String xmldata = "{\"ccode\":\"" + context.Request["ccode"] + "\", \"data\":" + req + "}";
                     try
                     {
                         DB.ExecuteNonQuery("RFID_Door", Func.JSON2XML(xmldata));

@@ -159,7 +159,7 @@ namespace Normetro.Frame.WebUI
             if (result != null)
             {
                 APIFunc.AddXmlNode(xmlin, "usercode", result["usercode"].ToString());
-                APIFunc.AddXmlNode(xmlin, "pass", result["loginpswd"].ToString());
+                APIFunc.AddXmlNode(xmlin, "pass", Func.Decrypt(result["loginpswd"].ToString()));
                 dt["data"] = wx_checklogin(xmlin);
             }
             else
