@@ -24,7 +24,10 @@ namespace Enterprise.Tests.Site.Api
         internal static JObject Post(string path, object body)
         {
             using (var web = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/json";
                 return JObject.Parse(web.UploadString(Site + "/" + path, body is string s ? s : JObject.FromObject(body).ToString()));
+            }
         }
 
         internal static string Get(string url)
@@ -99,6 +102,32 @@ namespace Enterprise.Tests.Site.Api
                 JObject res = JObject.Parse(Encoding.UTF8.GetString(web.UploadFile(Site + "/wxapi.ashx?api=upload", file)));
                 Assert.Equal("picture " + Run, Get((string)res["data"]));
             }
+        }
+    
+        [Fact]
+        public void Omsapi_door_call_keeps_the_report_of_a_company_with_a_text_code()
+        {
+            Assert.Equal("{\"code\":0,\"result\":true}", Post("omsapi.ashx?api=door&ccode=BJ01", "{\"door\":\"D" + Run + "\",\"epc\":[\"E1\"]}").ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("2", DB.ExecuteScalarStr("select max(cid) from rfiddoor where door=:1", "D" + Run));
+            JObject unknown = Post("omsapi.ashx?api=door&ccode=NO" + Run, "{\"door\":\"D1\"}");
+            Assert.Equal((false, "公司不存在"), ((bool)unknown["result"], (string)unknown["msg"]));
+        }
+
+        [Fact]
+        public void Omsapi_locks_a_document_once_and_hands_only_oms_and_wbm_notice_on_to_the_push_queue()
+        {
+            Func<string, JObject> oms = type => Post("omsapi.ashx?ccode=" + CCode, new { method = "lock", data = new { doc_type = type, doc_code = "D" + Run } });
+            Func<string, string> queued = type => DB.ExecuteScalarStr("select count(1) from omsqueue where doctype=:1 and doccode=:2", type, "D" + Run);
+            foreach (string type in new[] { "oms", "wbm_notice", "wbm_return" })
+            {
+                JObject locked = oms(type);
+                Assert.Equal(("0", DB.ExecuteScalarStr("select id from omsdoc where doctype=:1 and doccode=:2", type, "D" + Run)), ((string)locked["code"], (string)locked["msg"]));
+                Assert.Equal(type == "wbm_return" ? "0" : "1", queued(type));
+                Assert.Equal("0", (string)oms(type)["msg"]);
+                Assert.Equal(type == "wbm_return" ? "0" : "1", queued(type));
+            }
+            JObject bad = Post("omsapi.ashx?ccode=NO" + Run, new { data = new { doc_type = "oms", doc_code = "X" } });
+            Assert.Equal((999, "公司不存在"), ((int)bad["code"], (string)bad["msg"]));
         }
     }
 }
