@@ -29,8 +29,8 @@ start() {
 <appSettings>
   <add key="RateApiUrl" value="http://127.0.0.1:$API_PORT/onebox/exchange/currency" />
   <add key="RateApiKey" value="stand-in" />
-  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
-  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
+  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/api.mch.weixin.qq.com" />
+  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp.allinpay.com/apiweb" />
 </appSettings>
 XML
 
