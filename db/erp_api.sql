@@ -7,7 +7,7 @@ DROP PROCEDURE IF EXISTS CheckToken;
 DROP PROCEDURE IF EXISTS login_issue;
 
 CREATE TABLE IF NOT EXISTS syscompany (
-  id INT PRIMARY KEY, companycode VARCHAR(50) NOT NULL, companyname VARCHAR(100), UNIQUE KEY syscompany_code (companycode)
+  id INT PRIMARY KEY, companycode VARCHAR(20) NOT NULL, companyname VARCHAR(100)
 );
 CREATE TABLE IF NOT EXISTS sysuser (
   id INT PRIMARY KEY, cid INT NOT NULL, usercode VARCHAR(50) NOT NULL, username VARCHAR(100), loginpswd VARCHAR(200),
@@ -70,7 +70,7 @@ END //
 
 DELIMITER ;
 
--- sample company 1 (code 1001) and its user admin, password 123456, card K0001
-INSERT IGNORE INTO syscompany (id, companycode, companyname) VALUES (1, '1001', '示例公司');
+-- sample company 1 (code 160101) and its user admin, password 123456, card K0001
+INSERT IGNORE INTO syscompany (id, companycode, companyname) VALUES (1, '160101', '示例公司');
 INSERT IGNORE INTO sysuser (id, cid, usercode, username, loginpswd, cardno, storeid, buyerid)
   VALUES (1, 1, 'admin', '管理员', '802ADDB5511E8B4F', 'K0001', 1, 1);
