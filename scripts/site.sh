@@ -32,8 +32,8 @@ start() {
   <add key="WeChatApi" value="http://127.0.0.1:$API_PORT/api.weixin.qq.com" />
   <add key="AliyunExpressApi" value="http://127.0.0.1:$API_PORT/wuliu.market.alicloudapi.com/kdi" />
   <add key="AliyunAppCode" value="stand-in" />
-  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
-  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
+  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/api.mch.weixin.qq.com" />
+  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp.allinpay.com/apiweb" />
   <add key="YZApiUrl" value="http://127.0.0.1:$API_PORT/yz" />
 </appSettings>
 XML
