@@ -35,6 +35,9 @@ start() {
   <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/api.mch.weixin.qq.com" />
   <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp.allinpay.com/apiweb" />
   <add key="YZApiUrl" value="http://127.0.0.1:$API_PORT/yz" />
+  <add key="XgApiUrl" value="http://127.0.0.1:$API_PORT/openapi.xg.qq.com" />
+  <add key="QyApiUrl" value="http://127.0.0.1:$API_PORT/qyapi.weixin.qq.com" />
+  <add key="SqbApiUrl" value="http://127.0.0.1:$API_PORT/vsi-api.shouqianba.com" />
 </appSettings>
 XML
 
