@@ -178,6 +178,7 @@ INSERT IGNORE INTO defstylesize (id, styleid, clrname, sizename, sku) VALUES
   (1, 1, '黑色', 'M', '6901000000011'), (2, 1, '黑色', 'L', '6901000000028'), (3, 1, '驼色', 'M', '6901000000059');
 INSERT IGNORE INTO wsstock (sizeid, storeid, qty, qtypre, qtyexg) VALUES (1, 1, 5, 20, 1), (2, 1, 0, 20, 0), (3, 1, 2, 20, 2);
 INSERT IGNORE INTO wsorder (id, cid, vipid, status, masterid, trafficid, trafficno, mobil) VALUES
-  (1, 1, 1, 1, 'WS20261201001', 'SF', 'SF1000000001', '13800000001'), (2, 1, 1, 2, 'WS20261201002', 'SF', 'SF1000000002', '13800000001');
+  (1, 1, 1, 1, 'WS20261201001', 'SF', 'SF1000000001', '13800000001'), (2, 1, 1, 2, 'WS20261201002', 'SF', 'SF1000000002', '13800000001'),
+  (3, 1, 2, 1, 'WS20261201003', 'SF', 'SF1000000003', '13800000009');
 INSERT IGNORE INTO busamountadj (id, cid, vipid, submiter, masterid) VALUES (1, 1, 1, 1, 'CZ20261201001');
 INSERT IGNORE INTO wsgiftsaledt (id, cid, vipid, masterid) VALUES (1, 1, 1, 'LK20261201001');

@@ -93,7 +93,7 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
                                          }
                             },
 
-                upload_time = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fff+08:00"),
+                upload_time = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz"),
                 payer = new Payer
                 {
                     openid = openid  
@@ -120,7 +120,7 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
                         return;
                     }
                 }
-                ResponseMsg responseMsg = SendExpress("https://api.weixin.qq.com/wxa/sec/order/upload_shipping_info?access_token=" + token.access_token, sendOrderInfo, ref strMsg);
+                ResponseMsg responseMsg = SendExpress(WeChatApi + "/wxa/sec/order/upload_shipping_info?access_token=" + token.access_token, sendOrderInfo, ref strMsg);
                 // On a failed call strMsg carries the exception text, which is what gets stored in
                 // WXSENDERRMSG.
                 string errmsg = responseMsg != null ? responseMsg.errmsg : strMsg;
@@ -193,20 +193,23 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
                 return null;
             }
         }
+        /// <summary>WeChat's open API: setting WeChatApi, default https://api.weixin.qq.com.</summary>
+        static string WeChatApi => System.Configuration.ConfigurationManager.AppSettings["WeChatApi"] ?? "https://api.weixin.qq.com";
+
        /// <summary>
        /// Posts an empty body and returns the raw JSON of the carrier list, or an empty string if
        /// that post throws; a failure fetching the token is not caught.
        /// </summary>
        public static string GetExpressList(ref string strMsg)
         {
-            string url = "http://hz.example/almeren_yun/wscapi.ashx";
-            string strJson = WeChatHelper.HttpPost(url, "{ \"api\":\"wsc_token\",\"appid\":\"YOUR_APP_ID\",\"ccode\":\"160101\"}");
+            string url = System.Configuration.ConfigurationManager.AppSettings["WscApiUrl"] ?? "http://hz.example/almeren_yun/wscapi.ashx";
+            string strJson = WeChatHelper.HttpPost(url, "{ \"api\":\"wsc_token\",\"appid\":\"" + (System.Configuration.ConfigurationManager.AppSettings["WscAppId"] ?? "YOUR_APP_ID") + "\",\"ccode\":\"160101\"}");
 
             ResponseData receive = JsonConvert.DeserializeObject<ResponseData>(strJson);
 
-            string url2 = "https://api.weixin.qq.com/cgi-bin/express/delivery/open_msg/get_delivery_list?access_token=";
+            string url2 = WeChatApi + "/cgi-bin/express/delivery/open_msg/get_delivery_list?access_token=";
 
-            string url3 = url2 + receive.access_token;
+            string url3 = url2 + receive.data;
             try
             {
              string   strReq = WeChatHelper.HttpPost(url3, "{}");
@@ -249,6 +252,7 @@ namespace wxSendExpress
         public string access_token { get; set; }
         public string expires_in { get; set; }
         public string token_expires { get; set; }
+        public string data { get; set; }
     }
      public class ResponseMsg
     {
