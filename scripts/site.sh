@@ -32,6 +32,8 @@ start() {
   <add key="WeChatApi" value="http://127.0.0.1:$API_PORT/api.weixin.qq.com" />
   <add key="AliyunExpressApi" value="http://127.0.0.1:$API_PORT/wuliu.market.alicloudapi.com/kdi" />
   <add key="AliyunAppCode" value="stand-in" />
+  <add key="WeChatOpen" value="http://127.0.0.1:$API_PORT/open.weixin.qq.com" />
+  <add key="SmsGateway" value="http://127.0.0.1:$API_PORT" />
   <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
   <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
 </appSettings>

@@ -32,9 +32,9 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dt in ds.Tables[1].Rows)
             {
                 str.AppendFormat("<tr><td>{0}</td> <td>{1}</td> <td>{2}</td> <td>{3}</td> <td>{4}</td> </tr>", dt.ItemArray);
-                totalmin += Func.ConvertInt(dt[2]);
-                totaladj += Func.ConvertInt(dt[3]);
-                totalext += Func.ConvertInt(dt[4]);
+                totalmin += Func.ConvertMoney(dt[2]);
+                totaladj += Func.ConvertMoney(dt[3]);
+                totalext += Func.ConvertMoney(dt[4]);
             }
             litXFStr.Text = str.ToString();
             litttMin.Text = totalmin.ToString();

@@ -2,11 +2,9 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data;
-using FineUI;
 using Normetro.Frame;
 using Normetro.Frame.Common;
 using Normetro.Frame.WebUI;
-using Normetro.Frame.JLib;
 
 namespace Normetro.Frame.WebUI
 {

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Web;
 using System.Web.Security;
-using FineUI;
 using Normetro.Frame.Common;
 using System.Text;
 
@@ -29,7 +28,7 @@ namespace Normetro.Frame.WebUI
                 }
                 catch (Exception ex)
                 {
-                    litGifts.Text = this.GetErrMsg(ex);
+                    litGifts.Text = GetErrMsg(ex);
                 }
                 RegScript("setTimeout(\"gourl()\", 1500);");
             }

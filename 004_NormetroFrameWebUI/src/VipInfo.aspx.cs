@@ -16,8 +16,8 @@ namespace Normetro.Frame.WebUI
         {
             if (!this.IsPostBack)
             {
-                DataRow row = DB.ExecuteDataRowStr("select * from defvip where ID=:p1", this.Vip.ID);
-                VipId = this.Vip.ID.ToString();
+                DataRow row = DB.ExecuteDataRowStr("select * from defvip where ID=:p1", Vip.ID);
+                VipId = Vip.ID.ToString();
                 VipName = Common.Func.ConvertStr(row["VipName"]);
                 if (row["Birthday"] !=DBNull.Value)
                 {

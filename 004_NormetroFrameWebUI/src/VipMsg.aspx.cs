@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data;
-using FineUI;
 using Normetro.Frame;
 using Normetro.Frame.Common;
 using Normetro.Frame.WebUI;

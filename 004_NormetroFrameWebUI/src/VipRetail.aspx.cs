@@ -15,7 +15,7 @@ namespace Normetro.Frame.WebUI
                 month = DateTime.Now.Month;
             }
 
-            DataSet ds = DB.ExecuteTransMT("WXVipRetail_Get", 2, this.Vip.ID, DateTime.Now.Year, month);
+            DataSet ds = DB.ExecuteTransMT("WXVipRetail_Get", 2, Vip.ID, DateTime.Now.Year, month);
 
             //会员积分统计情况
             bindJiFen(ds);
@@ -40,7 +40,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow row in ds.Tables[1].Rows)
             {
                 sb.AppendFormat(@"<tr><td>{0}</td> <td>{1}</td> <td>{2}</td> <td>{3}</td> <td>{4}</td> </tr>", row.ItemArray);
-                sum += Normetro.Frame.Common.Func.ConvertInt(row[3]);
+                sum += Normetro.Frame.Common.Func.ConvertMoney(row[3]);
                 sumNumber += Normetro.Frame.Common.Func.ConvertInt(row[4]);
             }           
 

@@ -24,7 +24,7 @@ namespace Normetro.Frame.WebUI
                     WXHelper wx = new WXHelper(cid);
                     if (string.IsNullOrEmpty(code))
                     {
-                        Response.Redirect("https://open.weixin.qq.com/connect/oauth2/authorize?appid=" + wx.AppId + "&redirect_uri=" + Appleurl + reurl + "&response_type=code&scope=snsapi_userinfo&state=1&connect_redirect=1#wechat_redirect");
+                        Response.Redirect((System.Configuration.ConfigurationManager.AppSettings["WeChatOpen"] ?? "https://open.weixin.qq.com") + "/connect/oauth2/authorize?appid=" + wx.AppId + "&redirect_uri=" + System.Web.HttpUtility.UrlEncode(Appleurl) + "&response_type=code&scope=snsapi_userinfo&state=1&connect_redirect=1#wechat_redirect");
                     }
                     else
                     {
