@@ -36,6 +36,16 @@ start() {
   <add key="SmsGateway" value="http://127.0.0.1:$API_PORT" />
   <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
   <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
+  <add key="sAppID" value="wxcomp0000000001" />
+  <add key="sAppSecret" value="comp-secret-1" />
+  <add key="sOpenToken" value="open-token-1" />
+  <add key="sOpenEncodingAESKey" value="abcdefghijklmnopqrstuvwxyz0123456789ABCDEFG" />
+  <add key="sSuiteID" value="wwsuite000000001" />
+  <add key="sSuite_Secret" value="suite-secret-1" />
+  <add key="sSuiteToken" value="suite-token-1" />
+  <add key="sSuiteEncodingAESKey" value="ZYXWVUTSRQPONMLKJIHGFEDCBA9876543210zyxwvut" />
+  <add key="sCorpID" value="wwprovider000001" />
+  <add key="WeComApi" value="http://127.0.0.1:$API_PORT/qyapi.weixin.qq.com" />
 </appSettings>
 XML
 

@@ -11,7 +11,6 @@ using System.Web.UI;
 using LitJson;
 using System.Web.UI.WebControls;
 using log4net;
-using ThoughtWorks.QRCode.Codec;
 using System.Diagnostics;
 
 namespace Normetro.Frame.WebUI
@@ -24,8 +23,8 @@ namespace Normetro.Frame.WebUI
         public static readonly ILog log = LogManager.GetLogger(typeof(routeback));
         public static string sSuiteID = ConfigurationManager.AppSettings["sSuiteID"];
         public static string sSuite_Secret = ConfigurationManager.AppSettings["sSuite_Secret"];
-        public const string sToken = "YOUR_CALLBACK_TOKEN";
-        public const string sEncodingAESKey = "YOUR_ENCODING_AES_KEY";
+        public static string sToken = ConfigurationManager.AppSettings["sSuiteToken"];
+        public static string sEncodingAESKey = ConfigurationManager.AppSettings["sSuiteEncodingAESKey"];
         public static string sCorpID = ConfigurationManager.AppSettings["sCorpID"];
         public void ProcessRequest(HttpContext context)
         {
@@ -215,7 +214,7 @@ namespace Normetro.Frame.WebUI
             if (!RedisHelper.Exists(key))
             {
                 string filepath = ImgSaveLocal(corpid, url.ToString());
-                string qyurl = "https://qyapi.weixin.qq.com/cgi-bin/media/upload?access_token=" + GetTokenByCorp(corpid) + "&type=image";
+                string qyurl = route.QyApi + "/cgi-bin/media/upload?access_token=" + GetTokenByCorp(corpid) + "&type=image";
                 System.Net.WebClient WUpload = new System.Net.WebClient { Credentials = System.Net.CredentialCache.DefaultCredentials };
                 WUpload.Headers.Add("Content-Type", "application/form-data");
                 WUpload.QueryString["fname"] = filepath;
@@ -246,7 +245,7 @@ namespace Normetro.Frame.WebUI
             if (webResponse.StatusCode.ToString() != ("OK"))
                 return filepath;
             
-            System.Drawing.Image headImage = System.Drawing.Image.FromStream(webRequest.GetResponse().GetResponseStream());
+            System.Drawing.Image headImage = System.Drawing.Image.FromStream(webResponse.GetResponseStream());
             string rootpath = route.GetRootPath(null);
             filepath = string.Format("{0}\\server\\{1}.png", rootpath, corpid);
             Func.CreateDir(filepath);
@@ -292,7 +291,7 @@ namespace Normetro.Frame.WebUI
             RedisHelper.Remove(cp + "_Corp2PCode");
             RedisHelper.Remove(cp + "_Corp2Token");
             string[] cp2code = route.GetCodeByCorp(cp);
-            GetDB(cp2code[0]).ExecuteNonQueryStr("update CRMCONFIG set pcode=null where cid=:2", new object[] { cp2code[1] });
+            GetDB(cp2code[0]).ExecuteNonQueryStr("update CRMCONFIG set pcode=null where cid=:1", new object[] { cp2code[1] });
         }
         /// <summary>
         /// 授权成功通知 保存永久授权码 access_token 和 redis记录映射
@@ -310,7 +309,7 @@ namespace Normetro.Frame.WebUI
                 string corpid = route.GetCorpId(result["auth_corp_info"]["corpid"].ToString(), "create_auth", result);
                 string agentid = result["auth_info"]["agent"][0]["agentid"].ToString();
                 string[] cp2code = route.GetCodeByCorp(corpid);
-                GetDB(cp2code[0]).ExecuteNonQueryStr("update CRMCONFIG set pcode=:1,agentid=:2 where cid=:2", new object[] { pcode, agentid, cp2code[1] });
+                GetDB(cp2code[0]).ExecuteNonQueryStr("update CRMCONFIG set pcode=:1,agentid=:2 where cid=:3", new object[] { pcode, agentid, cp2code[1] });
                 RedisHelper.Add(corpid + "_Corp2PCode", pcode);
                 RedisHelper.Add(corpid + "_Corp2Token", result["access_token"].ToString(), Func.ConvertInt(result["expires_in"].ToString()) / 60);
             } else log.Warn("get_permanent_code：失败" + JsonMapper.ToJson(result));

@@ -1,5 +1,4 @@
 using Normetro.Frame.Common;
-using Normetro.Frame.WebUI.BLL;
 using log4net;
 using LitJson;
 using System;
@@ -36,8 +35,8 @@ namespace Normetro.Frame.WebUI
                 if (Request.Url.Port != 80)   redirect_uri = redirect_uri.Replace(":" + Request.Url.Port, "");
                 if (string.IsNullOrEmpty(code))
                 {
-                    string url = "https://open.weixin.qq.com/connect/oauth2/authorize?appid=" + sSuiteID + "&redirect_uri="
-                        + redirect_uri + rcode
+                    string url = route.OpenWeb + "/connect/oauth2/authorize?appid=" + sSuiteID + "&redirect_uri="
+                        + HttpUtility.UrlEncode(redirect_uri)
                         + "&response_type=code&scope=snsapi_userinfo&state=STATE#wechat_redirect";
                     Response.Redirect(url, false);
                     return;

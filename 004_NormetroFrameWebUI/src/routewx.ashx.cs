@@ -5,7 +5,6 @@ using System.Data;
 using System.Web;
 using System.Xml;
 using LitJson;
-using ICSharpCode.SharpZipLib.Zip;
 using System.IO;
 
 namespace Normetro.Frame.WebUI
@@ -13,8 +12,8 @@ namespace Normetro.Frame.WebUI
     public class routewx: IHttpHandler
     {
         public static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(routewx));
-        public const string sToken = "YOUR_TOKEN";
-        public const string sEncodingAESKey = "YOUR_ENCODING_AES_KEY";
+        public static string sToken = System.Configuration.ConfigurationManager.AppSettings["sOpenToken"];
+        public static string sEncodingAESKey = System.Configuration.ConfigurationManager.AppSettings["sOpenEncodingAESKey"];
         public static string sAppID = System.Configuration.ConfigurationManager.AppSettings["sAppID"];
         public static string sAppSecret = System.Configuration.ConfigurationManager.AppSettings["sAppSecret"];
         public void ProcessRequest(HttpContext context)
@@ -46,7 +45,7 @@ namespace Normetro.Frame.WebUI
                         string apppid = route.YUN.ExecuteScalarStr("select appid from SYSCOMPANYAll where COMPANYCODE=:1", ccode);
                         if (Func.IsNull(apppid))
                             context.Response.Write("账套 " + ccode + " 需要设置参数3600，微信公众号APPID");
-                        if (apppid != appid)
+                        else if (apppid != appid)
                         {
                             context.Response.Write("账套 " + ccode + " 绑定的 APPID 应该是 " + apppid + "，您选择了 " + appid + "，请重新选择");
                         }

@@ -11,7 +11,7 @@ namespace OpenApiServer
 {
     public static class WeChatOAuth
     {
-        private static readonly Dictionary<string, (string appid, string openid, string nickname)> Codes = new Dictionary<string, (string, string, string)>();
+        internal static readonly Dictionary<string, (string appid, string openid, string nickname)> Codes = new Dictionary<string, (string, string, string)>();
         private static readonly Dictionary<string, (string openid, string nickname)> Tokens = new Dictionary<string, (string, string)>();
 
         private static string Q(HttpListenerContext ctx, string key) => ctx.Request.QueryString[key] ?? "";

@@ -1,14 +1,14 @@
 // Stands in for WeCom's third-party suite (qyapi.weixin.qq.com/cgi-bin/ under /qyapi.weixin.qq.com/ here): the suite
 // token for the last pushed suite ticket, get_permanent_code for the auth codes of an install, get_corp_token,
-// getuserinfo3rd for the codes of its sign-in page, batch/userid_to_openuserid, externalcontact/get,
+// getuserinfo3rd for the suite's codes of the sign-in page, batch/userid_to_openuserid, externalcontact/get,
 // externalcontact/send_welcome_msg (a welcome code once), user/update and media/upload with a corp's token.
 // One corp, ww00000000000001, whose encrypted (open) corp id and user ids are what a third party is sent.
 // Pushes (encrypted, signed, as WeChatOpen.Push) to the url given: /stub/wecom/ticket, /stub/wecom/auth?change=
 // create_auth|cancel_auth, /stub/wecom/user?userid=&status= (change_contact update_user), /stub/wecom/contact?
 // change=add_external_contact&userid=&name= (a new customer with a welcome code) or =edit_external_contact|
 // del_follow_user|del_external_contact&external=; /stub/wecom/verify sends the URL check and answers
-// {echo, reply}. Pages: /open.work.weixin.qq.com/3rdapp/install?redirect_uri= (an admin installing: redirects with
-// an auth_code), /open.weixin.qq.com/connect/oauth2/authorize (signs in the user of the cookie wecom=userid).
+// {echo, reply}. /open.work.weixin.qq.com/3rdapp/install?redirect_uri= stands for an admin installing: it redirects with
+// an auth_code. getuserinfo3rd takes the codes of WeChatOAuth's sign-in page for the suite (its openid: the user id).
 // /stub/wecom/state lists the welcome messages, user updates and uploads.
 using System;
 using System.Collections.Generic;
@@ -29,7 +29,7 @@ namespace OpenApiServer
         private static string ticket;
         private static int serial;
         private static readonly HashSet<string> suiteTokens = new HashSet<string>();
-        private static readonly Dictionary<string, string> codes = new Dictionary<string, string>();    // auth code / sign-in code → userid ("" for an install)
+        private static readonly HashSet<string> codes = new HashSet<string>();    // auth codes of installs
         private static readonly HashSet<string> corpTokens = new HashSet<string>();
         private static string permanentCode;
         private static readonly Dictionary<string, JObject> contacts = new Dictionary<string, JObject>(); // external_userid → contact
@@ -60,7 +60,7 @@ namespace OpenApiServer
         [Route("/stub/wecom/auth")]
         static void PushAuth(HttpListenerContext ctx)
         {
-            string change = ctx.Request.QueryString["change"], code = NewCode("");
+            string change = ctx.Request.QueryString["change"], code = NewCode();
             Program.Reply(ctx, Push(ctx, SuiteId, Cdata("SuiteId", SuiteId) + Cdata("InfoType", change)
                 + (change == "create_auth" ? Cdata("AuthCode", code) : Cdata("AuthCorpId", OpenCorpId))), 200, "text/plain");
         }
@@ -108,14 +108,11 @@ namespace OpenApiServer
                     + "&timestamp=" + ts + "&nonce=" + nonce + "&echostr=" + Uri.EscapeDataString(cipher)) }.ToString());
         }
 
-        private static string NewCode(string userid)
+        private static string NewCode()
         {
-            lock (gate)
-            {
-                string code = "code-" + Guid.NewGuid().ToString("N");
-                codes[code] = userid;
-                return code;
-            }
+            string code = "authcode-" + Guid.NewGuid().ToString("N");
+            lock (gate) codes.Add(code);
+            return code;
         }
 
         private static string AddParam(string url, string query) => url.Split('#')[0] + (url.Contains("?") ? "&" : "?") + query;
@@ -123,16 +120,7 @@ namespace OpenApiServer
         [Route("/open.work.weixin.qq.com/3rdapp/install")]
         static void Install(HttpListenerContext ctx)
         {
-            ctx.Response.Redirect(AddParam(ctx.Request.QueryString["redirect_uri"], "auth_code=" + NewCode("") + "&state=" + ctx.Request.QueryString["state"]));
-            ctx.Response.Close();
-        }
-
-        [Route("/open.weixin.qq.com/connect/oauth2/authorize")]
-        static void Authorize(HttpListenerContext ctx)
-        {
-            string user = ctx.Request.Cookies["wecom"]?.Value;
-            if (ctx.Request.QueryString["appid"] != SuiteId || string.IsNullOrEmpty(user)) { WeChatOpen.Error(ctx, 40013, "invalid appid or no user"); return; }
-            ctx.Response.Redirect(AddParam(ctx.Request.QueryString["redirect_uri"], "code=" + NewCode(user) + "&state=" + ctx.Request.QueryString["state"]));
+            ctx.Response.Redirect(AddParam(ctx.Request.QueryString["redirect_uri"], "auth_code=" + NewCode() + "&state=" + ctx.Request.QueryString["state"]));
             ctx.Response.Close();
         }
 
@@ -173,8 +161,7 @@ namespace OpenApiServer
             if (!Suite(ctx)) return;
             lock (gate)
             {
-                if (!codes.TryGetValue(code, out string user) || user != "") { WeChatOpen.Error(ctx, 40029, "invalid code"); return; }
-                codes.Remove(code);
+                if (!codes.Remove(code)) { WeChatOpen.Error(ctx, 40029, "invalid code"); return; }
                 permanentCode = "pcode-" + ++serial;
                 Program.Reply(ctx, new JObject { ["errcode"] = 0, ["errmsg"] = "ok", ["access_token"] = CorpToken(), ["expires_in"] = 7200,
                     ["permanent_code"] = permanentCode, ["auth_corp_info"] = new JObject { ["corpid"] = OpenCorpId, ["corp_name"] = "样例企业" },
@@ -199,9 +186,10 @@ namespace OpenApiServer
             if (!Suite(ctx)) return;
             lock (gate)
             {
-                string code = ctx.Request.QueryString["code"] ?? "";
-                if (!codes.TryGetValue(code, out string user) || user == "") { WeChatOpen.Error(ctx, 40029, "invalid code"); return; }
-                codes.Remove(code);
+                string code = ctx.Request.QueryString["code"] ?? "", user;
+                lock (WeChatOAuth.Codes)
+                    if (WeChatOAuth.Codes.TryGetValue(code, out var signin) && signin.appid == SuiteId && WeChatOAuth.Codes.Remove(code)) user = signin.openid;
+                    else { WeChatOpen.Error(ctx, 40029, "invalid code"); return; }
                 Program.Reply(ctx, new JObject { ["errcode"] = 0, ["errmsg"] = "ok", ["CorpId"] = OpenCorpId, ["UserId"] = OpenUserId(user),
                     ["DeviceId"] = "", ["open_userid"] = OpenUserId(user) }.ToString());
             }
