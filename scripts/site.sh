@@ -34,8 +34,6 @@ start() {
   <add key="AliyunAppCode" value="stand-in" />
   <add key="WeChatOpen" value="http://127.0.0.1:$API_PORT/open.weixin.qq.com" />
   <add key="SmsGateway" value="http://127.0.0.1:$API_PORT" />
-  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
-  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
   <add key="sAppID" value="wxcomp0000000001" />
   <add key="sAppSecret" value="comp-secret-1" />
   <add key="sOpenToken" value="open-token-1" />
@@ -46,6 +44,9 @@ start() {
   <add key="sSuiteEncodingAESKey" value="ZYXWVUTSRQPONMLKJIHGFEDCBA9876543210zyxwvut" />
   <add key="sCorpID" value="wwprovider000001" />
   <add key="WeComApi" value="http://127.0.0.1:$API_PORT/qyapi.weixin.qq.com" />
+  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/api.mch.weixin.qq.com" />
+  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp.allinpay.com/apiweb" />
+  <add key="YZApiUrl" value="http://127.0.0.1:$API_PORT/yz" />
 </appSettings>
 XML
 
