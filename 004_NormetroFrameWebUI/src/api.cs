@@ -187,7 +187,7 @@ namespace Normetro.Frame.WebUI
                         break;
                     //企业微信推送
                     case "PostQy":
-                        jsout.scale = route.PostQy(jsin.query, ((object[])jsin.args)[0].ToString(), !(((object[])jsin.args).Length > 1 && !Func.IsNull(((object[])jsin.args)[1].ToString())) ? null : ((object[])jsin.args)[1].ToString()).ToJson();
+                        jsout.scale = route.PostQy(jsin.query, ((object[])jsin.args)[0].ToString(), !(((object[])jsin.args).Length > 1 && !Func.IsNull(((object[])jsin.args)[1])) ? null : ((object[])jsin.args)[1].ToString()).ToJson();
                         break;
                     //趣盟推送
                     case "PostQM":
