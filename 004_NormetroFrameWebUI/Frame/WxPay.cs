@@ -116,7 +116,7 @@ namespace Normetro.Frame.Common
             data.SetValue("partner_trade_no", MCHID + DateTime.Now.ToString("yyyyMMddHHmmss") + new Random().Next(1000, 9999));
             data.SetValue("check_name", "NO_CHECK");
             data.SetValue("spbill_create_ip", ClientIp());
-            var cert = new X509Certificate2(Convert.FromBase64String(CERT), CERTPWD, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
+            var cert = new X509Certificate2(Convert.FromBase64String(CERT), CERTPWD);
             return Call("/mmpaymkttransfers/promotion/transfers", data, 10, cert, false);
         }
 

@@ -221,7 +221,6 @@ namespace Normetro.Frame.WebUI
             {
                 StreamReader stream = new StreamReader(context.Request.InputStream);
                 string strin = stream.ReadToEnd();
-                stream.Close();
                 JsonData data = new JsonData();
                 string status = context.Request["trxstatus"];
                 if (status == "0000")
