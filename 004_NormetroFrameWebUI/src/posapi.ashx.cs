@@ -28,6 +28,8 @@ namespace Normetro.Frame.WebUI
             string s = "";
             try
             {
+                if (context.Request.ContentType == "text/xml") { PayNotify(context); return; }
+                if (context.Request.ContentType == "application/x-www-form-urlencoded") { PayNotifyVsp(context); return; }
                 StreamReader m_reader = new StreamReader(context.Request.InputStream);
                 s = m_reader.ReadToEnd();
                 m_reader.Close();
@@ -277,7 +279,6 @@ namespace Normetro.Frame.WebUI
             {
                 StreamReader str = new StreamReader(context.Request.InputStream);
                 string s = str.ReadToEnd();
-                str.Close();
                 JsonData d = new JsonData();
                 string trxstatus = context.Request["trxstatus"];
                 if (trxstatus == "0000")
@@ -295,6 +296,7 @@ namespace Normetro.Frame.WebUI
                     string proc = attach.StartsWith("WS") ? "wsc_orderQuery" : "wsc_wxpayQuery";
                     XmlDocument aaa = Func.JSON2XML(d);
                     JsonData jsout = wsc_orderQuery(aaa,proc);
+                    context.Response.Write("success");
                 }
                 else Func.ThrowExp("trxstatus = " + trxstatus);
             }

@@ -236,6 +236,7 @@ namespace Normetro.Frame.WebUI
                     string api = attach.StartsWith("WS") ? "wsc_orderQuery" : "wsc_wxpayQuery";
                     XmlDocument xmlin = Func.JSON2XML(data);
                     JsonData retdata = wsc_orderQuery(xmlin, api);
+                    context.Response.Write("success");
                 }
                 else Func.ThrowExp("trxstatus = " + status);
             }
