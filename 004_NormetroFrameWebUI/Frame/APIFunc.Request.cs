@@ -13,16 +13,17 @@ namespace Normetro.Frame.Common
         /// <summary>
         /// Turns the request into the XML the procedures read (see Func.JSON2XML) and starts the reply as
         /// {"code":"200","msg":"success"}. An api that the company (cid, else ccode) has registered in sysapi is
-        /// answered here through its procedure (Item3 false); any other comes back with Item3 true for the caller.
+        /// answered here through its procedure (Item3 false; the XML gets the company's cid when it has none); any other comes back with Item3 true for the caller.
         /// </summary>
         public static Tuple<XmlDocument, JsonData, bool> Request(JsonData jsin, bool tolow)
         {
             XmlDocument xmlin = Func.JSON2XML(jsin, tolow);
             JsonData jsout = returnData(null);
             jsout.Remove("data");
-            DataRow api = DB.ExecuteDataRowStr("select a.proc, a.ntables from sysapi a left join syscompany b on a.cid=b.id where a.api=:1 and (a.cid=:2 or b.companycode=:3)",
+            DataRow api = DB.ExecuteDataRowStr("select a.cid, a.proc, a.ntables from sysapi a left join syscompany b on a.cid=b.id where a.api=:1 and (a.cid=:2 or b.companycode=:3)",
                 GetJsonVal(jsin, "api"), Func.ConvertInt(GetJsonVal(jsin, "cid"), -1), GetJsonVal(jsin, "ccode"));
             if (api == null) return Tuple.Create(xmlin, jsout, true);
+            if (!HasXmlVal(xmlin, "cid")) AddXmlNode(xmlin, "cid", api["cid"]);
             return Tuple.Create(xmlin, DataSetJson(DB.ExecuteDataSetMT(api["proc"].ToString(), Func.ConvertInt(api["ntables"]), xmlin)), false);
         }
 

@@ -78,7 +78,8 @@ namespace Normetro.Frame.Common
                 g.DrawString("¥" + dprice, small, Brushes.Gray, 30, 1050);
                 g.DrawImage(qr, 520, 960, 200, 200);
                 CreateDir(file);
-                bmp.Save(file, ImageFormat.Jpeg);
+                using (FileStream fs = File.Create(file))
+                    bmp.Save(fs, ImageFormat.Jpeg);
             }
         }
     }
