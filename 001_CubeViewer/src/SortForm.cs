@@ -12,8 +12,8 @@ namespace CubeViewer
     {
         private readonly AxDCube cube;
         private readonly ComboBox cb_Fields = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        private readonly RadioButton rb_Asc = new RadioButton { Text = "升序", AutoSize = true, Checked = true };
-        private readonly RadioButton rb_Desc = new RadioButton { Text = "降序", AutoSize = true };
+        private readonly RadioButton rb_Asc = new RadioButton { Text = "升序", Checked = true };
+        private readonly RadioButton rb_Desc = new RadioButton { Text = "降序" };
         private readonly List<Field> fields = new List<Field>();
 
         public SortForm(AxDCube cube)
@@ -34,8 +34,8 @@ namespace CubeViewer
             }
             if (fields.Count > 0) cb_Fields.SelectedIndex = 0;
             cb_Fields.SetBounds(10, 10, 280, 22);
-            rb_Asc.Location = new System.Drawing.Point(10, 40);
-            rb_Desc.Location = new System.Drawing.Point(90, 40);
+            rb_Asc.SetBounds(10, 40, 75, 22);
+            rb_Desc.SetBounds(90, 40, 75, 22);
             Button ok = new Button { Text = "确定", Left = 130, Top = 68, DialogResult = DialogResult.OK };
             Button cancel = new Button { Text = "取消", Left = 215, Top = 68, DialogResult = DialogResult.Cancel };
             ok.Click += (s, e) =>

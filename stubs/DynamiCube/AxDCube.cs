@@ -371,7 +371,7 @@ namespace AxDynamiCubeLib
                 foreach (var f in Fields.list)
                 {
                     w.Write(f.Name); w.Write(f.Caption ?? ""); w.Write(f.VarName ?? ""); w.Write((int)f.Orientation); w.Write(f.Position);
-                    w.Write((int)f.AggregateFunc); w.Write(f.Calculated); w.Write(f.NumberFormat ?? ""); w.Write(f.GroupFooterCaption ?? ""); w.Write(f.GroupFooterVisible); w.Write(f.Visible);
+                    w.Write((int)f.AggregateFunc); w.Write(f.Calculated); w.Write(f.NumberFormat ?? ""); w.Write(f.GroupFooterCaption ?? ""); w.Write(f.GroupFooterVisible); w.Write(f.Visible); w.Write((int)f.SortOrder);
                     w.Write(f.footerExpressions.Count);
                     foreach (var kv in f.footerExpressions) { w.Write(kv.Key); w.Write(kv.Value); w.Write((int)f.footerTypes[kv.Key]); }
                 }
@@ -406,7 +406,7 @@ namespace AxDynamiCubeLib
                     var f = Fields.Add(r.ReadString(), r.ReadString(), OrientationConstants.xlHiddenField);
                     f.VarName = r.ReadString(); f.Orientation = (OrientationConstants)r.ReadInt32(); f.Position = r.ReadInt16();
                     f.AggregateFunc = (AggregateFunctions)r.ReadInt32(); f.Calculated = r.ReadBoolean(); f.NumberFormat = r.ReadString();
-                    f.GroupFooterCaption = r.ReadString(); f.GroupFooterVisible = r.ReadBoolean(); f.Visible = r.ReadBoolean();
+                    f.GroupFooterCaption = r.ReadString(); f.GroupFooterVisible = r.ReadBoolean(); f.Visible = r.ReadBoolean(); f.SortOrder = (SortOrderConstants)r.ReadInt32();
                     for (int k = r.ReadInt32(); k > 0; k--) { string key = r.ReadString(); f.footerExpressions[key] = r.ReadString(); f.footerTypes[key] = (GroupFooterTypes)r.ReadInt32(); }
                 }
                 for (int n = r.ReadInt32(); n > 0; n--)

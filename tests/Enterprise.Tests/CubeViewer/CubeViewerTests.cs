@@ -135,9 +135,21 @@ namespace Enterprise.Tests.CubeViewerTests
         public void Sorts() => Ui(() =>
         {
             var f = Open(Sample());
-            Answer(s => { Find<ComboBox>(s).First().SelectedIndex = 1; Find<RadioButton>(s).First(r => r.Text == "降序").Checked = true; Press("确定")(s); });
+            bool apart = false;
+            Answer(s =>
+            {
+                var (asc, desc) = (Find<RadioButton>(s).First(r => r.Text == "升序"), Find<RadioButton>(s).First(r => r.Text == "降序"));
+                apart = asc.Right <= desc.Left;
+                Find<ComboBox>(s).First().SelectedIndex = 1; desc.Checked = true; Press("确定")(s);
+            });
             Click(f, "tsb_Sort");
+            Assert.True(apart);
             Assert.Equal(new[] { "北京店", "上海店" }, Rows(Cube(f)));
+            string cub = Path.Combine(Dir, "sorted.cub");
+            Answer(e => { Find<RadioButton>(e).First(r => r.Text.StartsWith("Cub")).Checked = true; Press("导出")(e); }, File(cub));
+            Click(f, "tsb_Export");
+            f.Close();
+            Assert.Equal(new[] { "北京店", "上海店" }, Rows(Cube(Open(cub))));
         });
 
         [Fact]

@@ -44,7 +44,7 @@ namespace Enterprise.Tests.Quaterio
         }
 
         [Fact]
-        public void Window_opens_and_its_buttons_work_copies_the_range()
+        public void Window_opens_with_its_buttons_and_its_copies_run_over_a_date_range()
         {
             Mirror("delete from MIS_Article; delete from STK_Case");
             using (FormBase form = Program.Open(typeof(AutoTXUpData)))
