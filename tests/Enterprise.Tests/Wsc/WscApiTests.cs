@@ -11,7 +11,7 @@ using Normetro.Frame.Common;
 using Normetro.Frame.WebUI;
 using Xunit;
 
-namespace Enterprise.Tests.Site.Wsc
+namespace Enterprise.Tests.Wsc
 {
     /// <summary>The mini-shop API (wscapi.ashx, posapi.ashx) over HTTP through the started site and its stand-ins.</summary>
     public class WscApiTests
