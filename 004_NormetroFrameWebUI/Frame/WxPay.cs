@@ -40,7 +40,7 @@ namespace Normetro.Frame.Common
             return sb.Append("</xml>").ToString();
         }
 
-        public static WxPayData FromXml(string xml)
+        internal static WxPayData FromXml(string xml)
         {
             var doc = new XmlDocument { XmlResolver = null };
             doc.LoadXml(xml);
@@ -51,7 +51,7 @@ namespace Normetro.Frame.Common
         }
 
         /// <summary>The sign of the fields other than sign that have a value: k1=v1&amp;k2=v2&amp;key=KEY.</summary>
-        public string MakeSign(string key)
+        internal string MakeSign(string key)
         {
             string s = string.Join("&", values.Where(kv => kv.Key != "sign" && !kv.Value.IsNull()).Select(kv => kv.Key + "=" + kv.Value));
             return APIFunc.GenerateSign(s + "&key=" + key);
@@ -122,7 +122,7 @@ namespace Normetro.Frame.Common
 
         public string GenerateTimeStamp() => ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
 
-        public static string GenerateNonceStr() => Guid.NewGuid().ToString("N");
+        internal static string GenerateNonceStr() => Guid.NewGuid().ToString("N");
 
         private WxPayData Call(string path, WxPayData data, int timeout, X509Certificate2 cert, bool signedReply)
         {
