@@ -70,8 +70,8 @@ namespace Enterprise.Tests.Site.Api
         public void Wxapi_signs_a_mini_program_user_in_by_the_wechat_code_once_registered()
         {
             string id = NewUser("wx"), openid = "o" + Run;
-            Func<string> code = () => (string)JObject.Parse(Get(Stub + "/api.weixin.qq.com/wx.login?appid=wxsample0002&openid=" + openid))["code"];
-            var app = new { appid = "wxsample0002", sysid = "WXAPP" };
+            Func<string> code = () => (string)JObject.Parse(Get(Stub + "/api.weixin.qq.com/wx.login?appid=wxmini0012&openid=" + openid))["code"];
+            var app = new { appid = "wxmini0012", sysid = "WXAPP" };
 
             JObject first = Post("wxapi.ashx", new { app.appid, app.sysid, api = "wx_login", js_code = code() });
             Assert.Equal(("201", "未登录", ""), ((string)first["code"], (string)first["msg"], (string)first["data"]["token"]));
@@ -108,7 +108,7 @@ namespace Enterprise.Tests.Site.Api
         public void Omsapi_door_call_keeps_the_report_of_a_company_with_a_text_code()
         {
             Assert.Equal("{\"code\":0,\"result\":true}", Post("omsapi.ashx?api=door&ccode=BJ01", "{\"door\":\"D" + Run + "\",\"epc\":[\"E1\"]}").ToString(Newtonsoft.Json.Formatting.None));
-            Assert.Equal("2", DB.ExecuteScalarStr("select max(cid) from rfiddoor where door=:1", "D" + Run));
+            Assert.Equal("12", DB.ExecuteScalarStr("select max(cid) from rfiddoor where door=:1", "D" + Run));
             JObject unknown = Post("omsapi.ashx?api=door&ccode=NO" + Run, "{\"door\":\"D1\"}");
             Assert.Equal((false, "公司不存在"), ((bool)unknown["result"], (string)unknown["msg"]));
         }

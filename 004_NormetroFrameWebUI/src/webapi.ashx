@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Normetro.Frame.WebUI.webapi" %>

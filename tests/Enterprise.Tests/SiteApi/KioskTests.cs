@@ -1,0 +1,80 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Normetro.Frame.Common;
+using Xunit;
+using static Enterprise.Tests.Site.Api.ApiHandlerTests;
+
+namespace Enterprise.Tests.Site.Api
+{
+    /// <summary>webapi.ashx, the self-checkout kiosk of company 1 (运众 shop YZ001): account, gift cards, member, payment.</summary>
+    public class KioskTests
+    {
+        private static string token;
+
+        private static string Token => token ?? (token = (string)Post("webapi.ashx", new { api = "checklogin", ccode = CCode, usercode = "kiosk1", pass = "123456", ip = "10.0.0.2", type = "APOS" })["token"]);
+
+        private static JObject Kiosk(object body)
+        {
+            JObject req = JObject.FromObject(body);
+            req["token"] = Token;
+            return Post("webapi.ashx", req.ToString());
+        }
+
+        /// <summary>A new open sale of the store (1 通联支付, 2 通联分账, 3 none) for the amount; its id.</summary>
+        internal static string NewSale(int store, decimal amount)
+        {
+            string id = DB.ExecuteScalarStr("select max(id)+1 from tmpretail");
+            DB.ExecuteNonQueryStr("insert into tmpretail (id, cid, masterid, famount, storeid, createid, fqty) values (:1, 1, :2, :3, :4, 12, 3)",
+                id, "K" + Run + id, amount, store);
+            return id;
+        }
+
+        private static string Status(string id) => DB.ExecuteScalarStr("select concat(status, '/', payno) from tmpretail where id=:1", id);
+
+        [Fact]
+        public void Kiosk_signs_in_changes_its_password_encrypts_and_uploads()
+        {
+            JObject login = Kiosk(new { api = "checklogin", ccode = CCode, usercode = "kiosk1", pass = "123456", ip = "10.0.0.2", type = "APOS" });
+            Assert.Equal(("200", 12, 1, 1, CCode), ((string)login["code"], (int)login["userid"], (int)login["storeid"], (int)login["buyerid"], (string)login["ccode"]));
+
+            string user = NewUser("k");
+            string t = (string)Post("webapi.ashx", new { api = "checklogin", ccode = CCode, usercode = "k" + Run, pass = "123456", type = "APOS" })["token"];
+            Assert.Equal("旧密码输入错误！ ", (string)Post("webapi.ashx", new { api = "changepswd", token = t, old = "bad", @new = "1" })["msg"]);
+            Assert.Equal("200", (string)Post("webapi.ashx", new { api = "changepswd", token = t, old = "123456", @new = "abc" })["code"]);
+            Assert.Equal(Func.Encrypt("abc"), DB.ExecuteScalarStr("select loginpswd from sysuser where id=:1", user));
+
+            string secret = (string)Kiosk(new { api = "encrypt", data = "卡号" + Run })["data"];
+            Assert.Equal(("卡号" + Run, Func.EncryptImp("卡号" + Run)), ((string)Kiosk(new { api = "decrypt", data = secret })["data"], secret));
+
+            string url = (string)Kiosk(new { api = "upload", ccode = CCode, folder = "kiosk", ext = "txt", data = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Run)) })["data"];
+            Assert.Equal(Run, Get(url));
+            Assert.Equal("上传路径无效", (string)Kiosk(new { api = "upload", ccode = "..", folder = "..", data = "AA==" })["msg"]);
+        }
+
+        [Fact]
+        public void Kiosk_checks_gifts_with_yunzhong_and_posts_a_sale_paid_without_a_barcode()
+        {
+            string id = NewSale(1, 120m);
+            JObject gift = Kiosk(new { api = "apos_checkgift", id, no = "CP2001", type = "coupon" });
+            Assert.Equal(("200", 20m), ((string)gift["code"], (decimal)gift["data"]["amount"]));
+            Assert.Equal("券类型不符：GC1001", (string)Kiosk(new { api = "apos_checkgift", id, no = "GC1001", type = "coupon" })["msg"]);
+            Assert.Equal("200", (string)Kiosk(new { api = "apos_checkgifts", id, nos = "CP2001,GC1001" })["code"]);
+            Assert.Equal("CP2001,GC1001", DB.ExecuteScalarStr("select group_concat(no order by no) from tmpretailgift where retailid=:1", id));
+
+            JObject vip = Kiosk(new { api = "apos_getvip", id, vipno = "13800000001" });
+            Assert.Equal(("V000001", "张三", "3", "120.00"), ((string)vip["vipno"], (string)vip["vipname"], (string)vip["totlecount"], (string)vip["totleamount"]));
+            Assert.Equal("会员不存在", (string)Kiosk(new { api = "apos_getvip", id, vipno = "nobody" })["msg"]);
+
+            Assert.Equal("200", (string)Kiosk(new { api = "apos_pay", id })["code"]);
+            Assert.Equal("1/0", Status(id));
+            Assert.Equal("单据已结算", (string)Kiosk(new { api = "apos_pay", id })["msg"]);
+
+            // the posted sale through the kiosk's own forwarding to 运众, and its gifts spent
+            JObject sale = Kiosk(new { api = "apos_yz", method = "sale.get", masterid = "K" + Run + id });
+            Assert.Equal(("200", "V000001", 2), ((string)sale["code"], (string)sale["data"]["vipno"], ((JArray)sale["data"]["gifts"]).Count));
+            Assert.Equal("券已使用：CP2001", (string)Kiosk(new { api = "apos_checkgift", id = NewSale(1, 1m), no = "CP2001" })["msg"]);
+            JObject unknown = Kiosk(new { api = "apos_yz", method = "nosuch" });
+            Assert.Equal(("-1", "方法不存在：nosuch"), ((string)unknown["code"], (string)unknown["msg"]));
+        }
+    }
+}
