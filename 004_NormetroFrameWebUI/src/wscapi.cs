@@ -221,7 +221,6 @@ namespace Normetro.Frame.WebUI
             {
                 StreamReader stream = new StreamReader(context.Request.InputStream);
                 string strin = stream.ReadToEnd();
-                stream.Close();
                 JsonData data = new JsonData();
                 string status = context.Request["trxstatus"];
                 if (status == "0000")
@@ -237,6 +236,7 @@ namespace Normetro.Frame.WebUI
                     string api = attach.StartsWith("WS") ? "wsc_orderQuery" : "wsc_wxpayQuery";
                     XmlDocument xmlin = Func.JSON2XML(data);
                     JsonData retdata = wsc_orderQuery(xmlin, api);
+                    context.Response.Write("success");
                 }
                 else Func.ThrowExp("trxstatus = " + status);
             }
