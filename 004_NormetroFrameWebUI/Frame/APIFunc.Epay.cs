@@ -20,7 +20,7 @@ namespace Normetro.Frame.Common
         /// <summary>
         /// query "channel.action" for the store's Allinpay merchant (wsc_payconfig), rsts the operator:
         /// 通联支付.Micropay (masterid, amount in yuan, barcode, subject, storeid), 通联分账.Pay (amount, masterid, barcode, subject,
-        /// storeid; split by the company's rule, sysparm 4271), and their .Query (masterid, storeid).
+        /// storeid; split by the rule of the token's company, else of the store's, sysparm 4271), and their .Query (masterid, storeid).
         /// </summary>
         public static JsonOut EPAY(JsonIn jsin)
         {
@@ -33,12 +33,14 @@ namespace Normetro.Frame.Common
                     var cfg = new VspPayConfig(DB, Arg(jsin, 4).ConvertInt(), false, false);
                     var f = new Dictionary<string, string> { ["trxamt"] = ((long)Math.Round(amount.ConvertMoney() * 100)).ToString(), ["reqsn"] = masterid,
                         ["authcode"] = Arg(jsin, 2), ["body"] = Arg(jsin, 3), ["remark"] = jsin.rsts.ToString() };
-                    if (split) f["asinfo"] = Parm(TokenCid(jsin), 4271);
+                    if (split) f["asinfo"] = Parm(jsin.token.IsNull() ? DB.ExecuteScalarStr("select cid from wscpay where storeid=:1", Arg(jsin, 4)).ConvertInt() : TokenCid(jsin), 4271);
                     return VspState(Vsp(cfg, "/unitorder/scanqrpay", f));
                 case "通联支付.Query":
                 case "通联分账.Query":
-                    return VspState(Vsp(new VspPayConfig(DB, Arg(jsin, 1).ConvertInt(), false, false), "/tranx/query",
+                    JsonOut state = VspState(Vsp(new VspPayConfig(DB, Arg(jsin, 1).ConvertInt(), false, false), "/tranx/query",
                         new Dictionary<string, string> { ["reqsn"] = Arg(jsin, 0) }));
+                    // a query succeeds only once paid: webapi's apos_query posts the sale on success
+                    return state.scale == "Timer" ? new JsonOut { error = "交易处理中" } : state;
             }
             Func.ThrowExp("不支持的支付方式：" + jsin.query);
             return null;

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Normetro.Frame.Common;
@@ -28,6 +30,17 @@ namespace Enterprise.Tests.Site.Api
                 id, "K" + Run + id, amount, store);
             return id;
         }
+
+        /// <summary>The Allinpay stand-in's order of the sale, by the test's own signed query (trxamt in fen, trxid, trxstatus).</summary>
+        private static JObject Order(string masterid)
+        {
+            var f = new Dictionary<string, string> { ["cusid"] = "990581007426001", ["reqsn"] = masterid };
+            f["sign"] = VspPayConfig.Sign(f, "vspsamplekey01");
+            using (var web = new WebClient())
+                return JObject.Parse(web.UploadString(Stub + "/vsp.allinpay.com/apiweb/tranx/query", string.Join("&", f.Select(kv => kv.Key + "=" + kv.Value))));
+        }
+
+        private static JObject MarkPaid(string masterid) => JObject.Parse(Get(Stub + "/vsp.allinpay.com/stand-in/scan-paid?reqsn=" + masterid));
 
         private static string Status(string id) => DB.ExecuteScalarStr("select concat(status, '/', payno) from tmpretail where id=:1", id);
 
@@ -75,6 +88,42 @@ namespace Enterprise.Tests.Site.Api
             Assert.Equal("券已使用：CP2001", (string)Kiosk(new { api = "apos_checkgift", id = NewSale(1, 1m), no = "CP2001" })["msg"]);
             JObject unknown = Kiosk(new { api = "apos_yz", method = "nosuch" });
             Assert.Equal(("-1", "方法不存在：nosuch"), ((string)unknown["code"], (string)unknown["msg"]));
+        }
+    
+        [Fact]
+        public void Kiosk_pays_the_amount_less_card_and_gifts_by_barcode_pending_until_paid_then_posted()
+        {
+            string id = NewSale(1, 120m), masterid = "K" + Run + id;
+            Assert.Equal("200", (string)Kiosk(new { api = "apos_checkgift", id, no = "CP2002" })["code"]);
+            JObject pay = Kiosk(new { api = "apos_pay", id, paycode = "134567890123", cardamt = "50", giftamt = "20,10" });
+            Assert.Equal(("200", "Timer"), ((string)pay["code"], (string)pay["msg"]));
+            Assert.Equal(("4000", "2008"), ((string)Order(masterid)["trxamt"], (string)Order(masterid)["trxstatus"]));
+
+            Assert.Equal("交易处理中", (string)Kiosk(new { api = "apos_query", id })["msg"]);
+            Assert.Equal("0", DB.ExecuteScalarStr("select status from tmpretail where id=:1", id));
+
+            MarkPaid(masterid);
+            Assert.Equal("200", (string)Kiosk(new { api = "apos_query", id })["code"]);
+            string trxid = (string)Order(masterid)["trxid"];
+            Assert.Equal("1/" + trxid, Status(id));
+            JObject sale = Kiosk(new { api = "apos_yz", method = "sale.get", masterid });
+            Assert.Equal((trxid, "CP2002"), ((string)sale["data"]["payno"], (string)sale["data"]["gifts"][0]["no"]));
+        }
+
+        [Fact]
+        public void Kiosk_pays_through_its_stores_channel_and_refuses_none_or_nothing_to_pay()
+        {
+            string split = NewSale(2, 60m);
+            Assert.Equal("Timer", (string)Kiosk(new { api = "apos_pay", id = split, paycode = "134567890124" })["msg"]);
+            Assert.Equal("6000", (string)Order("K" + Run + split)["trxamt"]);
+            Assert.Equal("990581007426001:30", (string)MarkPaid("K" + Run + split)["asinfo"]);
+            Assert.Equal("200", (string)Kiosk(new { api = "apos_query", id = split })["code"]);
+            Assert.StartsWith("1/2613", Status(split));
+
+            string none = NewSale(3, 30m), zero = NewSale(1, 30m);
+            Assert.Equal("未设置店铺的自助收银支付方式", (string)Kiosk(new { api = "apos_pay", id = none, paycode = "134567890125" })["msg"]);
+            Assert.Equal("金额或付款码无效", (string)Kiosk(new { api = "apos_pay", id = zero, paycode = "134567890126", cardamt = "25", giftamt = "10" })["msg"]);
+            Assert.Equal("0/0", DB.ExecuteScalarStr("select concat(min(status), '/', max(status)) from tmpretail where id in (:1, :2)", none, zero));
         }
     }
 }
