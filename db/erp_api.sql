@@ -124,7 +124,7 @@ INSERT IGNORE INTO syscompany (id, companycode, companyname) VALUES (1, '160101'
 INSERT IGNORE INTO sysuser (id, cid, usercode, username, loginpswd, cardno, storeid, buyerid)
   VALUES (1, 1, 'admin', '管理员', '802ADDB5511E8B4F', 'K0001', 1, 1);
 -- its report, cube, import target and the accounts at the outside services (here the stand-in stubs/OpenApiServer):
--- 4201-4203 SMS gateway URL, account, key; 4211/4212 XG push access id, secret; 4221 app secret; 4231/4232 研哲 URL, key;
+-- 4211/4212 XG push access id, secret; 4221 app secret; 4231/4232 研哲 URL, key;
 -- 4241 易之然 URL; 4251/4252 趣盟 URL, key; 4261/4262 收钱吧 terminal sn, key; 4271 通联分账 split rule; 4301-4303 WeCom
 -- corp id, app secret, contact secret
 INSERT IGNORE INTO sysreport VALUES ('R001', '1', '会员清单', 'select vipno, vipname, mobil from defvip where cid=:1 order by vipno');
@@ -132,7 +132,6 @@ INSERT IGNORE INTO syscube VALUES (1, '款色尺码分析', 'select stylename, s
 INSERT IGNORE INTO syscubefield VALUES (1, 1, 'V', '款式', NULL, NULL), (1, 2, 'H', '尺码', NULL, NULL), (1, 3, 'P', '颜色', NULL, NULL),
   (1, 4, 'F', '条码数', 'SUM', '#,##0');
 INSERT IGNORE INTO sysparm (cid, parmcode, parmvalue) VALUES
-  (1, '4201', 'http://127.0.0.1:18301/sms.example'), (1, '4202', 'sample-sms'), (1, '4203', 'sms-key-1'),
   (1, '4211', 'xg-access-1'), (1, '4212', 'xg-secret-1'), (1, '4221', 'app-secret-1'),
   (1, '4231', 'http://127.0.0.1:18301/yanzhe.example'), (1, '4232', 'yz-key-1'), (1, '4241', 'http://127.0.0.1:18301/ezr.example'),
   (1, '4251', 'http://127.0.0.1:18301/qumeng.example'), (1, '4252', 'qm-key-1'), (1, '4261', 'sqb-terminal-1'), (1, '4262', 'sqb-key-1'),

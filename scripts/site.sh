@@ -32,11 +32,22 @@ start() {
   <add key="WeChatApi" value="http://127.0.0.1:$API_PORT/api.weixin.qq.com" />
   <add key="AliyunExpressApi" value="http://127.0.0.1:$API_PORT/wuliu.market.alicloudapi.com/kdi" />
   <add key="AliyunAppCode" value="stand-in" />
+  <add key="WeChatOpen" value="http://127.0.0.1:$API_PORT/open.weixin.qq.com" />
+  <add key="SmsGateway" value="http://127.0.0.1:$API_PORT" />
+  <add key="sAppID" value="wxcomp0000000001" />
+  <add key="sAppSecret" value="comp-secret-1" />
+  <add key="sOpenToken" value="open-token-1" />
+  <add key="sOpenEncodingAESKey" value="abcdefghijklmnopqrstuvwxyz0123456789ABCDEFG" />
+  <add key="sSuiteID" value="wwsuite000000001" />
+  <add key="sSuite_Secret" value="suite-secret-1" />
+  <add key="sSuiteToken" value="suite-token-1" />
+  <add key="sSuiteEncodingAESKey" value="ZYXWVUTSRQPONMLKJIHGFEDCBA9876543210zyxwvut" />
+  <add key="sCorpID" value="wwprovider000001" />
+  <add key="WeComApi" value="http://127.0.0.1:$API_PORT/qyapi.weixin.qq.com" />
   <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/api.mch.weixin.qq.com" />
   <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp.allinpay.com/apiweb" />
   <add key="YZApiUrl" value="http://127.0.0.1:$API_PORT/yz" />
   <add key="XgApiUrl" value="http://127.0.0.1:$API_PORT/openapi.xg.qq.com" />
-  <add key="QyApiUrl" value="http://127.0.0.1:$API_PORT/qyapi.weixin.qq.com" />
   <add key="SqbApiUrl" value="http://127.0.0.1:$API_PORT/vsi-api.shouqianba.com" />
 </appSettings>
 XML

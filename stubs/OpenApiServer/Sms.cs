@@ -1,50 +1,38 @@
-// Stands in for a company's SMS gateway (its URL is the company's sysparm 4201): POST <url>/send {account, mobile,
-// content, timestamp, sign = md5(account + timestamp + key)} and <url>/batch (mobile: a comma list), served under
-// /sms.example. Sent messages stay in memory; GET /sms.example/sent?mobile=M lists those to M (for the tests).
+// Stands in for a company's SMS gateway (its URL is the company's setting; the site's setting SmsGateway points the
+// scheme and host at <stand-in>): POST /sms/send (form mobile, content) answers {"code":0,"msg":"ok"}, or code 1
+// for a mobile that is not 11 digits. GET /sms/sent?mobile= answers the last text sent to that mobile.
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace OpenApiServer
 {
     public static class Sms
     {
-        private static readonly Dictionary<string, string> keys = new Dictionary<string, string> { ["sample-sms"] = "sms-key-1" };
-        private static readonly List<(string id, string mobile, string content)> sent = new List<(string, string, string)>();
+        private static readonly Dictionary<string, string> Sent = new Dictionary<string, string>();
 
-        private static void Send(HttpListenerContext ctx, bool batch)
+        [Route("/sms/send")]
+        static void Send(HttpListenerContext ctx)
         {
-            JObject q = JObject.Parse(Program.Body(ctx));
-            string account = (string)q["account"], content = (string)q["content"];
-            string[] mobiles = ((string)q["mobile"] ?? "").Split(',');
-            string error = !keys.TryGetValue(account ?? "", out string key) ? "账号不存在"
-                : (string)q["sign"] != WeChatPay.Md5(account + q["timestamp"] + key).ToLower() ? "签名错误"
-                : string.IsNullOrEmpty(content) ? "内容为空"
-                : mobiles.Any(m => !Regex.IsMatch(m, "^1\\d{10}$")) || (!batch && mobiles.Length > 1) ? "手机号无效" : null;
-            if (error != null) { Program.Reply(ctx, JsonConvert.SerializeObject(new { code = 1, msg = error })); return; }
-            lock (sent)
+            var form = new Dictionary<string, string>();
+            foreach (string pair in Program.Body(ctx).Split('&'))
             {
-                string id = "SMS" + (sent.Count + 1);
-                sent.AddRange(mobiles.Select(m => (id, m, content)));
-                Program.Reply(ctx, JsonConvert.SerializeObject(new { code = 0, msgid = id, count = mobiles.Length }));
+                string[] kv = pair.Split(new[] { '=' }, 2);
+                if (kv.Length == 2) form[WebUtility.UrlDecode(kv[0])] = WebUtility.UrlDecode(kv[1]);
             }
+            form.TryGetValue("mobile", out string mobile);
+            if (mobile == null || !Regex.IsMatch(mobile, @"^1\d{10}$")) { Program.Reply(ctx, new JObject { ["code"] = 1, ["msg"] = "手机号码错误" }.ToString()); return; }
+            lock (Sent) Sent[mobile] = form.TryGetValue("content", out string text) ? text : "";
+            Program.Reply(ctx, new JObject { ["code"] = 0, ["msg"] = "ok" }.ToString());
         }
 
-        [Route("/sms.example/send")]
-        static void SendOne(HttpListenerContext ctx) => Send(ctx, false);
-
-        [Route("/sms.example/batch")]
-        static void SendBatch(HttpListenerContext ctx) => Send(ctx, true);
-
-        [Route("/sms.example/sent")]
-        static void Sent(HttpListenerContext ctx)
+        [Route("/sms/sent")]
+        static void Last(HttpListenerContext ctx)
         {
-            lock (sent)
-                Program.Reply(ctx, JsonConvert.SerializeObject(sent.Where(s => s.mobile == ctx.Request.QueryString["mobile"])
-                    .Select(s => new { s.id, s.content })));
+            string text;
+            lock (Sent) Sent.TryGetValue(ctx.Request.QueryString["mobile"] ?? "", out text);
+            Program.Reply(ctx, text ?? "", text == null ? 404 : 200, "text/plain;charset=utf-8");
         }
     }
 }
