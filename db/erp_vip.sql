@@ -47,7 +47,7 @@ CREATE TABLE bustraffic (tableid INT, id INT, type VARCHAR(20), no VARCHAR(40), 
 -- documents (tid = document type, 327 = a style's pictures) and their lines
 CREATE TABLE busdoc (tid INT, id INT, cid INT, billno VARCHAR(30), billdate DATE, remark VARCHAR(200), PRIMARY KEY (tid, id));
 CREATE TABLE busdocdt (tid INT, docid INT, styleid INT, clrname VARCHAR(30), sizename VARCHAR(20), sizecol VARCHAR(5), qty INT, famount DECIMAL(14,2));
-CREATE TABLE IF NOT EXISTS defstyle (id INT PRIMARY KEY, cid INT NOT NULL, style VARCHAR(50));
+CREATE TABLE IF NOT EXISTS defstyle (id INT PRIMARY KEY, cid INT NOT NULL, style VARCHAR(50), wsname VARCHAR(100), dprice DECIMAL(14,2));
 ALTER TABLE defstyle ADD COLUMN IF NOT EXISTS stylename VARCHAR(60), ADD COLUMN IF NOT EXISTS image1_path VARCHAR(200),
   ADD COLUMN IF NOT EXISTS imgmini VARCHAR(100);
 
