@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Normetro.Frame.Common;
@@ -34,10 +32,10 @@ namespace Enterprise.Tests.Site.Api
         /// <summary>The Allinpay stand-in's order of the sale, by the test's own signed query (trxamt in fen, trxid, trxstatus).</summary>
         private static JObject Order(string masterid)
         {
-            var f = new Dictionary<string, string> { ["cusid"] = "990581007426001", ["reqsn"] = masterid };
-            f["sign"] = VspPayConfig.Sign(f, "vspsamplekey01");
+            string form = "cusid=990581007426001&reqsn=" + masterid;
+            string sign = APIFunc.GenerateSign("cusid=990581007426001&key=vspsamplekey01&reqsn=" + masterid);
             using (var web = new WebClient())
-                return JObject.Parse(web.UploadString(Stub + "/vsp.allinpay.com/apiweb/tranx/query", string.Join("&", f.Select(kv => kv.Key + "=" + kv.Value))));
+                return JObject.Parse(web.UploadString(Stub + "/vsp.allinpay.com/apiweb/tranx/query", form + "&sign=" + sign));
         }
 
         private static JObject MarkPaid(string masterid) => JObject.Parse(Get(Stub + "/vsp.allinpay.com/stand-in/scan-paid?reqsn=" + masterid));
