@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 using Normetro.Frame.Common;
 using Xunit;
 
-namespace Enterprise.Tests.Site.Api
+namespace Enterprise.Tests.SiteApi
 {
     /// <summary>
     /// b2bapi, webapi (the self-checkout kiosk), wxapi and omsapi over HTTP through the started site (POSTURL), with the

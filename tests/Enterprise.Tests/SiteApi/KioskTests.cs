@@ -2,9 +2,9 @@ using System.Net;
 using Newtonsoft.Json.Linq;
 using Normetro.Frame.Common;
 using Xunit;
-using static Enterprise.Tests.Site.Api.ApiHandlerTests;
+using static Enterprise.Tests.SiteApi.ApiHandlerTests;
 
-namespace Enterprise.Tests.Site.Api
+namespace Enterprise.Tests.SiteApi
 {
     /// <summary>webapi.ashx, the self-checkout kiosk of company 1 (运众 shop YZ001): account, gift cards, member, payment.</summary>
     public class KioskTests
