@@ -31,7 +31,6 @@ namespace Normetro.Frame.WebUI
             {
                 StreamReader sr = new StreamReader(context.Request.InputStream);
                 req = sr.ReadToEnd();
-                sr.Close();
                 if (req == null || req.Length == 0)
                 {
                     req = context.Request.QueryString.ToString();

@@ -21,11 +21,11 @@ namespace Enterprise.Tests.SiteApi
         internal static readonly string Run = (DateTime.Now.Ticks / 10000 % 100000000).ToString();
         internal static readonly string CCode = DB.ExecuteScalarStr("select companycode from syscompany where id=1");
 
-        internal static JObject Post(string path, object body)
+        internal static JObject Post(string path, object body, string type = "application/json")
         {
             using (var web = new WebClient { Encoding = Encoding.UTF8 })
             {
-                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                web.Headers[HttpRequestHeader.ContentType] = type;
                 return JObject.Parse(web.UploadString(Site + "/" + path, body is string s ? s : JObject.FromObject(body).ToString()));
             }
         }
@@ -116,7 +116,8 @@ namespace Enterprise.Tests.SiteApi
         [Fact]
         public void Omsapi_locks_a_document_once_and_hands_only_oms_and_wbm_notice_on_to_the_push_queue()
         {
-            Func<string, JObject> oms = type => Post("omsapi.ashx?ccode=" + CCode, new { method = "lock", data = new { doc_type = type, doc_code = "D" + Run } });
+            // posted as curl -d does (a form content type), which Mono reads as a form
+            Func<string, JObject> oms = type => Post("omsapi.ashx?ccode=" + CCode, new { method = "lock", data = new { doc_type = type, doc_code = "D" + Run } }, "application/x-www-form-urlencoded");
             Func<string, string> queued = type => DB.ExecuteScalarStr("select count(1) from omsqueue where doctype=:1 and doccode=:2", type, "D" + Run);
             foreach (string type in new[] { "oms", "wbm_notice", "wbm_return" })
             {
