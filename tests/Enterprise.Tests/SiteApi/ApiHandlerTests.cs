@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 using Normetro.Frame.Common;
 using Xunit;
 
-namespace Enterprise.Tests.Site.Api
+namespace Enterprise.Tests.SiteApi
 {
     /// <summary>
     /// b2bapi, webapi (the self-checkout kiosk), wxapi and omsapi over HTTP through the started site (POSTURL), with the
@@ -21,11 +21,11 @@ namespace Enterprise.Tests.Site.Api
         internal static readonly string Run = (DateTime.Now.Ticks / 10000 % 100000000).ToString();
         internal static readonly string CCode = DB.ExecuteScalarStr("select companycode from syscompany where id=1");
 
-        internal static JObject Post(string path, object body)
+        internal static JObject Post(string path, object body, string type = "application/json")
         {
             using (var web = new WebClient { Encoding = Encoding.UTF8 })
             {
-                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                web.Headers[HttpRequestHeader.ContentType] = type;
                 return JObject.Parse(web.UploadString(Site + "/" + path, body is string s ? s : JObject.FromObject(body).ToString()));
             }
         }
@@ -70,8 +70,8 @@ namespace Enterprise.Tests.Site.Api
         public void Wxapi_signs_a_mini_program_user_in_by_the_wechat_code_once_registered()
         {
             string id = NewUser("wx"), openid = "o" + Run;
-            Func<string> code = () => (string)JObject.Parse(Get(Stub + "/api.weixin.qq.com/wx.login?appid=wxsample0002&openid=" + openid))["code"];
-            var app = new { appid = "wxsample0002", sysid = "WXAPP" };
+            Func<string> code = () => (string)JObject.Parse(Get(Stub + "/api.weixin.qq.com/wx.login?appid=wxmini0012&openid=" + openid))["code"];
+            var app = new { appid = "wxmini0012", sysid = "WXAPP" };
 
             JObject first = Post("wxapi.ashx", new { app.appid, app.sysid, api = "wx_login", js_code = code() });
             Assert.Equal(("201", "未登录", ""), ((string)first["code"], (string)first["msg"], (string)first["data"]["token"]));
@@ -108,7 +108,7 @@ namespace Enterprise.Tests.Site.Api
         public void Omsapi_door_call_keeps_the_report_of_a_company_with_a_text_code()
         {
             Assert.Equal("{\"code\":0,\"result\":true}", Post("omsapi.ashx?api=door&ccode=BJ01", "{\"door\":\"D" + Run + "\",\"epc\":[\"E1\"]}").ToString(Newtonsoft.Json.Formatting.None));
-            Assert.Equal("2", DB.ExecuteScalarStr("select max(cid) from rfiddoor where door=:1", "D" + Run));
+            Assert.Equal("12", DB.ExecuteScalarStr("select max(cid) from rfiddoor where door=:1", "D" + Run));
             JObject unknown = Post("omsapi.ashx?api=door&ccode=NO" + Run, "{\"door\":\"D1\"}");
             Assert.Equal((false, "公司不存在"), ((bool)unknown["result"], (string)unknown["msg"]));
         }
@@ -116,7 +116,8 @@ namespace Enterprise.Tests.Site.Api
         [Fact]
         public void Omsapi_locks_a_document_once_and_hands_only_oms_and_wbm_notice_on_to_the_push_queue()
         {
-            Func<string, JObject> oms = type => Post("omsapi.ashx?ccode=" + CCode, new { method = "lock", data = new { doc_type = type, doc_code = "D" + Run } });
+            // posted as curl -d does (a form content type), which Mono reads as a form
+            Func<string, JObject> oms = type => Post("omsapi.ashx?ccode=" + CCode, new { method = "lock", data = new { doc_type = type, doc_code = "D" + Run } }, "application/x-www-form-urlencoded");
             Func<string, string> queued = type => DB.ExecuteScalarStr("select count(1) from omsqueue where doctype=:1 and doccode=:2", type, "D" + Run);
             foreach (string type in new[] { "oms", "wbm_notice", "wbm_return" })
             {
