@@ -61,7 +61,8 @@ namespace Normetro.Frame.Common
             f["version"] = "11";
             f["randomstr"] = Guid.NewGuid().ToString("N");
             f["signtype"] = "MD5";
-            f["sign"] = VspPayConfig.Sign(f, cfg.KEY);
+            f["sign"] = GenerateSign(string.Join("&", f.Where(kv => !string.IsNullOrEmpty(kv.Value)).Concat(new[] { new KeyValuePair<string, string>("key", cfg.KEY) })
+                .OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value)));
             string body = string.Join("&", f.Where(kv => !string.IsNullOrEmpty(kv.Value)).Select(kv => kv.Key + "=" + HttpUtility.UrlEncode(kv.Value)));
             var rs = JsonConvert.DeserializeObject<Dictionary<string, string>>(APITest.PostHttpJS(body, VspPayConfig.Url + path, "application/x-www-form-urlencoded"));
             if (rs["retcode"] != "SUCCESS") Func.ThrowExp(rs["retmsg"]);
