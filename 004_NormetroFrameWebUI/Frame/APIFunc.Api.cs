@@ -16,7 +16,7 @@ namespace Normetro.Frame.Common
     public static partial class APIFunc
     {
         /// <summary>The company of the caller's token.</summary>
-        public static int TokenCid(JsonIn jsin) => DB.ExecuteScalarStr("select cid from syslogin where token=:1", jsin.token).ConvertInt();
+        private static int TokenCid(JsonIn jsin) => DB.ExecuteScalarStr("select cid from syslogin where token=:1", jsin.token).ConvertInt();
 
         private static string Arg(JsonIn jsin, int i) => jsin.args != null && jsin.args.Length > i ? jsin.args[i].ConvertStr() : "";
 

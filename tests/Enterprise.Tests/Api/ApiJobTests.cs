@@ -149,7 +149,7 @@ namespace Enterprise.Tests.Api
             Assert.Contains("\"path\":\"/ping\"", Call("EZRHttp", "ping").scale);
             Assert.Contains("\"method\":\"POST\"", Call("YBSHttp", "http://127.0.0.1:18301/ezr.example/hb", "{}").scale);
             Assert.Contains("\"method\":\"push\"", Call("PostQM", "push", "{\"a\":1}").scale);
-            Assert.Contains("QY_wwsample0001_0", Call("PostQy", "gettoken?corpid=wwsample0001&corpsecret=qy-app-secret", "").scale);
+            Assert.Contains("QY_wwsample0001_0", Call("PostQy", "gettoken?corpid=wwsample0001&corpsecret=qy-app-secret", "", null).scale);
         }
 
         [Fact]
