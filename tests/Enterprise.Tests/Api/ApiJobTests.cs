@@ -149,6 +149,8 @@ namespace Enterprise.Tests.Api
             Assert.Contains("\"path\":\"/ping\"", Call("EZRHttp", "ping").scale);
             Assert.Contains("\"method\":\"POST\"", Call("YBSHttp", "http://127.0.0.1:18301/ezr.example/hb", "{}").scale);
             Assert.Contains("\"method\":\"push\"", Call("PostQM", "push", "{\"a\":1}").scale);
+            Assert.Contains("\"amount\":50", Call("PostYZ", "gift.check", "{\"no\":\"GC1001\"}").scale);
+            Assert.Equal("方法不存在：x", Assert.Throws<Exception>(() => Call("PostYZ", "x")).Message);
             Assert.Contains("QY_wwsample0001_0", Call("PostQy", "gettoken?corpid=wwsample0001&corpsecret=qy-app-secret", "", null).scale);
         }
 
