@@ -34,8 +34,8 @@ start() {
   <add key="AliyunAppCode" value="stand-in" />
   <add key="WeChatOpen" value="http://127.0.0.1:$API_PORT/open.weixin.qq.com" />
   <add key="SmsGateway" value="http://127.0.0.1:$API_PORT" />
-  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/wxpay" />
-  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp" />
+  <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/api.mch.weixin.qq.com" />
+  <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp.allinpay.com/apiweb" />
 </appSettings>
 XML
 
