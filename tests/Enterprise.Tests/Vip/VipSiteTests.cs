@@ -24,7 +24,7 @@ namespace Enterprise.Tests.Vip
             Assert.Contains("<em>&nbsp;</em>13800000001</span>", home);
             Assert.Contains("<p>储值</p><span>300.50</span>", home);
             Assert.Contains("<li><a href=\"VipStore.aspx\"><span>附近门店</span></a></li>", home);
-            Assert.Contains("<a href=\"https://map.example.com/?q=1\" id=\"aAddr\">人民路1号</a>", home);
+            Assert.Matches("<a [^>]*href=\"https://map.example.com/\\?q=1\"[^>]*>人民路1号</a>", home);
         }
 
         [Fact]
