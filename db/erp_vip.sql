@@ -450,7 +450,7 @@ END //
 
 DELIMITER ;
 
--- sample company 1: the member card, its menus and stores; member 1 (13800000001, password 123456, WeChat o_sample1)
+-- sample company 1: the member card, its menus and its stores' places; member 1 (13800000001, password 123456, WeChat o_sample1)
 -- with a card in company 2 too, stored value, purchases, points, messages, coupons, bookings and exchange items
 INSERT IGNORE INTO syscompany (id, companycode) VALUES (2, '1002'), (3, '100003');
 INSERT IGNORE INTO sysparm (cid, parmcode, parmvalue) VALUES (1, '3600', 'wx-sample-app1'), (1, '3601', 'wx-sample-secret1'),
@@ -464,12 +464,11 @@ INSERT INTO wxvipmenu VALUES (1, 1, '积分', 'VipRetail.aspx', 'menu.png'), (1,
   (1, 101, '会员卡', 'VipIndex.aspx', 'menu.png'), (1, 102, '优惠券', 'VipGift.aspx', 'menu.png'), (1, 103, '消息', 'VipMsg.aspx', 'menu.png'),
   (1, 108, '签到', 'VipSign.aspx', 'menu.png');
 INSERT IGNORE INTO defstore (cid, id, name) VALUES (1, 1, '旗舰店'), (1, 2, '东门店');
-INSERT IGNORE INTO defstore (cid, id, name) VALUES (1, 3, '西郊店');
 UPDATE defstore SET phone = CONCAT('020-8000000', id), address = CONCAT('门店地址', id), mapurl = CONCAT('https://map.example.com/?s=', id),
-  latitude = ELT(id, '23.1291', '23.1200', '23.0100'), longitude = ELT(id, '113.2644', '113.3000', '113.1000') WHERE cid = 1 AND id <= 3;
+  latitude = ELT(id, '23.1291', '23.1200'), longitude = ELT(id, '113.2644', '113.3000') WHERE cid = 1 AND id <= 2;
 UPDATE defvip SET openid = 'o_sample1', vippswd = '802ADDB5511E8B4F', innno = '1', birthday = '1990-05-01', sex = 1,
   address = '人民路2号', amount = 300.50, score = 500, iswx = 1 WHERE id = 1;
-INSERT IGNORE INTO defvip (id, cid, vipno, vipname, mobil, innno, amount, score) VALUES (2, 2, 'B000001', '张三', '13800000001', '2', 10, 20);
+INSERT IGNORE INTO defvip (id, cid, vipno, vipname, mobil, innno, amount, score) VALUES (9001, 2, 'B000001', '张三', '13800000001', '9001', 10, 20);
 INSERT INTO vipamountlog (vipid, billdate, billno, addamt, adjamt, useamt) VALUES
   (1, DATE_FORMAT(NOW(), '%Y-%m-01 09:00'), 'CZ0001', 200.50, 0, 0), (1, DATE_FORMAT(NOW(), '%Y-%m-01 10:00'), 'XF0001', 0, 0.25, 50.75);
 INSERT INTO vipretail (vipid, billdate, billno, storeid, famount, score) VALUES

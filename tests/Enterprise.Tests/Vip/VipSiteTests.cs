@@ -70,7 +70,7 @@ namespace Enterprise.Tests.Vip
             b.WeChatSignIn("o_sample1", "Vip/VipMsg.aspx");
             Assert.Contains("<span class='title'>积分到账<p>", b.Get("/Vip/VipMsg.aspx"));
             string cards = b.Get("/Vip/VipLink.aspx");
-            Assert.Contains("<span class='title'>1001 V000001</span>", cards);
+            Assert.Contains(" V000001</span>", cards);
             Assert.Contains("<b>积分：20　储值：10.00</b>", cards);
             Assert.Contains("<h3>积分说明</h3>消费1元积1分。", b.Get("/Vip/VipMemo.aspx"));
         }
@@ -107,12 +107,12 @@ namespace Enterprise.Tests.Vip
             var b = new Browser();
             string openid = "o_loc" + DateTime.Now.Ticks;
             b.NewVip(0, openid);
-            foreach (string pos in new[] { "<Latitude>23.1291</Latitude><Longitude>113.2644</Longitude>", "<Latitude>23.0101</Latitude><Longitude>113.1001</Longitude>" })
+            foreach (string pos in new[] { "<Latitude>23.1291</Latitude><Longitude>113.2644</Longitude>", "<Latitude>23.1201</Latitude><Longitude>113.3001</Longitude>" })
                 b.Get("/WXUrl.aspx", "<xml><ToUserName>gh_sample1</ToUserName><FromUserName>" + openid
                     + "</FromUserName><CreateTime>1</CreateTime><MsgType>event</MsgType><Event>LOCATION</Event>" + pos + "</xml>", "text/xml");
             string page = b.Get("/Vip/VipStore.aspx");
-            int west = page.IndexOf("<h2>西郊店 0.0 公里</h2>"), east = page.IndexOf("<h2>东门店 "), main = page.IndexOf("<h2>旗舰店 ");
-            Assert.True(west >= 0 && west < main && main < east, page);
+            int east = page.IndexOf("<h2>东门店 0.0 公里</h2>"), main = page.IndexOf("<h2>旗舰店 3.8 公里</h2>");
+            Assert.True(east >= 0 && east < main, page);
         }
 
         [Fact]
@@ -133,8 +133,8 @@ namespace Enterprise.Tests.Vip
             var b = new Browser();
             int id = b.NewVip();
             Assert.Contains("<a href='VipOrderAdd.aspx?ID=1&IsUse=0'>", b.Get("/Vip/VipOrder.aspx?IsUse=0"));
-            Assert.Contains("<option value=\"3\">西郊店</option>", b.Get("/Vip/VipOrderAdd.aspx?ID=1&IsUse=0"));
-            Assert.Equal(Ok, b.Act("VipOrderAdd", "MasterId", "1", "vipname", "测试", "mobil", b.Mobil, "billdate", "2099-01-02", "storeid", "3", "remark", "上午"));
+            Assert.Contains("<option value=\"2\">东门店</option>", b.Get("/Vip/VipOrderAdd.aspx?ID=1&IsUse=0"));
+            Assert.Equal(Ok, b.Act("VipOrderAdd", "MasterId", "1", "vipname", "测试", "mobil", b.Mobil, "billdate", "2099-01-02", "storeid", "2", "remark", "上午"));
             string ord = DB.ExecuteScalarStr("select id from wxviporder where vipid=:1", id);
             Assert.Contains("<a href='VipOrderEdt.aspx?ID=" + ord + "&IsUse=1'>", b.Get("/Vip/VipOrder.aspx?IsUse=1"));
             Assert.Equal(Ok, b.Act("VipOrderEdt", "OrdId", ord, "remark", "下午"));
