@@ -145,16 +145,17 @@ END //
 
 DELIMITER ;
 
--- company 1 uses 运众 (shop YZ001); its stores pay at the kiosk through 通联支付 (1), 通联分账 (2) or nothing set (3)
+-- company 1 uses 运众 (shop YZ001); its stores 1 and 2 pay at the kiosk through 通联支付 and 通联分账; company 12
+-- (a text code) has a store with no kiosk channel set
 INSERT IGNORE INTO syscompany (id, companycode, companyname) VALUES (12, 'BJ01', '北京公司');
 INSERT IGNORE INTO sysparm (cid, parmcode, parmvalue) VALUES (1, '8801', 'YZ001');
-INSERT INTO defstore (cid, id, name, apospaytype) VALUES (1, 1, '旗舰店', '通联支付'), (1, 2, '东门店', '通联分账'), (1, 3, '西门店', '现金')
+INSERT INTO defstore (cid, id, name, apospaytype) VALUES (1, 1, '旗舰店', '通联支付'), (1, 2, '东门店', '通联分账'), (12, 1, '北京店', NULL)
   ON DUPLICATE KEY UPDATE apospaytype = VALUES(apospaytype);
 -- kiosk sales, one per store; the kiosk's user (password 123456) and the mini-program's user
 INSERT IGNORE INTO wscpay (storeid, cid, passway, appid, mchid, paykey) VALUES
   (1, 1, '1', '00000051', '990581007426001', 'vspsamplekey01'), (2, 1, '1', '00000051', '990581007426001', 'vspsamplekey01');
 INSERT IGNORE INTO tmpretail (id, cid, masterid, famount, storeid, createid, fqty) VALUES
-  (11, 1, 'ZS20260011', 120.00, 1, 12, 2), (12, 1, 'ZS20260012', 60.00, 2, 12, 1), (13, 1, 'ZS20260013', 30.00, 3, 12, 1);
+  (11, 1, 'ZS20260011', 120.00, 1, 12, 2), (12, 1, 'ZS20260012', 60.00, 2, 12, 1), (13, 12, 'ZS20260013', 30.00, 1, 12, 1);
 INSERT IGNORE INTO sysuser (id, cid, usercode, username, loginpswd, storeid, buyerid) VALUES
   (12, 1, 'kiosk1', '自助收银1', '802ADDB5511E8B4F', 1, 1), (13, 1, 'wx1', '小程序用户', '802ADDB5511E8B4F', 1, 1);
 INSERT IGNORE INTO wx_app (appid, sysid, cid, secret) VALUES ('wxmini0012', 'WXAPP', 1, 'mini-secret-12');

@@ -20,12 +20,12 @@ namespace Enterprise.Tests.SiteApi
             return Post("webapi.ashx", req.ToString());
         }
 
-        /// <summary>A new open sale of the store (1 通联支付, 2 通联分账, 3 none) for the amount; its id.</summary>
-        internal static string NewSale(int store, decimal amount)
+        /// <summary>A new open sale of the store (1 通联支付, 2 通联分账; company 12's store 1: none) for the amount; its id.</summary>
+        internal static string NewSale(int store, decimal amount, int cid = 1)
         {
             string id = DB.ExecuteScalarStr("select max(id)+1 from tmpretail");
-            DB.ExecuteNonQueryStr("insert into tmpretail (id, cid, masterid, famount, storeid, createid, fqty) values (:1, 1, :2, :3, :4, 12, 3)",
-                id, "K" + Run + id, amount, store);
+            DB.ExecuteNonQueryStr("insert into tmpretail (id, cid, masterid, famount, storeid, createid, fqty) values (:1, :5, :2, :3, :4, 12, 3)",
+                id, "K" + Run + id, amount, store, cid);
             return id;
         }
 
@@ -118,7 +118,7 @@ namespace Enterprise.Tests.SiteApi
             Assert.Equal("200", (string)Kiosk(new { api = "apos_query", id = split })["code"]);
             Assert.StartsWith("1/2613", Status(split));
 
-            string none = NewSale(3, 30m), zero = NewSale(1, 30m);
+            string none = NewSale(1, 30m, 12), zero = NewSale(1, 30m);
             Assert.Equal("未设置店铺的自助收银支付方式", (string)Kiosk(new { api = "apos_pay", id = none, paycode = "134567890125" })["msg"]);
             Assert.Equal("金额或付款码无效", (string)Kiosk(new { api = "apos_pay", id = zero, paycode = "134567890126", cardamt = "25", giftamt = "10" })["msg"]);
             Assert.Equal("0/0", DB.ExecuteScalarStr("select concat(min(status), '/', max(status)) from tmpretail where id in (:1, :2)", none, zero));
