@@ -117,12 +117,12 @@ END //
 
 DELIMITER ;
 
--- company 160101 (cid 1): official account wxa0000000000001 and WeCom corp ww00000000000001 (as the stand-ins know
+-- company 160101 (cid 1): official account wxa0000000000001 and WeCom corp wwsample0001 (as the stand-ins know
 -- them), served by the site itself; guide 王导购 (employee 11, WeCom user wang) with his WeCom QR code; a member
 -- V000011 whose official-account openid is o_fan_1
 INSERT IGNORE INTO SYSCOMPANYAll (companycode, cid, companyname, appid, corpid, opencorpid, posturl)
-  VALUES ('160101', 1, '示例公司', 'wxa0000000000001', 'ww00000000000001', CONCAT('wp', MD5('ww00000000000001')), 'http://127.0.0.1:8080');
-INSERT IGNORE INTO CRMCONFIG (cid, corpid, delstop) VALUES (1, 'ww00000000000001', 1);
+  VALUES ('160101', 1, '示例公司', 'wxa0000000000001', 'wwsample0001', CONCAT('wp', MD5('wwsample0001')), 'http://127.0.0.1:8080');
+INSERT IGNORE INTO CRMCONFIG (cid, corpid, delstop) VALUES (1, 'wwsample0001', 1);
 INSERT IGNORE INTO defemp (id, cid, mobil, empname, qyqr_code, qyuserid) VALUES
   (11, 1, '13800000011', '王导购', 'http://127.0.0.1:18301/img.example/qr/E11.png', 'wang');
 INSERT IGNORE INTO crmwelcome (cid, sendmsg, push_page, title, picurl, appid, page) VALUES

@@ -250,7 +250,7 @@ namespace Normetro.Frame.WebUI
             filepath = string.Format("{0}\\server\\{1}.png", rootpath, corpid);
             Func.CreateDir(filepath);
             Func.FileDelete(filepath);
-            headImage.Save(filepath);
+            using (FileStream fs = File.Create(filepath)) headImage.Save(fs, System.Drawing.Imaging.ImageFormat.Png);
             headImage.Dispose();
             return filepath;
         }

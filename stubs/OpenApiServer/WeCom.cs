@@ -2,7 +2,7 @@
 // token for the last pushed suite ticket, get_permanent_code for the auth codes of an install, get_corp_token,
 // getuserinfo3rd for the suite's codes of the sign-in page, batch/userid_to_openuserid, externalcontact/get,
 // externalcontact/send_welcome_msg (a welcome code once), user/update and media/upload with a corp's token.
-// One corp, ww00000000000001, whose encrypted (open) corp id and user ids are what a third party is sent.
+// One corp, wwsample0001, whose encrypted (open) corp id and user ids are what a third party is sent.
 // Pushes (encrypted, signed, as WeChatOpen.Push) to the url given: /stub/wecom/ticket, /stub/wecom/auth?change=
 // create_auth|cancel_auth, /stub/wecom/user?userid=&status= (change_contact update_user), /stub/wecom/contact?
 // change=add_external_contact&userid=&name= (a new customer with a welcome code) or =edit_external_contact|
@@ -23,7 +23,7 @@ namespace OpenApiServer
     public static class WeCom
     {
         public const string SuiteId = "wwsuite000000001", SuiteSecret = "suite-secret-1", ProviderCorpId = "wwprovider000001",
-            Token = "suite-token-1", AesKey = "ZYXWVUTSRQPONMLKJIHGFEDCBA9876543210zyxwvut", CorpId = "ww00000000000001";
+            Token = "suite-token-1", AesKey = "ZYXWVUTSRQPONMLKJIHGFEDCBA9876543210zyxwvut", CorpId = "wwsample0001";
         public static readonly string OpenCorpId = "wp" + Hash(CorpId);
         private static readonly object gate = new object();
         private static string ticket;
@@ -195,11 +195,12 @@ namespace OpenApiServer
             }
         }
 
-        /// <summary>Answers false (and the error) unless the request carries a token of the corp.</summary>
+        /// <summary>Answers false (and the error) unless the request carries a token of the corp (the suite's or WeComToken's).</summary>
         private static bool Corp(HttpListenerContext ctx)
         {
+            string token = ctx.Request.QueryString["access_token"] ?? "";
             lock (gate)
-                if (corpTokens.Contains(ctx.Request.QueryString["access_token"] ?? "")) return true;
+                if (corpTokens.Contains(token) || token.StartsWith("QY_" + CorpId + "_")) return true;
             WeChatOpen.Error(ctx, 40014, "invalid access_token");
             return false;
         }

@@ -14,7 +14,7 @@ namespace Enterprise.Tests.Route
     /// <summary>
     /// The WeChat Open Platform and WeCom callbacks through the started site: the stand-in pushes (encrypted and signed)
     /// to routewx.ashx and routeback.ashx, and the sign-in pages redirect between the site and the stand-in.
-    /// Company 160101 (cid 1): official account wxa0000000000001, corp ww00000000000001, guide 11 (WeCom user wang).
+    /// Company 160101 (cid 1): official account wxa0000000000001, corp wwsample0001, guide 11 (WeCom user wang).
     /// </summary>
     public class RouteCallbackTests
     {
@@ -38,6 +38,9 @@ namespace Enterprise.Tests.Route
         }
 
         private static string E(string s) => Uri.EscapeDataString(s);
+
+        private static System.Collections.Generic.Dictionary<string, string> Query(string url) =>
+            url.Split('#')[0].Split('?')[1].Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
 
         private static string Push(string path, string query, string target = "/routeback.ashx") => Send(Stub + path + "?url=" + E(Site + target) + query, "");
 
@@ -117,8 +120,9 @@ namespace Enterprise.Tests.Route
             Assert.NotEqual(component, RedisHelper.GetStr("Sopen_" + WeChatOpen.ComponentAppId + "_Token"));
 
             RedisHelper.Remove(App + "_App2Token");
-            Event("subscribe", "o_fan_1", "qrscene_STR3");
-            Assert.Contains("/3/0/", Fan("o_fan_1"));
+            string fan = "o_str_" + DateTime.Now.Ticks;
+            Event("subscribe", fan, "qrscene_STR3");
+            Assert.StartsWith("/3/0/", Fan(fan));
             Assert.NotEqual(account, RedisHelper.GetStr(App + "_App2Token"));
         }
 
@@ -168,6 +172,10 @@ namespace Enterprise.Tests.Route
             Push("/stub/wecom/contact", "&change=del_follow_user&userid=wang&external=" + external);
             Assert.Equal("1", DB.ExecuteScalarStr("select isdel from crmfriend where id=:1", id));
             Assert.Equal("1", DB.ExecuteScalarStr("select count(1) from crmfriendlog where isdelete=0 and xml like :1", "%" + external + "%"));
+            Push("/stub/wecom/contact", "&change=del_external_contact&userid=wang&external=" + external);
+            Assert.Equal("1", DB.ExecuteScalarStr("select count(1) from crmfriendlog where isdelete=1 and xml like :1", "%" + external + "%"));
+            JObject update = (JObject)JObject.Parse(Send(Stub + "/stub/wecom/state"))["updates"].Last;
+            Assert.Equal(("wang", 0), ((string)update["userid"], (int)update["enable"]));
         }
 
         [Fact]
@@ -175,11 +183,12 @@ namespace Enterprise.Tests.Route
         {
             Install();
             string auth = Redirect(Site + "/routewdg.aspx?reurl=abc");
-            Assert.StartsWith(Stub + "/open.weixin.qq.com/connect/oauth2/authorize?appid=" + WeCom.SuiteId + "&redirect_uri=" + System.Web.HttpUtility.UrlEncode("http://127.0.0.1/routewdg.aspx?reurl=abc"), auth);
+            Assert.StartsWith(Stub + "/open.weixin.qq.com/connect/oauth2/authorize?appid=" + WeCom.SuiteId + "&redirect_uri=", auth);
+            Assert.Equal("http://127.0.0.1/routewdg.aspx?reurl=abc", Uri.UnescapeDataString(Query(auth)["redirect_uri"]));
             string back = Redirect(auth.Split('#')[0] + "&openid=wang");
             string home = Redirect(back.Replace("http://127.0.0.1/", Site + "/"));
             Assert.StartsWith("http://127.0.0.1/wdg/home.html?code=160101&clientid=160101", home);
-            var q = System.Web.HttpUtility.ParseQueryString(new Uri(home).Query);
+            var q = Query(home);
             Assert.Equal(("11", WeCom.OpenUserId("wang")), (q["empid"], q["UserId"]));
             Assert.Equal("11", DB.ExecuteScalarStr("select userid from syslogin where token=:1 and type='WDG'", q["clientid"].Substring(6)));
             Assert.Contains("微导购", Send(Site + "/wdg/home.html"));
