@@ -247,7 +247,7 @@ namespace Normetro.Frame.WebUI
             
             System.Drawing.Image headImage = System.Drawing.Image.FromStream(webResponse.GetResponseStream());
             string rootpath = route.GetRootPath(null);
-            filepath = string.Format("{0}\\server\\{1}.png", rootpath, corpid);
+            filepath = string.Format("{0}\\Server\\{1}.png", rootpath, corpid);
             Func.CreateDir(filepath);
             Func.FileDelete(filepath);
             using (FileStream fs = File.Create(filepath)) headImage.Save(fs, System.Drawing.Imaging.ImageFormat.Png);

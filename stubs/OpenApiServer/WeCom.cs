@@ -4,7 +4,7 @@
 // externalcontact/send_welcome_msg (a welcome code once), user/update and media/upload with a corp's token.
 // One corp, wwsample0001, whose encrypted (open) corp id and user ids are what a third party is sent.
 // Pushes (encrypted, signed, as WeChatOpen.Push) to the url given: /stub/wecom/ticket, /stub/wecom/auth?change=
-// create_auth|cancel_auth, /stub/wecom/user?userid=&status= (change_contact update_user), /stub/wecom/contact?
+// create_auth|cancel_auth, /stub/wecom/user?userid=&status=[&corpid=] (change_contact update_user), /stub/wecom/contact?
 // change=add_external_contact&userid=&name= (a new customer with a welcome code) or =edit_external_contact|
 // del_follow_user|del_external_contact&external=; /stub/wecom/verify sends the URL check and answers
 // {echo, reply}. /open.work.weixin.qq.com/3rdapp/install?redirect_uri= stands for an admin installing: it redirects with
@@ -69,7 +69,7 @@ namespace OpenApiServer
         static void PushUser(HttpListenerContext ctx)
         {
             var q = ctx.Request.QueryString;
-            Program.Reply(ctx, Push(ctx, SuiteId, Cdata("SuiteId", SuiteId) + Cdata("AuthCorpId", OpenCorpId) + Cdata("InfoType", "change_contact")
+            Program.Reply(ctx, Push(ctx, SuiteId, Cdata("SuiteId", SuiteId) + Cdata("AuthCorpId", q["corpid"] ?? OpenCorpId) + Cdata("InfoType", "change_contact")
                 + Cdata("ChangeType", "update_user") + Cdata("UserID", OpenUserId(q["userid"])) + Cdata("OpenUserID", OpenUserId(q["userid"])) + "<Status>" + q["status"] + "</Status>"), 200, "text/plain");
         }
 

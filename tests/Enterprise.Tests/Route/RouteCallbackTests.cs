@@ -155,9 +155,6 @@ namespace Enterprise.Tests.Route
         public void Routeback_follows_the_guides_status_and_customers_with_a_welcome_card()
         {
             Install();
-            Assert.Equal("success", Push("/stub/wecom/user", "&userid=wang&status=1"));
-            Assert.Equal(("1", WeCom.OpenUserId("wang")), (DB.ExecuteScalarStr("select qystatus from defemp where id=11"), DB.ExecuteScalarStr("select qyopenid from defemp where id=11")));
-
             string name = "客户" + DateTime.Now.Ticks % 100000;
             Push("/stub/wecom/contact", "&change=add_external_contact&userid=wang&name=" + E(name));
             string id = DB.ExecuteScalarStr("select max(id) from crmfriend where empid=11 and name=:1 and iswelcome=1", name);
@@ -195,10 +192,16 @@ namespace Enterprise.Tests.Route
         }
 
         [Fact]
-        public void GetCorpId_answers_the_plain_id_of_an_encrypted_one_and_an_unknown_one_as_it_is()
+        public void A_guide_following_wecom_is_flagged_for_the_plain_or_encrypted_corp_id_and_not_for_an_unknown_corp()
         {
-            Assert.Equal((WeCom.CorpId, WeCom.CorpId, "wpunknown"),
-                (route.GetCorpId(WeCom.OpenCorpId, "T", null), route.GetCorpId(WeCom.CorpId, "T", null), route.GetCorpId("wpunknown", "T", null)));
+            Install();
+            foreach (var (corp, status) in new[] { ("wpunknown", "0"), (WeCom.CorpId, "1"), (WeCom.OpenCorpId, "1") })
+            {
+                DB.ExecuteNonQueryStr("update defemp set qystatus=0 where id=11");
+                Assert.Equal("success", Push("/stub/wecom/user", "&userid=wang&status=1&corpid=" + corp));
+                Assert.Equal(status, DB.ExecuteScalarStr("select qystatus from defemp where id=11"));
+            }
+            Assert.Equal(WeCom.OpenUserId("wang"), DB.ExecuteScalarStr("select qyopenid from defemp where id=11"));
         }
     }
 }
