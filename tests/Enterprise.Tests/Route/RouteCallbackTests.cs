@@ -28,13 +28,13 @@ namespace Enterprise.Tests.Route
                 return body == null ? web.DownloadString(url) : web.UploadString(url, body);
         }
 
-        /// <summary>The Location of a redirect (without following it).</summary>
+        /// <summary>The Location of a redirect (without following it), or else the page.</summary>
         private static string Redirect(string url)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.AllowAutoRedirect = false;
             using (var resp = (HttpWebResponse)req.GetResponse())
-                return resp.Headers["Location"];
+                return resp.Headers["Location"] ?? new System.IO.StreamReader(resp.GetResponseStream()).ReadToEnd();
         }
 
         private static string E(string s) => Uri.EscapeDataString(s);
@@ -50,10 +50,7 @@ namespace Enterprise.Tests.Route
             Push("/stub/wxopen/ticket", "", "/routewx.ashx");
             string back = Redirect(Stub + "/open.weixin.qq.com/cgi-bin/componentloginpage?component_appid=" + WeChatOpen.ComponentAppId
                 + "&redirect_uri=" + E(Site + "/routewx.ashx?ccode=160101") + "&authorizer=" + appid);
-            var req = (HttpWebRequest)WebRequest.Create(back);
-            req.AllowAutoRedirect = false;
-            using (var resp = (HttpWebResponse)req.GetResponse())
-                return resp.Headers["Location"] ?? new System.IO.StreamReader(resp.GetResponseStream()).ReadToEnd();
+            return Redirect(back);
         }
 
         private static string Event(string ev, string openid, string key = "") =>
