@@ -7,7 +7,6 @@ using System.Data;
 using FineUI;
 using Normetro.Frame;
 using Normetro.Frame.Common;
-using Normetro.Frame.JLib;
 using System.Text;
 
 namespace Normetro.Frame.WebUI
@@ -29,6 +28,7 @@ namespace Normetro.Frame.WebUI
         protected FineUI.Label lbData;
         protected System.Web.UI.HtmlControls.HtmlTitle PageTitle;
         protected FineUI.Window WinChange;
+        protected FineUI.Window WindowEdit;
 
         protected override bool IsLogin()
         {
