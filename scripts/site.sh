@@ -35,6 +35,8 @@ start() {
   <add key="WxPayUrl" value="http://127.0.0.1:$API_PORT/api.mch.weixin.qq.com" />
   <add key="VspPayUrl" value="http://127.0.0.1:$API_PORT/vsp.allinpay.com/apiweb" />
   <add key="YZApiUrl" value="http://127.0.0.1:$API_PORT/yz" />
+  <add key="WeChatOpen" value="http://127.0.0.1:$API_PORT/open.weixin.qq.com" />
+  <add key="SmsGateway" value="http://127.0.0.1:$API_PORT" />
 </appSettings>
 XML
 
