@@ -61,7 +61,7 @@ namespace Normetro.Frame.Common
         }
 
         /// <summary>MD5 of k1=v1&amp;k2=v2... over the fields with a value and key=KEY, sorted by name.</summary>
-        private static string Sign(IDictionary<string, string> fields, string key)
+        internal static string Sign(IDictionary<string, string> fields, string key)
         {
             var all = fields.Where(kv => kv.Key != "sign" && !string.IsNullOrEmpty(kv.Value)).ToDictionary(kv => kv.Key, kv => kv.Value);
             all["key"] = key;
