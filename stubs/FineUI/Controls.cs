@@ -3,11 +3,9 @@
 // change or a window close posts the form back (__doPostBack) and raises the event the markup wires.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
-using System.Web.UI.WebControls;
 
 namespace FineUI
 {
