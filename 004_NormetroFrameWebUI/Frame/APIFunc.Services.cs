@@ -85,22 +85,23 @@ namespace Normetro.Frame.Common
         }
         #endregion
 
-        #region messages: SMS (sysparm 4201 gateway URL, 4202 account, 4203 key) and XG push (4211 access id, 4212 secret)
+        #region messages: SMS through the company's gateway (Sms_API, sysparm 3602) and XG push (4211 access id, 4212 secret)
 
-        /// <summary>A text (args[0]) to the mobile (query) through the company's SMS gateway; answers the gateway's message id.</summary>
-        public static object SmsSend(JsonIn jsin) => Sms(jsin, "/send")["msgid"].ToString();
+        /// <summary>A text (args[0]) to the mobile (query) through the company's SMS gateway; answers 1, or throws the gateway's message.</summary>
+        public static object SmsSend(JsonIn jsin) => Sms(TokenCid(jsin), jsin.query, Arg(jsin, 0));
 
-        /// <summary>A text (args[0]) to each mobile of the comma list (query); answers how many the gateway took.</summary>
-        public static object SmsSends(JsonIn jsin) => (int)Sms(jsin, "/batch")["count"];
-
-        private static JsonData Sms(JsonIn jsin, string path)
+        /// <summary>A text (args[0]) to each mobile of the comma list (query); answers how many were sent, or throws at the first refused.</summary>
+        public static object SmsSends(JsonIn jsin)
         {
             int cid = TokenCid(jsin);
-            string account = Parm(cid, 4202), ts = DateTime.Now.ToString("yyyyMMddHHmmss");
-            JsonData r = PostJson(Parm(cid, 4201) + path, new Dictionary<string, string> { ["account"] = account, ["mobile"] = jsin.query,
-                ["content"] = Arg(jsin, 0), ["timestamp"] = ts, ["sign"] = Md5(account + ts + Parm(cid, 4203)) });
-            if (r["code"].ToString() != "0") Func.ThrowExp("短信发送失败：" + r["msg"]);
-            return r;
+            return jsin.query.Split(',').Where(m => m.Trim().Length > 0).Sum(m => Sms(cid, m.Trim(), Arg(jsin, 0)));
+        }
+
+        private static int Sms(int cid, string mobile, string text)
+        {
+            string msg = Sms_API.SendSMS(WXHelper.GetSmsUrl(cid), mobile, text);
+            if (msg != "") Func.ThrowExp("短信发送失败：" + mobile + " " + msg);
+            return 1;
         }
 
         /// <summary>A notification (title args[0], text args[1]) to the app account (query) through XG push v3 (setting XgApiUrl); answers the push id.</summary>
@@ -130,7 +131,7 @@ namespace Normetro.Frame.Common
 
         /// <summary>
         /// The company's (ccode) WeCom access token: type 1 with the app's secret (sysparm 4302), 2 with the customer-contact
-        /// secret (4303), corp id 4301; from gettoken (setting QyApiUrl), cached until five minutes before it expires.
+        /// secret (4303), corp id 4301; from gettoken (setting WeComApi), cached until five minutes before it expires.
         /// </summary>
         public static string GetQyToken(string ccode, int type)
         {
@@ -138,7 +139,7 @@ namespace Normetro.Frame.Common
             if (RedisHelper.Exists(key)) return RedisHelper.GetStr(key);
             int cid = CompanyId(ccode);
             if (type != 1 && type != 2) Func.ThrowExp("企业微信令牌类型无效：" + type);
-            string url = Setting("QyApiUrl", "https://qyapi.weixin.qq.com") + "/cgi-bin/gettoken?corpid=" + Uri.EscapeDataString(Parm(cid, 4301))
+            string url = route.QyApi + "/cgi-bin/gettoken?corpid=" + Uri.EscapeDataString(Parm(cid, 4301))
                 + "&corpsecret=" + Uri.EscapeDataString(Parm(cid, type == 1 ? 4302 : 4303));
             JsonData r;
             using (var web = new WebClient { Encoding = Encoding.UTF8 }) r = JsonMapper.ToObject(web.DownloadString(url));
