@@ -43,7 +43,7 @@ namespace Normetro.Frame.Common
             }
         }
 
-        #region licence: registration and machine codes, verified with the maker's public key (setting RegPublicKey; none is shipped)
+        #region licence: registration and machine codes (the maker's key is not had here: both refuse)
 
         /// <summary>This server's machine code: MD5 of its host name and network addresses, as XXXX-XXXX-XXXX-XXXX.</summary>
         public static string MacCodeGet()
@@ -69,19 +69,11 @@ namespace Normetro.Frame.Common
             return MacCodeGet();
         }
 
+        // The maker's registration key is not had here: no code verifies, so registration always refuses.
         private static bool Licensed(string text, string code)
         {
-            string key = ConfigurationManager.AppSettings["RegPublicKey"];
-            if (key.IsNull()) Func.ThrowExp("未注册：没有注册公钥");
-            try
-            {
-                using (var rsa = new RSACryptoServiceProvider())
-                {
-                    rsa.FromXmlString(key);
-                    return rsa.VerifyData(Encoding.UTF8.GetBytes(text), "SHA256", Convert.FromBase64String(code));
-                }
-            }
-            catch (FormatException) { return false; }
+            Func.ThrowExp("未注册：没有注册公钥");
+            return false;
         }
         #endregion
 

@@ -19,7 +19,7 @@ namespace OpenApiServer
         private static readonly object gate = new object();
         private static int serial;
 
-        private static string Sign(Dictionary<string, string> f, string key)
+        internal static string Sign(Dictionary<string, string> f, string key)
         {
             var all = f.Where(kv => kv.Key != "sign" && kv.Value != "").ToDictionary(kv => kv.Key, kv => kv.Value);
             all["key"] = key;
@@ -33,7 +33,7 @@ namespace OpenApiServer
         private static string Get(this Dictionary<string, string> f, string k) => f.TryGetValue(k, out string v) ? v : "";
 
         /// <summary>Reads and checks the signed form; replies FAIL and returns null when it is not good.</summary>
-        private static Dictionary<string, string> Read(HttpListenerContext ctx, out string key)
+        internal static Dictionary<string, string> Read(HttpListenerContext ctx, out string key)
         {
             var f = Form(Program.Body(ctx));
             if (!keys.TryGetValue(f.Get("cusid"), out key))

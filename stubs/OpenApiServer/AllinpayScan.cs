@@ -1,6 +1,6 @@
 // Stands in for Allinpay 收银宝's scan payment by the customer's barcode (vsp.allinpay.com/apiweb, under
 // /vsp.allinpay.com/apiweb): unitorder/scanqrpay (authcode; asinfo, the split rule, for 通联分账) and tranx/query,
-// signed as in Allinpay.cs. An order stays 2008 (processing) until a test calls
+// signed as in Allinpay.cs (its merchants, sign and form check). An order stays 2008 (processing) until a test calls
 // /vsp.allinpay.com/stand-in/scan-paid?reqsn=X[&trxstatus=S], which sets its status (default 0000).
 using System;
 using System.Collections.Generic;
@@ -12,25 +12,18 @@ namespace OpenApiServer
 {
     public static class AllinpayScan
     {
-        private static readonly Dictionary<string, string> keys = new Dictionary<string, string> { ["990581007426001"] = "vspsamplekey01" };
         private static readonly Dictionary<string, Dictionary<string, string>> orders = new Dictionary<string, Dictionary<string, string>>();
         private static int serial;
 
-        private static string Sign(Dictionary<string, string> f, string key) => WeChatPay.Md5(string.Join("&",
-            f.Where(kv => kv.Key != "sign" && kv.Value != "").Concat(new[] { new KeyValuePair<string, string>("key", key) })
-                .OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value)));
-
         private static void Serve(HttpListenerContext ctx, Func<Dictionary<string, string>, Dictionary<string, string>> answer)
         {
-            var f = Program.Body(ctx).Split('&').Select(p => p.Split(new[] { '=' }, 2))
-                .ToDictionary(p => WebUtility.UrlDecode(p[0]), p => p.Length > 1 ? WebUtility.UrlDecode(p[1]) : "");
-            if (!keys.TryGetValue(f.TryGetValue("cusid", out string c) ? c : "", out string key) || f["sign"] != Sign(f, key))
-            { Program.Reply(ctx, JsonConvert.SerializeObject(new { retcode = "FAIL", retmsg = "签名错误" })); return; }
+            var f = Allinpay.Read(ctx, out string key);
+            if (f == null) return;
             Dictionary<string, string> r;
             lock (orders) r = answer(f);
             r["retcode"] = "SUCCESS";
             r["cusid"] = f["cusid"];
-            r["sign"] = Sign(r, key);
+            r["sign"] = Allinpay.Sign(r, key);
             Program.Reply(ctx, JsonConvert.SerializeObject(r));
         }
 
