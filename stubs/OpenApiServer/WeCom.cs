@@ -82,7 +82,7 @@ namespace OpenApiServer
             {
                 if (change == "add_external_contact")
                 {
-                    external = "wm" + Hash("contact" + ++serial);
+                    external = "wm" + Hash("contact" + DateTime.Now.Ticks + "." + ++serial);
                     welcome = "welcome-" + serial;
                     welcomeCodes[welcome] = external;
                     contacts[external] = new JObject { ["external_contact"] = new JObject { ["external_userid"] = external, ["name"] = q["name"], ["type"] = 1,

@@ -125,6 +125,7 @@ namespace Enterprise.Tests.Api
             Assert.Equal((qy, "QY_wwsample0001_1"), (Client.Post("GetQyToken", "160101", 2, null).scale, qy.Substring(0, 17)));
             Raw("appapi.ashx", "CreateMini", "160101", new object[] { "wxmini" + Run, "sec" }, Client.TOKEN);
             Assert.Equal("1", DB.ExecuteScalarStr("select cid from wsc_app where appid=:1", "wxmini" + Run));
+            DB.ExecuteNonQueryStr("delete from wsc_app where appid=:1", "wxmini" + Run);
         }
 
         [Fact]
