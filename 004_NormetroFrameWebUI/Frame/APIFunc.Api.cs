@@ -92,7 +92,7 @@ namespace Normetro.Frame.Common
         /// <summary>
         /// The cube report (syscube, its columns in syscubefield: V, H, P dimensions and F facts in the query's order) run
         /// with the args; written as Cube/&lt;id&gt;_&lt;now&gt;.cus under Server/: a zip holding the SQLite report that
-        /// 001_CubeViewer opens (ad_cxtab, ad_cxtab_dimension, ad_cxtab_fact and the rows in table data). Answers its name.
+        /// 001_CubeViewer opens (ad_cxtab, an empty ad_cxtab_param, ad_cxtab_dimension, ad_cxtab_fact and the rows in table data). Answers its name.
         /// </summary>
         public static string ExecuteCube(JsonIn jsin)
         {
@@ -112,6 +112,7 @@ namespace Normetro.Frame.Common
                 using (var tx = con.BeginTransaction())
                 {
                     Sqlite(con, "create table ad_cxtab(piid, name, filter, owner, creationdate, rowcnt int not null, usr_sgrade int not null, sql)");
+                    Sqlite(con, "create table ad_cxtab_param(name, description, value)");
                     Sqlite(con, "create table ad_cxtab_dimension(id, description, position_, hidehtml, orderno)");
                     Sqlite(con, "create table ad_cxtab_fact(id int, description not null, function_, userfact, valuename, valueformat, sgrade, orderno, isactive)");
                     Sqlite(con, "create table data(" + string.Join(", ", fields.Rows.Cast<DataRow>().Select(f => "c" + f["orderno"])) + ")");

@@ -68,27 +68,6 @@ namespace Enterprise.Tests.Api
         }
 
         [Fact]
-        public void SysCube_builds_a_cube_file_the_viewer_unpacks_and_queries()
-        {
-            string name = Call("SysCube", "1", 1).scale;
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cube" + Run)).FullName;
-            using (var x = new SevenZip.SevenZipExtractor(Path.Combine(Server, name))) x.ExtractArchive(dir);
-            string native = Path.Combine(Path.GetDirectoryName(typeof(System.Data.SQLite.SQLiteConnection).Assembly.Location), "SQLite.Interop.dll");
-            if (!File.Exists(native)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SQLite.Interop.dll"), native);
-            using (var con = new System.Data.SQLite.SQLiteConnection("Data Source=" + Path.Combine(dir, "report.db")))
-            {
-                con.Open();
-                var cmd = new System.Data.SQLite.SQLiteCommand("select name, rowcnt, sql from ad_cxtab", con);
-                string sql;
-                using (var rd = cmd.ExecuteReader()) { rd.Read(); Assert.Equal(("款色尺码分析", 4L), (rd.GetString(0), rd.GetInt64(1))); sql = rd.GetString(2); }
-                cmd.CommandText = sql + " where c1='羊毛大衣' and c2='L'";
-                using (var rd = cmd.ExecuteReader()) { rd.Read(); Assert.Equal(("黑色", 1L), (rd.GetString(2), rd.GetInt64(3))); }
-                cmd.CommandText = "select group_concat(position_ || description) from (select * from ad_cxtab_dimension order by orderno)";
-                Assert.Equal("V款式,H尺码,P颜色", cmd.ExecuteScalar());
-            }
-        }
-
-        [Fact]
         public void DoPosZip_packs_the_version_and_GetNewVer_and_GetFileInfo_answer_it()
         {
             string folder = "POS" + Run;

@@ -73,6 +73,16 @@ namespace Enterprise.Tests.CubeViewerTests
         });
 
         [Fact]
+        public void OpensTheCubeReportTheSiteBuilds() => Ui(() =>
+        {
+            string cus = Path.Combine(Api.Api.Server, Api.Api.Call("SysCube", "1", 1).scale);
+            Answer(Press("确定"));  // it has no style column of the default name: the first column is taken
+            var c = Cube(Open(cus));
+            Assert.Equal("【款色尺码分析】", c.HeaderCaption);
+            Assert.Equal(new[] { "L", "M", "S" }, Rows(c));
+        });
+
+        [Fact]
         public void ReopensAnotherFile() => Ui(() =>
         {
             var f = Open(Sample());
