@@ -31,7 +31,6 @@ namespace Normetro.Frame.WebUI
             {
                 StreamReader sr = new StreamReader(context.Request.InputStream);
                 req = sr.ReadToEnd();
-                sr.Close();
                 if (req == null || req.Length == 0)
                 {
                     req = context.Request.QueryString.ToString();
@@ -48,7 +47,7 @@ namespace Normetro.Frame.WebUI
                 }
                 if (context.Request["api"] == "door") //门禁，旧RFID接口，将被兼容
                 {
-                    String xmldata = "{\"ccode\":" + context.Request["ccode"] + ", \"data\":" + req + "}";
+                    String xmldata = "{\"ccode\":\"" + context.Request["ccode"] + "\", \"data\":" + req + "}";
                     try
                     {
                         DB.ExecuteNonQuery("RFID_Door", Func.JSON2XML(xmldata));
