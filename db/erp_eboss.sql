@@ -1,23 +1,20 @@
 -- ebossapi.aspx (004): the DRP data exchange. Every procedure receives the request object as JSON text and reads
 -- it with JSON_VALUE/JSON_TABLE; the company is the one whose companycode is the request's "appid".
--- Documents of all kinds share busdoc (kind in billtype), their lines busdocdt, codes busdocms, a receipt's
--- payments busdocpay and sales staff busdocemp. Documents added through the API are drafts (not submitted).
-
-CREATE TABLE IF NOT EXISTS syscompany (id INT PRIMARY KEY, companycode VARCHAR(50), companyname VARCHAR(100));
-ALTER TABLE syscompany ADD COLUMN IF NOT EXISTS companycode VARCHAR(50), ADD COLUMN IF NOT EXISTS companyname VARCHAR(100);
-CREATE TABLE IF NOT EXISTS sysuser (id INT PRIMARY KEY, cid INT, usercode VARCHAR(50), username VARCHAR(50), loginpswd VARCHAR(200));
-ALTER TABLE sysuser ADD COLUMN IF NOT EXISTS cid INT, ADD COLUMN IF NOT EXISTS usercode VARCHAR(50),
-  ADD COLUMN IF NOT EXISTS username VARCHAR(50), ADD COLUMN IF NOT EXISTS loginpswd VARCHAR(200);
+-- Documents of all kinds share drpdoc (kind in billtype), their lines drpdocdt, codes drpdocms, a receipt's
+-- payments drpdocpay and sales staff drpdocemp. Documents added through the API are drafts (not submitted).
 
 -- names of the codes of a kind (buyertype, providetype, storetype, storeflag, area, city, province, district, viptype)
 CREATE TABLE IF NOT EXISTS deftype (cid INT, typekind VARCHAR(20), typecode VARCHAR(20), typename VARCHAR(50),
   PRIMARY KEY (cid, typekind, typecode));
 CREATE TABLE IF NOT EXISTS defdep (id INT AUTO_INCREMENT PRIMARY KEY, cid INT, dep VARCHAR(20), depname VARCHAR(50),
   pdepid INT, empid INT, assid INT, createtime DATETIME, modifytime DATETIME);
-CREATE TABLE IF NOT EXISTS defemp (id INT AUTO_INCREMENT PRIMARY KEY, cid INT, emp VARCHAR(20), empname VARCHAR(50),
-  depid INT, buyerid INT, storeid INT, duty VARCHAR(20), birthday DATE, sex VARCHAR(2), issaler TINYINT(1) DEFAULT 0,
-  isgm TINYINT(1) DEFAULT 0, adddate DATE, turndate DATE, isleft TINYINT(1) DEFAULT 0, mobil VARCHAR(30), post VARCHAR(20),
-  remark VARCHAR(200), createtime DATETIME, modifytime DATETIME);
+CREATE TABLE IF NOT EXISTS defemp (id INT PRIMARY KEY, cid INT NOT NULL, mobil VARCHAR(30), empname VARCHAR(60));
+ALTER TABLE defemp ADD COLUMN IF NOT EXISTS emp VARCHAR(20), ADD COLUMN IF NOT EXISTS depid INT, ADD COLUMN IF NOT EXISTS buyerid INT,
+  ADD COLUMN IF NOT EXISTS storeid INT, ADD COLUMN IF NOT EXISTS duty VARCHAR(20), ADD COLUMN IF NOT EXISTS birthday DATE,
+  ADD COLUMN IF NOT EXISTS sex VARCHAR(2), ADD COLUMN IF NOT EXISTS issaler TINYINT(1) DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS isgm TINYINT(1) DEFAULT 0, ADD COLUMN IF NOT EXISTS adddate DATE, ADD COLUMN IF NOT EXISTS turndate DATE,
+  ADD COLUMN IF NOT EXISTS isleft TINYINT(1) DEFAULT 0, ADD COLUMN IF NOT EXISTS post VARCHAR(20),
+  ADD COLUMN IF NOT EXISTS remark VARCHAR(200), ADD COLUMN IF NOT EXISTS createtime DATETIME, ADD COLUMN IF NOT EXISTS modifytime DATETIME;
 CREATE TABLE IF NOT EXISTS defbuyer (id INT AUTO_INCREMENT PRIMARY KEY, cid INT, buyer VARCHAR(20), buyername VARCHAR(50),
   orgtype VARCHAR(20), fullname VARCHAR(100), buyertype VARCHAR(20), pbuyerid INT, remark VARCHAR(200),
   createtime DATETIME, modifytime DATETIME);
@@ -38,13 +35,18 @@ CREATE TABLE IF NOT EXISTS defpaytype (id INT AUTO_INCREMENT PRIMARY KEY, cid IN
 CREATE TABLE IF NOT EXISTS deffeetype (id INT AUTO_INCREMENT PRIMARY KEY, cid INT, feetype VARCHAR(20),
   feetypename VARCHAR(50), isadd TINYINT(1) DEFAULT 0, ismin TINYINT(1) DEFAULT 0, issystem TINYINT(1) DEFAULT 0,
   feetypegrp VARCHAR(20), createtime DATETIME, modifytime DATETIME);
-CREATE TABLE IF NOT EXISTS defstyle (id INT AUTO_INCREMENT PRIMARY KEY, cid INT, style VARCHAR(20), stylename VARCHAR(50),
-  serialno VARCHAR(20), provideid INT, attrib1 VARCHAR(20), attrib2 VARCHAR(20), attrib3 VARCHAR(20), attrib4 VARCHAR(20),
-  attrib5 VARCHAR(20), attrib6 VARCHAR(20), attrib7 VARCHAR(20), attrib8 VARCHAR(20), attrib9 VARCHAR(20),
-  dprice DECIMAL(14,2) DEFAULT 0, dprice2 DECIMAL(14,2) DEFAULT 0, unit VARCHAR(10), marketdate DATE,
-  styletypename VARCHAR(20), sizegname VARCHAR(20), fob DECIMAL(14,2) DEFAULT 0, purprice DECIMAL(14,2) DEFAULT 0,
-  remark VARCHAR(200), nostock TINYINT(1) DEFAULT 0, isms TINYINT(1) DEFAULT 0, isdel TINYINT(1) DEFAULT 0,
-  createid VARCHAR(20), modifyid VARCHAR(20), createtime DATETIME, modifytime DATETIME);
+CREATE TABLE IF NOT EXISTS defstyle (id INT PRIMARY KEY, cid INT NOT NULL, style VARCHAR(50), wsname VARCHAR(100), dprice DECIMAL(14,2));
+ALTER TABLE defstyle ADD COLUMN IF NOT EXISTS stylename VARCHAR(60), ADD COLUMN IF NOT EXISTS serialno VARCHAR(20),
+  ADD COLUMN IF NOT EXISTS provideid INT, ADD COLUMN IF NOT EXISTS attrib1 VARCHAR(20), ADD COLUMN IF NOT EXISTS attrib2 VARCHAR(20),
+  ADD COLUMN IF NOT EXISTS attrib3 VARCHAR(20), ADD COLUMN IF NOT EXISTS attrib4 VARCHAR(20), ADD COLUMN IF NOT EXISTS attrib5 VARCHAR(20),
+  ADD COLUMN IF NOT EXISTS attrib6 VARCHAR(20), ADD COLUMN IF NOT EXISTS attrib7 VARCHAR(20), ADD COLUMN IF NOT EXISTS attrib8 VARCHAR(20),
+  ADD COLUMN IF NOT EXISTS attrib9 VARCHAR(20), ADD COLUMN IF NOT EXISTS dprice2 DECIMAL(14,2), ADD COLUMN IF NOT EXISTS unit VARCHAR(10),
+  ADD COLUMN IF NOT EXISTS marketdate DATE, ADD COLUMN IF NOT EXISTS styletypename VARCHAR(20),
+  ADD COLUMN IF NOT EXISTS sizegname VARCHAR(20), ADD COLUMN IF NOT EXISTS fob DECIMAL(14,2), ADD COLUMN IF NOT EXISTS purprice DECIMAL(14,2),
+  ADD COLUMN IF NOT EXISTS remark VARCHAR(200), ADD COLUMN IF NOT EXISTS nostock TINYINT(1) DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS isms TINYINT(1) DEFAULT 0, ADD COLUMN IF NOT EXISTS isdel TINYINT(1) DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS createid VARCHAR(20), ADD COLUMN IF NOT EXISTS modifyid VARCHAR(20), ADD COLUMN IF NOT EXISTS createtime DATETIME,
+  ADD COLUMN IF NOT EXISTS modifytime DATETIME;
 CREATE TABLE IF NOT EXISTS defsku (id INT AUTO_INCREMENT PRIMARY KEY, cid INT, styleid INT, sku VARCHAR(50),
   clrcode VARCHAR(20), clrname VARCHAR(20), sizecode VARCHAR(20), sizename VARCHAR(20), skuout VARCHAR(50),
   UNIQUE KEY defsku_sku (cid, sku));
@@ -53,7 +55,7 @@ CREATE TABLE IF NOT EXISTS deffob (cid INT, styleid INT, buyerid INT, fob DECIMA
 CREATE TABLE IF NOT EXISTS defvip (id INT PRIMARY KEY, cid INT NOT NULL, vipno VARCHAR(50) NOT NULL, vipname VARCHAR(100),
   mobil VARCHAR(30));
 ALTER TABLE defvip ADD COLUMN IF NOT EXISTS discount DECIMAL(6,2) DEFAULT 1, ADD COLUMN IF NOT EXISTS viptype VARCHAR(20),
-  ADD COLUMN IF NOT EXISTS storeid INT, ADD COLUMN IF NOT EXISTS vipfrom VARCHAR(20), ADD COLUMN IF NOT EXISTS sex VARCHAR(2),
+  ADD COLUMN IF NOT EXISTS storeid INT, ADD COLUMN IF NOT EXISTS vipfrom VARCHAR(20), ADD COLUMN IF NOT EXISTS sex INT,
   ADD COLUMN IF NOT EXISTS cardno VARCHAR(50), ADD COLUMN IF NOT EXISTS birthday DATE, ADD COLUMN IF NOT EXISTS adddate DATE,
   ADD COLUMN IF NOT EXISTS validdate DATE, ADD COLUMN IF NOT EXISTS phone VARCHAR(30), ADD COLUMN IF NOT EXISTS email VARCHAR(100),
   ADD COLUMN IF NOT EXISTS post VARCHAR(20), ADD COLUMN IF NOT EXISTS address VARCHAR(200), ADD COLUMN IF NOT EXISTS empid INT,
@@ -82,7 +84,7 @@ CREATE TABLE IF NOT EXISTS stock (cid INT, storeid INT, skuid INT, qty INT DEFAU
 CREATE TABLE IF NOT EXISTS stockext (cid INT, store VARCHAR(20), sku VARCHAR(50), qty INT, synctime DATETIME,
   PRIMARY KEY (cid, store, sku));
 
-CREATE TABLE IF NOT EXISTS busdoc (id INT AUTO_INCREMENT PRIMARY KEY, cid INT NOT NULL, billtype VARCHAR(20) NOT NULL,
+CREATE TABLE IF NOT EXISTS drpdoc (id INT AUTO_INCREMENT PRIMARY KEY, cid INT NOT NULL, billtype VARCHAR(20) NOT NULL,
   masterid VARCHAR(50) NOT NULL, billdate DATE, dateout DATE, datein DATE, doctype VARCHAR(20), saletype VARCHAR(20),
   salrettype VARCHAR(20), trantype VARCHAR(20), pandtype VARCHAR(20), adjtype VARCHAR(20), purtype VARCHAR(20),
   purrettype VARCHAR(20), distype VARCHAR(20), bespeak VARCHAR(50), plan VARCHAR(50), refno VARCHAR(50), storeid INT,
@@ -93,17 +95,17 @@ CREATE TABLE IF NOT EXISTS busdoc (id INT AUTO_INCREMENT PRIMARY KEY, cid INT NO
   status VARCHAR(10) DEFAULT '0', picked VARCHAR(10), statusret VARCHAR(10), isanti TINYINT(1) DEFAULT 0,
   isbatch TINYINT(1) DEFAULT 0, orgno VARCHAR(50), emps VARCHAR(200), code VARCHAR(50), antino VARCHAR(50),
   createtime DATETIME, modifytime DATETIME, submiter VARCHAR(50), submitdate DATETIME, chargeer VARCHAR(50),
-  chargedate DATETIME, accepter VARCHAR(50), acceptdate DATETIME, UNIQUE KEY busdoc_masterid (cid, billtype, masterid));
+  chargedate DATETIME, accepter VARCHAR(50), acceptdate DATETIME, UNIQUE KEY drpdoc_masterid (cid, billtype, masterid));
 -- qtydoc: a stock-take's book quantity; qtydone: counted (stock-take), shipped (out notice) or received (in notice)
-CREATE TABLE IF NOT EXISTS busdocdt (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, skuid INT NOT NULL,
+CREATE TABLE IF NOT EXISTS drpdocdt (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, skuid INT NOT NULL,
   qty INT DEFAULT 0, qtydoc INT DEFAULT 0, qtydone INT DEFAULT 0, dprice DECIMAL(14,2) DEFAULT 0,
   fprice DECIMAL(14,2) DEFAULT 0, cost DECIMAL(14,2) DEFAULT 0, fob DECIMAL(14,2) DEFAULT 0, status VARCHAR(10),
   remark VARCHAR(200), createtime DATETIME);
-CREATE TABLE IF NOT EXISTS busdocms (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, skuid INT,
+CREATE TABLE IF NOT EXISTS drpdocms (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, skuid INT,
   mastercode VARCHAR(100), mastercode2 VARCHAR(100), createtime DATETIME);
-CREATE TABLE IF NOT EXISTS busdocpay (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, paytypeid INT,
+CREATE TABLE IF NOT EXISTS drpdocpay (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, paytypeid INT,
   amount DECIMAL(14,2), docno VARCHAR(50));
-CREATE TABLE IF NOT EXISTS busdocemp (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, empid INT,
+CREATE TABLE IF NOT EXISTS drpdocemp (id INT AUTO_INCREMENT PRIMARY KEY, masterid INT NOT NULL, empid INT,
   discount DECIMAL(6,2));
 
 DELIMITER //
@@ -165,7 +167,7 @@ CREATE OR REPLACE FUNCTION typename(c INT, k VARCHAR(20), v VARCHAR(20)) RETURNS
 
 DELIMITER ;
 
-CREATE OR REPLACE VIEW busdocv AS SELECT d.id, d.cid, d.billtype, d.masterid, CAST(d.billdate AS CHAR) billdate,
+CREATE OR REPLACE VIEW drpdocv AS SELECT d.id, d.cid, d.billtype, d.masterid, CAST(d.billdate AS CHAR) billdate,
   CAST(d.dateout AS CHAR) dateout, CAST(d.datein AS CHAR) datein, d.doctype, d.saletype, d.salrettype, d.trantype,
   d.pandtype, d.adjtype, d.purtype, d.purrettype, d.distype, d.bespeak, d.plan, d.refno,
   defcode('store', d.storeid, 0) store, defcode('store', d.storeid, 1) storename,
@@ -180,21 +182,21 @@ CREATE OR REPLACE VIEW busdocv AS SELECT d.id, d.cid, d.billtype, d.masterid, CA
   defcode('emp', d.empid, 0) emp, defcode('emp', d.empid, 1) empname,
   defcode('dep', d.depid, 0) dep, defcode('dep', d.depid, 1) depname,
   d.qty, d.amount, d.amount ramount, d.famount, d.orderamount, d.postfee,
-  (SELECT SUM(qtydone) FROM busdocdt WHERE masterid = d.id) qtyout, (SELECT SUM(qtydone) FROM busdocdt WHERE masterid = d.id) qtyin,
-  (SELECT SUM(qtydone * dprice) FROM busdocdt WHERE masterid = d.id) amountout,
-  (SELECT SUM(qtydone * dprice) FROM busdocdt WHERE masterid = d.id) amountin,
+  (SELECT SUM(qtydone) FROM drpdocdt WHERE masterid = d.id) qtyout, (SELECT SUM(qtydone) FROM drpdocdt WHERE masterid = d.id) qtyin,
+  (SELECT SUM(qtydone * dprice) FROM drpdocdt WHERE masterid = d.id) amountout,
+  (SELECT SUM(qtydone * dprice) FROM drpdocdt WHERE masterid = d.id) amountin,
   d.remark, d.diffremark, d.diffremarkin, d.trafficremark, d.traffic, d.trafficno, d.status, d.picked, d.statusret,
   d.isanti, d.isbatch, d.orgno, d.emps, d.code, d.antino, d.createtime, d.modifytime, d.submiter, d.submitdate,
   d.chargeer, d.chargedate, d.accepter, d.acceptdate
-FROM busdoc d;
+FROM drpdoc d;
 
 -- a document line; x1 is the article's colour
-CREATE OR REPLACE VIEW busdocdtv AS SELECT t.id, t.masterid, s.sku, y.style, y.stylename, s.clrname x1, t.qty,
+CREATE OR REPLACE VIEW drpdocdtv AS SELECT t.id, t.masterid, s.sku, y.style, y.stylename, s.clrname x1, t.qty,
   t.qtydoc, t.qtydone qtypand, t.qtydone qtyout, t.qtydone qtyin, t.dprice, t.dprice rprice, t.fprice,
   t.qty * t.dprice amount, t.qty * t.dprice ramount, t.qty * t.fprice famount, t.qtydoc * t.dprice amountdoc,
   t.qtydone * t.dprice amountpand, t.qtydone * t.dprice amountout, t.qtydone * t.dprice amountin, t.cost, t.fob,
   t.status, t.remark, t.createtime
-FROM busdocdt t JOIN defsku s ON s.id = t.skuid JOIN defstyle y ON y.id = s.styleid;
+FROM drpdocdt t JOIN defsku s ON s.id = t.skuid JOIN defstyle y ON y.id = s.styleid;
 
 DELIMITER //
 
@@ -233,12 +235,12 @@ BEGIN
     SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '款号为空或已存在';
   END IF;
   START TRANSACTION;
-  INSERT INTO defstyle (cid, style, stylename, serialno, provideid, attrib1, attrib2, attrib3, dprice, dprice2, unit,
+  INSERT INTO defstyle (id, cid, style, stylename, serialno, provideid, attrib1, attrib2, attrib3, dprice, dprice2, unit,
     marketdate, styletypename, sizegname, fob, purprice, remark, nostock, isms, createid, createtime, modifytime)
-  VALUES (c, jv(p, 'style'), jv(p, 'stylename'), jv(p, 'serialno'), defid(c, 'provide', jv(p, 'provide')), jv(p, 'attrib1'),
+  SELECT IFNULL(MAX(id), 0) + 1, c, jv(p, 'style'), jv(p, 'stylename'), jv(p, 'serialno'), defid(c, 'provide', jv(p, 'provide')), jv(p, 'attrib1'),
     jv(p, 'attrib2'), jv(p, 'attrib3'), jv(p, 'dprice'), jv(p, 'dprice2'), jv(p, 'unit'), jv(p, 'marketdate'),
     jv(p, 'styletypename'), jv(p, 'sizegname'), jv(p, 'fob'), jv(p, 'purprice'), jv(p, 'remark'), jb(p, 'nostock'),
-    jb(p, 'isms'), jv(p, 'createid'), NOW(), NOW());
+    jb(p, 'isms'), jv(p, 'createid'), NOW(), NOW() FROM defstyle;
   CALL apisku_add(p);
   COMMIT;
 END //
@@ -462,20 +464,20 @@ BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
   DECLARE m VARCHAR(50) DEFAULT jv(p, 'masterid');
   DECLARE v INT DEFAULT defid(c, 'store', jv(p, 'store'));
-  CREATE OR REPLACE TEMPORARY TABLE apidocid AS SELECT id FROM busdoc WHERE cid = c AND billtype = k
+  CREATE OR REPLACE TEMPORARY TABLE apidocid AS SELECT id FROM drpdoc WHERE cid = c AND billtype = k
     AND (m IS NULL OR masterid = m) AND (v IS NULL OR v = CASE side WHEN 'orig' THEN origid WHEN 'dest' THEN destid ELSE storeid END);
-  SELECT d.* FROM busdocv d JOIN apidocid a ON a.id = d.id ORDER BY d.id;
-  SELECT t.* FROM busdocdtv t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
+  SELECT d.* FROM drpdocv d JOIN apidocid a ON a.id = d.id ORDER BY d.id;
+  SELECT t.* FROM drpdocdtv t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   IF k = 'retail' THEN
     SELECT t.masterid, defcode('paytype', t.paytypeid, 0) paytype, defcode('paytype', t.paytypeid, 1) paytypename,
       t.amount, t.docno
-    FROM busdocpay t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
+    FROM drpdocpay t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   END IF;
   SELECT t.masterid, s.sku, t.mastercode, t.mastercode2, t.createtime
-  FROM busdocms t JOIN defsku s ON s.id = t.skuid JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
+  FROM drpdocms t JOIN defsku s ON s.id = t.skuid JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   IF k = 'retail' THEN
     SELECT t.masterid, defcode('emp', t.empid, 0) emp, defcode('emp', t.empid, 1) empname, t.discount
-    FROM busdocemp t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
+    FROM drpdocemp t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   END IF;
   DROP TEMPORARY TABLE apidocid;
 END //
@@ -487,11 +489,11 @@ BEGIN
   DECLARE m VARCHAR(50) DEFAULT jv(p, 'masterid');
   DECLARE i INT;
   DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
-  IF m IS NULL OR EXISTS (SELECT 1 FROM busdoc WHERE cid = c AND billtype = k AND masterid = m) THEN
+  IF m IS NULL OR EXISTS (SELECT 1 FROM drpdoc WHERE cid = c AND billtype = k AND masterid = m) THEN
     SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '单号为空或已存在';
   END IF;
   START TRANSACTION;
-  INSERT INTO busdoc (cid, billtype, masterid, billdate, dateout, datein, saletype, salrettype, trantype, adjtype,
+  INSERT INTO drpdoc (cid, billtype, masterid, billdate, dateout, datein, saletype, salrettype, trantype, adjtype,
     distype, bespeak, storeid, origid, destid, vipid, empid, depid, postfee, remark, trafficremark, traffic, trafficno,
     isbatch, statusret, orgno, emps, code, createtime, modifytime)
   VALUES (c, k, m, IFNULL(jv(p, 'billdate'), CURDATE()), jv(p, 'dateout'), jv(p, 'datein'), jv(p, 'saletype'),
@@ -501,26 +503,26 @@ BEGIN
     IFNULL(jv(p, 'postfee'), 0), jv(p, 'remark'), jv(p, 'trafficremark'), jv(p, 'traffic'), jv(p, 'trafficno'),
     jb(p, 'isbatch'), jv(p, 'statusret'), jv(p, 'orgno'), jv(p, 'emps'), jv(p, 'code'), NOW(), NOW());
   SET i = LAST_INSERT_ID();
-  INSERT INTO busdocdt (masterid, skuid, qty, dprice, fprice, cost, status, remark, createtime)
+  INSERT INTO drpdocdt (masterid, skuid, qty, dprice, fprice, cost, status, remark, createtime)
   SELECT i, defid(c, 'sku', j.sku), j.qty, IFNULL(j.dprice, j.rprice), IFNULL(j.fprice, 0), IFNULL(j.cost, 0), j.status,
     j.remark, NOW()
   FROM JSON_TABLE(p, '$.dts[*]' COLUMNS (sku VARCHAR(50) PATH '$.sku', qty INT PATH '$.qty',
     dprice DECIMAL(14,2) PATH '$.dprice', rprice DECIMAL(14,2) PATH '$.rprice', fprice DECIMAL(14,2) PATH '$.fprice',
     cost DECIMAL(14,2) PATH '$.cost', status VARCHAR(10) PATH '$.status', remark VARCHAR(200) PATH '$.remark')) j;
-  INSERT INTO busdocms (masterid, skuid, mastercode, mastercode2, createtime)
+  INSERT INTO drpdocms (masterid, skuid, mastercode, mastercode2, createtime)
   SELECT i, defid(c, 'sku', j.sku), j.mastercode, j.mastercode2, NOW()
   FROM JSON_TABLE(p, '$.ms[*]' COLUMNS (sku VARCHAR(50) PATH '$.sku', mastercode VARCHAR(100) PATH '$.mastercode',
     mastercode2 VARCHAR(100) PATH '$.mastercode2')) j;
-  INSERT INTO busdocpay (masterid, paytypeid, amount, docno)
+  INSERT INTO drpdocpay (masterid, paytypeid, amount, docno)
   SELECT i, defid(c, 'paytype', j.paytype), j.amount, j.docno
   FROM JSON_TABLE(p, '$.pays[*]' COLUMNS (paytype VARCHAR(20) PATH '$.paytype', amount DECIMAL(14,2) PATH '$.amount',
     docno VARCHAR(50) PATH '$.docno')) j;
-  INSERT INTO busdocemp (masterid, empid, discount)
+  INSERT INTO drpdocemp (masterid, empid, discount)
   SELECT i, defid(c, 'emp', j.emp), j.discount
   FROM JSON_TABLE(p, '$.empx[*]' COLUMNS (emp VARCHAR(20) PATH '$.emp', discount DECIMAL(6,2) PATH '$.discount')) j;
-  UPDATE busdoc SET qty = (SELECT IFNULL(SUM(qty), 0) FROM busdocdt WHERE masterid = i),
-    amount = (SELECT IFNULL(SUM(qty * dprice), 0) FROM busdocdt WHERE masterid = i),
-    famount = (SELECT IFNULL(SUM(qty * fprice), 0) FROM busdocdt WHERE masterid = i) WHERE id = i;
+  UPDATE drpdoc SET qty = (SELECT IFNULL(SUM(qty), 0) FROM drpdocdt WHERE masterid = i),
+    amount = (SELECT IFNULL(SUM(qty * dprice), 0) FROM drpdocdt WHERE masterid = i),
+    famount = (SELECT IFNULL(SUM(qty * fprice), 0) FROM drpdocdt WHERE masterid = i) WHERE id = i;
   COMMIT;
 END //
 
@@ -528,16 +530,16 @@ END //
 CREATE OR REPLACE PROCEDURE apioutin_update(p LONGTEXT, k VARCHAR(20))
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  DECLARE i INT DEFAULT (SELECT MIN(id) FROM busdoc WHERE cid = c AND billtype = k AND masterid = jv(p, 'masterid'));
+  DECLARE i INT DEFAULT (SELECT MIN(id) FROM drpdoc WHERE cid = c AND billtype = k AND masterid = jv(p, 'masterid'));
   DECLARE EXIT HANDLER FOR SQLEXCEPTION BEGIN ROLLBACK; RESIGNAL; END;
   IF i IS NULL THEN
     SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '通知单不存在';
   END IF;
   START TRANSACTION;
-  UPDATE busdocdt t JOIN JSON_TABLE(JSON_EXTRACT(p, CONCAT('$.', k, 'dts')), '$[*]' COLUMNS (sku VARCHAR(50) PATH '$.sku',
+  UPDATE drpdocdt t JOIN JSON_TABLE(JSON_EXTRACT(p, CONCAT('$.', k, 'dts')), '$[*]' COLUMNS (sku VARCHAR(50) PATH '$.sku',
       qtyout INT PATH '$.qtyout', qtyin INT PATH '$.qtyin')) j ON t.skuid = defid(c, 'sku', j.sku)
     SET t.qtydone = IF(k = 'out', j.qtyout, j.qtyin) WHERE t.masterid = i;
-  UPDATE busdoc SET status = '1', dateout = IF(k = 'out', IFNULL(jv(p, 'dateout'), CURDATE()), dateout),
+  UPDATE drpdoc SET status = '1', dateout = IF(k = 'out', IFNULL(jv(p, 'dateout'), CURDATE()), dateout),
     datein = IF(k = 'in', IFNULL(jv(p, 'datein'), CURDATE()), datein), traffic = IFNULL(jv(p, 'traffic'), traffic),
     trafficno = IFNULL(jv(p, 'trafficno'), trafficno), diffremark = IF(k = 'out', jv(p, 'diffremark'), diffremark),
     diffremarkin = IF(k = 'in', jv(p, 'diffremarkin'), diffremarkin), modifytime = NOW() WHERE id = i;
@@ -590,7 +592,7 @@ END //
 CREATE OR REPLACE PROCEDURE api_execute(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  UPDATE busdoc SET submiter = jv(p, 'submiter'), submitdate = NOW(), modifytime = NOW()
+  UPDATE drpdoc SET submiter = jv(p, 'submiter'), submitdate = NOW(), modifytime = NOW()
   WHERE cid = c AND billtype = jv(p, 'billtype') AND masterid = jv(p, 'masterid') AND submitdate IS NULL;
   IF ROW_COUNT() = 0 THEN
     SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '单据不存在或已提交';
@@ -620,20 +622,18 @@ END //
 
 DELIMITER ;
 
--- sample company 1 (appid C001): user eboss, two stores and a warehouse, two styles with three articles, a member,
+-- sample company 1 (appid 160101, user admin of erp_api.sql): two stores and a warehouse, two styles with three articles, a member,
 -- and one document of each kind
-INSERT IGNORE INTO syscompany (id, companycode, companyname) VALUES (1, 'C001', '样例服饰');
-INSERT IGNORE INTO sysuser (id, cid, usercode, username, loginpswd) VALUES (1301, 1, 'eboss', '接口用户', 'PSWD');
 INSERT IGNORE INTO deftype (cid, typekind, typecode, typename) VALUES (1, 'buyertype', 'J', '加盟商'),
   (1, 'providetype', 'M', '面料'), (1, 'storetype', 'W', '仓库'), (1, 'storetype', 'S', '店铺'), (1, 'storeflag', 'Z', '直营'),
   (1, 'storeflag', 'J', '加盟'), (1, 'area', 'HD', '华东'), (1, 'city', 'SH', '上海'), (1, 'province', '31', '上海市'),
   (1, 'district', '310101', '黄浦区'), (1, 'viptype', 'V1', '普通卡'), (1, 'viptype', 'V2', '金卡');
 INSERT IGNORE INTO defdep (id, cid, dep, depname, pdepid, empid, assid, createtime, modifytime) VALUES
-  (1, 1, 'D01', '总部', NULL, 1, NULL, NOW(), NOW()), (2, 1, 'D02', '零售部', 1, 1, 2, NOW(), NOW());
+  (1, 1, 'D01', '总部', NULL, 1301, NULL, NOW(), NOW()), (2, 1, 'D02', '零售部', 1, 1301, 1302, NOW(), NOW());
 INSERT IGNORE INTO defemp (id, cid, emp, empname, depid, storeid, duty, birthday, sex, issaler, isgm, adddate, mobil,
   createtime, modifytime) VALUES
-  (1, 1, 'E01', '王经理', 1, 3, '经理', '1980-05-01', '男', 0, 1, '2015-03-01', '13900000001', NOW(), NOW()),
-  (2, 1, 'E02', '李店员', 2, 1, '店员', '1995-08-08', '女', 1, 0, '2022-06-01', '13900000002', NOW(), NOW());
+  (1301, 1, 'E01', '王经理', 1, 13, '经理', '1980-05-01', '男', 0, 1, '2015-03-01', '13900000001', NOW(), NOW()),
+  (1302, 1, 'E02', '李店员', 2, 1, '店员', '1995-08-08', '女', 1, 0, '2022-06-01', '13900000002', NOW(), NOW());
 INSERT IGNORE INTO defbuyer (id, cid, buyer, buyername, orgtype, fullname, buyertype, createtime, modifytime) VALUES
   (1, 1, 'B01', '浦东加盟商', '1', '上海浦东服饰有限公司', 'J', NOW(), NOW());
 INSERT IGNORE INTO defprovide (id, cid, provide, providename, providetype, address, phone, linkman, createtime, modifytime)
@@ -642,7 +642,7 @@ INSERT INTO defstore (id, cid, name, store, buyerid, storetype, storeflag, area,
   createtime, modifytime) VALUES
   (1, 1, '旗舰店', 'S01', NULL, 'S', 'Z', 'HD', 'SH', '31', '310101', 2, '南京东路100号', NOW(), NOW()),
   (2, 1, '东门店', 'S02', 1, 'S', 'J', 'HD', 'SH', '31', NULL, NULL, '浦东大道8号', NOW(), NOW()),
-  (3, 1, '总仓', 'W01', NULL, 'W', 'Z', 'HD', 'SH', '31', '310101', 1, '上海市黄浦区1号', NOW(), NOW())
+  (13, 1, '总仓', 'W01', NULL, 'W', 'Z', 'HD', 'SH', '31', '310101', 1, '上海市黄浦区1号', NOW(), NOW())
   ON DUPLICATE KEY UPDATE store = VALUES(store), buyerid = VALUES(buyerid), storetype = VALUES(storetype),
   storeflag = VALUES(storeflag), area = VALUES(area), city = VALUES(city), province = VALUES(province),
   district = VALUES(district), depid = VALUES(depid), address = VALUES(address), createtime = NOW(), modifytime = NOW();
@@ -652,17 +652,17 @@ INSERT IGNORE INTO deffeetype (id, cid, feetype, feetypename, isadd, ismin, issy
   VALUES (1, 1, 'F01', '货款', 1, 0, 1, '货款', NOW(), NOW()), (2, 1, 'F02', '返利', 0, 1, 0, '费用', NOW(), NOW());
 INSERT IGNORE INTO defstyle (id, cid, style, stylename, serialno, provideid, attrib1, attrib2, dprice, dprice2, unit,
   marketdate, styletypename, sizegname, fob, purprice, createtime, modifytime) VALUES
-  (1, 1, 'S2401', '羊毛大衣', 'A01', 1, '2024', '冬', 899, 799, '件', '2024-10-01', '外套', '男装', 450, 300, NOW(), NOW()),
-  (2, 1, 'S2402', '针织衫', 'A02', 1, '2024', '秋', 299, 269, '件', '2024-08-01', '上衣', '女装', 150, 90, NOW(), NOW());
+  (1301, 1, 'S2411', '羊毛大衣', 'A01', 1, '2024', '冬', 899, 799, '件', '2024-10-01', '外套', '男装', 450, 300, NOW(), NOW()),
+  (1302, 1, 'S2412', '针织衫', 'A02', 1, '2024', '秋', 299, 269, '件', '2024-08-01', '上衣', '女装', 150, 90, NOW(), NOW());
 INSERT IGNORE INTO defsku (id, cid, styleid, sku, clrcode, clrname, sizecode, sizename, skuout) VALUES
-  (1, 1, 1, 'S240101M', '01', '黑色', 'M', 'M', '6901300000011'), (2, 1, 1, 'S240101L', '01', '黑色', 'L', 'L', NULL),
-  (3, 1, 2, 'S240202S', '02', '米白', 'S', 'S', NULL);
-INSERT IGNORE INTO deffob (cid, styleid, buyerid, fob) VALUES (1, 1, 1, 520);
-INSERT IGNORE INTO stock (cid, storeid, skuid, qty, qtyout, qtyin) VALUES (1, 3, 1, 50, 2, 0), (1, 3, 2, 40, 0, 0),
-  (1, 3, 3, 30, 0, 5), (1, 1, 1, 3, 0, 0), (1, 1, 3, 6, 0, 0);
+  (1, 1, 1301, 'S241101M', '01', '黑色', 'M', 'M', '6901300000011'), (2, 1, 1301, 'S241101L', '01', '黑色', 'L', 'L', NULL),
+  (3, 1, 1302, 'S241202S', '02', '米白', 'S', 'S', NULL);
+INSERT IGNORE INTO deffob (cid, styleid, buyerid, fob) VALUES (1, 1301, 1, 520);
+INSERT IGNORE INTO stock (cid, storeid, skuid, qty, qtyout, qtyin) VALUES (1, 13, 1, 50, 2, 0), (1, 13, 2, 40, 0, 0),
+  (1, 13, 3, 30, 0, 5), (1, 1, 1, 3, 0, 0), (1, 1, 3, 6, 0, 0);
 INSERT IGNORE INTO defvip (id, cid, vipno, vipname, mobil, discount, viptype, storeid, sex, adddate, canretail, totlecount,
   totlecountadd, totleamount, createtime, modifytime) VALUES
-  (1301, 1, 'V130001', '赵敏', '13800001301', 0.9, 'V1', 1, '女', '2024-01-05', 1, 120, 120, 1200, NOW(), NOW());
+  (1301, 1, 'V130001', '赵敏', '13800001301', 0.9, 'V1', 1, 2, '2024-01-05', 1, 120, 120, 1200, NOW(), NOW());
 INSERT IGNORE INTO vipcount (id, cid, masterid, billdate, vipid, counttype, fcost, fscale, fcount, famount, retailno,
   submitdate) VALUES (1, 1, 'JF0001', '2024-11-01', 1301, '消费', 1200, 0.1, 120, 1200, 'R0001', NOW());
 INSERT IGNORE INTO vipadjlog (id, cid, vipid, origviptype, destviptype, retailno, createtime) VALUES
@@ -672,32 +672,52 @@ INSERT IGNORE INTO defgift (id, cid, masterid, amount, qty, receiver, billdate, 
 INSERT IGNORE INTO defgiftdt (id, cid, giftid, docno, innno, amount, vipid, createid, createdate) VALUES
   (1, 1, 1, 'GD0001', '0001', 50, 1301, 'E01', NOW());
 
-INSERT IGNORE INTO busdoc (id, cid, billtype, masterid, billdate, dateout, datein, doctype, saletype, salrettype, trantype,
+INSERT IGNORE INTO drpdoc (id, cid, billtype, masterid, billdate, dateout, datein, doctype, saletype, salrettype,
+   trantype,
   pandtype, adjtype, purtype, purrettype, distype, refno, storeid, origid, destid, provideid, buyerid, vipid, feetypeid,
-  paytypeid, empid, depid, qty, amount, famount, orderamount, remark, status, emps, code, createtime, modifytime, submitdate)
+  paytypeid, empid, depid, qty, amount, famount, orderamount, remark, status, emps, code, createtime, modifytime,
+   submitdate)
 VALUES
-  (1, 1, 'retail', 'R0001', '2024-11-01', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1301, NULL, NULL, 2, 2, 2, 1198, 1078.20, 0, NULL, '1', '李店员', 'C-R0001', NOW(), NOW(), NOW()),
-  (2, 1, 'sale', 'XS0001', '2024-11-02', '2024-11-02', NULL, NULL, '订货', NULL, NULL, NULL, NULL, NULL, NULL, '正价', NULL, NULL, 3, 2, NULL, NULL, NULL, NULL, NULL, 1, 1, 2, 1798, 1040, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (3, 1, 'salret', 'TH0001', '2024-11-05', NULL, '2024-11-06', NULL, NULL, '退货', NULL, NULL, NULL, NULL, NULL, '正价', NULL, NULL, 2, 3, NULL, NULL, NULL, NULL, NULL, 1, 1, 1, 899, 520, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (4, 1, 'tran', 'DB0001', '2024-11-03', '2024-11-03', NULL, NULL, NULL, NULL, '补货', NULL, NULL, NULL, NULL, NULL, NULL, NULL, 3, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 3, 2097, 0, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (5, 1, 'out', 'CK0001', '2024-11-02', NULL, NULL, 'sale', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 'XS0001', NULL, 3, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, 1798, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
-  (6, 1, 'in', 'RK0001', '2024-11-05', NULL, NULL, 'salret', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 'TH0001', NULL, 2, 3, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, 899, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
-  (7, 1, 'pand', 'PD0001', '2024-11-10', NULL, NULL, NULL, NULL, NULL, NULL, '全盘', NULL, NULL, NULL, NULL, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, 2, -1, -299, 0, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (8, 1, 'adj', 'TZ0001', '2024-11-11', NULL, NULL, NULL, NULL, NULL, NULL, NULL, '报损', NULL, NULL, NULL, NULL, 3, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, -1, -899, 0, 0, '破损', '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (9, 1, 'pur', 'CG0001', '2024-09-01', NULL, '2024-09-05', NULL, NULL, NULL, NULL, NULL, NULL, '首单', NULL, NULL, NULL, 3, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1, 1, 100, 89900, 30000, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (10, 1, 'purret', 'CT0001', '2024-09-20', '2024-09-20', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, '次品', NULL, NULL, 3, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1, 1, 2, 1798, 600, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (11, 1, 'buyeradd', 'SK0001', '2024-11-02', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 3, NULL, NULL, NULL, 1, NULL, 1, 2, 1, 1, 0, 1040, 0, 1040, '货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (12, 1, 'buyermin', 'FY0001', '2024-11-30', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 3, NULL, NULL, NULL, 1, NULL, 2, 1, 1, 1, 0, 100, 0, 0, '月返利', '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (13, 1, 'provideadd', 'FK0001', '2024-09-06', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 3, NULL, NULL, 1, NULL, NULL, 1, 1, 1, 1, 0, 30000, 0, 0, '首单货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (14, 1, 'providemin', 'KK0001', '2024-09-21', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 3, NULL, NULL, 1, NULL, NULL, 2, 1, 1, 1, 0, 600, 0, 0, '退货扣款', '1', NULL, NULL, NOW(), NOW(), NOW());
-INSERT IGNORE INTO busdocdt (id, masterid, skuid, qty, qtydoc, qtydone, dprice, fprice, cost) VALUES
+  (1, 1, 'retail', 'R0001', '2024-11-01', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1,
+   NULL, NULL, NULL, NULL, 1301, NULL, NULL, 1302, 2, 2, 1198, 1078.20, 0, NULL, '1', '李店员', 'C-R0001', NOW(), NOW(),
+   NOW()),
+  (2, 1, 'sale', 'XS0001', '2024-11-02', '2024-11-02', NULL, NULL, '订货', NULL, NULL, NULL, NULL, NULL, NULL, '正价', NULL,
+   NULL, 13, 2, NULL, NULL, NULL, NULL, NULL, 1301, 1, 2, 1798, 1040, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (3, 1, 'salret', 'TH0001', '2024-11-05', NULL, '2024-11-06', NULL, NULL, '退货', NULL, NULL, NULL, NULL, NULL, '正价',
+   NULL, NULL, 2, 13, NULL, NULL, NULL, NULL, NULL, 1301, 1, 1, 899, 520, 0, NULL, '1', NULL, NULL, NOW(), NOW(),
+   NOW()),
+  (4, 1, 'tran', 'DB0001', '2024-11-03', '2024-11-03', NULL, NULL, NULL, NULL, '补货', NULL, NULL, NULL, NULL, NULL, NULL,
+   NULL, 13, 1, NULL, NULL, NULL, NULL, NULL, 1301, 1, 3, 2097, 0, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (5, 1, 'out', 'CK0001', '2024-11-02', NULL, NULL, 'sale', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 'XS0001',
+   NULL, 13, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, 1798, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
+  (6, 1, 'in', 'RK0001', '2024-11-05', NULL, NULL, 'salret', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 'TH0001',
+   NULL, 2, 13, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, 899, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
+  (7, 1, 'pand', 'PD0001', '2024-11-10', NULL, NULL, NULL, NULL, NULL, NULL, '全盘', NULL, NULL, NULL, NULL, NULL, 1,
+   NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1302, 2, -1, -299, 0, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (8, 1, 'adj', 'TZ0001', '2024-11-11', NULL, NULL, NULL, NULL, NULL, NULL, NULL, '报损', NULL, NULL, NULL, NULL, 13,
+   NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1301, 1, -1, -899, 0, 0, '破损', '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (9, 1, 'pur', 'CG0001', '2024-09-01', NULL, '2024-09-05', NULL, NULL, NULL, NULL, NULL, NULL, '首单', NULL, NULL, NULL,
+   13, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1301, 1, 100, 89900, 30000, 0, NULL, '1', NULL, NULL, NOW(), NOW(),
+   NOW()),
+  (10, 1, 'purret', 'CT0001', '2024-09-20', '2024-09-20', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, '次品', NULL,
+   NULL, 13, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1301, 1, 2, 1798, 600, 0, NULL, '1', NULL, NULL, NOW(), NOW(),
+   NOW()),
+  (11, 1, 'buyeradd', 'SK0001', '2024-11-02', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
+   13, NULL, NULL, NULL, 1, NULL, 1, 2, 1301, 1, 0, 1040, 0, 1040, '货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (12, 1, 'buyermin', 'FY0001', '2024-11-30', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
+   13, NULL, NULL, NULL, 1, NULL, 2, 1, 1301, 1, 0, 100, 0, 0, '月返利', '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (13, 1, 'provideadd', 'FK0001', '2024-09-06', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
+   13, NULL, NULL, 1, NULL, NULL, 1, 1, 1301, 1, 0, 30000, 0, 0, '首单货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (14, 1, 'providemin', 'KK0001', '2024-09-21', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
+   13, NULL, NULL, 1, NULL, NULL, 2, 1, 1301, 1, 0, 600, 0, 0, '退货扣款', '1', NULL, NULL, NOW(), NOW(), NOW());
+INSERT IGNORE INTO drpdocdt (id, masterid, skuid, qty, qtydoc, qtydone, dprice, fprice, cost) VALUES
   (1, 1, 1, 1, 0, 0, 899, 809.10, 300), (2, 1, 3, 1, 0, 0, 299, 269.10, 90),
   (3, 2, 1, 1, 0, 0, 899, 520, 300), (4, 2, 2, 1, 0, 0, 899, 520, 300), (5, 3, 2, 1, 0, 0, 899, 520, 300),
   (6, 4, 1, 2, 0, 0, 899, 0, 300), (7, 4, 3, 1, 0, 0, 299, 0, 90),
   (8, 5, 1, 1, 0, 0, 899, 0, 0), (9, 5, 2, 1, 0, 0, 899, 0, 0), (10, 6, 2, 1, 0, 0, 899, 0, 0),
   (11, 7, 3, -1, 7, 6, 299, 0, 90), (12, 8, 1, -1, 0, 0, 899, 0, 300),
   (13, 9, 1, 100, 0, 0, 899, 300, 300), (14, 10, 2, 2, 0, 0, 899, 300, 300);
-INSERT IGNORE INTO busdocms (id, masterid, skuid, mastercode, mastercode2, createtime) VALUES
+INSERT IGNORE INTO drpdocms (id, masterid, skuid, mastercode, mastercode2, createtime) VALUES
   (1, 1, 1, 'MS24010100001', 'QR24010100001', NOW()), (2, 2, 1, 'MS24010100002', NULL, NOW());
-INSERT IGNORE INTO busdocpay (id, masterid, paytypeid, amount, docno) VALUES (1, 1, 1, 78.20, NULL), (2, 1, 2, 1000, 'WX0001');
-INSERT IGNORE INTO busdocemp (id, masterid, empid, discount) VALUES (1, 1, 2, 0.9);
+INSERT IGNORE INTO drpdocpay (id, masterid, paytypeid, amount, docno) VALUES (1, 1, 1, 78.20, NULL), (2, 1, 2, 1000, 'WX0001');
+INSERT IGNORE INTO drpdocemp (id, masterid, empid, discount) VALUES (1, 1, 1302, 0.9);
