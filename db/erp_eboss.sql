@@ -84,6 +84,10 @@ CREATE TABLE IF NOT EXISTS stock (cid INT, storeid INT, skuid INT, qty INT DEFAU
 CREATE TABLE IF NOT EXISTS stockext (cid INT, store VARCHAR(20), sku VARCHAR(50), qty INT, synctime DATETIME,
   PRIMARY KEY (cid, store, sku));
 
+-- the generic APIs a company registers (APIFunc.Request, the new protocol)
+CREATE TABLE IF NOT EXISTS sysapi (cid INT NOT NULL, api VARCHAR(64) NOT NULL, proc VARCHAR(64) NOT NULL, ntables INT NOT NULL,
+  PRIMARY KEY (cid, api));
+
 CREATE TABLE IF NOT EXISTS drpdoc (id INT AUTO_INCREMENT PRIMARY KEY, cid INT NOT NULL, billtype VARCHAR(20) NOT NULL,
   masterid VARCHAR(50) NOT NULL, billdate DATE, dateout DATE, datein DATE, doctype VARCHAR(20), saletype VARCHAR(20),
   salrettype VARCHAR(20), trantype VARCHAR(20), pandtype VARCHAR(20), adjtype VARCHAR(20), purtype VARCHAR(20),
@@ -604,7 +608,8 @@ BEGIN
   SELECT apicid(jv(p, 'appid')) cid;
 END //
 
--- J13 a pass-through procedure (almeren.drp.stock.sum): the request as XML, stock by style of a store
+-- J13 a pass-through procedure (almeren.drp.stock.sum; company 1 also registers it as the api drp.stocksum): the
+-- request as XML, stock by style of a store
 CREATE OR REPLACE PROCEDURE api_stock_sum(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(ExtractValue(p, '/*/appid'));
@@ -624,6 +629,7 @@ DELIMITER ;
 
 -- sample company 1 (appid 160101, user admin of erp_api.sql): two stores and a warehouse, two styles with three articles, a member,
 -- and one document of each kind
+INSERT IGNORE INTO sysapi (cid, api, proc, ntables) VALUES (1, 'drp.stocksum', 'api_stock_sum', 1);
 INSERT IGNORE INTO deftype (cid, typekind, typecode, typename) VALUES (1, 'buyertype', 'J', '加盟商'),
   (1, 'providetype', 'M', '面料'), (1, 'storetype', 'W', '仓库'), (1, 'storetype', 'S', '店铺'), (1, 'storeflag', 'Z', '直营'),
   (1, 'storeflag', 'J', '加盟'), (1, 'area', 'HD', '华东'), (1, 'city', 'SH', '上海'), (1, 'province', '31', '上海市'),

@@ -11,7 +11,6 @@ using System.Collections;
 using System.Data;
 using Normetro.Frame.Common;
 using LitJson;
-using FineUI;
 
 namespace Normetro.Frame.WebUI
 {
