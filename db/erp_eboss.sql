@@ -627,8 +627,8 @@ END //
 
 DELIMITER ;
 
--- sample company 1 (appid 160101, user admin of erp_api.sql): two stores and a warehouse, two styles with three articles, a member,
--- and one document of each kind
+-- sample company 1 (appid 160101, user admin of erp_api.sql): the flagship store S01 (also
+-- shipping to the others) and a franchise store S02, two styles with three articles, a member, one document of each kind
 INSERT IGNORE INTO sysapi (cid, api, proc, ntables) VALUES (1, 'drp.stocksum', 'api_stock_sum', 1);
 INSERT IGNORE INTO deftype (cid, typekind, typecode, typename) VALUES (1, 'buyertype', 'J', '加盟商'),
   (1, 'providetype', 'M', '面料'), (1, 'storetype', 'W', '仓库'), (1, 'storetype', 'S', '店铺'), (1, 'storeflag', 'Z', '直营'),
@@ -638,7 +638,7 @@ INSERT IGNORE INTO defdep (id, cid, dep, depname, pdepid, empid, assid, createti
   (1, 1, 'D01', '总部', NULL, 1301, NULL, NOW(), NOW()), (2, 1, 'D02', '零售部', 1, 1301, 1302, NOW(), NOW());
 INSERT IGNORE INTO defemp (id, cid, emp, empname, depid, storeid, duty, birthday, sex, issaler, isgm, adddate, mobil,
   createtime, modifytime) VALUES
-  (1301, 1, 'E01', '王经理', 1, 13, '经理', '1980-05-01', '男', 0, 1, '2015-03-01', '13900000001', NOW(), NOW()),
+  (1301, 1, 'E01', '王经理', 1, 1, '经理', '1980-05-01', '男', 0, 1, '2015-03-01', '13900000001', NOW(), NOW()),
   (1302, 1, 'E02', '李店员', 2, 1, '店员', '1995-08-08', '女', 1, 0, '2022-06-01', '13900000002', NOW(), NOW());
 INSERT IGNORE INTO defbuyer (id, cid, buyer, buyername, orgtype, fullname, buyertype, createtime, modifytime) VALUES
   (1, 1, 'B01', '浦东加盟商', '1', '上海浦东服饰有限公司', 'J', NOW(), NOW());
@@ -647,8 +647,7 @@ INSERT IGNORE INTO defprovide (id, cid, provide, providename, providetype, addre
 INSERT INTO defstore (id, cid, name, store, buyerid, storetype, storeflag, area, city, province, district, depid, address,
   createtime, modifytime) VALUES
   (1, 1, '旗舰店', 'S01', NULL, 'S', 'Z', 'HD', 'SH', '31', '310101', 2, '南京东路100号', NOW(), NOW()),
-  (2, 1, '东门店', 'S02', 1, 'S', 'J', 'HD', 'SH', '31', NULL, NULL, '浦东大道8号', NOW(), NOW()),
-  (13, 1, '总仓', 'W01', NULL, 'W', 'Z', 'HD', 'SH', '31', '310101', 1, '上海市黄浦区1号', NOW(), NOW())
+  (2, 1, '东门店', 'S02', 1, 'S', 'J', 'HD', 'SH', '31', NULL, NULL, '浦东大道8号', NOW(), NOW())
   ON DUPLICATE KEY UPDATE store = VALUES(store), buyerid = VALUES(buyerid), storetype = VALUES(storetype),
   storeflag = VALUES(storeflag), area = VALUES(area), city = VALUES(city), province = VALUES(province),
   district = VALUES(district), depid = VALUES(depid), address = VALUES(address), createtime = NOW(), modifytime = NOW();
@@ -664,8 +663,8 @@ INSERT IGNORE INTO defsku (id, cid, styleid, sku, clrcode, clrname, sizecode, si
   (1, 1, 1301, 'S241101M', '01', '黑色', 'M', 'M', '6901300000011'), (2, 1, 1301, 'S241101L', '01', '黑色', 'L', 'L', NULL),
   (3, 1, 1302, 'S241202S', '02', '米白', 'S', 'S', NULL);
 INSERT IGNORE INTO deffob (cid, styleid, buyerid, fob) VALUES (1, 1301, 1, 520);
-INSERT IGNORE INTO stock (cid, storeid, skuid, qty, qtyout, qtyin) VALUES (1, 13, 1, 50, 2, 0), (1, 13, 2, 40, 0, 0),
-  (1, 13, 3, 30, 0, 5), (1, 1, 1, 3, 0, 0), (1, 1, 3, 6, 0, 0);
+INSERT IGNORE INTO stock (cid, storeid, skuid, qty, qtyout, qtyin) VALUES (1, 1, 1, 50, 2, 0), (1, 1, 2, 40, 0, 0),
+  (1, 1, 3, 30, 0, 5), (1, 2, 1, 3, 0, 0), (1, 2, 3, 6, 0, 0);
 INSERT IGNORE INTO defvip (id, cid, vipno, vipname, mobil, discount, viptype, storeid, sex, adddate, canretail, totlecount,
   totlecountadd, totleamount, createtime, modifytime) VALUES
   (1301, 1, 'V130001', '赵敏', '13800001301', 0.9, 'V1', 1, 2, '2024-01-05', 1, 120, 120, 1200, NOW(), NOW());
@@ -678,44 +677,40 @@ INSERT IGNORE INTO defgift (id, cid, masterid, amount, qty, receiver, billdate, 
 INSERT IGNORE INTO defgiftdt (id, cid, giftid, docno, innno, amount, vipid, createid, createdate) VALUES
   (1, 1, 1, 'GD0001', '0001', 50, 1301, 'E01', NOW());
 
-INSERT IGNORE INTO drpdoc (id, cid, billtype, masterid, billdate, dateout, datein, doctype, saletype, salrettype,
-   trantype,
+INSERT IGNORE INTO drpdoc (id, cid, billtype, masterid, billdate, dateout, datein, doctype, saletype, salrettype, trantype,
   pandtype, adjtype, purtype, purrettype, distype, refno, storeid, origid, destid, provideid, buyerid, vipid, feetypeid,
-  paytypeid, empid, depid, qty, amount, famount, orderamount, remark, status, emps, code, createtime, modifytime,
-   submitdate)
+  paytypeid, empid, depid, qty, amount, famount, orderamount, remark, status, emps, code, createtime, modifytime, submitdate)
 VALUES
   (1, 1, 'retail', 'R0001', '2024-11-01', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1,
    NULL, NULL, NULL, NULL, 1301, NULL, NULL, 1302, 2, 2, 1198, 1078.20, 0, NULL, '1', '李店员', 'C-R0001', NOW(), NOW(),
    NOW()),
   (2, 1, 'sale', 'XS0001', '2024-11-02', '2024-11-02', NULL, NULL, '订货', NULL, NULL, NULL, NULL, NULL, NULL, '正价', NULL,
-   NULL, 13, 2, NULL, NULL, NULL, NULL, NULL, 1301, 1, 2, 1798, 1040, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
+   NULL, 1, 2, NULL, NULL, NULL, NULL, NULL, 1301, 1, 2, 1798, 1040, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
   (3, 1, 'salret', 'TH0001', '2024-11-05', NULL, '2024-11-06', NULL, NULL, '退货', NULL, NULL, NULL, NULL, NULL, '正价',
-   NULL, NULL, 2, 13, NULL, NULL, NULL, NULL, NULL, 1301, 1, 1, 899, 520, 0, NULL, '1', NULL, NULL, NOW(), NOW(),
-   NOW()),
+   NULL, NULL, 2, 1, NULL, NULL, NULL, NULL, NULL, 1301, 1, 1, 899, 520, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
   (4, 1, 'tran', 'DB0001', '2024-11-03', '2024-11-03', NULL, NULL, NULL, NULL, '补货', NULL, NULL, NULL, NULL, NULL, NULL,
-   NULL, 13, 1, NULL, NULL, NULL, NULL, NULL, 1301, 1, 3, 2097, 0, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
+   NULL, 1, 2, NULL, NULL, NULL, NULL, NULL, 1301, 1, 3, 2097, 0, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
   (5, 1, 'out', 'CK0001', '2024-11-02', NULL, NULL, 'sale', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 'XS0001',
-   NULL, 13, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, 1798, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
+   NULL, 1, 2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 2, 1798, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
   (6, 1, 'in', 'RK0001', '2024-11-05', NULL, NULL, 'salret', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 'TH0001',
-   NULL, 2, 13, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, 899, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
+   NULL, 2, 1, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, 899, 0, 0, NULL, '0', NULL, NULL, NOW(), NOW(), NULL),
   (7, 1, 'pand', 'PD0001', '2024-11-10', NULL, NULL, NULL, NULL, NULL, NULL, '全盘', NULL, NULL, NULL, NULL, NULL, 1,
    NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1302, 2, -1, -299, 0, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (8, 1, 'adj', 'TZ0001', '2024-11-11', NULL, NULL, NULL, NULL, NULL, NULL, NULL, '报损', NULL, NULL, NULL, NULL, 13,
-   NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1301, 1, -1, -899, 0, 0, '破损', '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (8, 1, 'adj', 'TZ0001', '2024-11-11', NULL, NULL, NULL, NULL, NULL, NULL, NULL, '报损', NULL, NULL, NULL, NULL, 1, NULL,
+   NULL, NULL, NULL, NULL, NULL, NULL, 1301, 1, -1, -899, 0, 0, '破损', '1', NULL, NULL, NOW(), NOW(), NOW()),
   (9, 1, 'pur', 'CG0001', '2024-09-01', NULL, '2024-09-05', NULL, NULL, NULL, NULL, NULL, NULL, '首单', NULL, NULL, NULL,
-   13, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1301, 1, 100, 89900, 30000, 0, NULL, '1', NULL, NULL, NOW(), NOW(),
-   NOW()),
+   1, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1301, 1, 100, 89900, 30000, 0, NULL, '1', NULL, NULL, NOW(), NOW(), NOW()),
   (10, 1, 'purret', 'CT0001', '2024-09-20', '2024-09-20', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, '次品', NULL,
-   NULL, 13, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1301, 1, 2, 1798, 600, 0, NULL, '1', NULL, NULL, NOW(), NOW(),
+   NULL, 1, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1301, 1, 2, 1798, 600, 0, NULL, '1', NULL, NULL, NOW(), NOW(),
    NOW()),
-  (11, 1, 'buyeradd', 'SK0001', '2024-11-02', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
-   13, NULL, NULL, NULL, 1, NULL, 1, 2, 1301, 1, 0, 1040, 0, 1040, '货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
-  (12, 1, 'buyermin', 'FY0001', '2024-11-30', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
-   13, NULL, NULL, NULL, 1, NULL, 2, 1, 1301, 1, 0, 100, 0, 0, '月返利', '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (11, 1, 'buyeradd', 'SK0001', '2024-11-02', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1,
+   NULL, NULL, NULL, 1, NULL, 1, 2, 1301, 1, 0, 1040, 0, 1040, '货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
+  (12, 1, 'buyermin', 'FY0001', '2024-11-30', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1,
+   NULL, NULL, NULL, 1, NULL, 2, 1, 1301, 1, 0, 100, 0, 0, '月返利', '1', NULL, NULL, NOW(), NOW(), NOW()),
   (13, 1, 'provideadd', 'FK0001', '2024-09-06', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
-   13, NULL, NULL, 1, NULL, NULL, 1, 1, 1301, 1, 0, 30000, 0, 0, '首单货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
+   1, NULL, NULL, 1, NULL, NULL, 1, 1, 1301, 1, 0, 30000, 0, 0, '首单货款', '1', NULL, NULL, NOW(), NOW(), NOW()),
   (14, 1, 'providemin', 'KK0001', '2024-09-21', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL,
-   13, NULL, NULL, 1, NULL, NULL, 2, 1, 1301, 1, 0, 600, 0, 0, '退货扣款', '1', NULL, NULL, NOW(), NOW(), NOW());
+   1, NULL, NULL, 1, NULL, NULL, 2, 1, 1301, 1, 0, 600, 0, 0, '退货扣款', '1', NULL, NULL, NOW(), NOW(), NOW());
 INSERT IGNORE INTO drpdocdt (id, masterid, skuid, qty, qtydoc, qtydone, dprice, fprice, cost) VALUES
   (1, 1, 1, 1, 0, 0, 899, 809.10, 300), (2, 1, 3, 1, 0, 0, 299, 269.10, 90),
   (3, 2, 1, 1, 0, 0, 899, 520, 300), (4, 2, 2, 1, 0, 0, 899, 520, 300), (5, 3, 2, 1, 0, 0, 899, 520, 300),

@@ -101,7 +101,7 @@ namespace Enterprise.Tests.Eboss
         [Fact]
         public void Stock_is_queried_synced_counted_and_adjusted()
         {
-            JToken stock = Eb("almeren.drp.stock.get", new { store = "W01" })["stocks"];
+            JToken stock = Eb("almeren.drp.stock.get", new { store = "S01" })["stocks"];
             Assert.Equal(("S241101M", "S2411", 50, 2), ((string)stock[0]["sku"], (string)stock[0]["style"], (int)stock[0]["qty"], (int)stock[0]["qtyout"]));
             int qty = int.Parse(Run) % 1000;
             Ok(Eb("almeren.drp.stockext.sync", new { stocks = new[] { new { store = "S01", sku = "S241202S", qty } } }));
@@ -109,9 +109,9 @@ namespace Enterprise.Tests.Eboss
 
             JToken pand = Eb("almeren.drp.pand.get")["pands"][0];
             Assert.Equal(("全盘", 7, 6, -1), ((string)pand["pandtype"], (int)pand["dts"][0]["qtydoc"], (int)pand["dts"][0]["qtypand"], (int)pand["dts"][0]["qty"]));
-            Ok(Eb("almeren.drp.adj.add", new { masterid = "TZ" + Run, store = "W01", adjtype = "报溢", dts = new[] { new { sku = "S241101L", qty = 2, dprice = 899 } } }));
+            Ok(Eb("almeren.drp.adj.add", new { masterid = "TZ" + Run, store = "S01", adjtype = "报溢", dts = new[] { new { sku = "S241101L", qty = 2, dprice = 899 } } }));
             JToken adj = Eb("almeren.drp.adj.get", new { masterid = "TZ" + Run })["adjs"][0];
-            Assert.Equal(("报溢", "W01", 2, 1798m), ((string)adj["adjtype"], (string)adj["store"], (int)adj["qty"], (decimal)adj["dts"][0]["amount"]));
+            Assert.Equal(("报溢", "S01", 2, 1798m), ((string)adj["adjtype"], (string)adj["store"], (int)adj["qty"], (decimal)adj["dts"][0]["amount"]));
         }
 
         [Fact]
@@ -138,14 +138,14 @@ namespace Enterprise.Tests.Eboss
         [Fact]
         public void Wholesale_and_returns_are_added_and_read_from_each_side()
         {
-            Ok(Eb("almeren.drp.sale.add", new { masterid = "XS" + Run, orig = "W01", dest = "S02", saletype = "补货", dts = new[] { new { sku = "S241101L", qty = 3, dprice = 899, fprice = 520 } } }));
-            JToken sale = Eb("almeren.drp.sale.get", new { masterid = "XS" + Run, store = "W01" })["sales"].Single();
+            Ok(Eb("almeren.drp.sale.add", new { masterid = "XS" + Run, orig = "S01", dest = "S02", saletype = "补货", dts = new[] { new { sku = "S241101L", qty = 3, dprice = 899, fprice = 520 } } }));
+            JToken sale = Eb("almeren.drp.sale.get", new { masterid = "XS" + Run, store = "S01" })["sales"].Single();
             Assert.Equal(("补货", "东门店", 3, 1560m), ((string)sale["saletype"], (string)sale["destname"], (int)sale["qty"], (decimal)sale["famount"]));
             Assert.Single(Eb("almeren.drp.salein.get", new { masterid = "XS" + Run, store = "S02" })["sales"]);
-            Assert.Empty(Eb("almeren.drp.salein.get", new { masterid = "XS" + Run, store = "W01" })["sales"]);
+            Assert.Empty(Eb("almeren.drp.salein.get", new { masterid = "XS" + Run, store = "S01" })["sales"]);
 
-            Ok(Eb("almeren.drp.salret.add", new { masterid = "TH" + Run, orig = "S02", dest = "W01", salrettype = "质量", dts = new[] { new { sku = "S241101L", qty = 1, dprice = 899, fprice = 520 } } }));
-            JToken ret = Eb("almeren.drp.salret.get", new { masterid = "TH" + Run, store = "W01" })["salrets"].Single();
+            Ok(Eb("almeren.drp.salret.add", new { masterid = "TH" + Run, orig = "S02", dest = "S01", salrettype = "质量", dts = new[] { new { sku = "S241101L", qty = 1, dprice = 899, fprice = 520 } } }));
+            JToken ret = Eb("almeren.drp.salret.get", new { masterid = "TH" + Run, store = "S01" })["salrets"].Single();
             Assert.Equal(("质量", "东门店", 520m), ((string)ret["salrettype"], (string)ret["origname"], (decimal)ret["dts"][0]["famount"]));
             Assert.Single(Eb("almeren.drp.salretout.get", new { masterid = "TH" + Run, store = "S02" })["salrets"]);
         }
@@ -153,10 +153,10 @@ namespace Enterprise.Tests.Eboss
         [Fact]
         public void Transfer_is_added_and_read_as_sent_and_as_received()
         {
-            Ok(Eb("almeren.drp.tran.add", new { masterid = "DB" + Run, orig = "W01", dest = "S01", trantype = "补货", dts = new[] { new { sku = "S241202S", qty = 4, dprice = 299 } } }));
-            JToken tran = Eb("almeren.drp.tran.get", new { masterid = "DB" + Run, store = "W01" })["trans"].Single();
-            Assert.Equal(("补货", "总仓", "旗舰店", 1196m), ((string)tran["trantype"], (string)tran["origname"], (string)tran["destname"], (decimal)tran["amount"]));
-            Assert.Single(Eb("almeren.drp.tranin.get", new { masterid = "DB" + Run, store = "S01" })["trans"]);
+            Ok(Eb("almeren.drp.tran.add", new { masterid = "DB" + Run, orig = "S01", dest = "S02", trantype = "补货", dts = new[] { new { sku = "S241202S", qty = 4, dprice = 299 } } }));
+            JToken tran = Eb("almeren.drp.tran.get", new { masterid = "DB" + Run, store = "S01" })["trans"].Single();
+            Assert.Equal(("补货", "旗舰店", "东门店", 1196m), ((string)tran["trantype"], (string)tran["origname"], (string)tran["destname"], (decimal)tran["amount"]));
+            Assert.Single(Eb("almeren.drp.tranin.get", new { masterid = "DB" + Run, store = "S02" })["trans"]);
         }
 
         [Fact]
@@ -201,7 +201,7 @@ namespace Enterprise.Tests.Eboss
             JObject wrong = Eb("almeren.sys.login", new { usercode = "admin", password = "x" });
             Assert.Equal((false, "用户名或密码错误"), ((bool)wrong["success"], (string)wrong["error"]));
 
-            Ok(Eb("almeren.drp.tran.add", new { masterid = "DX" + Run, orig = "W01", dest = "S02" }));
+            Ok(Eb("almeren.drp.tran.add", new { masterid = "DX" + Run, orig = "S01", dest = "S02" }));
             Ok(Eb("almeren.sys.execute", new { billtype = "tran", masterid = "DX" + Run, submiter = "E01" }));
             Assert.Equal("E01", DB.ExecuteScalarStr("select submiter from drpdoc where masterid=:1 and submitdate is not null", "DX" + Run));
             Assert.Equal("单据不存在或已提交", (string)Eb("almeren.sys.execute", new { billtype = "tran", masterid = "DX" + Run })["error"]);
@@ -215,7 +215,7 @@ namespace Enterprise.Tests.Eboss
         [Fact]
         public void Default_method_runs_the_procedure_its_last_two_parts_name_with_the_request_as_xml()
         {
-            JObject js = Eb("almeren.drp.stock.sum", new { store = "W01" });
+            JObject js = Eb("almeren.drp.stock.sum", new { store = "S01" });
             Assert.Equal("[{\"style\":\"S2411\",\"stylename\":\"羊毛大衣\",\"qty\":90.0},{\"style\":\"S2412\",\"stylename\":\"针织衫\",\"qty\":30.0}]",
                 js["docs"].ToString(Newtonsoft.Json.Formatting.None));
             Ok(js);
@@ -224,7 +224,7 @@ namespace Enterprise.Tests.Eboss
         [Fact]
         public void New_protocol_answers_a_registered_api_through_the_generic_api()
         {
-            JObject js = Post("{\"api\":\"drp.stocksum\",\"appid\":\"" + AppId + "\",\"store\":\"W01\"}");
+            JObject js = Post("{\"api\":\"drp.stocksum\",\"appid\":\"" + AppId + "\",\"store\":\"S01\"}");
             Assert.Equal((true, "S2411", null, null), ((bool)js["success"], (string)js["data"]["STYLE"], js["code"], js["msg"]));
             JObject unknown = Post("{\"api\":\"drp.none\",\"appid\":\"" + AppId + "\"}");
             Assert.Equal((false, "缺少查询类型 drp.none"), ((bool)unknown["success"], (string)unknown["error"]));
