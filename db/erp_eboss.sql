@@ -154,7 +154,7 @@ BEGIN
 END //
 
 -- the code (n = 0) or name (n = 1) of an id of a kind
-CREATE OR REPLACE FUNCTION defcode(k VARCHAR(10), i INT, n INT) RETURNS VARCHAR(100) READS SQL DATA
+CREATE OR REPLACE FUNCTION defcode(c INT, k VARCHAR(10), i INT, n INT) RETURNS VARCHAR(100) READS SQL DATA
   RETURN CASE k
     WHEN 'style' THEN (SELECT IF(n = 1, stylename, style) FROM defstyle WHERE id = i)
     WHEN 'vip' THEN (SELECT IF(n = 1, vipname, vipno) FROM defvip WHERE id = i)
@@ -162,7 +162,7 @@ CREATE OR REPLACE FUNCTION defcode(k VARCHAR(10), i INT, n INT) RETURNS VARCHAR(
     WHEN 'emp' THEN (SELECT IF(n = 1, empname, emp) FROM defemp WHERE id = i)
     WHEN 'buyer' THEN (SELECT IF(n = 1, buyername, buyer) FROM defbuyer WHERE id = i)
     WHEN 'provide' THEN (SELECT IF(n = 1, providename, provide) FROM defprovide WHERE id = i)
-    WHEN 'store' THEN (SELECT IF(n = 1, name, store) FROM defstore WHERE id = i)
+    WHEN 'store' THEN (SELECT IF(n = 1, name, store) FROM defstore WHERE cid = c AND id = i)
     WHEN 'paytype' THEN (SELECT IF(n = 1, paytypename, paytype) FROM defpaytype WHERE id = i)
     WHEN 'feetype' THEN (SELECT IF(n = 1, feetypename, feetype) FROM deffeetype WHERE id = i) END //
 
@@ -174,17 +174,17 @@ DELIMITER ;
 CREATE OR REPLACE VIEW drpdocv AS SELECT d.id, d.cid, d.billtype, d.masterid, CAST(d.billdate AS CHAR) billdate,
   CAST(d.dateout AS CHAR) dateout, CAST(d.datein AS CHAR) datein, d.doctype, d.saletype, d.salrettype, d.trantype,
   d.pandtype, d.adjtype, d.purtype, d.purrettype, d.distype, d.bespeak, d.plan, d.refno,
-  defcode('store', d.storeid, 0) store, defcode('store', d.storeid, 1) storename,
-  defcode('store', d.origid, 0) orig, defcode('store', d.origid, 1) origname,
-  defcode('store', d.destid, 0) dest, defcode('store', d.destid, 1) destname,
-  defcode('provide', d.provideid, 0) provide, defcode('provide', d.provideid, 1) providename,
-  defcode('buyer', d.buyerid, 0) buyer, defcode('buyer', d.buyerid, 1) buyername,
-  defcode('vip', d.vipid, 0) vipno, defcode('vip', d.vipid, 1) vipname, (SELECT mobil FROM defvip WHERE id = d.vipid) mobil,
-  defcode('feetype', d.feetypeid, 0) feetype, defcode('feetype', d.feetypeid, 1) feetypename,
-  defcode('paytype', d.paytypeid, 0) paytype, defcode('paytype', d.paytypeid, 1) paytypename,
-  defcode('paytype', d.origpaytypeid, 0) origpaytype, defcode('paytype', d.origpaytypeid, 1) origpaytypename,
-  defcode('emp', d.empid, 0) emp, defcode('emp', d.empid, 1) empname,
-  defcode('dep', d.depid, 0) dep, defcode('dep', d.depid, 1) depname,
+  defcode(d.cid, 'store', d.storeid, 0) store, defcode(d.cid, 'store', d.storeid, 1) storename,
+  defcode(d.cid, 'store', d.origid, 0) orig, defcode(d.cid, 'store', d.origid, 1) origname,
+  defcode(d.cid, 'store', d.destid, 0) dest, defcode(d.cid, 'store', d.destid, 1) destname,
+  defcode(d.cid, 'provide', d.provideid, 0) provide, defcode(d.cid, 'provide', d.provideid, 1) providename,
+  defcode(d.cid, 'buyer', d.buyerid, 0) buyer, defcode(d.cid, 'buyer', d.buyerid, 1) buyername,
+  defcode(d.cid, 'vip', d.vipid, 0) vipno, defcode(d.cid, 'vip', d.vipid, 1) vipname, (SELECT mobil FROM defvip WHERE id = d.vipid) mobil,
+  defcode(d.cid, 'feetype', d.feetypeid, 0) feetype, defcode(d.cid, 'feetype', d.feetypeid, 1) feetypename,
+  defcode(d.cid, 'paytype', d.paytypeid, 0) paytype, defcode(d.cid, 'paytype', d.paytypeid, 1) paytypename,
+  defcode(d.cid, 'paytype', d.origpaytypeid, 0) origpaytype, defcode(d.cid, 'paytype', d.origpaytypeid, 1) origpaytypename,
+  defcode(d.cid, 'emp', d.empid, 0) emp, defcode(d.cid, 'emp', d.empid, 1) empname,
+  defcode(d.cid, 'dep', d.depid, 0) dep, defcode(d.cid, 'dep', d.depid, 1) depname,
   d.qty, d.amount, d.amount ramount, d.famount, d.orderamount, d.postfee,
   (SELECT SUM(qtydone) FROM drpdocdt WHERE masterid = d.id) qtyout, (SELECT SUM(qtydone) FROM drpdocdt WHERE masterid = d.id) qtyin,
   (SELECT SUM(qtydone * dprice) FROM drpdocdt WHERE masterid = d.id) amountout,
@@ -209,8 +209,8 @@ CREATE OR REPLACE PROCEDURE apistyle_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
   DECLARE v VARCHAR(50) DEFAULT jv(p, 'style');
-  SELECT defcode('provide', y.provideid, 1) x1, y.id, y.style, y.stylename, y.serialno,
-    defcode('provide', y.provideid, 0) provide, y.attrib1, y.attrib2, y.attrib3, y.attrib4, y.attrib5, y.attrib6, y.attrib7,
+  SELECT defcode(c, 'provide', y.provideid, 1) x1, y.id, y.style, y.stylename, y.serialno,
+    defcode(c, 'provide', y.provideid, 0) provide, y.attrib1, y.attrib2, y.attrib3, y.attrib4, y.attrib5, y.attrib6, y.attrib7,
     y.attrib8, y.attrib9, y.dprice, y.dprice2, y.unit, CAST(y.marketdate AS CHAR) marketdate, y.createtime, y.modifytime,
     y.createid, y.modifyid, y.styletypename, y.sizegname, y.fob, y.purprice, y.remark, y.nostock, y.isms, y.isdel
   FROM defstyle y WHERE y.cid = c AND (v IS NULL OR y.style = v) ORDER BY y.id;
@@ -284,18 +284,18 @@ END //
 CREATE OR REPLACE PROCEDURE apidep_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  SELECT d.dep, d.depname, defcode('dep', d.pdepid, 0) pdep, defcode('dep', d.pdepid, 1) pdepname,
-    defcode('emp', d.empid, 0) emp, defcode('emp', d.empid, 1) empname, defcode('emp', d.assid, 0) ass,
-    defcode('emp', d.assid, 1) assname, d.createtime, d.modifytime
+  SELECT d.dep, d.depname, defcode(c, 'dep', d.pdepid, 0) pdep, defcode(c, 'dep', d.pdepid, 1) pdepname,
+    defcode(c, 'emp', d.empid, 0) emp, defcode(c, 'emp', d.empid, 1) empname, defcode(c, 'emp', d.assid, 0) ass,
+    defcode(c, 'emp', d.assid, 1) assname, d.createtime, d.modifytime
   FROM defdep d WHERE d.cid = c ORDER BY d.dep;
 END //
 
 CREATE OR REPLACE PROCEDURE apiemp_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  SELECT e.emp, e.empname, defcode('dep', e.depid, 0) dep, defcode('dep', e.depid, 1) depname,
-    defcode('buyer', e.buyerid, 0) buyer, defcode('buyer', e.buyerid, 1) buyername, defcode('store', e.storeid, 0) store,
-    defcode('store', e.storeid, 1) storename, e.duty, CAST(e.birthday AS CHAR) birthday, e.sex, e.issaler, e.isgm,
+  SELECT e.emp, e.empname, defcode(c, 'dep', e.depid, 0) dep, defcode(c, 'dep', e.depid, 1) depname,
+    defcode(c, 'buyer', e.buyerid, 0) buyer, defcode(c, 'buyer', e.buyerid, 1) buyername, defcode(c, 'store', e.storeid, 0) store,
+    defcode(c, 'store', e.storeid, 1) storename, e.duty, CAST(e.birthday AS CHAR) birthday, e.sex, e.issaler, e.isgm,
     CAST(e.adddate AS CHAR) adddate, CAST(e.turndate AS CHAR) turndate, e.isleft, e.mobil, e.post, e.remark,
     e.createtime, e.modifytime
   FROM defemp e WHERE e.cid = c ORDER BY e.emp;
@@ -305,7 +305,7 @@ CREATE OR REPLACE PROCEDURE apibuyer_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
   SELECT b.buyer, b.buyername, b.orgtype, b.fullname, b.buyertype, typename(c, 'buyertype', b.buyertype) buyertypename,
-    defcode('buyer', b.pbuyerid, 0) pbuyer, defcode('buyer', b.pbuyerid, 1) pbuyername, b.remark, b.createtime, b.modifytime
+    defcode(c, 'buyer', b.pbuyerid, 0) pbuyer, defcode(c, 'buyer', b.pbuyerid, 1) pbuyername, b.remark, b.createtime, b.modifytime
   FROM defbuyer b WHERE b.cid = c ORDER BY b.buyer;
 END //
 
@@ -320,12 +320,12 @@ END //
 CREATE OR REPLACE PROCEDURE apistore_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  SELECT s.store, s.name storename, defcode('buyer', s.buyerid, 0) buyer, defcode('buyer', s.buyerid, 1) buyername,
+  SELECT s.store, s.name storename, defcode(c, 'buyer', s.buyerid, 0) buyer, defcode(c, 'buyer', s.buyerid, 1) buyername,
     s.storetype, typename(c, 'storetype', s.storetype) storetypename, s.storeflag,
     typename(c, 'storeflag', s.storeflag) storeflagname, s.area, typename(c, 'area', s.area) areaname, s.city,
     typename(c, 'city', s.city) cityname, s.address, s.phone, s.linkman, s.remark, s.createtime, s.modifytime,
     s.province, typename(c, 'province', s.province) provincename, s.district,
-    typename(c, 'district', s.district) districtname, defcode('dep', s.depid, 0) dep, defcode('dep', s.depid, 1) depname
+    typename(c, 'district', s.district) districtname, defcode(c, 'dep', s.depid, 0) dep, defcode(c, 'dep', s.depid, 1) depname
   FROM defstore s WHERE s.cid = c ORDER BY s.store;
 END //
 
@@ -349,10 +349,10 @@ BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
   DECLARE v VARCHAR(50) DEFAULT jv(p, 'vipno');
   SELECT m.vipno, m.vipname, m.discount, m.discount expdis, m.viptype, typename(c, 'viptype', m.viptype) viptypename,
-    defcode('store', m.storeid, 0) store, defcode('store', m.storeid, 1) storename, m.vipfrom, m.sex, m.cardno,
+    defcode(c, 'store', m.storeid, 0) store, defcode(c, 'store', m.storeid, 1) storename, m.vipfrom, m.sex, m.cardno,
     CAST(m.birthday AS CHAR) birthday, CAST(m.adddate AS CHAR) adddate, CAST(m.validdate AS CHAR) validdate,
-    m.totleamount tamount, m.phone, m.mobil, m.email, m.post, m.address, defcode('emp', m.empid, 0) emp,
-    defcode('emp', m.empid, 1) empname, m.canretail, m.canbatch, m.freeze, m.totlecost, m.totlecount, m.totlecountadd,
+    m.totleamount tamount, m.phone, m.mobil, m.email, m.post, m.address, defcode(c, 'emp', m.empid, 0) emp,
+    defcode(c, 'emp', m.empid, 1) empname, m.canretail, m.canbatch, m.freeze, m.totlecost, m.totlecount, m.totlecountadd,
     m.totleamount, m.createtime, m.modifytime
   FROM defvip m WHERE m.cid = c AND (v IS NULL OR m.vipno = v) ORDER BY m.id;
 END //
@@ -375,14 +375,14 @@ END //
 CREATE OR REPLACE PROCEDURE apivip_adjlog_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  SELECT defcode('vip', l.vipid, 0) vipno, l.origviptype, l.destviptype, l.retailno, l.createtime
+  SELECT defcode(c, 'vip', l.vipid, 0) vipno, l.origviptype, l.destviptype, l.retailno, l.createtime
   FROM vipadjlog l WHERE l.cid = c ORDER BY l.id;
 END //
 
 CREATE OR REPLACE PROCEDURE apicount_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  SELECT n.masterid, CAST(n.billdate AS CHAR) billdate, defcode('vip', n.vipid, 0) vipno, n.counttype, n.fcost, n.fscale,
+  SELECT n.masterid, CAST(n.billdate AS CHAR) billdate, defcode(c, 'vip', n.vipid, 0) vipno, n.counttype, n.fcost, n.fscale,
     n.fcount, n.famount, n.remark, n.retailno, n.submiter, n.submitdate
   FROM vipcount n WHERE n.cid = c ORDER BY n.id;
 END //
@@ -418,7 +418,7 @@ END //
 CREATE OR REPLACE PROCEDURE apigiftdt_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  SELECT t.docno DocNo, t.innno, g.masterid, t.amount, defcode('vip', t.vipid, 0) vipno, t.retail, t.locked, t.createid,
+  SELECT t.docno DocNo, t.innno, g.masterid, t.amount, defcode(c, 'vip', t.vipid, 0) vipno, t.retail, t.locked, t.createid,
     t.createdate, t.memo, t.isdel
   FROM defgiftdt t JOIN defgift g ON g.id = t.giftid WHERE t.cid = c ORDER BY t.id;
 END //
@@ -444,7 +444,7 @@ CREATE OR REPLACE PROCEDURE apistock_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
   DECLARE v VARCHAR(20) DEFAULT jv(p, 'store');
-  SELECT defcode('store', k.storeid, 0) store, s.sku, defcode('style', s.styleid, 0) style, k.qty, k.qtyout, k.qtyin
+  SELECT defcode(c, 'store', k.storeid, 0) store, s.sku, defcode(c, 'style', s.styleid, 0) style, k.qty, k.qtyout, k.qtyin
   FROM stock k JOIN defsku s ON s.id = k.skuid WHERE k.cid = c AND (v IS NULL OR k.storeid = defid(c, 'store', v))
   ORDER BY k.storeid, s.id;
 END //
@@ -473,14 +473,14 @@ BEGIN
   SELECT d.* FROM drpdocv d JOIN apidocid a ON a.id = d.id ORDER BY d.id;
   SELECT t.* FROM drpdocdtv t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   IF k = 'retail' THEN
-    SELECT t.masterid, defcode('paytype', t.paytypeid, 0) paytype, defcode('paytype', t.paytypeid, 1) paytypename,
+    SELECT t.masterid, defcode(c, 'paytype', t.paytypeid, 0) paytype, defcode(c, 'paytype', t.paytypeid, 1) paytypename,
       t.amount, t.docno
     FROM drpdocpay t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   END IF;
   SELECT t.masterid, s.sku, t.mastercode, t.mastercode2, t.createtime
   FROM drpdocms t JOIN defsku s ON s.id = t.skuid JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   IF k = 'retail' THEN
-    SELECT t.masterid, defcode('emp', t.empid, 0) emp, defcode('emp', t.empid, 1) empname, t.discount
+    SELECT t.masterid, defcode(c, 'emp', t.empid, 0) emp, defcode(c, 'emp', t.empid, 1) empname, t.discount
     FROM drpdocemp t JOIN apidocid a ON a.id = t.masterid ORDER BY t.id;
   END IF;
   DROP TEMPORARY TABLE apidocid;
@@ -579,7 +579,7 @@ CREATE OR REPLACE PROCEDURE apiprovidemin_get(p LONGTEXT) CALL apidoc_get(p, 'pr
 CREATE OR REPLACE PROCEDURE apifob_get(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
-  SELECT defcode('style', f.styleid, 0) style, defcode('buyer', f.buyerid, 0) buyer, f.fob
+  SELECT defcode(c, 'style', f.styleid, 0) style, defcode(c, 'buyer', f.buyerid, 0) buyer, f.fob
   FROM deffob f WHERE f.cid = c AND (jv(p, 'buyer') IS NULL OR f.buyerid = defid(c, 'buyer', jv(p, 'buyer')));
 END //
 
@@ -613,7 +613,7 @@ END //
 CREATE OR REPLACE PROCEDURE api_stock_sum(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(ExtractValue(p, '/*/appid'));
-  SELECT defcode('style', s.styleid, 0) STYLE, defcode('style', s.styleid, 1) STYLENAME, SUM(k.qty) QTY
+  SELECT defcode(c, 'style', s.styleid, 0) STYLE, defcode(c, 'style', s.styleid, 1) STYLENAME, SUM(k.qty) QTY
   FROM stock k JOIN defsku s ON s.id = k.skuid
   WHERE k.cid = c AND k.storeid = defid(c, 'store', ExtractValue(p, '/*/store')) GROUP BY s.styleid ORDER BY 1;
 END //
