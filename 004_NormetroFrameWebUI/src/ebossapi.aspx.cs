@@ -11,6 +11,7 @@ using System.Collections;
 using System.Data;
 using Normetro.Frame.Common;
 using LitJson;
+using FineUI;
 
 namespace Normetro.Frame.WebUI
 {
