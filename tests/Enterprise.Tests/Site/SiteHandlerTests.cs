@@ -125,12 +125,16 @@ namespace Enterprise.Tests.Site
             {
                 web.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
                 web.Headers["SOAPAction"] = "\"" + ns.TrimEnd('/') + "/" + method + "\"";
-                string reply;
-                try { reply = web.UploadString(Site + "/" + service, envelope.ToString()); }
-                catch (WebException ex) when (ex.Response != null)
-                {
-                    using (var r = new System.IO.StreamReader(ex.Response.GetResponseStream())) reply = r.ReadToEnd();
-                }
+                string reply = null;
+                for (int attempt = 0; reply == null; attempt++)
+                    try { reply = web.UploadString(Site + "/" + service, envelope.ToString()); }
+                    catch (WebException ex) when (ex.Response != null)
+                    {
+                        // Now and then Mono's fastcgi server drops the answer to a request that ended in a thread abort, as a
+                        // SOAP fault does; nginx then answers 502 (Bad Gateway), and the request is sent once more.
+                        if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.BadGateway && attempt == 0) continue;
+                        using (var r = new System.IO.StreamReader(ex.Response.GetResponseStream())) reply = r.ReadToEnd();
+                    }
                 return XElement.Parse(reply).Element(soap + "Body").Elements().First();
             }
         }
