@@ -20,6 +20,7 @@ namespace Normetro.Frame.WebUI
                     string code = Request.QueryString["code"];
                     string cid = Request.QueryString["cid"];
                     string Appleurl = Request.Url.AbsoluteUri;
+                    if (Request.Url.Port != 80) Appleurl = Appleurl.Replace(":" + Request.Url.Port, "");
                     WXHelper wx = new WXHelper(cid);
                     if (string.IsNullOrEmpty(code))
                     {

@@ -60,7 +60,7 @@ namespace Enterprise.Tests.Vip
         {
             Get("/WXAuth.aspx?cid=1&reurl=" + reurl);
             Get(Location.GetLeftPart(UriPartial.Query) + "&openid=" + openid + "&nickname=nick");
-            Get(Location.ToString());
+            Get(Location.ToString().Replace("http://127.0.0.1/", Site + "/"));  // WXAuth leaves the port out of its return address
         }
 
         /// <summary>A new member of company 1 (password 123456) signed in by mobile.</summary>
