@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Text;
 using LitJson;
 using Normetro.Frame.WebUI;
@@ -30,8 +29,7 @@ namespace Normetro.Frame.Common
             return v;
         }
 
-        private static string Md5(string s) =>
-            BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLower();
+        private static string Md5(string s) => GenerateSign(s).ToLower();
 
         private static JsonData PostJson(string url, object body, WebHeaderCollection headers = null)
         {

@@ -1,6 +1,3 @@
-using System.Configuration;
-using System.Net;
-using System.Text;
 using LitJson;
 
 namespace Normetro.Frame.Common
@@ -14,18 +11,12 @@ namespace Normetro.Frame.Common
         /// <summary>The parcel's trace: {result: the API's result, delivery_code: the carrier's code}; an API error throws its msg.</summary>
         public static JsonData GetTrafficJson(string type, string no, string mobil)
         {
-            string url = (ConfigurationManager.AppSettings["AliyunExpressApi"] ?? "https://wuliu.market.alicloudapi.com/kdi")
-                + "?type=" + WebUtility.UrlEncode(type) + "&no=" + WebUtility.UrlEncode(no + (string.IsNullOrEmpty(mobil) || mobil.Length < 4 ? "" : ":" + mobil.Substring(mobil.Length - 4)));
-            using (var web = new WebClient { Encoding = Encoding.UTF8 })
-            {
-                web.Headers[HttpRequestHeader.Authorization] = "APPCODE " + ConfigurationManager.AppSettings["AliyunAppCode"];
-                JsonData js = JsonMapper.ToObject(web.DownloadString(url));
-                if (APIFunc.GetJsonVal(js, "status") != "0") Func.ThrowExp(APIFunc.GetJsonVal(js, "msg"));
-                var ret = new JsonData();
-                ret["result"] = js["result"];
-                ret["delivery_code"] = APIFunc.GetJsonVal(js["result"], "type");
-                return ret;
-            }
+            JsonData js = JsonMapper.ToObject(GetTraffic(type, no, mobil));
+            if (APIFunc.GetJsonVal(js, "status") != "0") Func.ThrowExp(APIFunc.GetJsonVal(js, "msg"));
+            var ret = new JsonData();
+            ret["result"] = js["result"];
+            ret["delivery_code"] = APIFunc.GetJsonVal(js["result"], "type");
+            return ret;
         }
     }
 }
