@@ -37,7 +37,7 @@ namespace Normetro.Frame.Common
             string[] p = Parts(jsin.query, 4);
             string sql = DB.ExecuteScalarStr("select sqltext from sysreport where sheetid=:1 and resid=:2", p[0], p[1]);
             if (sql.IsNull()) Func.ThrowExp("报表不存在：" + p[0]);
-            if (!p[2].IsNull()) sql = "select * from (" + sql + ") t where " + p[2];
+            if (!p[2].IsNull()) sql = "select * from (" + sql + " limit 18446744073709551615) t where " + p[2]; // a limit keeps the derived table's order
             DataTable dt = DB.ExecuteDataTableStr(sql, p[3].Length == 0 ? new object[0] : p[3].Split(','));
             var wb = new XSSFWorkbook();
             ISheet sheet = wb.CreateSheet(p[0]);
@@ -70,7 +70,7 @@ namespace Normetro.Frame.Common
                 .ToDictionary(kv => kv[0].Trim().ToLower(), kv => kv[1].Trim());
             string proc = ini.TryGetValue("proc", out string v) ? v : "";
             if (proc.IsNull()) Func.ThrowExp("导入定义缺少Proc：" + p[0]);
-            int[] cols = ini["columns"].Split(',').Select(c => c.Trim().ToUpper()[0] - 'A').ToArray();
+            int[] cols = ini["columns"].Split(',').Select(c => c.Trim().ToUpper().Aggregate(0, (n, l) => n * 26 + l - 'A' + 1) - 1).ToArray();
             int cid = TokenCid(jsin), n = 0, first = ini.TryGetValue("firstrow", out v) ? v.ConvertInt(2) : 2;
             IWorkbook wb;
             using (var fs = File.OpenRead(ServerFile(p[1]))) wb = WorkbookFactory.Create(fs);

@@ -246,6 +246,7 @@ namespace Normetro.Frame.WebUI
                 return filepath;
             
             System.Drawing.Image headImage = System.Drawing.Image.FromStream(webResponse.GetResponseStream());
+            webResponse.Close();
             string rootpath = route.GetRootPath(null);
             filepath = string.Format("{0}\\Server\\{1}.png", rootpath, corpid);
             Func.CreateDir(filepath);

@@ -154,6 +154,12 @@ namespace OpenApiServer
             return token;
         }
 
+        /// <summary>Takes a token that WeComToken issued for the corp.</summary>
+        public static void Issued(string token)
+        {
+            lock (gate) corpTokens.Add(token);
+        }
+
         [Route("/qyapi.weixin.qq.com/cgi-bin/service/get_permanent_code")]
         static void PermanentCode(HttpListenerContext ctx)
         {
@@ -195,12 +201,12 @@ namespace OpenApiServer
             }
         }
 
-        /// <summary>Answers false (and the error) unless the request carries a token of the corp (the suite's or WeComToken's).</summary>
+        /// <summary>Answers false (and the error) unless the request carries a token issued for the corp (by the suite or WeComToken).</summary>
         private static bool Corp(HttpListenerContext ctx)
         {
             string token = ctx.Request.QueryString["access_token"] ?? "";
             lock (gate)
-                if (corpTokens.Contains(token) || token.StartsWith("QY_" + CorpId + "_")) return true;
+                if (corpTokens.Contains(token)) return true;
             WeChatOpen.Error(ctx, 40014, "invalid access_token");
             return false;
         }

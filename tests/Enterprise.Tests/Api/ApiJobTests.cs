@@ -41,27 +41,34 @@ namespace Enterprise.Tests.Api
         }
 
         [Fact]
-        public void SysExport_writes_the_report_as_an_excel_file_under_Server()
+        public void SysExport_writes_the_report_as_an_excel_file_under_Server_in_the_reports_order()
         {
             string name = Call("SysExport", "R001###1###mobil like '138%'###1").scale;
+            Assert.Equal(new[] { "vipno", "V000001" }, Column(name).Take(2));
+            DB.ExecuteNonQueryStr("insert ignore into sysreport values ('R002', '1', '会员倒序', 'select vipno from defvip where cid=:1 order by vipno desc')");
+            Assert.Equal(Column(Call("SysExport", "R002###1######1").scale), Column(Call("SysExport", "R002###1###1=1###1").scale));
+        }
+
+        private static string[] Column(string name)
+        {
             using (var fs = File.OpenRead(Path.Combine(Server, name)))
             {
                 ISheet sheet = new XSSFWorkbook(fs).GetSheetAt(0);
-                Assert.Equal(("vipno", "V000001"), (sheet.GetRow(0).GetCell(0).StringCellValue, sheet.GetRow(1).GetCell(0).StringCellValue));
+                return Enumerable.Range(0, sheet.LastRowNum + 1).Select(r => sheet.GetRow(r).GetCell(0).StringCellValue).ToArray();
             }
         }
 
         [Fact]
-        public void SysImport_imports_the_rows_the_ini_file_maps_and_reports_a_failing_row()
+        public void SysImport_imports_the_columns_the_ini_file_maps_and_reports_a_failing_row()
         {
             var wb = new XSSFWorkbook();
             ISheet s = wb.CreateSheet("m");
             string[][] rows = { new[] { "会员号", "姓名", "手机" }, new[] { "VI" + Run, "李四", "13900000009" }, new[] { "", "无号", "1" } };
-            for (int r = 0; r < rows.Length; r++) { IRow row = s.CreateRow(r); for (int c = 0; c < 3; c++) row.CreateCell(c).SetCellValue(rows[r][c]); }
+            for (int r = 0; r < rows.Length; r++) { IRow row = s.CreateRow(r); row.CreateCell(0).SetCellValue("VW" + Run); for (int c = 0; c < 3; c++) row.CreateCell(c == 0 ? 27 : c).SetCellValue(rows[r][c]); }
             var ms = new MemoryStream();
             wb.Write(ms);
             string xlsx = Upload(ms.ToArray(), "import", Run, "xlsx");
-            string ini = Upload(Encoding.UTF8.GetBytes("[Import]\nProc=defvip_import\nColumns=A,B,C\nFirstRow=2\n"), "import", Run, "ini");
+            string ini = Upload(Encoding.UTF8.GetBytes("[Import]\nProc=defvip_import\nColumns=AB,B,C\nFirstRow=2\n"), "import", Run, "ini");
             JObject answer = Raw("API.ashx", "SysImport", ini + "###" + xlsx, null, Client.TOKEN);
             Assert.Equal("第3行：会员号不能为空，已导入1行", (string)answer["error"]);
             Assert.Equal("李四", DB.ExecuteScalarStr("select vipname from defvip where cid=1 and vipno=:1", "VI" + Run));

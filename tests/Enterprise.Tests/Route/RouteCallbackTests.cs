@@ -173,6 +173,19 @@ namespace Enterprise.Tests.Route
         }
 
         [Fact]
+        public void Downloading_the_card_picture_for_three_new_customers_leaves_the_sites_outgoing_calls_answering()
+        {
+            Install();
+            for (int i = 0; i < 3; i++)
+            {
+                RedisHelper.Remove(WeCom.CorpId + "_Corp2Media");
+                Push("/stub/wecom/contact", "&change=add_external_contact&userid=wang&name=" + E("图片客户" + i));
+                Assert.StartsWith("media-", RedisHelper.GetStr(WeCom.CorpId + "_Corp2Media"));
+            }
+            Assert.Equal("7.1045", Send(Site + "/rateapi.ashx?from=USD"));
+        }
+
+        [Fact]
         public void Routewdg_signs_the_guide_in_through_wecom_and_lands_on_the_home_page_with_a_token()
         {
             Install();
