@@ -249,7 +249,8 @@ BEGIN
   COMMIT;
 END //
 
--- J2 the update of seven kinds; the kind is the method's second-last part, the row the one of the request's code
+-- J2 the update of seven kinds; the kind is the method's second-last part, the row the company's one of the request's
+-- code; each field of the kind's request class that the request holds is written (a code as its id), the others stay
 CREATE OR REPLACE PROCEDURE api_update(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(jv(p, 'appid'));
@@ -261,22 +262,61 @@ BEGIN
   END IF;
   CASE k
     WHEN 'style' THEN UPDATE defstyle SET stylename = IFNULL(jv(p, 'stylename'), stylename),
-      dprice = IFNULL(jv(p, 'dprice'), dprice), remark = IFNULL(jv(p, 'remark'), remark), modifytime = NOW() WHERE id = i;
+      serialno = IFNULL(jv(p, 'serialno'), serialno), provideid = IFNULL(defid(c, 'provide', jv(p, 'provide')), provideid),
+      attrib1 = IFNULL(jv(p, 'attrib1'), attrib1), attrib2 = IFNULL(jv(p, 'attrib2'), attrib2),
+      attrib3 = IFNULL(jv(p, 'attrib3'), attrib3), attrib4 = IFNULL(jv(p, 'attrib4'), attrib4),
+      attrib5 = IFNULL(jv(p, 'attrib5'), attrib5), attrib6 = IFNULL(jv(p, 'attrib6'), attrib6),
+      attrib7 = IFNULL(jv(p, 'attrib7'), attrib7), attrib8 = IFNULL(jv(p, 'attrib8'), attrib8),
+      attrib9 = IFNULL(jv(p, 'attrib9'), attrib9), dprice = IFNULL(jv(p, 'dprice'), dprice),
+      dprice2 = IFNULL(jv(p, 'dprice2'), dprice2), unit = IFNULL(jv(p, 'unit'), unit),
+      marketdate = IFNULL(jv(p, 'marketdate'), marketdate), styletypename = IFNULL(jv(p, 'styletypename'), styletypename),
+      sizegname = IFNULL(jv(p, 'sizegname'), sizegname), fob = IFNULL(jv(p, 'fob'), fob),
+      purprice = IFNULL(jv(p, 'purprice'), purprice), remark = IFNULL(jv(p, 'remark'), remark),
+      nostock = IFNULL(jv(p, 'nostock') IN ('true', '1'), nostock), isms = IFNULL(jv(p, 'isms') IN ('true', '1'), isms),
+      isdel = IFNULL(jv(p, 'isdel') IN ('true', '1'), isdel), createid = IFNULL(jv(p, 'createid'), createid),
+      modifyid = IFNULL(jv(p, 'modifyid'), modifyid), modifytime = NOW() WHERE cid = c AND id = i;
     WHEN 'vip' THEN
-      SELECT viptype INTO t FROM defvip WHERE id = i;
+      SELECT viptype INTO t FROM defvip WHERE cid = c AND id = i;
       IF jv(p, 'viptype') <> IFNULL(t, '') THEN
         INSERT INTO vipadjlog (cid, vipid, origviptype, destviptype, createtime) VALUES (c, i, t, jv(p, 'viptype'), NOW());
       END IF;
       UPDATE defvip SET vipname = IFNULL(jv(p, 'vipname'), vipname), mobil = IFNULL(jv(p, 'mobil'), mobil),
-        viptype = IFNULL(jv(p, 'viptype'), viptype), modifytime = NOW() WHERE id = i;
-    WHEN 'dep' THEN UPDATE defdep SET depname = IFNULL(jv(p, 'depname'), depname), modifytime = NOW() WHERE id = i;
+        viptype = IFNULL(jv(p, 'viptype'), viptype), discount = IFNULL(jv(p, 'discount'), discount),
+        storeid = IFNULL(defid(c, 'store', jv(p, 'store')), storeid), vipfrom = IFNULL(jv(p, 'vipfrom'), vipfrom),
+        sex = IFNULL(jv(p, 'sex'), sex), cardno = IFNULL(jv(p, 'cardno'), cardno), birthday = IFNULL(jv(p, 'birthday'), birthday),
+        adddate = IFNULL(jv(p, 'adddate'), adddate), validdate = IFNULL(jv(p, 'validdate'), validdate),
+        phone = IFNULL(jv(p, 'phone'), phone), email = IFNULL(jv(p, 'email'), email), post = IFNULL(jv(p, 'post'), post),
+        address = IFNULL(jv(p, 'address'), address), empid = IFNULL(defid(c, 'emp', jv(p, 'emp')), empid),
+        canretail = IFNULL(jv(p, 'canretail') IN ('true', '1'), canretail),
+        canbatch = IFNULL(jv(p, 'canbatch') IN ('true', '1'), canbatch), freeze = IFNULL(jv(p, 'freeze') IN ('true', '1'), freeze),
+        totlecost = IFNULL(jv(p, 'totlecost'), totlecost), totlecount = IFNULL(jv(p, 'totlecount'), totlecount),
+        totlecountadd = IFNULL(jv(p, 'totlecountadd'), totlecountadd), totleamount = IFNULL(jv(p, 'totleamount'), totleamount),
+        modifytime = NOW() WHERE cid = c AND id = i;
+    WHEN 'dep' THEN UPDATE defdep SET depname = IFNULL(jv(p, 'depname'), depname),
+      pdepid = IFNULL(defid(c, 'dep', jv(p, 'pdep')), pdepid), empid = IFNULL(defid(c, 'emp', jv(p, 'emp')), empid),
+      assid = IFNULL(defid(c, 'emp', jv(p, 'ass')), assid), modifytime = NOW() WHERE cid = c AND id = i;
     WHEN 'emp' THEN UPDATE defemp SET empname = IFNULL(jv(p, 'empname'), empname), mobil = IFNULL(jv(p, 'mobil'), mobil),
-      modifytime = NOW() WHERE id = i;
-    WHEN 'buyer' THEN UPDATE defbuyer SET buyername = IFNULL(jv(p, 'buyername'), buyername), modifytime = NOW() WHERE id = i;
+      depid = IFNULL(defid(c, 'dep', jv(p, 'dep')), depid), buyerid = IFNULL(defid(c, 'buyer', jv(p, 'buyer')), buyerid),
+      storeid = IFNULL(defid(c, 'store', jv(p, 'store')), storeid), duty = IFNULL(jv(p, 'duty'), duty),
+      birthday = IFNULL(jv(p, 'birthday'), birthday), sex = IFNULL(jv(p, 'sex'), sex), adddate = IFNULL(jv(p, 'adddate'), adddate),
+      turndate = IFNULL(jv(p, 'turndate'), turndate), post = IFNULL(jv(p, 'post'), post), remark = IFNULL(jv(p, 'remark'), remark),
+      issaler = IFNULL(jv(p, 'issaler') IN ('true', '1'), issaler), isgm = IFNULL(jv(p, 'isgm') IN ('true', '1'), isgm),
+      isleft = IFNULL(jv(p, 'isleft') IN ('true', '1'), isleft), modifytime = NOW() WHERE cid = c AND id = i;
+    WHEN 'buyer' THEN UPDATE defbuyer SET buyername = IFNULL(jv(p, 'buyername'), buyername),
+      orgtype = IFNULL(jv(p, 'orgtype'), orgtype), fullname = IFNULL(jv(p, 'fullname'), fullname),
+      buyertype = IFNULL(jv(p, 'buyertype'), buyertype), pbuyerid = IFNULL(defid(c, 'buyer', jv(p, 'pbuyer')), pbuyerid),
+      remark = IFNULL(jv(p, 'remark'), remark), modifytime = NOW() WHERE cid = c AND id = i;
     WHEN 'provide' THEN UPDATE defprovide SET providename = IFNULL(jv(p, 'providename'), providename),
-      phone = IFNULL(jv(p, 'phone'), phone), modifytime = NOW() WHERE id = i;
+      providetype = IFNULL(jv(p, 'providetype'), providetype), address = IFNULL(jv(p, 'address'), address),
+      phone = IFNULL(jv(p, 'phone'), phone), linkman = IFNULL(jv(p, 'linkman'), linkman),
+      remark = IFNULL(jv(p, 'remark'), remark), modifytime = NOW() WHERE cid = c AND id = i;
     WHEN 'store' THEN UPDATE defstore SET name = IFNULL(jv(p, 'storename'), name),
-      address = IFNULL(jv(p, 'address'), address), phone = IFNULL(jv(p, 'phone'), phone), modifytime = NOW() WHERE id = i;
+      buyerid = IFNULL(defid(c, 'buyer', jv(p, 'buyer')), buyerid), storetype = IFNULL(jv(p, 'storetype'), storetype),
+      storeflag = IFNULL(jv(p, 'storeflag'), storeflag), area = IFNULL(jv(p, 'area'), area), city = IFNULL(jv(p, 'city'), city),
+      province = IFNULL(jv(p, 'province'), province), district = IFNULL(jv(p, 'district'), district),
+      depid = IFNULL(defid(c, 'dep', jv(p, 'dep')), depid), address = IFNULL(jv(p, 'address'), address),
+      phone = IFNULL(jv(p, 'phone'), phone), linkman = IFNULL(jv(p, 'linkman'), linkman),
+      remark = IFNULL(jv(p, 'remark'), remark), modifytime = NOW() WHERE cid = c AND id = i;
   END CASE;
 END //
 
@@ -609,14 +649,23 @@ BEGIN
   SELECT apicid(jv(p, 'appid')) cid;
 END //
 
--- J13 a pass-through procedure (almeren.drp.stock.sum; company 1 also registers it as the api drp.stocksum): the
--- request as XML, stock by style of a store
+-- J13 a pass-through procedure (almeren.drp.stock.sum): the request as XML, stock by style of a store
 CREATE OR REPLACE PROCEDURE api_stock_sum(p LONGTEXT)
 BEGIN
   DECLARE c INT DEFAULT apicid(ExtractValue(p, '/*/appid'));
   SELECT defcode(c, 'style', s.styleid, 0) STYLE, defcode(c, 'style', s.styleid, 1) STYLENAME, SUM(k.qty) QTY
   FROM stock k JOIN defsku s ON s.id = k.skuid
   WHERE k.cid = c AND k.storeid = defid(c, 'store', ExtractValue(p, '/*/store')) GROUP BY s.styleid ORDER BY 1;
+END //
+
+-- the api drp.stocksum of company 1 (new protocol, APIFunc.Request): the store as data, its stock by style as the list styles
+CREATE OR REPLACE PROCEDURE api_stocksum(p LONGTEXT)
+BEGIN
+  DECLARE c INT DEFAULT apicid(ExtractValue(p, '/*/appid'));
+  DECLARE i INT DEFAULT defid(c, 'store', ExtractValue(p, '/*/store'));
+  SELECT defcode(c, 'store', i, 0) STORE, defcode(c, 'store', i, 1) STORENAME;
+  SELECT '' styles, defcode(c, 'style', s.styleid, 0) STYLE, defcode(c, 'style', s.styleid, 1) STYLENAME, SUM(k.qty) QTY
+  FROM stock k JOIN defsku s ON s.id = k.skuid WHERE k.cid = c AND k.storeid = i GROUP BY s.styleid ORDER BY 2;
 END //
 
 -- J14 the request log: request (password blanked), answer, and the request object naming the company
@@ -630,7 +679,7 @@ DELIMITER ;
 
 -- sample company 1 (appid 160101, user admin of erp_api.sql): the flagship store S01 (also
 -- shipping to the others) and a franchise store S02, two styles with three articles, a member, one document of each kind
-INSERT IGNORE INTO sysapi (cid, api, proc, ntables) VALUES (1, 'drp.stocksum', 'api_stock_sum', 1);
+INSERT IGNORE INTO sysapi (cid, api, proc, ntables) VALUES (1, 'drp.stocksum', 'api_stocksum', 2);
 INSERT IGNORE INTO deftype (cid, typekind, typecode, typename) VALUES (1, 'buyertype', 'J', '加盟商'),
   (1, 'providetype', 'M', '面料'), (1, 'storetype', 'W', '仓库'), (1, 'storetype', 'S', '店铺'), (1, 'storeflag', 'Z', '直营'),
   (1, 'storeflag', 'J', '加盟'), (1, 'area', 'HD', '华东'), (1, 'city', 'SH', '上海'), (1, 'province', '31', '上海市'),

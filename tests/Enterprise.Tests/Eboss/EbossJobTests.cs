@@ -67,6 +67,21 @@ namespace Enterprise.Tests.Eboss
         }
 
         [Fact]
+        public void Update_writes_each_field_sent_to_the_calling_companys_row_only()
+        {
+            string other = DB.ExecuteScalarStr("select concat_ws('|', name, address, linkman) from defstore where cid<>1 and id=1 order by cid limit 1");
+            Ok(Eb("almeren.def.store.update", new { store = "S01", storename = "旗舰店", linkman = "林" + Run }));
+            Assert.Equal("林" + Run, (string)Eb("almeren.def.store.get")["stores"].First(s => (string)s["store"] == "S01")["linkman"]);
+            Assert.Equal(other, DB.ExecuteScalarStr("select concat_ws('|', name, address, linkman) from defstore where cid<>1 and id=1 order by cid limit 1"));
+            Assert.NotNull(other);
+
+            Ok(Eb("almeren.drp.style.add", new { style = "U" + Run, stylename = "改款", dprice = 199, dprice2 = 179, unit = "件" }));
+            Ok(Eb("almeren.drp.style.update", new { style = "U" + Run, dprice2 = 159, unit = "套" }));
+            JToken style = Eb("almeren.drp.style.get", new { style = "U" + Run })["styles"][0];
+            Assert.Equal((159m, "套", 199m, "改款"), ((decimal)style["dprice2"], (string)style["unit"], (decimal)style["dprice"], (string)style["stylename"]));
+        }
+
+        [Fact]
         public void Organisation_master_data_answers_each_list()
         {
             JToken dep = Eb("almeren.def.dep.get")["deps"].First(d => (string)d["dep"] == "D02");
@@ -225,7 +240,8 @@ namespace Enterprise.Tests.Eboss
         public void New_protocol_answers_a_registered_api_through_the_generic_api()
         {
             JObject js = Post("{\"api\":\"drp.stocksum\",\"appid\":\"" + AppId + "\",\"store\":\"S01\"}");
-            Assert.Equal((true, "S2411", null, null), ((bool)js["success"], (string)js["data"]["STYLE"], js["code"], js["msg"]));
+            Assert.Equal((true, "旗舰店", null, null), ((bool)js["success"], (string)js["data"]["STORENAME"], js["code"], js["msg"]));
+            Assert.Equal(new[] { "S2411:90", "S2412:30" }, js["styles"].Select(t => (string)t["STYLE"] + ":" + (string)t["QTY"]).ToArray());
             JObject unknown = Post("{\"api\":\"drp.none\",\"appid\":\"" + AppId + "\"}");
             Assert.Equal((false, "缺少查询类型 drp.none"), ((bool)unknown["success"], (string)unknown["error"]));
         }
