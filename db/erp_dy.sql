@@ -11,7 +11,7 @@ CREATE TABLE IF NOT EXISTS defstore (
   cid INT NOT NULL,
   id INT NOT NULL,
   name VARCHAR(60),
-  PRIMARY KEY (cid, id)
+  PRIMARY KEY (id)
 );
 ALTER TABLE defstore ADD COLUMN IF NOT EXISTS DYPOIID VARCHAR(40);
 INSERT INTO defstore (cid, id, name, DYPOIID) VALUES (1, 1, '旗舰店', 'POI7001'), (1, 2, '东门店', NULL)

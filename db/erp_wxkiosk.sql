@@ -13,7 +13,7 @@ CREATE TABLE IF NOT EXISTS tmpretailgift (
   retailid INT NOT NULL, no VARCHAR(50) NOT NULL, type VARCHAR(20), amount DECIMAL(14,2), PRIMARY KEY (retailid, no)
 );
 -- the store's payment channel at the kiosk (通联支付, 通联分账)
-CREATE TABLE IF NOT EXISTS defstore (cid INT NOT NULL, id INT NOT NULL, name VARCHAR(60), PRIMARY KEY (cid, id));
+CREATE TABLE IF NOT EXISTS defstore (cid INT NOT NULL, id INT NOT NULL, name VARCHAR(60), PRIMARY KEY (id));
 ALTER TABLE defstore ADD COLUMN IF NOT EXISTS apospaytype VARCHAR(20);
 -- the companies' mini-programs by appid and system (sysid, the sign-in type) and the WeChat users bound to a user
 CREATE TABLE IF NOT EXISTS wx_app (appid VARCHAR(64) NOT NULL, sysid VARCHAR(20) NOT NULL, cid INT NOT NULL, secret VARCHAR(128), PRIMARY KEY (appid, sysid));
@@ -146,16 +146,17 @@ END //
 DELIMITER ;
 
 -- company 1 uses 运众 (shop YZ001); its stores 1 and 2 pay at the kiosk through 通联支付 and 通联分账; company 12
--- (a text code) has a store with no kiosk channel set
+-- (a text code) has its store 1201 on 通联分账 with its own Allinpay merchant and split rule (a store's id is one store)
 INSERT IGNORE INTO syscompany (id, companycode, companyname) VALUES (12, 'BJ01', '北京公司');
-INSERT IGNORE INTO sysparm (cid, parmcode, parmvalue) VALUES (1, '8801', 'YZ001');
-INSERT INTO defstore (cid, id, name, apospaytype) VALUES (1, 1, '旗舰店', '通联支付'), (1, 2, '东门店', '通联分账'), (12, 1, '北京店', NULL)
+INSERT IGNORE INTO sysparm (cid, parmcode, parmvalue) VALUES (1, '8801', 'YZ001'), (12, '4271', '990581007426012:20');
+INSERT INTO defstore (cid, id, name, apospaytype) VALUES (1, 1, '旗舰店', '通联支付'), (1, 2, '东门店', '通联分账'), (12, 1201, '北京店', '通联分账')
   ON DUPLICATE KEY UPDATE apospaytype = VALUES(apospaytype);
 -- kiosk sales, one per store; the kiosk's user (password 123456) and the mini-program's user
 INSERT IGNORE INTO wscpay (storeid, cid, passway, appid, mchid, paykey) VALUES
-  (1, 1, '1', '00000051', '990581007426001', 'vspsamplekey01'), (2, 1, '1', '00000051', '990581007426001', 'vspsamplekey01');
+  (1, 1, '1', '00000051', '990581007426001', 'vspsamplekey01'), (2, 1, '1', '00000051', '990581007426001', 'vspsamplekey01'),
+  (1201, 12, '1', '00000052', '990581007426012', 'vspsamplekey12');
 INSERT IGNORE INTO tmpretail (id, cid, masterid, famount, storeid, createid, fqty) VALUES
-  (11, 1, 'ZS20260011', 120.00, 1, 12, 2), (12, 1, 'ZS20260012', 60.00, 2, 12, 1), (13, 12, 'ZS20260013', 30.00, 1, 12, 1);
+  (11, 1, 'ZS20260011', 120.00, 1, 12, 2), (12, 1, 'ZS20260012', 60.00, 2, 12, 1), (13, 12, 'ZS20260013', 30.00, 1201, 12, 1);
 INSERT IGNORE INTO sysuser (id, cid, usercode, username, loginpswd, storeid, buyerid) VALUES
   (12, 1, 'kiosk1', '自助收银1', '802ADDB5511E8B4F', 1, 1), (13, 1, 'wx1', '小程序用户', '802ADDB5511E8B4F', 1, 1);
 INSERT IGNORE INTO wx_app (appid, sysid, cid, secret) VALUES ('wxmini0012', 'WXAPP', 1, 'mini-secret-12');

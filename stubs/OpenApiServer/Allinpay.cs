@@ -14,7 +14,7 @@ namespace OpenApiServer
     public static class Allinpay
     {
         /// <summary>The merchants (cusid → key) of the sample data.</summary>
-        private static readonly Dictionary<string, string> keys = new Dictionary<string, string> { ["990581007426001"] = "vspsamplekey01" };
+        private static readonly Dictionary<string, string> keys = new Dictionary<string, string> { ["990581007426001"] = "vspsamplekey01", ["990581007426012"] = "vspsamplekey12" };
         private static readonly Dictionary<string, Dictionary<string, string>> orders = new Dictionary<string, Dictionary<string, string>>();
         private static readonly object gate = new object();
         private static int serial;

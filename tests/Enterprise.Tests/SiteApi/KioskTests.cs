@@ -20,7 +20,7 @@ namespace Enterprise.Tests.SiteApi
             return Post("webapi.ashx", req.ToString());
         }
 
-        /// <summary>A new open sale of the store (1 通联支付, 2 通联分账; company 12's store 1: none) for the amount; its id.</summary>
+        /// <summary>A new open sale of the store (1 通联支付, 2 通联分账; company 12's store 1201: 通联分账; company 2's store 203: none) for the amount; its id.</summary>
         internal static string NewSale(int store, decimal amount, int cid = 1)
         {
             string id = DB.ExecuteScalarStr("select max(id)+1 from tmpretail");
@@ -29,11 +29,11 @@ namespace Enterprise.Tests.SiteApi
             return id;
         }
 
-        /// <summary>The Allinpay stand-in's order of the sale, by the test's own signed query (trxamt in fen, trxid, trxstatus).</summary>
-        private static JObject Order(string masterid)
+        /// <summary>The Allinpay stand-in's order of the sale at the merchant, by the test's own signed query (trxamt in fen, trxid, trxstatus).</summary>
+        private static JObject Order(string masterid, string cusid = "990581007426001", string key = "vspsamplekey01")
         {
-            string form = "cusid=990581007426001&reqsn=" + masterid;
-            string sign = APIFunc.GenerateSign("cusid=990581007426001&key=vspsamplekey01&reqsn=" + masterid);
+            string form = "cusid=" + cusid + "&reqsn=" + masterid;
+            string sign = APIFunc.GenerateSign("cusid=" + cusid + "&key=" + key + "&reqsn=" + masterid);
             using (var web = new WebClient())
                 return JObject.Parse(web.UploadString(Stub + "/vsp.allinpay.com/apiweb/tranx/query", form + "&sign=" + sign));
         }
@@ -118,10 +118,21 @@ namespace Enterprise.Tests.SiteApi
             Assert.Equal("200", (string)Kiosk(new { api = "apos_query", id = split })["code"]);
             Assert.StartsWith("1/2613", Status(split));
 
-            string none = NewSale(1, 30m, 12), zero = NewSale(1, 30m);
+            string none = NewSale(203, 30m, 2), zero = NewSale(1, 30m);
             Assert.Equal("未设置店铺的自助收银支付方式", (string)Kiosk(new { api = "apos_pay", id = none, paycode = "134567890125" })["msg"]);
             Assert.Equal("金额或付款码无效", (string)Kiosk(new { api = "apos_pay", id = zero, paycode = "134567890126", cardamt = "25", giftamt = "10" })["msg"]);
             Assert.Equal("0/0", DB.ExecuteScalarStr("select concat(min(status), '/', max(status)) from tmpretail where id in (:1, :2)", none, zero));
+        }
+
+        [Fact]
+        public void Kiosk_pays_another_companys_store_with_that_companys_merchant_and_split_rule()
+        {
+            string id = NewSale(1201, 30m, 12), masterid = "K" + Run + id;
+            Assert.Equal("Timer", (string)Kiosk(new { api = "apos_pay", id, paycode = "134567890127" })["msg"]);
+            Assert.Equal(("3000", "1001"), ((string)Order(masterid, "990581007426012", "vspsamplekey12")["trxamt"], (string)Order(masterid)["trxstatus"]));
+            Assert.Equal("990581007426012:20", (string)MarkPaid(masterid)["asinfo"]);
+            Assert.Equal("200", (string)Kiosk(new { api = "apos_query", id })["code"]);
+            Assert.StartsWith("1/2613", Status(id));
         }
     }
 }
