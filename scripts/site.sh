@@ -73,6 +73,9 @@ http {
   uwsgi_temp_path $run/nginx/uwsgi;
   scgi_temp_path $run/nginx/scgi;
   client_max_body_size 100m;
+  # Mono now and then raises a thread abort left over from an earlier Response.Redirect/End on the same thread in a later
+  # request, whose answer is then lost; nginx sends such a request to the same fastcgi server once or twice more.
+  upstream site { server 127.0.0.1:$FCGI_PORT max_fails=0; server 127.0.0.1:$FCGI_PORT max_fails=0; server 127.0.0.1:$FCGI_PORT max_fails=0; }
   server {
     listen 127.0.0.1:$WEB_PORT;
     root $site;
@@ -80,7 +83,8 @@ http {
       include /etc/nginx/fastcgi_params;
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
       fastcgi_param PATH_INFO "";
-      fastcgi_pass 127.0.0.1:$FCGI_PORT;
+      fastcgi_pass site;
+      fastcgi_next_upstream error invalid_header non_idempotent;
     }
   }
 }

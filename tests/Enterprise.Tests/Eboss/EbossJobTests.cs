@@ -69,11 +69,11 @@ namespace Enterprise.Tests.Eboss
         [Fact]
         public void Update_writes_each_field_sent_to_the_calling_companys_row_only()
         {
-            string other = DB.ExecuteScalarStr("select concat_ws('|', name, address, linkman) from defstore where cid<>1 and id=1 order by cid limit 1");
+            const string others = "select group_concat(concat_ws('|', id, name, address, linkman) order by id) from defstore where cid<>1";
+            string other = DB.ExecuteScalarStr(others);
             Ok(Eb("almeren.def.store.update", new { store = "S01", storename = "旗舰店", linkman = "林" + Run }));
             Assert.Equal("林" + Run, (string)Eb("almeren.def.store.get")["stores"].First(s => (string)s["store"] == "S01")["linkman"]);
-            Assert.Equal(other, DB.ExecuteScalarStr("select concat_ws('|', name, address, linkman) from defstore where cid<>1 and id=1 order by cid limit 1"));
-            Assert.NotNull(other);
+            Assert.Equal(other, DB.ExecuteScalarStr(others));
 
             Ok(Eb("almeren.drp.style.add", new { style = "U" + Run, stylename = "改款", dprice = 199, dprice2 = 179, unit = "件" }));
             Ok(Eb("almeren.drp.style.update", new { style = "U" + Run, dprice2 = 159, unit = "套" }));

@@ -121,21 +121,17 @@ namespace Enterprise.Tests.Site
             XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/", x = ns;
             var envelope = new XElement(soap + "Envelope", new XElement(soap + "Body",
                 new XElement(x + method, args.Select(a => new XElement(x + a.Name, a.Value is byte[] b ? Convert.ToBase64String(b) : a.Value)))));
-            string reply = null;
-            for (int attempt = 0; reply == null; attempt++)
-                using (var web = new WebClient { Encoding = Encoding.UTF8 })
+            string reply;
+            using (var web = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
+                web.Headers["SOAPAction"] = "\"" + ns.TrimEnd('/') + "/" + method + "\"";
+                try { reply = web.UploadString(Site + "/" + service, envelope.ToString()); }
+                catch (WebException ex) when (ex.Response != null)
                 {
-                    web.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
-                    web.Headers["SOAPAction"] = "\"" + ns.TrimEnd('/') + "/" + method + "\"";
-                    try { reply = web.UploadString(Site + "/" + service, envelope.ToString()); }
-                    catch (WebException ex) when (ex.Response != null)
-                    {
-                        // Now and then Mono's fastcgi server drops the answer to a request that ended in a thread abort, as a
-                        // SOAP fault does; nginx then answers 502 (Bad Gateway), and the request is sent once more.
-                        if (((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.BadGateway && attempt == 0) continue;
-                        using (var r = new System.IO.StreamReader(ex.Response.GetResponseStream())) reply = r.ReadToEnd();
-                    }
+                    using (var r = new System.IO.StreamReader(ex.Response.GetResponseStream())) reply = r.ReadToEnd();
                 }
+            }
             return XElement.Parse(reply).Element(soap + "Body").Elements().First();
         }
 
