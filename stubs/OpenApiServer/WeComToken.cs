@@ -16,10 +16,10 @@ namespace OpenApiServer
         {
             string corp = ctx.Request.QueryString["corpid"] ?? "", secret = ctx.Request.QueryString["corpsecret"];
             int i = corps.TryGetValue(corp, out string[] s) ? System.Array.IndexOf(s, secret) : -1;
-            string token = i < 0 ? null : "QY_" + corp + "_" + i + "_" + System.Threading.Interlocked.Increment(ref serial);
-            if (token != null) WeCom.Issued(token);
-            Program.Reply(ctx, i < 0 ? JsonConvert.SerializeObject(new { errcode = 40001, errmsg = "invalid credential" })
-                : JsonConvert.SerializeObject(new { errcode = 0, errmsg = "ok", access_token = token, expires_in = 7200 }));
+            if (i < 0) { Program.Reply(ctx, JsonConvert.SerializeObject(new { errcode = 40001, errmsg = "invalid credential" })); return; }
+            string token = "QY_" + corp + "_" + i + "_" + System.Threading.Interlocked.Increment(ref serial);
+            WeCom.Issued(token);
+            Program.Reply(ctx, JsonConvert.SerializeObject(new { errcode = 0, errmsg = "ok", access_token = token, expires_in = 7200 }));
         }
     }
 }
