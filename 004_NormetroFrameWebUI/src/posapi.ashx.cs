@@ -892,7 +892,7 @@ namespace Normetro.Frame.WebUI
         }
         JsonData wsc_userInfo(XmlDocument xmlin)
         {
-            string uid = GetXmlStr(xmlin, "uid");
+            string uid = GetXmlStr(xmlin, "ccode") + "_userInfo_" + GetXmlStr(xmlin, "js_code");
             int cid = GetXmlInt(xmlin, "cid");
             int cache = GetXmlInt(xmlin, "cache");
             string ccode = GetXmlStr(xmlin, "ccode");
@@ -943,8 +943,7 @@ namespace Normetro.Frame.WebUI
                 data["company"] = GetXmlStr(xmlin, "ccode");
                 data["cliend_id"] = GetXmlStr(xmlin, "cliend_id");
                 data["cid"] = cid;
-                uid = data["company"] + "_userInfo_" + dr["ID"];
-                data["uid"] = uid;
+                data["uid"] = data["company"] + "_userInfo_" + dr["ID"];
                 if (cache != 0) RedisHelper.Add(uid, jsout, cache);
             }
             else//做默认处理

@@ -816,7 +816,7 @@ namespace Normetro.Frame.WebUI
         private JsonData wsc_userInfo(XmlDocument xmlin)
         {
             //以下是获取会员信息
-            string uid = GetXmlStr(xmlin, "uid");
+            string uid = GetXmlStr(xmlin, "ccode") + "_userInfo_" + GetXmlStr(xmlin, "js_code");
             int cid = GetXmlInt(xmlin, "cid");
             int cache = GetXmlInt(xmlin, "cache");
             string ccode = GetXmlStr(xmlin, "ccode");
@@ -874,8 +874,7 @@ namespace Normetro.Frame.WebUI
                 dataout["company"] = GetXmlStr(xmlin, "ccode");
                 dataout["cliend_id"] = GetXmlStr(xmlin, "cliend_id");
                 dataout["cid"] = cid;
-                uid = dataout["company"] + "_userInfo_" + dr["ID"];
-                dataout["uid"] = uid;
+                dataout["uid"] = dataout["company"] + "_userInfo_" + dr["ID"];
                 if(cache != 0) RedisHelper.Add(uid, veryPacket, cache);
             }
             else

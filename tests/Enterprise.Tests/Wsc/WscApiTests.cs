@@ -46,11 +46,14 @@ namespace Enterprise.Tests.Wsc
         [Fact]
         public void UserInfo_logs_in_with_a_code_finds_the_member_answers_from_the_cache_and_reports_an_unknown_or_used_code()
         {
-            JObject found = Api("{\"api\":\"wsc_userInfo\",\"cache\":5,\"js_code\":\"" + Code("o_sample_1") + "\"}");
+            string req = "{\"api\":\"wsc_userInfo\",\"cache\":5,\"js_code\":\"" + Code("o_sample_1") + "\"}";
+            JObject found = Api(req);
             Assert.Equal(("200", "1", "13800000001", "Uo_sample_1", "160101_userInfo_1"), ((string)found["code"], (string)found["data"]["VIPID"],
                 (string)found["data"]["mobile"], (string)found["data"]["unionid"], (string)found["data"]["uid"]));
-            JObject cached = Api("{\"api\":\"wsc_userInfo\",\"cache\":5,\"uid\":\"160101_userInfo_1\",\"js_code\":\"none\"}");
+            JObject cached = Api(req, "posapi.ashx");
             Assert.Equal((string)found["data"]["session_key"], (string)cached["data"]["session_key"]);
+            string other = "{\"api\":\"wsc_userInfo\",\"cache\":5,\"uid\":\"160101_userInfo_1\",\"js_code\":\"none\"}";
+            Assert.Equal(("101", "101"), ((string)Api(other)["code"], (string)Api(other, "posapi.ashx")["code"]));
 
             string code = Code("o_nobody" + Run);
             JObject unknown = Api("{\"api\":\"wsc_userInfo\",\"iswork\":\"1\",\"js_code\":\"" + code + "\"}");
