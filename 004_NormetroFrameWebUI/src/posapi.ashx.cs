@@ -52,7 +52,7 @@ namespace Normetro.Frame.WebUI
                     switch (GetXmlStr(xmlin, "api"))
                     {
                         case "wsc_wxtransfer":
-                            jsout = wsc_wxtransfer(xmlin);
+                            lock (wscapi.TransferLock) jsout = wsc_wxtransfer(xmlin);
                             break;
                         case "wsc_immediatePay":
                             jsout = wsc_immediatePay(xmlin);
@@ -355,7 +355,7 @@ namespace Normetro.Frame.WebUI
        
         JsonData wsc_wxtransfer(XmlDocument xmlin)
         {
-            string ye = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1", GetXmlStr(xmlin, "vipid"));
+            string ye = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
             string amount = GetXmlStr(xmlin, "amount");
             if (Func.ConvertInt(amount) > Func.ConvertInt(ye))
             {

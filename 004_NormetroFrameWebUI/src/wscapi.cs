@@ -19,6 +19,7 @@ namespace Normetro.Frame.WebUI
     public class wscapi : IHttpHandler
     {
         public static readonly ILog log = LogManager.GetLogger(typeof(wscapi));
+        public static readonly object TransferLock = new object();
         public void ProcessRequest(HttpContext context)
         {
             JsonData jsout = new JsonData();
@@ -56,7 +57,7 @@ namespace Normetro.Frame.WebUI
                 {
                     switch (GetXmlStr(xmlin, "api"))
                     {
-                        case "wsc_wxtransfer": jsout = wsc_wxtransfer(xmlin); break;
+                        case "wsc_wxtransfer": lock (TransferLock) jsout = wsc_wxtransfer(xmlin); break;
                         case "wsc_immediatePay": jsout = wsc_immediatePay(xmlin); break;
                         case "wsc_orderQuery":
                             jsout = wsc_orderQuery(xmlin);
@@ -289,7 +290,7 @@ namespace Normetro.Frame.WebUI
         #region 微信提现
         private JsonData wsc_wxtransfer(XmlDocument xmlin)
         {
-            string mpin = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1", GetXmlStr(xmlin, "vipid"));
+            string mpin = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
             string amount = GetXmlStr(xmlin, "amount");
             if (Func.ConvertInt(amount) > Func.ConvertInt(mpin))
             {

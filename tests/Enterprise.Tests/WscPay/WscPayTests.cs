@@ -1,6 +1,8 @@
 using System.Configuration;
+using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Normetro.Frame.Common;
 using Xunit;
@@ -109,6 +111,13 @@ namespace Enterprise.Tests.WscPay
             string above = ((int)(before * 100) + 1).ToString();
             Assert.Equal("可提现金额不足", (string)Api("wscapi", $"\"api\":\"wsc_wxtransfer\",\"storeid\":201,\"amount\":\"{above}\"")["msg"]);
             Assert.Equal("通联支付没有提现接口", (string)Api("posapi", "\"api\":\"wsc_wxtransfer\",\"storeid\":202,\"amount\":\"100\"")["msg"]);
+            string other = "\"api\":\"wsc_wxtransfer\",\"storeid\":201,\"amount\":\"100\",\"openid\":\"o_x\"";
+            Assert.Equal(("可提现金额不足", "可提现金额不足"), ((string)Api("wscapi", other)["msg"], (string)Api("posapi", other)["msg"]));
+
+            string id = Db("select max(id)+1 from defvip");
+            DB.ExecuteNonQueryStr("insert into defvip (id, cid, vipno, applet_openid, mdin, mdout) values (:1, 2, :1, :2, 1, 0)", id, "o" + id);
+            var both = new[] { "wscapi", "posapi" }.Select(h => Task.Run(() => (string)Api(h, $"\"api\":\"wsc_wxtransfer\",\"storeid\":201,\"amount\":\"60\",\"vipid\":{id},\"openid\":\"o{id}\"")["code"])).ToArray();
+            Assert.Equal(("-1", "200", "0.40"), (both.Min(t => t.Result), both.Max(t => t.Result), Db("select mdin-mdout from defvip where id=:1", id)));
         }
 
         [Fact]
