@@ -33,6 +33,9 @@ namespace Normetro.Frame.WebUI
                 jsout = js.Copy();
                 var row = DB.ExecuteDataRow("tmpretail_getums", js.OrderInfo.OrderID, js.PayeeInfo.MerInfo.MerID);
                 CID = Func.ConvertInt(row[0]);
+                string sign = js.Signature;
+                js.CreateSignature(DB.GetSysVar(3020, CID));
+                if (js.Signature != sign) Func.ThrowExp("签名错误");
                 jsout.PayInfo.PayAmt = Func.ConvertStr(row[1]);
                 jsout.OrderInfo.Query.QueryDisplay = Func.ConvertStr(row[2]);
                 ResponseJson(CID, req, jsout);

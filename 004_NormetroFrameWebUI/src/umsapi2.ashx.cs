@@ -28,6 +28,10 @@ namespace Normetro.Frame.WebUI
                 //完成接口处理，同时记录日志
                 rqq = Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(req);
                 jso = rqq.Copy();
+                cid = Func.ConvertInt(DB.ExecuteScalar("tmpretail_getums", rqq.OrderInfo.OrderID, rqq.PayeeInfo.MerInfo.MerID));
+                string sign = rqq.Signature;
+                rqq.CreateSignature(DB.GetSysVar(3020, cid));
+                if (rqq.Signature != sign) Func.ThrowExp("签名错误");
                 cid = Func.ConvertInt(DB.ExecuteScalar("tmpretail_setums", rqq.OrderInfo.OrderID, rqq.TxnInfo.TxnID, rqq.PayeeInfo.TermInfo.TermID));
                 ResponseJson(cid, req, jso);
             }

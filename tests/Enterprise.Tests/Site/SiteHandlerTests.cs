@@ -62,8 +62,13 @@ namespace Enterprise.Tests.Site
         {
             string order = "ZT" + Run;
             DB.ExecuteNonQueryStr("insert into tmpretail (id, cid, masterid, famount, storeid, createid) select max(id)+1, 1, :1, 12.34, 1, 1 from tmpretail", order);
-            string req = "{\"VerInfo\":{\"VerInter\":\"1.0\"},\"TxnNo\":\"N1\",\"TxnInfo\":{\"TxnDate\":\"20240102\",\"TxnTime\":\"101010\",\"TxnID\":\"TX" + Run + "\"},"
+            string plain = "{\"VerInfo\":{\"VerInter\":\"1.0\"},\"TxnNo\":\"N1\",\"TxnInfo\":{\"TxnDate\":\"20240102\",\"TxnTime\":\"101010\",\"TxnID\":\"TX" + Run + "\"},"
                 + "\"PayeeInfo\":{\"MerInfo\":{\"MerID\":\"898000000000001\"},\"TermInfo\":{\"TermID\":\"T01\"}},\"OrderInfo\":{\"OrderID\":\"" + order + "\"}}";
+            var signed = Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(plain);
+            signed.CreateSignature("ums-sample-key-1");
+            string req = "{\"Signature\":\"" + signed.Signature + "\"," + plain.Substring(1);
+            var unsigned = Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(Post("/umsapi.ashx", plain));
+            Assert.Equal(("01", "签名错误", null), (unsigned.RespInfo.RespCode, unsigned.RespInfo.RespMsg, unsigned.PayInfo.PayAmt));
 
             var answer = Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(Post("/umsapi.ashx", req));
             Assert.Equal(("1234", "00", "TX" + Run, "898000000000001"), (answer.PayInfo.PayAmt, answer.RespInfo.RespCode, answer.TxnInfo.TxnID, answer.PayeeInfo.MerInfo.MerID));
@@ -74,6 +79,7 @@ namespace Enterprise.Tests.Site
 
             var notified = Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(Post("/umsapi2.ashx", req));
             Assert.Equal(("00", order), (notified.RespInfo.RespCode, notified.OrderInfo.OrderID));
+            Assert.Equal("签名错误", Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(Post("/umsapi2.ashx", plain.Replace("T01", "T02"))).RespInfo.RespMsg);
             Assert.Equal("TX" + Run + "/T01", DB.ExecuteScalarStr("select concat(umstxnid, '/', umstermid) from tmpretail where masterid=:1", order));
             Assert.Equal("2", DB.ExecuteScalarStr("select count(1) from apilog where cid=1 and req=:1", req));
 
