@@ -210,7 +210,7 @@ namespace Normetro.Frame.WebUI
                 JsonData retjson = new JsonData();
                 retjson.SetJsonType(JsonType.Array);
                 JsonData js = route.Post("https://api.weixin.qq.com/wxa/business/getliveinfo", APIFunc.GetWscToken(ccode), "{\"start\":0,\"limit\":100}");
-                if (!Func.QySuccess(js)) log.Debug(js.ToJson());
+                if (!Func.QySuccess(js)) { log.Debug(js.ToJson()); Func.ThrowExp(route.GetJsonVal(js, "errmsg")); }
                 int  count = js["room_info"].Count;
                 string[] list = new string[] { "name", "roomid", "cover_img", "share_img", "live_status", "start_time", "end_time", "anchor_name" };
                 string[] goodslist = new string[] { "cover_img", "url", "name", "price", "price2", "price_type" };

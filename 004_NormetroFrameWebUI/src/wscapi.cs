@@ -158,7 +158,10 @@ namespace Normetro.Frame.WebUI
                 JsonData data = route.Post("https://api.weixin.qq.com/wxa/business/getliveinfo",
                     APIFunc.GetWscToken(ccode), "{\"start\":" + 0 + ",\"limit\":100}");
                 if (!Func.QySuccess(data))
+                {
                     log.Debug(data.ToJson());
+                    Func.ThrowExp(route.GetJsonVal(data, "errmsg"));
+                }
                 int room_num = data["room_info"].Count;
 
                 string[] info_set = { "name", "roomid", "cover_img", "share_img", "live_status", "start_time", "end_time", "anchor_name" };//特定根节点结构
