@@ -52,7 +52,7 @@ namespace Normetro.Frame.WebUI
                     switch (GetXmlStr(xmlin, "api"))
                     {
                         case "wsc_wxtransfer":
-                            jsout = wsc_wxtransfer(xmlin);
+                            lock (wscapi.TransferLock) jsout = wsc_wxtransfer(xmlin);
                             break;
                         case "wsc_immediatePay":
                             jsout = wsc_immediatePay(xmlin);
@@ -210,7 +210,7 @@ namespace Normetro.Frame.WebUI
                 JsonData retjson = new JsonData();
                 retjson.SetJsonType(JsonType.Array);
                 JsonData js = route.Post("https://api.weixin.qq.com/wxa/business/getliveinfo", APIFunc.GetWscToken(ccode), "{\"start\":0,\"limit\":100}");
-                if (!Func.QySuccess(js)) log.Debug(js.ToJson());
+                if (!Func.QySuccess(js)) { log.Debug(js.ToJson()); Func.ThrowExp(route.GetJsonVal(js, "errmsg")); }
                 int  count = js["room_info"].Count;
                 string[] list = new string[] { "name", "roomid", "cover_img", "share_img", "live_status", "start_time", "end_time", "anchor_name" };
                 string[] goodslist = new string[] { "cover_img", "url", "name", "price", "price2", "price_type" };
@@ -355,7 +355,7 @@ namespace Normetro.Frame.WebUI
        
         JsonData wsc_wxtransfer(XmlDocument xmlin)
         {
-            string ye = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1", GetXmlStr(xmlin, "vipid"));
+            string ye = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
             string amount = GetXmlStr(xmlin, "amount");
             if (Func.ConvertInt(amount) > Func.ConvertInt(ye))
             {
@@ -892,7 +892,7 @@ namespace Normetro.Frame.WebUI
         }
         JsonData wsc_userInfo(XmlDocument xmlin)
         {
-            string uid = GetXmlStr(xmlin, "uid");
+            string uid = GetXmlStr(xmlin, "ccode") + "_userInfo_" + GetXmlStr(xmlin, "js_code");
             int cid = GetXmlInt(xmlin, "cid");
             int cache = GetXmlInt(xmlin, "cache");
             string ccode = GetXmlStr(xmlin, "ccode");
@@ -943,8 +943,7 @@ namespace Normetro.Frame.WebUI
                 data["company"] = GetXmlStr(xmlin, "ccode");
                 data["cliend_id"] = GetXmlStr(xmlin, "cliend_id");
                 data["cid"] = cid;
-                uid = data["company"] + "_userInfo_" + dr["ID"];
-                data["uid"] = uid;
+                data["uid"] = data["company"] + "_userInfo_" + dr["ID"];
                 if (cache != 0) RedisHelper.Add(uid, jsout, cache);
             }
             else//做默认处理

@@ -19,6 +19,7 @@ namespace Normetro.Frame.WebUI
     public class wscapi : IHttpHandler
     {
         public static readonly ILog log = LogManager.GetLogger(typeof(wscapi));
+        public static readonly object TransferLock = new object();
         public void ProcessRequest(HttpContext context)
         {
             JsonData jsout = new JsonData();
@@ -56,7 +57,7 @@ namespace Normetro.Frame.WebUI
                 {
                     switch (GetXmlStr(xmlin, "api"))
                     {
-                        case "wsc_wxtransfer": jsout = wsc_wxtransfer(xmlin); break;
+                        case "wsc_wxtransfer": lock (TransferLock) jsout = wsc_wxtransfer(xmlin); break;
                         case "wsc_immediatePay": jsout = wsc_immediatePay(xmlin); break;
                         case "wsc_orderQuery":
                             jsout = wsc_orderQuery(xmlin);
@@ -157,7 +158,10 @@ namespace Normetro.Frame.WebUI
                 JsonData data = route.Post("https://api.weixin.qq.com/wxa/business/getliveinfo",
                     APIFunc.GetWscToken(ccode), "{\"start\":" + 0 + ",\"limit\":100}");
                 if (!Func.QySuccess(data))
+                {
                     log.Debug(data.ToJson());
+                    Func.ThrowExp(route.GetJsonVal(data, "errmsg"));
+                }
                 int room_num = data["room_info"].Count;
 
                 string[] info_set = { "name", "roomid", "cover_img", "share_img", "live_status", "start_time", "end_time", "anchor_name" };//特定根节点结构
@@ -289,7 +293,7 @@ namespace Normetro.Frame.WebUI
         #region 微信提现
         private JsonData wsc_wxtransfer(XmlDocument xmlin)
         {
-            string mpin = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1", GetXmlStr(xmlin, "vipid"));
+            string mpin = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
             string amount = GetXmlStr(xmlin, "amount");
             if (Func.ConvertInt(amount) > Func.ConvertInt(mpin))
             {
@@ -816,7 +820,7 @@ namespace Normetro.Frame.WebUI
         private JsonData wsc_userInfo(XmlDocument xmlin)
         {
             //以下是获取会员信息
-            string uid = GetXmlStr(xmlin, "uid");
+            string uid = GetXmlStr(xmlin, "ccode") + "_userInfo_" + GetXmlStr(xmlin, "js_code");
             int cid = GetXmlInt(xmlin, "cid");
             int cache = GetXmlInt(xmlin, "cache");
             string ccode = GetXmlStr(xmlin, "ccode");
@@ -874,8 +878,7 @@ namespace Normetro.Frame.WebUI
                 dataout["company"] = GetXmlStr(xmlin, "ccode");
                 dataout["cliend_id"] = GetXmlStr(xmlin, "cliend_id");
                 dataout["cid"] = cid;
-                uid = dataout["company"] + "_userInfo_" + dr["ID"];
-                dataout["uid"] = uid;
+                dataout["uid"] = dataout["company"] + "_userInfo_" + dr["ID"];
                 if(cache != 0) RedisHelper.Add(uid, veryPacket, cache);
             }
             else
