@@ -165,7 +165,7 @@ namespace Enterprise.Tests.AlmeRen
         }
 
         [Fact]
-        public void The_browser_saves_a_download_under_Local_with_a_unique_name_then_opens_it()
+        public void The_browser_saves_a_download_under_Local_with_a_unique_name_then_shows_its_folder()
         {
             var ui = new Recorder();
             FuncUI old = Func.UI;
@@ -177,9 +177,11 @@ namespace Enterprise.Tests.AlmeRen
                     browser.CreateControl();
                     for (int i = 0; i < 100 && ui.Opened == null; i++) System.Threading.Thread.Sleep(50);
                 }
-                Assert.Matches("^" + System.Text.RegularExpressions.Regex.Escape(Func.Local) + "items-[0-9]{17,}\\.csv$", ui.Opened);
-                Assert.Contains("S2401,羊毛大衣,6901000000011", System.IO.File.ReadAllText(ui.Opened));
-                System.IO.File.Delete(ui.Opened);
+                Assert.Equal(Func.Local.TrimEnd(System.IO.Path.DirectorySeparatorChar), ui.Opened);
+                string file = System.IO.Directory.GetFiles(ui.Opened, "items-*.csv").Max();
+                Assert.Matches("^" + System.Text.RegularExpressions.Regex.Escape(Func.Local) + "items-[0-9]{17,}\\.csv$", file);
+                Assert.Contains("S2401,羊毛大衣,6901000000011", System.IO.File.ReadAllText(file));
+                System.IO.File.Delete(file);
             }
             finally
             {

@@ -30,7 +30,7 @@ namespace almeRen.WapUI
         {
             if (downloadItem.IsComplete)
             {
-                Func.UI.ProcessStart(downloadItem.FullPath);
+                Func.UI.ProcessStart(Path.GetDirectoryName(downloadItem.FullPath));
             }
             return false;
         }
