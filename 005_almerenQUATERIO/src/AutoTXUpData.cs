@@ -109,6 +109,7 @@ where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH
                 {
                     // 错误处理
                     Console.WriteLine("An error occurred: " + ex.Message);
+                    throw;
                 }
             }
             return insertCount;
@@ -193,6 +194,7 @@ where a.id=b.masterid and b.skuid=c.id and a.outid=d.id and d.status>1 and a.cid
                 {
                     // 错误处理
                     Console.WriteLine("An error occurred: " + ex.Message);
+                    throw;
                 }
                 return insertCount;
             }
@@ -272,6 +274,7 @@ where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH
                 {
                     // 错误处理
                     Console.WriteLine("An error occurred: " + ex.Message);
+                    throw;
                 }
             }
             return insertCount;
@@ -358,6 +361,7 @@ where a.id=b.masterid and b.skuid=c.id and a.outid=d.id and d.provideid=629 and 
                 {
                     // 错误处理
                     Console.WriteLine("An error occurred: " + ex.Message);
+                    throw;
                 }
                 return insertCount;
             }

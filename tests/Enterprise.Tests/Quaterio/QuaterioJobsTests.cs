@@ -61,6 +61,22 @@ namespace Enterprise.Tests.Quaterio
         }
 
         [Fact]
+        public void A_mirror_error_reaches_the_window_instead_of_a_count()
+        {
+            Mirror("alter table MIS_Article rename to mis_x; alter table STK_Case rename to stk_x");
+            try
+            {
+                var window = new AutoTXUpData();
+                Assert.Throws<PostgresException>(() => window.TXUpData(DateTime.Today, DateTime.Today));
+                Assert.Throws<PostgresException>(() => window.TXUpDataBusBox(DateTime.Today, DateTime.Today));
+            }
+            finally
+            {
+                Mirror("alter table mis_x rename to MIS_Article; alter table stk_x rename to STK_Case");
+            }
+        }
+
+        [Fact]
         public void VspQuery_runs_and_does_nothing()
         {
             Assert.Null(Program.RunJob(typeof(AutoVspQuery), "VspQuery", DateTime.Today, 1));
