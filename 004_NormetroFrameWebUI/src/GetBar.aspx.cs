@@ -17,6 +17,7 @@ namespace Normetro.Frame.WebUI {
                 System.Drawing.Bitmap imgcode = b.GetCodeImage(Request.QueryString["Code"], false);
                 System.IO.MemoryStream msImg = new System.IO.MemoryStream();
                 imgcode.Save(msImg, System.Drawing.Imaging.ImageFormat.Bmp);
+                imgcode.Dispose();
 
                 Response.ClearContent();
                 Response.ContentType = "image/bmp";

@@ -24,9 +24,10 @@ namespace Normetro.Frame.WebUI
                 System.Drawing.Bitmap bm = qrCodeEncoder.Encode(code, System.Text.Encoding.Default);
                 MemoryStream ms = new MemoryStream();
                 bm.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                bm.Dispose();
                 this.Response.ClearContent();
-                this.Response.ContentType = "image/bmp";
-                this.Response.BinaryWrite(ms.GetBuffer());
+                this.Response.ContentType = "image/png";
+                this.Response.BinaryWrite(ms.ToArray());
                 this.Response.End();
             }
         }

@@ -28,10 +28,10 @@ namespace Normetro.Frame.WebUI
                 aliyun_kdi kdi = Newtonsoft.Json.JsonConvert.DeserializeObject<aliyun_kdi>(userJson);
                 if (kdi.status == "0")
                 {
-                    ItemName = "物流公司：" + kdi.result.expName+ "<Br/>快递单号：" + row["no"];
+                    ItemName = "物流公司：" + HttpUtility.HtmlEncode(kdi.result.expName)+ "<Br/>快递单号：" + row["no"];
                     foreach (aliyun_kdi_list list in kdi.result.list)
                     {
-                        sbDetail.AppendFormat("<li class='dandanb'>{0}<br/>{1}</li> ", list.status, list.time);
+                        sbDetail.AppendFormat("<li class='dandanb'>{0}<br/>{1}</li> ", HttpUtility.HtmlEncode(list.status), HttpUtility.HtmlEncode(list.time));
                     }
                     litDetail.Text = sbDetail.ToString();
                 }
@@ -40,7 +40,7 @@ namespace Normetro.Frame.WebUI
             }
             catch (Exception ex)
             {
-                ItemName =Func.GetErrMsg( ex);
+                ItemName =HttpUtility.HtmlEncode(Func.GetErrMsg( ex));
             }
         }
 

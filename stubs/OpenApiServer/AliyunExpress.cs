@@ -20,7 +20,7 @@ namespace OpenApiServer
             if (type.StartsWith("SF") && !no.Contains(":")) { Program.Reply(ctx, "{\"status\":\"205\",\"msg\":\"顺丰单号需要收件人手机后四位\"}"); return; }
             DateTime sent = DateTime.Today.AddDays(-(number[number.Length - 1] % 3) - 1);
             var list = new JArray(
-                new JObject { ["time"] = sent.AddHours(30).ToString("yyyy-MM-dd HH:mm:ss"), ["status"] = "派送中" },
+                new JObject { ["time"] = sent.AddHours(30).ToString("yyyy-MM-dd HH:mm:ss"), ["status"] = "派送中，派件员：李四<13900000000>" },
                 new JObject { ["time"] = sent.AddHours(9).ToString("yyyy-MM-dd HH:mm:ss"), ["status"] = "已揽收" });
             var result = new JObject { ["number"] = number, ["type"] = type, ["list"] = list, ["deliverystatus"] = "2", ["issign"] = "0",
                 ["expName"] = type.StartsWith("SF") ? "顺丰速运" : "中通快递" };

@@ -186,6 +186,7 @@ namespace Enterprise.Tests.Vip
             string parcel = b.Get("/Vip/GetTraffic.aspx?tableid=1&id=1");
             Assert.Contains("物流公司：顺丰速运<Br/>快递单号：SF1234567890", parcel);
             Assert.Contains("<li class='dandanb'>已揽收<br/>", parcel);
+            Assert.Contains("派送中，派件员：李四&lt;13900000000&gt;<br/>", parcel);
             Assert.Contains("<h3>无效：没有物流信息！</h3>", b.Get("/Vip/GetTraffic.aspx?tableid=1&id=2"));
         }
 
