@@ -222,7 +222,7 @@ namespace Normetro.Frame.WebUI
             System.Web.HttpContext.Current.Response.BinaryWrite(HttpProvider.Compress(JsonConvert.SerializeObject(jsout)));
         }
 
-        private static bool IsLoginCall(JsonIn jsin)
+        internal static bool IsLoginCall(JsonIn jsin)
         {
             switch (jsin.type)
             {

@@ -22,7 +22,7 @@ namespace Normetro.Frame.WebUI
                 //完成接口处理，同时记录日志
                 JsonIn jsin = JsonConvert.DeserializeObject<JsonIn>(req);
                 bool isSqlText = jsin.type != null && (jsin.type.EndsWith("Sql") || jsin.type.EndsWith("SqlMT"));
-                if((isSqlText || !jsin.query.StartsWith("CheckLog")) && !jsin.type.Equals("Encrypt"))
+                if((isSqlText || !API.IsLoginCall(jsin)) && !jsin.type.Equals("Encrypt"))
                     DB.ExecuteNonQuery("CheckToken", jsin.token);
                 jsOut.success = true;
                 switch (jsin.type)

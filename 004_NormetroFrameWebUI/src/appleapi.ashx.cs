@@ -22,7 +22,7 @@ namespace Normetro.Frame.WebUI
                     sr.Close();
                     if (str == null || str.Length == 0) return;
                     JsonIn jsin = JsonConvert.DeserializeObject<JsonIn>(str);
-                    if (!jsin.query.StartsWith("CheckLog")) DB.ExecuteNonQuery("CheckToken", jsin.token);
+                    if (!API.IsLoginCall(jsin)) DB.ExecuteNonQuery("CheckToken", jsin.token);
                     if (jsin.query == "CheckLogin" || jsin.query == "PosCardChk") (jsin.args as object[])[2] = Func.Encrypt(Func.ConvertStr((jsin.args as object[])[2]));
                     jsout.success = true;
                     switch (jsin.type)

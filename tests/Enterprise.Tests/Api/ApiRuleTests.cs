@@ -29,7 +29,8 @@ namespace Enterprise.Tests.Api
             Assert.Contains("NoToken", Error(Raw("API.ashx", "ExecuteScalarStr", "CheckLogin", null, null)));
             Assert.Contains("NoToken", Error(Raw("API.ashx", "ExecuteScalar", "CheckLogin;x", null, null)));
             Assert.Contains("NoToken", Error(Raw("appapi.ashx", "ExecuteScalarSql", "CheckLog", null, null)));
-            Assert.Equal("缺少查询类型 Nope", Error(Raw("appapi.ashx", "Nope", "CheckLogX", null, null)));
+            Assert.Contains("NoToken", Error(Raw("appapi.ashx", "Decrypt", "CheckLogX", null, null)));
+            Assert.Contains("NoToken", Error(Raw("appleapi.ashx", "Decrypt", "CheckLogX", null, null, false)));
             Assert.Equal("公司不存在", Error(Raw("appleapi.ashx", "ExecuteScalar", "CheckLogWdg", new object[] { "no", "" }, null, false)));
         }
 
