@@ -189,11 +189,11 @@ namespace Normetro.Frame.WebUI
                     file = "\\" + file;
                 }
 
-                return dirinfo.FullName + file;
+                return GetUploadFile(dirinfo.FullName + file);
             }
             else
             {
-                return UploadPath + "\\" + file;
+                return GetUploadFile(file);
             }
         }
 
@@ -217,7 +217,7 @@ namespace Normetro.Frame.WebUI
         private string GetUploadFile(string FileName)
         {
             string root = Path.GetFullPath(UploadPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string file = Path.GetFullPath(UploadPath + "\\" + FileName);
+            string file = Path.GetFullPath(Path.Combine(UploadPath, FileName));
             if (!file.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 CustomSoapException("文件名无效", string.Format("文件名 {0} 无效", FileName));

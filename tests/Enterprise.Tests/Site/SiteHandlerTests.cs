@@ -158,7 +158,9 @@ namespace Enterprise.Tests.Site
             XElement outside = Soap("MTOM.asmx", MtomNs, "AppendChunk", ("FileName", "..\\" + name), ("buffer", data), ("Offset", 0));
             Assert.Equal("Fault", outside.Name.LocalName);
             Assert.Contains("文件名无效", outside.Element("faultstring").Value);
-            Assert.Equal("0", Result(Soap("MTOM.asmx", MtomNs, "GetFileSize", ("FileName", "..\\" + name))));
+            Assert.False(System.IO.File.Exists(System.IO.Path.Combine(Api.Api.Server, "..", name)));
+            Assert.Contains("文件名无效", Soap("MTOM.asmx", MtomNs, "GetFileSize", ("FileName", "..\\MTOM.asmx")).Value);
+            Assert.Contains("文件名无效", Soap("MTOM.asmx", MtomNs, "DownloadChunk", ("FileName", ".\\MTOM.asmx"), ("Offset", 0), ("BufferSize", 9)).Value);
 
             Assert.Equal("102400", Result(Soap("MTOM.asmx", MtomNs, "GetMaxRequestLength")));
             Assert.True(DateTime.TryParse(Result(Soap("MTOM.asmx", MtomNs, "Test")), out _));
