@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Web;
 using System.Collections;
+using System.Text.RegularExpressions;
 
 using Normetro.Frame.WinUI;
 using Normetro.Frame.Common;
@@ -250,6 +251,11 @@ namespace Normetro.Frame.WebUI
             String path = context.Server.MapPath(context.Request.ApplicationPath.ToString());
             String fileName = Const.NOWEXT;
             String distfile = string.Format(@"{0}\Server\{1}\{2}\{3}.{4}", path, ((object[])jsin.args)[0], ((object[])jsin.args)[1], fileName, ((object[])jsin.args)[2]);
+            String baseDir = Path.GetFullPath(Path.Combine(path, "Server")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!Path.GetFullPath(distfile).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+                Func.ThrowExp("上传路径无效");
+            if (Regex.IsMatch(Path.GetExtension(Path.GetFullPath(distfile)), @"^\.(as[achmp]x|axd|config|cs|vb|master|rem|soap|svc|xamlx|xoml|cshtml|vbhtml)$", RegexOptions.IgnoreCase))
+                Func.ThrowExp("上传文件类型无效");
             MemoryStream str = new MemoryStream(Convert.FromBase64String(jsin.query));
             Func.WriteStream(str, distfile);
             path = context.Request.Url.AbsoluteUri;

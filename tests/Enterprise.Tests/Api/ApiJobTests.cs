@@ -85,6 +85,8 @@ namespace Enterprise.Tests.Api
             Assert.Equal("12", Call("GetNewVer", folder).scale);
             JObject info = JObject.Parse(Call("GetFileInfo", folder + "/12.zip").scale);
             Assert.Equal(new FileInfo(Path.Combine(Server, folder, "12.zip")).Length, (long)info["length"]);
+            Assert.Equal("上传路径无效", Assert.Throws<Exception>(() => Upload(new byte[1], "..", "t" + Run, "txt")).Message);
+            Assert.Equal("上传文件类型无效", Assert.Throws<Exception>(() => Upload(new byte[1], folder, "12", "aspx")).Message);
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace Enterprise.Tests.SiteApi
             string url = (string)Kiosk(new { api = "upload", ccode = CCode, folder = "kiosk", ext = "txt", data = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Run)) })["data"];
             Assert.Equal(Run, Get(url));
             Assert.Equal("上传路径无效", (string)Kiosk(new { api = "upload", ccode = "..", folder = "..", data = "AA==" })["msg"]);
+            Assert.Equal("上传文件类型无效", (string)Kiosk(new { api = "upload", ccode = CCode, folder = "kiosk", ext = "aspx", data = "AA==" })["msg"]);
         }
 
         [Fact]
