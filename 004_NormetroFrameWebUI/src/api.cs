@@ -27,11 +27,9 @@ namespace Normetro.Frame.WebUI
             try
             {
                 String str;
-                GZipInputStream zipStream = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream);
-                StreamReader rd = new StreamReader(zipStream);
-                str = rd.ReadToEnd();
-                rd.Close();
-                zipStream.Close();
+                using (GZipInputStream zipStream = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream))
+                using (StreamReader rd = new StreamReader(zipStream))
+                    str = rd.ReadToEnd();
                 if (str == null || str.Length == 0)
                 {
                     return;

@@ -13,11 +13,10 @@ namespace Normetro.Frame.WebUI
             JsonOut jsOut = new JsonOut();
             try
             {
-                ICSharpCode.SharpZipLib.GZip.GZipInputStream stream1 = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream);
-                StreamReader stream = new StreamReader(stream1);
-                string req = stream.ReadToEnd();
-                stream.Close();
-                stream1.Close();
+                string req;
+                using (ICSharpCode.SharpZipLib.GZip.GZipInputStream stream1 = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream))
+                using (StreamReader stream = new StreamReader(stream1))
+                    req = stream.ReadToEnd();
                 if (req == null || req.Length == 0) return;
                 //完成接口处理，同时记录日志
                 JsonIn jsin = JsonConvert.DeserializeObject<JsonIn>(req);

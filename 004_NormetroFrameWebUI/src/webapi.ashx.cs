@@ -252,7 +252,7 @@ namespace Normetro.Frame.WebUI
 
             //生成URL返回
             ret = context.Request.Url.AbsoluteUri;
-            ret = ret.Substring(0, ret.IndexOf(GetType().Name));
+            ret = ret.Substring(0, ret.IndexOf(GetType().Name, StringComparison.OrdinalIgnoreCase));
             return string.Format("{0}/Server/{1}/{2}/{3}.{4}", ret, ccode, folder, nowext, ext);
 
         }
