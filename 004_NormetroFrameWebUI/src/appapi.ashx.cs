@@ -13,16 +13,15 @@ namespace Normetro.Frame.WebUI
             JsonOut jsOut = new JsonOut();
             try
             {
-                ICSharpCode.SharpZipLib.GZip.GZipInputStream stream1 = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream);
-                StreamReader stream = new StreamReader(stream1);
-                string req = stream.ReadToEnd();
-                stream.Close();
-                stream1.Close();
+                string req;
+                using (ICSharpCode.SharpZipLib.GZip.GZipInputStream stream1 = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream))
+                using (StreamReader stream = new StreamReader(stream1))
+                    req = stream.ReadToEnd();
                 if (req == null || req.Length == 0) return;
                 //完成接口处理，同时记录日志
                 JsonIn jsin = JsonConvert.DeserializeObject<JsonIn>(req);
                 bool isSqlText = jsin.type != null && (jsin.type.EndsWith("Sql") || jsin.type.EndsWith("SqlMT"));
-                if((isSqlText || !jsin.query.StartsWith("CheckLog")) && !jsin.type.Equals("Encrypt"))
+                if((isSqlText || !API.IsLoginCall(jsin)) && !jsin.type.Equals("Encrypt"))
                     DB.ExecuteNonQuery("CheckToken", jsin.token);
                 jsOut.success = true;
                 switch (jsin.type)

@@ -246,11 +246,13 @@ namespace Normetro.Frame.WebUI
             string baseDir = Path.GetFullPath(Path.Combine(ret, "Server")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(pic).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 Func.ThrowExp("上传路径无效");
+            if (Regex.IsMatch(Path.GetExtension(Path.GetFullPath(pic)), @"^\.(as[achmp]x|axd|config|cs|vb|master|rem|soap|svc|xamlx|xoml|cshtml|vbhtml)$", RegexOptions.IgnoreCase))
+                Func.ThrowExp("上传文件类型无效");
             MemoryStream ms = new MemoryStream(Convert.FromBase64String(GetXmlStr(xmlin, "data"))); Func.WriteStream(ms, pic);
 
             //生成URL返回
             ret = context.Request.Url.AbsoluteUri;
-            ret = ret.Substring(0, ret.IndexOf(GetType().Name));
+            ret = ret.Substring(0, ret.IndexOf(GetType().Name, StringComparison.OrdinalIgnoreCase));
             return string.Format("{0}/Server/{1}/{2}/{3}.{4}", ret, ccode, folder, nowext, ext);
 
         }
