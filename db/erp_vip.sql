@@ -254,16 +254,16 @@ BEGIN
   END IF;
 END //
 
--- a service (IsUse 0: its name, note and the stores to book at) or a booking (name, note, still editable)
-CREATE OR REPLACE PROCEDURE WXVipOrderDt_Get(p_id INT, p_isuse INT)
+-- a service (IsUse 0: its name, note and the stores to book at) or the member's booking (name, note, still editable)
+CREATE OR REPLACE PROCEDURE WXVipOrderDt_Get(p_id INT, p_isuse INT, p_vipid INT)
 BEGIN
   IF p_isuse = 0 THEN
     SELECT itemname, remark, 1 editable FROM wxorder WHERE id = p_id;
     SELECT s.id, s.name FROM defstore s JOIN wxorder o ON o.cid = s.cid WHERE o.id = p_id ORDER BY s.id;
   ELSE
-    SELECT o.itemname, x.remark, x.status = 1 editable FROM wxviporder x JOIN wxorder o ON o.id = x.masterid WHERE x.id = p_id;
+    SELECT o.itemname, x.remark, x.status = 1 editable FROM wxviporder x JOIN wxorder o ON o.id = x.masterid WHERE x.id = p_id AND x.vipid = p_vipid;
     SELECT x.billdate, s.name FROM wxviporder x JOIN defvip v ON v.id = x.vipid
-      LEFT JOIN defstore s ON s.cid = v.cid AND s.id = x.storeid WHERE x.id = p_id;
+      LEFT JOIN defstore s ON s.cid = v.cid AND s.id = x.storeid WHERE x.id = p_id AND x.vipid = p_vipid;
   END IF;
 END //
 
@@ -280,15 +280,15 @@ BEGIN
   VALUES (p_masterid, p_vipid, p_vipname, p_mobil, STR_TO_DATE(p_billdate, '%Y-%m-%d'), NULLIF(p_storeid, ''), p_remark, 1);
 END //
 
-CREATE OR REPLACE PROCEDURE WXVipOrder_Edt(p_id INT, p_remark VARCHAR(500))
+CREATE OR REPLACE PROCEDURE WXVipOrder_Edt(p_id INT, p_remark VARCHAR(500), p_vipid INT)
 BEGIN
-  UPDATE wxviporder SET remark = p_remark WHERE id = p_id AND status = 1;
+  UPDATE wxviporder SET remark = p_remark WHERE id = p_id AND vipid = p_vipid AND status = 1;
   IF ROW_COUNT() = 0 THEN SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '无效：预约已结束，不能修改！'; END IF;
 END //
 
-CREATE OR REPLACE PROCEDURE WXVipOrder_Del(p_id INT)
+CREATE OR REPLACE PROCEDURE WXVipOrder_Del(p_id INT, p_vipid INT)
 BEGIN
-  DELETE FROM wxviporder WHERE id = p_id AND status = 1;
+  DELETE FROM wxviporder WHERE id = p_id AND vipid = p_vipid AND status = 1;
   IF ROW_COUNT() = 0 THEN SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '无效：预约已结束，不能取消！'; END IF;
 END //
 
@@ -304,13 +304,13 @@ BEGIN
   END IF;
 END //
 
--- an item (IsUse 0) or a request: name, note (the review once delivered), editable, status
-CREATE OR REPLACE PROCEDURE WXVipExgDt_Get(p_id INT, p_isuse INT)
+-- an item (IsUse 0) or the member's request: name, note (the review once delivered), editable, status
+CREATE OR REPLACE PROCEDURE WXVipExgDt_Get(p_id INT, p_isuse INT, p_vipid INT)
 BEGIN
   IF p_isuse = 0 THEN
     SELECT CONCAT(itemname, '（', score, '积分）'), '', 1, 0 FROM wxexg WHERE id = p_id;
   ELSE
-    SELECT e.itemname, IF(x.status = 4, x.review, x.remark), x.status <> 2, x.status FROM wxvipexg x JOIN wxexg e ON e.id = x.masterid WHERE x.id = p_id;
+    SELECT e.itemname, IF(x.status = 4, x.review, x.remark), x.status <> 2, x.status FROM wxvipexg x JOIN wxexg e ON e.id = x.masterid WHERE x.id = p_id AND x.vipid = p_vipid;
   END IF;
 END //
 
@@ -327,19 +327,19 @@ BEGIN
 END //
 
 -- the member's note, or (status 4) the review of the delivery, which finishes the exchange
-CREATE OR REPLACE PROCEDURE WXVipExg_Edt(p_id INT, p_remark VARCHAR(500), p_tag VARCHAR(20))
+CREATE OR REPLACE PROCEDURE WXVipExg_Edt(p_id INT, p_remark VARCHAR(500), p_tag VARCHAR(20), p_vipid INT)
 BEGIN
   UPDATE wxvipexg SET remark = IF(status = 4, remark, p_remark), review = IF(status = 4, p_remark, review),
-    status = IF(status = 4, 2, status) WHERE id = p_id AND status <> 2;
+    status = IF(status = 4, 2, status) WHERE id = p_id AND vipid = p_vipid AND status <> 2;
   IF ROW_COUNT() = 0 THEN SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '无效：兑换已结束，不能修改！'; END IF;
 END //
 
 -- withdrawing an open request gives the points back
-CREATE OR REPLACE PROCEDURE WXVipExg_Del(p_id INT)
+CREATE OR REPLACE PROCEDURE WXVipExg_Del(p_id INT, p_vipid INT)
 BEGIN
   DECLARE v_vip INT;
   DECLARE v_score INT;
-  SELECT MAX(vipid), MAX(score) INTO v_vip, v_score FROM wxvipexg WHERE id = p_id AND status = 1;
+  SELECT MAX(vipid), MAX(score) INTO v_vip, v_score FROM wxvipexg WHERE id = p_id AND vipid = p_vipid AND status = 1;
   IF v_vip IS NULL THEN SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = '无效：兑换已处理，不能删除！'; END IF;
   DELETE FROM wxvipexg WHERE id = p_id;
   UPDATE defvip SET score = score + v_score WHERE id = v_vip;

@@ -21,7 +21,7 @@ namespace Normetro.Frame.WebUI
             {
                 OrdId = QueryString("ID");
                 string IsUse = QueryString("IsUse");
-                DataRow dd = DB.ExecuteDataRow("WXVipExgDt_Get", OrdId, IsUse);
+                DataRow dd = DB.ExecuteDataRow("WXVipExgDt_Get", OrdId, IsUse, Vip.ID);
                 ItemName = dd[0].ToString();
                 Remark = Func.ConvertStr(dd[1]);
                 RemarkTag = Func.ConvertInt(dd[3]) == 4 ? "验收评价" : "会员留言";

@@ -62,7 +62,7 @@ namespace Normetro.Frame.WebUI
                 }
                 else if (cmd == "VipChagneInfo")
                 {
-                    string gid = QueryString("vipid");
+                    string gid = vipI.ID.ToString();
                     string vipname = QueryString("vipname");
                     string birthday = QueryString("birthday");
                     string sex = QueryString("sex");
@@ -72,7 +72,7 @@ namespace Normetro.Frame.WebUI
                 }
                 else if (cmd == "VipChangePswd")
                 {
-                    string gid = QueryString("vipid");
+                    string gid = vipI.ID.ToString();
                     string OrigPass = QueryString("origpass");
                     string DestPass = QueryString("destpass");
                     DB.ExecuteNonQuery("WXVipChangePswd", gid, OrigPass.Encrypt(), DestPass.Encrypt());
@@ -95,12 +95,12 @@ namespace Normetro.Frame.WebUI
                 {
                     string ordId = QueryString("OrdId");
                     string remark = QueryString("remark");
-                    DB.ExecuteNonQuery("WXVipOrder_Edt", ordId, remark);
+                    DB.ExecuteNonQuery("WXVipOrder_Edt", ordId, remark, vipI.ID);
                 }
                 else if (cmd == "VipOrderDel")
                 {
                     string ordId = QueryString("OrdId");
-                    DB.ExecuteNonQuery("WXVipOrder_Del", ordId);
+                    DB.ExecuteNonQuery("WXVipOrder_Del", ordId, vipI.ID);
                 } 
                 else if (cmd == "VipExgAdd")
                 {
@@ -116,17 +116,17 @@ namespace Normetro.Frame.WebUI
                     string ordId = QueryString("OrdId");
                     string remark = QueryString("Remark");
                     string remarktag = QueryString("RemarkTag");
-                    DB.ExecuteNonQuery("WXVipExg_Edt", ordId, remark, remarktag);
+                    DB.ExecuteNonQuery("WXVipExg_Edt", ordId, remark, remarktag, vipI.ID);
                 }
                 else if (cmd == "VipExgDel")
                 {
                     string ordId = QueryString("OrdId");
-                    DB.ExecuteNonQuery("WXVipExg_Del", ordId);
+                    DB.ExecuteNonQuery("WXVipExg_Del", ordId, vipI.ID);
                 }
                 else if (cmd == "VipExgCashAdd")
                 {
                     string p_MasterId = QueryString("p_MasterId");
-                    string p_VipId = QueryString("p_VipId");
+                    string p_VipId = vipI.ID.ToString();
                     string p_MinCnt = QueryString("p_MinCnt");
                     string p_zhjf = QueryString("p_zhjf");
                     string p_dhjf = QueryString("p_dhjf");

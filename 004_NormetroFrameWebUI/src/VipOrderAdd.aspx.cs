@@ -14,7 +14,7 @@ namespace Normetro.Frame.WebUI
             MasterId = QueryString("ID");
             VipName = Vip.VipName;
             Mobil = Vip.Mobil;
-            DataSet ds = DB.ExecuteDataSetMT("WXVipOrderDt_Get", 2, MasterId, 0);
+            DataSet ds = DB.ExecuteDataSetMT("WXVipOrderDt_Get", 2, MasterId, 0, Vip.ID);
             ItemName = ds.Tables[0].Rows[0][0].ToString();
             Remark = ds.Tables[0].Rows[0][1].ConvertStr();
             foreach (DataRow dr in ds.Tables[1].Rows)

@@ -18,7 +18,7 @@ namespace  Normetro.Frame.WebUI
             {
                 OrdId = QueryString("ID");  //订单MasterId
                 string IsUse = QueryString("IsUse");    //订单状态在IsUse中，订单2，寄售1
-                DataSet ds = DB.ExecuteDataSetMT("WXVipOrderDt_Get", 2, OrdId, IsUse);
+                DataSet ds = DB.ExecuteDataSetMT("WXVipOrderDt_Get", 2, OrdId, IsUse, Vip.ID);
 
                 DataRow drHead = ds.Tables[0].Rows[0];
                 ItemName = drHead[0].ToString();

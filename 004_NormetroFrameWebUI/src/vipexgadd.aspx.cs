@@ -26,7 +26,7 @@ namespace Normetro.Frame.WebUI
                 VipName = Vip.VipName;
                 Mobil = Vip.Mobil;
                 Address = DB.ExecuteScalarStr("select Address from defvip where id=:p1",Vip.ID);
-                DataSet ds = DB.ExecuteDataSet("WXVipExgDt_Get", MasterId, 0);
+                DataSet ds = DB.ExecuteDataSet("WXVipExgDt_Get", MasterId, 0, Vip.ID);
                 ItemName = ds.Tables[0].Rows[0][0].ToString();
             }
         }

@@ -178,6 +178,30 @@ namespace Enterprise.Tests.Vip
         }
 
         [Fact]
+        public void A_member_reaches_only_their_own_bookings_exchanges_profile_and_points()
+        {
+            var other = new Browser();
+            int oid = other.NewVip(300);
+            other.Act("VipOrderAdd", "MasterId", "1", "vipname", "测试", "mobil", other.Mobil, "billdate", "2099-01-02", "storeid", "2", "remark", "上午");
+            other.Act("VipExgAdd", "MasterId", "1", "vipname", "测试", "mobil", other.Mobil, "address", "北路1号", "remark", "红色");
+            string ord = DB.ExecuteScalarStr("select id from wxviporder where vipid=:1", oid), exg = DB.ExecuteScalarStr("select id from wxvipexg where vipid=:1", oid);
+            var b = new Browser();
+            b.NewVip(250);
+            Assert.DoesNotContain("上午", b.Get("/Vip/VipOrderEdt.aspx?ID=" + ord + "&IsUse=1"));
+            Assert.DoesNotContain("红色", b.Get("/Vip/VipExgEdt.aspx?ID=" + exg + "&IsUse=1"));
+            b.Act("VipOrderEdt", "OrdId", ord, "remark", "下午");
+            b.Act("VipExgEdt", "OrdId", exg, "Remark", "蓝色", "RemarkTag", "会员留言");
+            b.Act("VipChagneInfo", "vipid", oid.ToString(), "vipname", "李四", "birthday", "", "sex", "1", "address", "", "cardno", "");
+            b.Act("VipChangePswd", "vipid", oid.ToString(), "origpass", "123456", "destpass", "1");
+            b.Act("VipExgCashAdd", "p_MasterId", "1", "p_VipId", oid.ToString(), "p_MinCnt", "200", "p_zhjf", "150", "p_dhjf", "1.50");
+            Assert.Equal("上午 红色 测试 200 802ADDB5511E8B4F", DB.ExecuteScalarStr("select concat(o.remark, ' ', x.remark, ' ', v.vipname, ' ', v.score, ' ', v.vippswd) from defvip v"
+                + " join wxviporder o on o.vipid = v.id join wxvipexg x on x.vipid = v.id where v.id=:1", oid));
+            b.Act("VipOrderDel", "OrdId", ord);
+            b.Act("VipExgDel", "OrdId", exg);
+            Assert.Equal("1 1", DB.ExecuteScalarStr("select concat(count(distinct o.id), ' ', count(distinct x.id)) from wxviporder o, wxvipexg x where o.id=:1 and x.id=:2", ord, exg));
+        }
+
+        [Fact]
         public void Bus_fund_notices_and_parcel_tracking_need_no_sign_in()
         {
             var b = new Browser();
