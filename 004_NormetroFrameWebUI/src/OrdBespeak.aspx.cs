@@ -59,7 +59,7 @@ namespace Normetro.Frame.WebUI
                 }
                 btPrev.Hidden = (ddlPage.SelectedIndex <= 0);
                 btNext.Hidden = (ddlPage.SelectedIndex >= ddlPage.Items.Count - 1);
-                lbMsg.Text = "用户：" + this.User.UserName + "【" + row[1] + "】";
+                lbMsg.Text = "用户：" + this.User.UserName + "【" + HttpUtility.HtmlEncode(row[1]) + "】";
             }
         }
         private void ShowData()

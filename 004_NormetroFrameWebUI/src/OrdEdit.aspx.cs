@@ -310,7 +310,7 @@ namespace Normetro.Frame.WebUI
             int row = cell[0];
             int col = cell[1];
             List<int> sizes = new List<int>();
-            foreach (DataRow row1 in DB.ExecuteDataSet("DefOrder_ClrSize", Query).Tables[0].Select("", "SizeCol,SizeCode"))
+            foreach (DataRow row1 in DB.ExecuteDataSet("DefOrder_ClrSize", Query).Tables[0].Select("", "SizeCol,SizeName"))
             {
                 int size = Func.ConvertInt(row1["SizeId"]);
                 if (!sizes.Contains(size))

@@ -41,10 +41,10 @@ namespace Normetro.Frame.WebUI
                 var i = 0;
                 foreach (DataRow dr in ds.Tables[0].Rows)
                 {
-                    var Image = string.Format("<img class=bgStyle src='../Server/{0}' onclick=\"window.location.href='OrdBespeak.aspx?OrderId={1}'\"/>", dr[2], dr[0]);
+                    var Image = string.Format("<img class=bgStyle src='../Server/{0}' onclick=\"window.location.href='OrdBespeak.aspx?OrderId={1}'\"/>", System.Web.HttpUtility.HtmlAttributeEncode(dr[2].ToString()), dr[0]);
                     HTML.AppendLine(@"<td><table cellpadding=0 cellspacing=0 width=230 height=230 border=0><tr>");
                     HTML.AppendFormat("<tr><td width=30>&nbsp;</td><td>{0}</td></tr>", Image);
-                    HTML.AppendFormat("<tr><td></td><td height=40>{0}</td></tr></table></td>", dr[1]);
+                    HTML.AppendFormat("<tr><td></td><td height=40>{0}</td></tr></table></td>", System.Web.HttpUtility.HtmlEncode(dr[1]));
                     if (++i % 3 == 0) HTML.AppendLine("</tr><tr>");
                 }
                 HTML.AppendLine("</tr></table>");

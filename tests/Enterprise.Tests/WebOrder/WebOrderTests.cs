@@ -229,6 +229,33 @@ namespace Enterprise.Tests.WebOrder
         }
 
         [Fact]
+        public void Entry_keys_into_the_size_of_the_column_when_size_codes_sort_otherwise_than_names()
+        {
+            var (user, b) = SignIn();
+            int sheet = OpenSheet(user, b);
+            DB.ExecuteNonQueryStr("insert ignore into ordsize values (91, 9, '1', 'S', null), (92, 9, '2', 'M', null)");
+            DB.ExecuteNonQueryStr("insert ignore into ordstyle (id, orderid, no, style, stylename, fprice, sizegid) values (91, 9, 1, 'S27091', '裤', 10, 9)");
+            DB.ExecuteNonQueryStr("insert ignore into ordsku (id, styleid, clrid, sizeid) values (91, 91, 1, 91), (92, 91, 1, 92)");
+            b.Get("WebOrder/OrdEdit.aspx?OrderId=1&ID=91");
+            b.Post("btNum_3", "", "grid1=0,1");
+            Assert.Equal(("", "3"), (Qty(sheet, 91), Qty(sheet, 92)));
+        }
+
+        [Fact]
+        public void Fair_title_and_picture_path_show_as_text()
+        {
+            var (_, b) = SignIn();
+            DB.ExecuteNonQueryStr("insert into ordfair values (8, 1, :1, :2, 1)", "春夏<新品>", "WebOrder/it's.png");
+            try
+            {
+                Assert.Contains("src='../Server/WebOrder/it&#39;s.png'", b.Get("WebOrder/OrdIndex.aspx"));
+                Assert.Contains("<td height=40>春夏&lt;新品&gt;</td>", b.Html);
+                Assert.Contains("【春夏&lt;新品&gt;】", b.Get("WebOrder/OrdBespeak.aspx?OrderId=8"));
+            }
+            finally { DB.ExecuteNonQueryStr("delete from ordfair where id=8"); }
+        }
+
+        [Fact]
         public void Entry_marks_a_favourite_and_clears_the_style()
         {
             var (user, b) = SignIn();
