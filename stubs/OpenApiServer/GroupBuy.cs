@@ -3,6 +3,8 @@
 // maker's token relay (token.example/Service/GetToken.ashx) and Douyin's short coupon links. Written from how
 // the code calls them. Each host is served under a path named after it (e.g. /open.douyin.com/goodlife/...),
 // so a base-URL setting such as DouyinOpenApi=http://127.0.0.1:18180/open.douyin.com points the code here.
+// A GET (prepare, order query) must be signed: x-life-sign is the SHA-256 of "<secret>&client_key=<key>&timestamp=<ts>"
+// (the key and the Unix time of the x-life-clientkey and x-life-timestamp headers), the time within 10 minutes of now.
 // Vouchers and orders live in memory: a known code prepares to its certificate and price, a verified code
 // cannot be verified again until it is cancelled; orders page by account over the requested update window.
 using System;
@@ -88,6 +90,18 @@ namespace OpenApiServer
                 return platform == "KS" ? !string.IsNullOrEmpty(token) : token != null && accessTokens.Contains(token);
         }
 
+        /// <summary>The signature of a GET, recomputed from its headers and the app secret of the app key.</summary>
+        private static bool Signed(HttpListenerContext ctx)
+        {
+            var h = ctx.Request.Headers;
+            if (h["x-life-clientkey"] != "YOUR_APP_KEY" || !long.TryParse(h["x-life-timestamp"], out long ts)
+                || Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ts) > 600)
+                return false;
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return h["x-life-sign"] == string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
+                    "YOUR_APP_SECRET&client_key=" + h["x-life-clientkey"] + "&timestamp=" + ts)).Select(b => b.ToString("x2")));
+        }
+
         [Route("/token.example/Service/GetToken.ashx")]
         static void Token(HttpListenerContext ctx)
         {
@@ -117,6 +131,7 @@ namespace OpenApiServer
         private static void Prepare(HttpListenerContext ctx, string platform)
         {
             if (!Authorized(ctx, platform)) { Program.Reply(ctx, Fail(2190008, "access_token无效")); return; }
+            if (!Signed(ctx)) { Program.Reply(ctx, Fail(1, "签名校验失败")); return; }
             var q = ctx.Request.QueryString;
             string code = q["code"], encrypted = q["encrypted_data"], poi = q["poi_id"];
             if (string.IsNullOrEmpty(poi)) { Program.Reply(ctx, Fail(2, "poi_id不能为空")); return; }
@@ -182,6 +197,7 @@ namespace OpenApiServer
         static void OrderQuery(HttpListenerContext ctx)
         {
             if (!Authorized(ctx, "DY")) { Program.Reply(ctx, Fail(2190008, "access_token无效")); return; }
+            if (!Signed(ctx)) { Program.Reply(ctx, Fail(1, "签名校验失败")); return; }
             var q = ctx.Request.QueryString;
             int num = Math.Max(1, int.Parse(q["page_num"] ?? "1")), size = Math.Max(1, int.Parse(q["page_size"] ?? "20"));
             long from = long.Parse(q["update_order_start_time"] ?? "0"), to = long.Parse(q["update_order_end_time"] ?? long.MaxValue.ToString());

@@ -84,16 +84,15 @@ namespace AlmerenGroupBuyHelper
         /// </summary>
         /// <param name="body"></param>
         /// <returns></returns>
-        public static string GenerateSign(string body = "")
+        public static string GenerateSign(long timestamp, string body = "")
         {
-            long timestamp = DateTimeOffset.UtcNow.ToUniversalTime().Ticks;
             string stringToSign = "";
             if (string.IsNullOrEmpty(body))
             {
-                stringToSign = string.Format("{0}&client_key ={1}&timestamp ={2}", AppSecret, AppKey, timestamp).TrimEnd('&');
+                stringToSign = string.Format("{0}&client_key={1}&timestamp={2}", AppSecret, AppKey, timestamp).TrimEnd('&');
             }
             else
-                stringToSign = string.Format("{0}&client_key ={1}&timestamp ={2}&http_body ={3}", AppSecret, AppKey, timestamp, body).TrimEnd('&');
+                stringToSign = string.Format("{0}&client_key={1}&timestamp={2}&http_body={3}", AppSecret, AppKey, timestamp, body).TrimEnd('&');
             // 计算SHA256签名
             using (SHA256 sha256 = SHA256.Create())
             {
@@ -151,7 +150,8 @@ namespace AlmerenGroupBuyHelper
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                string sign = GenerateSign("");
+                long timestamp = GetTimestamp(DateTime.Now);
+                string sign = GenerateSign(timestamp, "");
                 UriBuilder builder = new UriBuilder(url);
                 if (query != null && query.Count > 0)
                 {
@@ -165,6 +165,7 @@ namespace AlmerenGroupBuyHelper
                 request.Headers.Add("access-token", accessToken);
                 request.Headers.Add("x-life-clientkey", AppKey);
                 request.Headers.Add("x-life-sign", sign);
+                request.Headers.Add("x-life-timestamp", timestamp.ToString());
                 // 获取响应结果
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
@@ -190,7 +191,8 @@ namespace AlmerenGroupBuyHelper
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                string sign = GenerateSign("");
+                long timestamp = GetTimestamp(DateTime.Now);
+                string sign = GenerateSign(timestamp, "");
                 UriBuilder builder = new UriBuilder(url);
                 if (query != null && query.Count > 0)
                 {
@@ -204,6 +206,7 @@ namespace AlmerenGroupBuyHelper
                 request.Headers.Add("access-token", accessToken);
                 request.Headers.Add("x-life-clientkey", AppKey);
                 request.Headers.Add("x-life-sign", sign);
+                request.Headers.Add("x-life-timestamp", timestamp.ToString());
                 // 获取响应结果
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());

@@ -106,16 +106,15 @@ namespace DYGroupBuyApi
         /// </summary>
         /// <param name="body"></param>
         /// <returns></returns>
-        public static string GenerateSign(string body="")
+        public static string GenerateSign(long timestamp, string body="")
         {
-            long timestamp = DateTimeOffset.UtcNow.ToUniversalTime().Ticks;
             string stringToSign = "";
             if (string.IsNullOrEmpty(body))
             {
-                stringToSign = string.Format("{0}&client_key ={1}&timestamp ={2}", AppSecret, AppKey, timestamp).TrimEnd('&');
+                stringToSign = string.Format("{0}&client_key={1}&timestamp={2}", AppSecret, AppKey, timestamp).TrimEnd('&');
             }
             else
-            stringToSign = string.Format("{0}&client_key ={1}&timestamp ={2}&http_body ={3}", AppSecret, AppKey, timestamp,body).TrimEnd('&');
+            stringToSign = string.Format("{0}&client_key={1}&timestamp={2}&http_body={3}", AppSecret, AppKey, timestamp,body).TrimEnd('&');
             // 计算SHA256签名
             using (SHA256 sha256 = SHA256.Create())
             {
@@ -177,7 +176,8 @@ namespace DYGroupBuyApi
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                string sign = GenerateSign("");
+                long timestamp = GetTimestamp(DateTime.Now);
+                string sign = GenerateSign(timestamp, "");
                 UriBuilder builder = new UriBuilder(url);
                 if (query != null && query.Count > 0)
                 {
@@ -191,6 +191,7 @@ namespace DYGroupBuyApi
                 request.Headers.Add("access-token", accessToken);
                 request.Headers.Add("x-life-clientkey", AppKey);
                 request.Headers.Add("x-life-sign", sign);
+                request.Headers.Add("x-life-timestamp", timestamp.ToString());
                 // 获取响应结果
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
@@ -216,7 +217,8 @@ namespace DYGroupBuyApi
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                string sign = GenerateSign("");
+                long timestamp = GetTimestamp(DateTime.Now);
+                string sign = GenerateSign(timestamp, "");
                 UriBuilder builder = new UriBuilder(url);
                 if (query != null && query.Count > 0)
                 {
@@ -230,6 +232,7 @@ namespace DYGroupBuyApi
                 request.Headers.Add("access-token", accessToken);
                 request.Headers.Add("x-life-clientkey", AppKey);
                 request.Headers.Add("x-life-sign", sign);
+                request.Headers.Add("x-life-timestamp", timestamp.ToString());
                 // 获取响应结果
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 StreamReader sr = new StreamReader(response.GetResponseStream());
