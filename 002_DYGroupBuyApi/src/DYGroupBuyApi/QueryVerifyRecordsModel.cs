@@ -80,7 +80,7 @@ namespace DYGroupBuyApi
                 else if (verify_type == 1)
                     return "用户自验券";
                 else if (verify_type == 2)
-                    return "2商家扫二维码验券";
+                    return "商家扫二维码验券";
                 else if (verify_type == 3)
                     return "商家手动输入券码验券";
                 else if (verify_type == 4)
