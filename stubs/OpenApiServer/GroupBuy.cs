@@ -222,8 +222,8 @@ namespace OpenApiServer
             ctx.Response.Close();
         }
 
-        /// <summary>The coupon page is a page for the app only: a plain request gets 404.</summary>
+        /// <summary>The coupon page: a web page asking to open the coupon in the app.</summary>
         [Route("/share/commerce/coupon/")]
-        static void CouponPage(HttpListenerContext ctx) => Program.Reply(ctx, "{\"error\":\"open in app\"}", 404);
+        static void CouponPage(HttpListenerContext ctx) => Program.Reply(ctx, "<html><body>请在抖音中打开</body></html>", 200, "text/html;charset=utf-8");
     }
 }

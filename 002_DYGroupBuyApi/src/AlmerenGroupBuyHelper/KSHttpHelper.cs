@@ -247,7 +247,7 @@ namespace AlmerenGroupBuyHelper
                //获取失败
                 return "";
             }
-            return "error";
+            return request.Address.Segments.Length >= 5 ? request.Address.Segments[4].TrimEnd('/') : "";
           
         }
 

@@ -272,7 +272,7 @@ namespace DYGroupBuyApi
                //获取失败
                 return "";
             }
-            return "error";
+            return request.Address.Segments.Length >= 5 ? request.Address.Segments[4].TrimEnd('/') : "";
           
         }
 

@@ -67,6 +67,7 @@ namespace Enterprise.Tests.GroupBuy
             Assert.Equal("1", (string)JObject.Parse(KSVerify.GetVerify(verify))["data"]["error_code"]);
             var cancel = new Dictionary<string, string> { { "certificate_id", (string)result["certificate_id"] }, { "verify_id", (string)result["verify_id"] } };
             Assert.Equal("0", (string)JObject.Parse(KSVerify.VerifyRefund(cancel))["data"]["error_code"]);
+            Assert.Equal("ENC-KS0004", KSHttpHelper.GetUrl(Url + "/v.douyin.com/KS0004"));
         }
     }
 }
