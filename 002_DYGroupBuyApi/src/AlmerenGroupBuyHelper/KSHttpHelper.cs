@@ -142,7 +142,7 @@ namespace AlmerenGroupBuyHelper
             {
                 // 捕获异常
                 Console.WriteLine("接口调用异常");
-                return "error";
+                throw;
             }
         }
         public static string HttpGet(string url, Dictionary<string, string> query)
@@ -181,7 +181,7 @@ namespace AlmerenGroupBuyHelper
             {
                 // 捕获异常
                 Console.WriteLine("抖音接口调用异常");
-                return "error";
+                throw;
             }
         }
 
@@ -222,7 +222,7 @@ namespace AlmerenGroupBuyHelper
             {
                 // 捕获异常
                 Console.WriteLine("抖音接口调用异常");
-                return "error";
+                throw;
             }
         }
 

@@ -162,7 +162,7 @@ namespace DYGroupBuyApi
             catch (Exception ex) {
                 // 捕获异常
                 Console.WriteLine("接口调用异常");
-                return "error";
+                throw;
             } 
         }
         /// <summary>
@@ -207,7 +207,7 @@ namespace DYGroupBuyApi
             {
                 // 捕获异常
                 Console.WriteLine("抖音接口调用异常");
-                return "error";
+                throw;
             }
         }
 
@@ -248,7 +248,7 @@ namespace DYGroupBuyApi
             {
                 // 捕获异常
                 Console.WriteLine("抖音接口调用异常");
-                return "error";
+                throw;
             }
         }
 

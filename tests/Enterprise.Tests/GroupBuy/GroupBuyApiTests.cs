@@ -29,6 +29,8 @@ namespace Enterprise.Tests.GroupBuy
             var midnight = DateTime.Today.AddDays(-1);
             Assert.Equal(new DateTimeOffset(midnight).ToUnixTimeSeconds(), DouyinHttpHelper.GetTimestamp(midnight));
             Assert.Equal(new DateTimeOffset(midnight).ToUnixTimeSeconds(), KSHttpHelper.GetTimestamp(midnight));
+            // a query answered with an error status raises that error
+            Assert.Throws<System.Net.WebException>(() => DouyinHttpHelper.HttpGet(Url + "/open.douyin.com/none/", new Dictionary<string, object>()));
         }
 
         [Fact]
