@@ -29,6 +29,8 @@ namespace Enterprise.Tests.GroupBuy
             var midnight = DateTime.Today.AddDays(-1);
             Assert.Equal(new DateTimeOffset(midnight).ToUnixTimeSeconds(), DouyinHttpHelper.GetTimestamp(midnight));
             Assert.Equal(new DateTimeOffset(midnight).ToUnixTimeSeconds(), KSHttpHelper.GetTimestamp(midnight));
+            // a query answered with an error status raises that error
+            Assert.Throws<System.Net.WebException>(() => DouyinHttpHelper.HttpGet(Url + "/open.douyin.com/none/", new Dictionary<string, object>()));
         }
 
         [Fact]
@@ -67,6 +69,7 @@ namespace Enterprise.Tests.GroupBuy
             Assert.Equal("1", (string)JObject.Parse(KSVerify.GetVerify(verify))["data"]["error_code"]);
             var cancel = new Dictionary<string, string> { { "certificate_id", (string)result["certificate_id"] }, { "verify_id", (string)result["verify_id"] } };
             Assert.Equal("0", (string)JObject.Parse(KSVerify.VerifyRefund(cancel))["data"]["error_code"]);
+            Assert.Equal("ENC-KS0004", KSHttpHelper.GetUrl(Url + "/v.douyin.com/KS0004"));
         }
     }
 }
