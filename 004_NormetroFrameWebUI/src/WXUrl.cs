@@ -24,6 +24,7 @@ namespace Normetro.Frame.WebUI
                 if (context.Request.HttpMethod.ToUpper() == "POST")
                 {
                     //post方法 接收请求                    
+                    if (!CheckToken()) return;
                     //流方式接收
                     Stream stream = context.Request.InputStream;
                     Byte[] postBytes = new Byte[stream.Length];
@@ -100,9 +101,9 @@ namespace Normetro.Frame.WebUI
             }
         }
 
-        private void CheckToken()
+        private bool CheckToken()
         {
-            string Token = "123456";
+            string Token = System.Configuration.ConfigurationManager.AppSettings["WXToken"] ?? "123456";
             string signature = System.Web.HttpContext.Current.Request.QueryString["signature"];
             string timestamp = System.Web.HttpContext.Current.Request.QueryString["timestamp"];
             string nonce = System.Web.HttpContext.Current.Request.QueryString["nonce"];
@@ -110,9 +111,13 @@ namespace Normetro.Frame.WebUI
             string[] ArrTmp = { Token, timestamp, nonce };
             Array.Sort(ArrTmp);     //字典排序
             string tmpStr = string.Join("", ArrTmp);
+            tmpStr = System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile(tmpStr, "SHA1");
             tmpStr = tmpStr.ToLower();
+            if (tmpStr != signature) return false;
             //输出echostr
-            System.Web.HttpContext.Current.Response.Write(echoStr);
+            System.Web.HttpContext.Current.Response.ContentType = "text/plain";
+            System.Web.HttpContext.Current.Response.Write(HttpUtility.HtmlEncode(echoStr));
+            return true;
         }
 
     }

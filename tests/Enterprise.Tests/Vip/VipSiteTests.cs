@@ -13,6 +13,9 @@ namespace Enterprise.Tests.Vip
     /// </summary>
     public class VipSiteTests
     {
+        /// <summary>WXUrl signed as WeChat signs: SHA1 of the sorted token (123456), timestamp and nonce.</summary>
+        private const string WXUrl = "/WXUrl.aspx?signature=185f850ac25e3e1a3d5bfdf480c4dba66dffeb0e&timestamp=1&nonce=2";
+
         [Fact]
         public void WeChat_sign_in_keeps_the_deep_link_and_the_home_page_shows_the_card_counters_and_menus()
         {
@@ -20,6 +23,8 @@ namespace Enterprise.Tests.Vip
             Assert.Contains("window.parent.location.href='../WXAuth.aspx'", b.Get("/Vip/VipIndex.aspx"));
             b.WeChatSignIn("o_sample1", "Vip/VipGift.aspx");
             Assert.Equal(Browser.Site + "/Vip/VipGift.aspx", b.Location.ToString());
+            b.WeChatSignIn("o_sample1", "http://example.com/Vip/VipGift.aspx");
+            Assert.Equal(Browser.Site + "/Vip/VipIndex.aspx", b.Location.ToString());
             string home = b.Get("/Vip/VipIndex.aspx");
             Assert.Contains("<em>&nbsp;</em>13800000001</span>", home);
             Assert.Contains("<p>储值</p><span>300.50</span>", home);
@@ -92,10 +97,14 @@ namespace Enterprise.Tests.Vip
         public void The_official_account_url_echoes_the_check_keeps_events_and_answers_a_subscription()
         {
             var b = new Browser();
-            Assert.Equal("e1", b.Get("/WXUrl.aspx?signature=s&timestamp=1&nonce=2&echostr=e1"));
+            Assert.Equal("e1", b.Get(WXUrl + "&echostr=e1"));
+            Assert.Equal("", b.Get("/WXUrl.aspx?signature=s&timestamp=1&nonce=2&echostr=e1"));
             string openid = "o_ev" + DateTime.Now.Ticks;
-            string reply = b.Get("/WXUrl.aspx", "<xml><ToUserName>gh_sample1</ToUserName><FromUserName>" + openid
-                + "</FromUserName><CreateTime>1</CreateTime><MsgType>event</MsgType><Event>subscribe</Event><EventKey>qrscene_1</EventKey></xml>", "text/xml");
+            string ev = "<xml><ToUserName>gh_sample1</ToUserName><FromUserName>" + openid
+                + "</FromUserName><CreateTime>1</CreateTime><MsgType>event</MsgType><Event>subscribe</Event><EventKey>qrscene_1</EventKey></xml>";
+            Assert.Equal("", b.Get("/WXUrl.aspx?signature=s&timestamp=1&nonce=2", ev, "text/xml"));
+            Assert.Equal("", DB.ExecuteScalarStr("select event from wxvipevent where openid=:1", openid));
+            string reply = b.Get(WXUrl, ev, "text/xml");
             Assert.Contains("<ToUserName><![CDATA[" + openid + "]]></ToUserName><FromUserName><![CDATA[gh_sample1]]>", reply);
             Assert.Contains("<Content><![CDATA[欢迎关注！]]></Content>", reply);
             Assert.Equal("subscribe qrscene_1", DB.ExecuteScalarStr("select concat(event, ' ', eventkey) from wxvipevent where openid=:1", openid));
@@ -108,7 +117,7 @@ namespace Enterprise.Tests.Vip
             string openid = "o_loc" + DateTime.Now.Ticks;
             b.NewVip(0, openid);
             foreach (string pos in new[] { "<Latitude>23.1291</Latitude><Longitude>113.2644</Longitude>", "<Latitude>23.1201</Latitude><Longitude>113.3001</Longitude>" })
-                b.Get("/WXUrl.aspx", "<xml><ToUserName>gh_sample1</ToUserName><FromUserName>" + openid
+                b.Get(WXUrl, "<xml><ToUserName>gh_sample1</ToUserName><FromUserName>" + openid
                     + "</FromUserName><CreateTime>1</CreateTime><MsgType>event</MsgType><Event>LOCATION</Event>" + pos + "</xml>", "text/xml");
             string page = b.Get("/Vip/VipStore.aspx");
             int east = page.IndexOf("<h2>东门店 0.0 公里</h2>"), main = page.IndexOf("<h2>旗舰店 3.8 公里</h2>");
