@@ -29,6 +29,7 @@ namespace Normetro.Frame.WebUI
                     else
                     {
                         wx_authuser wxuser = null;
+                        lock (USERS)
                         if (USERS.ContainsKey(code))
                             wxuser = USERS[code];
                         else
@@ -45,7 +46,7 @@ namespace Normetro.Frame.WebUI
                             }
                         }
 
-                        if (string.IsNullOrEmpty(reurl)) reurl = "Vip/VipIndex.aspx";
+                        if (string.IsNullOrEmpty(reurl) || new Uri(Request.Url, reurl).Host != Request.Url.Host) reurl = "Vip/VipIndex.aspx";
 
                         if (reurl.ToLower().Contains("vip/"))
                         {
