@@ -20,7 +20,7 @@ namespace Normetro.Frame.WebUI
                 if (rawurl.Contains("yzmsg.ashx?code="))
                 {
                     DB.ExecuteNonQuery("yzmsg_addcode",rawurl);
-                    System.Web.HttpContext.Current.Response.End();
+                    System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
                     return;
                 }
 
@@ -33,7 +33,7 @@ namespace Normetro.Frame.WebUI
                     testret.code = -1;
                     testret.msg = "argument empty or null";
                     System.Web.HttpContext.Current.Response.Write(JsonConvert.SerializeObject(testret));
-                    System.Web.HttpContext.Current.Response.End();
+                    System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
                     return;
                 }
 
@@ -43,6 +43,9 @@ namespace Normetro.Frame.WebUI
                     //通过ClientId & KdtId，定位到这条消息，应该发到哪一个账套
                     try
                     {
+                        string secret = DB.ExecuteScalarStr("select appsecret from yz_basein where appid=:1", MPush.client_id);
+                        if (Func.IsNull(secret) || !APIFunc.GenerateSign(MPush.client_id + MPush.msg + secret).Equals(MPush.sign, StringComparison.OrdinalIgnoreCase))
+                            Func.ThrowExp("sign error " + MPush.client_id);
                         DB.ExecuteNonQuery("yzmsg_add",MPush.client_id, MPush.kdt_id, MPush.id, MPush.type, MPush.msg);
                         ret = 1;
                     }
@@ -63,11 +66,12 @@ namespace Normetro.Frame.WebUI
                 ok.code = ret > 0 ? 0 : -1;
                 ok.msg = ret > 0 ? "success" : msg;
                 System.Web.HttpContext.Current.Response.Write(JsonConvert.SerializeObject(ok));
-                System.Web.HttpContext.Current.Response.End();
+                System.Web.HttpContext.Current.ApplicationInstance.CompleteRequest();
             }
             catch (Exception ex)
             {
                 Func.WriteLog("\r\n"+ex.Message);
+                System.Web.HttpContext.Current.Response.Write(JsonConvert.SerializeObject(new { code = -1, msg = ex.Message }));
             }
         }
         public class MsgPushEntity

@@ -104,10 +104,14 @@ namespace Enterprise.Tests.Site
         [Fact]
         public void Yzmsg_stores_a_push_skips_a_test_push_refuses_an_empty_one_and_keeps_an_authorisation_code()
         {
-            Func<bool, string> push = test => Post("/yzmsg.ashx", "{\"msg\":\"%7B%7D\",\"client_id\":\"cl" + Run + "\",\"type\":\"TRADE_CREATE\",\"id\":\"" + test
-                + "\",\"kdt_id\":42,\"test\":" + test.ToString().ToLower() + ",\"sendCount\":1,\"mode\":1,\"version\":1}");
-            Assert.Equal("{\"code\":0,\"msg\":\"success\"}", push(false));
-            Assert.Equal("{\"code\":0,\"msg\":\"success\"}", push(true));
+            DB.ExecuteNonQueryStr("insert into yz_basein (cid, appid, appsecret) select max(cid) + 1, :1, 'k' from yz_basein", "cl" + Run);
+            string sign = APIFunc.GenerateSign("cl" + Run + "%7B%7Dk").ToLower();  // Youzan's sign: MD5 of client id, msg and secret
+            Func<bool, string, string> push = (test, sg) => Post("/yzmsg.ashx", "{\"msg\":\"%7B%7D\",\"client_id\":\"cl" + Run + "\",\"type\":\"TRADE_CREATE\",\"id\":\"" + test
+                + "\",\"kdt_id\":42,\"test\":" + test.ToString().ToLower() + ",\"sendCount\":1,\"mode\":1,\"version\":1,\"sign\":\"" + sg + "\"}");
+            Assert.Equal("{\"code\":-1,\"msg\":\"error\"}", push(false, "bad"));
+            Assert.Equal("0", DB.ExecuteScalarStr("select count(1) from yzmsg where client_id=:1", "cl" + Run));
+            Assert.Equal("{\"code\":0,\"msg\":\"success\"}", push(false, sign));
+            Assert.Equal("{\"code\":0,\"msg\":\"success\"}", push(true, sign));
             Assert.Equal("False|TRADE_CREATE|42|%7B%7D", DB.ExecuteScalarStr(
                 "select concat(group_concat(msgid), '|', max(type), '|', max(kdt_id), '|', max(msg)) from yzmsg where client_id=:1", "cl" + Run));
             Assert.Equal("{\"code\":-1,\"msg\":\"argument empty or null\"}", Post("/yzmsg.ashx", ""));
