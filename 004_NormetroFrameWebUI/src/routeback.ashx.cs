@@ -153,11 +153,11 @@ namespace Normetro.Frame.WebUI
                                 string welcode = GetXmlStr(xml, "WelcomeCode");
                                 //发送欢迎语
                                 DataRow drwel = p.ExecuteDataRow("crm_getwelcome", empid, p.POSTURL);
-                                json = "{\"welcome_code\":\"" + welcode + "\",\"text\":{\"content\":\"" + drwel["SENDMSG"] + "\"}";
+                                json = "{\"welcome_code\":\"" + welcode + "\",\"text\":{\"content\":\"" + HttpUtility.JavaScriptStringEncode(drwel["SENDMSG"].ToString()) + "\"}";
                                 if (Func.ConvertInt(drwel["push_page"]) == 1)//小程序
                                 {
                                     try {
-                                        json += ",\"miniprogram\":{\"title\":\"" + drwel["title"] + "\",\"pic_media_id\":\"" + GetMediaByCorp(cp, drwel["url"]) + "\",\"appid\":\"" + drwel["appid"] + "\",\"page\":\"" + drwel["page"] + "\"}}";
+                                        json += ",\"miniprogram\":{\"title\":\"" + HttpUtility.JavaScriptStringEncode(drwel["title"].ToString()) + "\",\"pic_media_id\":\"" + GetMediaByCorp(cp, drwel["url"]) + "\",\"appid\":\"" + drwel["appid"] + "\",\"page\":\"" + drwel["page"] + "\"}}";
                                     } catch (Exception ex)
                                     {
                                        json += "}";
@@ -242,8 +242,10 @@ namespace Normetro.Frame.WebUI
                 log.Warn("ImgSaveLocal = " + corpid + " url = " + url + " 异常：" + ex.ToString());
                 return filepath;
             }
-            if (webResponse.StatusCode.ToString() != ("OK"))
+            if (webResponse.StatusCode.ToString() != ("OK")) {
+                webResponse.Close();
                 return filepath;
+            }
             
             System.Drawing.Image headImage = System.Drawing.Image.FromStream(webResponse.GetResponseStream());
             webResponse.Close();

@@ -152,12 +152,13 @@ namespace Enterprise.Tests.Route
         public void Routeback_follows_the_guides_status_and_customers_with_a_welcome_card()
         {
             Install();
+            DB.ExecuteNonQueryStr("update crmwelcome set sendmsg='您好，我是您的\"专属导购\"{emp}' where cid=1");
             string name = "客户" + DateTime.Now.Ticks % 100000;
             Push("/stub/wecom/contact", "&change=add_external_contact&userid=wang&name=" + E(name));
             string id = DB.ExecuteScalarStr("select max(id) from crmfriend where empid=11 and name=:1 and iswelcome=1", name);
             string external = DB.ExecuteScalarStr("select external_userid from crmfriend where id=:1", id);
             JObject welcome = (JObject)JObject.Parse(Send(Stub + "/stub/wecom/state"))["welcome"].Last;
-            Assert.Equal((external, "您好，我是您的专属导购王导购", "会员中心"),
+            Assert.Equal((external, "您好，我是您的\"专属导购\"王导购", "会员中心"),
                 ((string)welcome["external_userid"], (string)welcome["text"]["content"], (string)welcome["miniprogram"]["title"]));
             Assert.StartsWith("media-", (string)welcome["miniprogram"]["pic_media_id"]);
 
