@@ -154,6 +154,7 @@ namespace Normetro.Frame.WebUI
         {
             JsonData dt = wx_jscode(xmlin);
             string openid = GetJsonVal(dt, "openid");
+            if (Func.IsNull(openid)) return dt;
             int cid = GetXmlInt(xmlin, "cid");
             DataRow result = DB.ExecuteDataRow("wx_login", cid, openid, GetXmlInt(xmlin, "regid"));
             if (result != null)
