@@ -14,13 +14,19 @@ namespace CubeViewer
         public static String UnCompress(String oldFileName, String target)
         {
             extractor = new SevenZipExtractor(oldFileName);
-            // Only the first entry's name is returned, though the whole archive is extracted.
-            String unzipFileName = extractor.ArchiveFileNames[0];
-            extractor.Extracting += new EventHandler<ProgressEventArgs>(extractor_Extracting);
-            extractor.ExtractArchive(target);
-            extractor.Dispose();
-            extractor = null;
-            return unzipFileName;
+            try
+            {
+                // Only the first entry's name is returned, though the whole archive is extracted.
+                String unzipFileName = extractor.ArchiveFileNames[0];
+                extractor.Extracting += new EventHandler<ProgressEventArgs>(extractor_Extracting);
+                extractor.ExtractArchive(target);
+                return unzipFileName;
+            }
+            finally
+            {
+                extractor.Dispose();
+                extractor = null;
+            }
         }
 
         private static void extractor_Extracting(object sender, ProgressEventArgs e)
