@@ -324,6 +324,7 @@ namespace CubeViewer
                         }
                         else
                         {
+                            serverAddr = null;
                             DynamiCubeForm.SetConfig("serverAddr", "");
                         }
                         SetConfig("serverAddr", serverAddr);
