@@ -28,6 +28,14 @@ namespace Normetro.Frame.Common
 
         private static string ServerFile(string name) => Path.Combine(Func.RootDir, "Server", name.Replace('\\', '/'));
 
+        /// <summary>Refuses an upload to the web-served Server/ whose extension ASP.NET runs or reads as configuration.</summary>
+        public static void CheckUploadExt(string file)
+        {
+            if (System.Text.RegularExpressions.Regex.IsMatch(Path.GetExtension(Path.GetFullPath(file)),
+                @"^\.(as[achmp]x|axd|config|cs|vb|master|rem|soap|svc|xamlx|xoml|cshtml|vbhtml)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                Func.ThrowExp("上传文件类型无效");
+        }
+
         /// <summary>
         /// sheetid###resid###condition###filters: the report (sysreport) run with the comma-separated filters as its :1, :2...
         /// and the condition, when given, on its rows; written as Export/&lt;sheetid&gt;_&lt;now&gt;.xlsx under Server/, whose name is answered.

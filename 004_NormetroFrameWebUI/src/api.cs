@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Web;
 using System.Collections;
-using System.Text.RegularExpressions;
 
 using Normetro.Frame.WinUI;
 using Normetro.Frame.Common;
@@ -252,8 +251,7 @@ namespace Normetro.Frame.WebUI
             String baseDir = Path.GetFullPath(Path.Combine(path, "Server")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(distfile).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 Func.ThrowExp("上传路径无效");
-            if (Regex.IsMatch(Path.GetExtension(Path.GetFullPath(distfile)), @"^\.(as[achmp]x|axd|config|cs|vb|master|rem|soap|svc|xamlx|xoml|cshtml|vbhtml)$", RegexOptions.IgnoreCase))
-                Func.ThrowExp("上传文件类型无效");
+            APIFunc.CheckUploadExt(distfile);
             MemoryStream str = new MemoryStream(Convert.FromBase64String(jsin.query));
             Func.WriteStream(str, distfile);
             path = context.Request.Url.AbsoluteUri;

@@ -246,8 +246,7 @@ namespace Normetro.Frame.WebUI
             string baseDir = Path.GetFullPath(Path.Combine(ret, "Server")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(pic).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 Func.ThrowExp("上传路径无效");
-            if (Regex.IsMatch(Path.GetExtension(Path.GetFullPath(pic)), @"^\.(as[achmp]x|axd|config|cs|vb|master|rem|soap|svc|xamlx|xoml|cshtml|vbhtml)$", RegexOptions.IgnoreCase))
-                Func.ThrowExp("上传文件类型无效");
+            APIFunc.CheckUploadExt(pic);
             MemoryStream ms = new MemoryStream(Convert.FromBase64String(GetXmlStr(xmlin, "data"))); Func.WriteStream(ms, pic);
 
             //生成URL返回
