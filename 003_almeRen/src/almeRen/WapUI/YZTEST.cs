@@ -20,7 +20,7 @@ namespace almeRen.WapUI
         private Label label3;
         private System.Windows.Forms.Panel plChild;
         private Normetro.Frame.Common.UserWait userWait1;
-        private YZHelper qk;
+        private YZHelper helper;
         private Button btSetExp;
         private Button btGetVip;
         private Button btGetExp;
@@ -277,7 +277,7 @@ namespace almeRen.WapUI
 
         public override void OnLoad()
         {
-            this.qk = new YZHelper(this.CID, this.DB);
+            this.helper = new YZHelper(this.CID, this.DB);
             this.dtEnd.Value = DateTime.Today.AddDays(1);
         }
 
@@ -286,28 +286,28 @@ namespace almeRen.WapUI
             try
             {
                 if (sender == btGetStyle)
-                    qk.GetStyle(dtBeg.Value, dtEnd.Value, txCode.Text);
+                    helper.GetStyle(dtBeg.Value, dtEnd.Value, txCode.Text);
                 else if (sender == btGetExp)
-                    qk.GetExp(dtBeg.Value, dtEnd.Value, txCode.Text);
+                    helper.GetExp(dtBeg.Value, dtEnd.Value, txCode.Text);
                 else if (sender == btGetRetail)
-                    qk.GetRetail(dtBeg.Value, dtEnd.Value, txCode.Text);
+                    helper.GetRetail(dtBeg.Value, dtEnd.Value, txCode.Text);
                 else if (sender == btSetStock)
-                    qk.SetStock(dtBeg.Value, dtEnd.Value);
+                    helper.SetStock(dtBeg.Value, dtEnd.Value);
                 else if (sender == btSetExp)
-                    qk.SetExp(dtBeg.Value, dtEnd.Value, txCode.Text);
+                    helper.SetExp(dtBeg.Value, dtEnd.Value, txCode.Text);
                 else if (sender == btGetVip)
                 {
                     if (Func.IsNull(txCode.Text))
-                        qk.GetVip(dtBeg.Value, dtEnd.Value, txCode.Text);
+                        helper.GetVip(dtBeg.Value, dtEnd.Value, txCode.Text);
                     else
-                        qk.GetVip(txCode.Text);
+                        helper.GetVip(txCode.Text);
                 }
                 else if (sender == btGetMsg)
-                    qk.GetMsg(dtBeg.Value, dtEnd.Value, txCode.Text);
+                    helper.GetMsg(dtBeg.Value, dtEnd.Value, txCode.Text);
                 else if (sender == btSetCount)
-                    qk.SetCount(dtBeg.Value, dtEnd.Value, txCode.Text);
+                    helper.SetCount(dtBeg.Value, dtEnd.Value, txCode.Text);
                 else if (sender == btToken)
-                    qk.GetTokenByCode(txCode.Text);
+                    helper.GetTokenByCode(txCode.Text);
 
                 this.ShowMessage("执行完成，请查看日志！");
             }
