@@ -71,10 +71,10 @@ namespace almeRen.WapUI
     {
         public static CefSharp.WinForms.ChromiumWebBrowser ChromiumWeb(string url)
         {
-            CefSharp.WinForms.ChromiumWebBrowser ChromiumWeb = new CefSharp.WinForms.ChromiumWebBrowser(url);
-            ChromiumWeb.DownloadHandler = new DownloadHandler(); //实现IDownloadHandler接口的类
-            ChromiumWeb.Dock = DockStyle.Fill;
-            return ChromiumWeb;
+            CefSharp.WinForms.ChromiumWebBrowser browser = new CefSharp.WinForms.ChromiumWebBrowser(url);
+            browser.DownloadHandler = new DownloadHandler(); //实现IDownloadHandler接口的类
+            browser.Dock = DockStyle.Fill;
+            return browser;
         }
     }
 }
