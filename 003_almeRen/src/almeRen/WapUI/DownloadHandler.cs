@@ -11,10 +11,10 @@ namespace almeRen.WapUI
         {
             try
             {
-                string f = Path.GetFileName(downloadItem.SuggestedFileName);
-                int i = f.LastIndexOf(".");
-                if (i < 0) i = f.Length;
-                downloadPath = Func.Local + f.Substring(0, i) + "-" + Const.NOWEXT + f.Substring(i);
+                string fileName = Path.GetFileName(downloadItem.SuggestedFileName);
+                int dot = fileName.LastIndexOf(".");
+                if (dot < 0) dot = fileName.Length;
+                downloadPath = Func.Local + fileName.Substring(0, dot) + "-" + Const.NOWEXT + fileName.Substring(dot);
                 showDialog = false;
             }
             catch (Exception x)
