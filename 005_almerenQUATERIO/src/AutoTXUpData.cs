@@ -46,11 +46,11 @@ namespace almerenQUATERIO
                     // 打开数据库连接
                     connection.Open();
                     DataTable dt = new DataTable();
-                    string sql1 = string.Format(@"select a.STYLE 款号,a.STYLENAME 款式名称,a.UNIT 单位,a.CLRNAME 颜色,a.SIZENAME 尺码,a.SKU 条码,a.createtime 登记日期
+                    string sql = string.Format(@"select a.STYLE 款号,a.STYLENAME 款式名称,a.UNIT 单位,a.CLRNAME 颜色,a.SIZENAME 尺码,a.SKU 条码,a.createtime 登记日期
 from defskuview a
 where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH24:MI:SS')  and to_date( '{2} 23:59:59','SYYYY-MM-DD HH24:MI:SS')", 
                             base.CID, start.ToString("yyyy-MM-dd"), end.ToString("yyyy-MM-dd"));
-                    dt =  DB.ExecuteDataTableStr(sql1);
+                    dt =  DB.ExecuteDataTableStr(sql);
                     int count = 0;
                     // 构建批量插入或更新语句
                     StringBuilder sb = new StringBuilder();
@@ -127,12 +127,12 @@ where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH
                     // 打开数据库连接
                     connection.Open();
                     DataTable dt = new DataTable();
-                    string sql1 = string.Format(@"select a.masterid 箱贴条码,a.createtime 日期, c.SKU 品类条码,c.STYLE 款号,c.STYLENAME 款式名称, c.CLRNAME 颜色,c.SIZENAME 尺码,b.qtyout 数量,c.UNIT 单位
+                    string sql = string.Format(@"select a.masterid 箱贴条码,a.createtime 日期, c.SKU 品类条码,c.STYLE 款号,c.STYLENAME 款式名称, c.CLRNAME 颜色,c.SIZENAME 尺码,b.qtyout 数量,c.UNIT 单位
 ,d.remark 备注
 from BUSBOX a,BUSBOXDT b,defskuview c,busin d
 where a.id=b.masterid and b.skuid=c.id and a.outid=d.id and d.status>1 and a.cid={0} and d.submitdate between to_date( '{1} 00:00:00','SYYYY-MM-DD HH24:MI:SS')  and to_date( '{2} 23:59:59','SYYYY-MM-DD HH24:MI:SS')", 
                             base.CID, start.ToString("yyyy-MM-dd"), end.ToString("yyyy-MM-dd"));
-                    dt = DB.ExecuteDataTableStr(sql1);
+                    dt = DB.ExecuteDataTableStr(sql);
                     int count = 0;
                     // 构建批量插入或更新语句
                     StringBuilder sb = new StringBuilder();
@@ -212,10 +212,10 @@ where a.id=b.masterid and b.skuid=c.id and a.outid=d.id and d.status>1 and a.cid
                     // 打开数据库连接
                     connection.Open();
                     DataTable dt = new DataTable();
-                    string sql1 = string.Format(@"select a.STYLE 款号,a.STYLENAME 款式名称,a.UNIT 单位,a.CLRNAME 颜色,a.SIZENAME 尺码,a.SKU 条码,a.createtime 登记日期
+                    string sql = string.Format(@"select a.STYLE 款号,a.STYLENAME 款式名称,a.UNIT 单位,a.CLRNAME 颜色,a.SIZENAME 尺码,a.SKU 条码,a.createtime 登记日期
 from defskuview a
 where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH24:MI:SS')  and to_date( '{2} 23:59:59','SYYYY-MM-DD HH24:MI:SS')", CID, last.ToString("yyyy-MM-dd"), DateTime.Now.ToString("yyyy-MM-dd"));
-                    dt = DB.ExecuteDataSetSql(sql1).Tables[0];
+                    dt = DB.ExecuteDataSetSql(sql).Tables[0];
                     int count = 0;
                     // 构建批量插入或更新语句
                     StringBuilder sb = new StringBuilder();
@@ -295,11 +295,11 @@ where a.CID={0} and a.modifytime between to_date( '{1} 00:00:00','SYYYY-MM-DD HH
                     // 打开数据库连接
                     connection.Open();
                     DataTable dt = new DataTable();
-                    string sql1 = string.Format(@"select a.masterid 箱贴条码,a.createtime 日期, c.SKU 品类条码,c.STYLE 款号,c.STYLENAME 款式名称, c.CLRNAME 颜色,c.SIZENAME 尺码,b.qtyout 数量,c.UNIT 单位
+                    string sql = string.Format(@"select a.masterid 箱贴条码,a.createtime 日期, c.SKU 品类条码,c.STYLE 款号,c.STYLENAME 款式名称, c.CLRNAME 颜色,c.SIZENAME 尺码,b.qtyout 数量,c.UNIT 单位
 ,d.remark 备注
 from BUSBOX a,BUSBOXDT b,defskuview c,busin d
 where a.id=b.masterid and b.skuid=c.id and a.outid=d.id and d.provideid=629 and d.status>1 and a.cid={0} and d.submitdate between to_date( '{1} 00:00:00','SYYYY-MM-DD HH24:MI:SS')  and to_date( '{2} 23:59:59','SYYYY-MM-DD HH24:MI:SS')", CID, last.ToString("yyyy-MM-dd"), DateTime.Now.ToString("yyyy-MM-dd"));
-                    dt = DB.ExecuteDataSetSql(sql1).Tables[0];
+                    dt = DB.ExecuteDataSetSql(sql).Tables[0];
                     int count = 0;
                     // 构建批量插入或更新语句
                     StringBuilder sb = new StringBuilder();
@@ -446,15 +446,15 @@ where a.id=b.masterid and b.skuid=c.id and a.outid=d.id and d.provideid=629 and 
         private void button1_Click(object sender, EventArgs e)
         {
             AutoTXUpData autoTxup = new AutoTXUpData();
-           int num= autoTxup.TXUpData(dateTimePicker1.Value, dateTimePicker2.Value);
-            System.Windows.MessageBox.Show("表1受影响行数"+num.ToString());
+           int rows= autoTxup.TXUpData(dateTimePicker1.Value, dateTimePicker2.Value);
+            System.Windows.MessageBox.Show("表1受影响行数"+rows.ToString());
         }
 
         private void button2_Click(object sender, EventArgs e)
         {
             AutoTXUpData autoTxup = new AutoTXUpData();
-            int num = autoTxup.TXUpDataBusBox(dateTimePicker1.Value, dateTimePicker2.Value);
-            System.Windows.MessageBox.Show("表2受影响行数" + num.ToString());
+            int rows = autoTxup.TXUpDataBusBox(dateTimePicker1.Value, dateTimePicker2.Value);
+            System.Windows.MessageBox.Show("表2受影响行数" + rows.ToString());
         }
     }
 }
