@@ -133,20 +133,20 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
                     if (stype == 1)
                     {
                         String psql = "update WSORDER set WXSENDSTATUS=4 , WXSENDERRMSG=:3 where cid=:1 and id=:2 ";
-                        int ii = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
-                        Console.WriteLine("更新" + ii.ToString());
+                        int rows = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
+                        Console.WriteLine("更新" + rows.ToString());
                     }
                     else if (stype == 3)
                     {
                         String psql = "update BUSAMOUNTADJ set WXSENDSTATUS=4 , WXSENDERRMSG=:3 where cid=:1 and id=:2 ";
-                        int ii = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
-                        Console.WriteLine("更新" + ii.ToString());
+                        int rows = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
+                        Console.WriteLine("更新" + rows.ToString());
                     }
                     else
                     {
                         String psql = "update WSGIFTSALEDT set WXSENDSTATUS=4 , WXSENDERRMSG=:3 where cid=:1 and id=:2 ";
-                        int ii = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
-                        Console.WriteLine("更新" + ii.ToString());
+                        int rows = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
+                        Console.WriteLine("更新" + rows.ToString());
                     }
                 }
                 else
@@ -154,20 +154,20 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
                     if (stype == 1)
                     {
                         String psql = "update WSORDER set WXSENDSTATUS=2 , WXSENDERRMSG=:3 where cid=:1 and id=:2 ";
-                        int ii = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
-                        Console.WriteLine("更新" + ii.ToString());
+                        int rows = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
+                        Console.WriteLine("更新" + rows.ToString());
                     }
                     else if (stype == 3)
                     {
                         String psql = "update BUSAMOUNTADJ set WXSENDSTATUS=2 , WXSENDERRMSG=:3 where cid=:1 and id=:2 ";
-                        int ii = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
-                        Console.WriteLine("更新" + ii.ToString());
+                        int rows = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
+                        Console.WriteLine("更新" + rows.ToString());
                     }
                     else
                     {
                         String psql = "update WSGIFTSALEDT set WXSENDSTATUS=2 , WXSENDERRMSG=:3 where cid=:1 and id=:2 ";
-                        int ii = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
-                        Console.WriteLine("更新" + ii.ToString());
+                        int rows = DB.ExecuteNonQueryStr(psql, CID, dr["id"].ToString(), errmsg);
+                        Console.WriteLine("更新" + rows.ToString());
                     }
                 }
             }
@@ -181,10 +181,9 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
             try
             {
                 string strJson = JsonConvert.SerializeObject(sendOrder);
-                string strReq = WeChatHelper.HttpPost(url, strJson);
+                string strResp = WeChatHelper.HttpPost(url, strJson);
 
-                ResponseMsg myDeserializedClass = JsonConvert.DeserializeObject<ResponseMsg>(strReq);
-                return myDeserializedClass;
+                return JsonConvert.DeserializeObject<ResponseMsg>(strResp);
             }
             catch (Exception e)
             {
@@ -207,14 +206,12 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
 
             ResponseData receive = JsonConvert.DeserializeObject<ResponseData>(strJson);
 
-            string url2 = WeChatApi + "/cgi-bin/express/delivery/open_msg/get_delivery_list?access_token=";
-
-            string url3 = url2 + receive.data;
+            string listUrl = WeChatApi + "/cgi-bin/express/delivery/open_msg/get_delivery_list?access_token=" + receive.data;
             try
             {
-             string   strReq = WeChatHelper.HttpPost(url3, "{}");
-                Console.WriteLine(strReq);
-                return strReq;
+             string   strResp = WeChatHelper.HttpPost(listUrl, "{}");
+                Console.WriteLine(strResp);
+                return strResp;
             }
             catch (Exception )
             {
@@ -230,11 +227,9 @@ select  4  stype , '' trafficid ,'' trafficno ,a.masterid,a.id,a.cid, '' mobil, 
         /// </summary>
         public static  ResponseData GetToken(Int32 cid,Normetro.Frame.Common.IDataProvider DB)
         {
-            ResponseData token = null;
             string webapi = DB.POSTURL + "/getStableAccessToken.ashx?cid="+cid.ToString();
             string strJson = WeChatHelper.HttpPost(webapi, "");
-            token = JsonConvert.DeserializeObject<ResponseData>(strJson);
-            return token;
+            return JsonConvert.DeserializeObject<ResponseData>(strJson);
             
         }
 
