@@ -619,8 +619,7 @@ namespace CubeViewer
                         }
                     }
                 }
-                object items = row;
-                axDCube1.AddRow(items);
+                axDCube1.AddRow(row);
                 // A new array is used for each row, so a row already passed to AddRow is never
                 // written over.
                 row = new object[fieldLength];
@@ -631,7 +630,7 @@ namespace CubeViewer
                 // rows the threshold is 100, so the bar moves every 101 rows and ends just below
                 // 100 after starting at 25. Below 75 rows the threshold is 0, so every row counts
                 // as a step.
-                if (rowsCount > (int)(ad_cxtab_rowcnt / 75))
+                if (rowsCount > ad_cxtab_rowcnt / 75)
                 {
                     rowsCount = 0;
 
@@ -992,8 +991,7 @@ namespace CubeViewer
             }
             emailContent.AppendLine("***************************************************************");
 
-            string errorMsg = emailContent.ToString();
-            MessageBox.Show("出错了：" + errorMsg);
+            MessageBox.Show("出错了：" + emailContent.ToString());
         }
         private void tsb_PrintPreview_Click(object sender, EventArgs e)
         {
@@ -1135,7 +1133,7 @@ namespace CubeViewer
             {
                 for (int i = 1; i <= axDCube1.GetRowDepth(e.cellAttrib.Row); i++)
                 {
-                    object obj = (object)axDCube1.get_RowHeading(e.cellAttrib.Row, i);
+                    object obj = axDCube1.get_RowHeading(e.cellAttrib.Row, i);
                     // A heading comes back either as a string or as an IDataItem.
                     String value = (obj is String ? obj as String : ((DynamiCubeLib.IDataItem)obj).Caption);
                     // This text must match the GroupFooterCaption set in Load for total rows to be
