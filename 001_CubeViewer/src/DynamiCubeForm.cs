@@ -364,7 +364,7 @@ namespace CubeViewer
 
             waitForm.SetRowCount(ad_cxtab_rowcnt);
             //设置显示缩略图属性
-            string cubShowComColumnName = GetCubShowImageColumnName();
+            string imageColumnName = GetCubShowImageColumnName();
 
             da = DynamiCubeForm.GetDataReader("select id, description, position_, hidehtml  from ad_cxtab_dimension where position_='V' order by orderno asc");
             int count = 0;
@@ -378,7 +378,7 @@ namespace CubeViewer
                 field.GroupFooterVisible = count < 2 ? true : false;
                 #region 获取款式
                 // When several dimensions match the image column name, the last one read wins.
-                if (da[1].ToString().Length > 0 && da.GetString(1).Equals(cubShowComColumnName))
+                if (da[1].ToString().Length > 0 && da.GetString(1).Equals(imageColumnName))
                 {
                     DynamiCubeForm.style_columnID = "D" + Convert.ToString(da[0]);
                 }
@@ -426,7 +426,7 @@ namespace CubeViewer
                 field = axDCube1.Fields.Add("D" + da[0], da[1].ToString(), DynamiCubeLib.OrientationConstants.xlPageField);
                 field.GroupFooterCaption = "合计";
                 #region 获取款式
-                if (da[1].ToString().Length > 0 && da.GetString(1).Equals(cubShowComColumnName))
+                if (da[1].ToString().Length > 0 && da.GetString(1).Equals(imageColumnName))
                 {
                     DynamiCubeForm.style_columnID = "D" + Convert.ToString(da[0]);
                 }
@@ -910,9 +910,9 @@ namespace CubeViewer
                 s = s.Substring(1);
             }
             Regex r = new Regex(@"(\w+)", (RegexOptions.IgnoreCase));
-            int foo;
+            int number;
             // Each word is wrapped once, where it stands.
-            return r.Replace(s, m => int.TryParse(m.Value, out foo) ? m.Value : method + "(" + m.Value + ")");
+            return r.Replace(s, m => int.TryParse(m.Value, out number) ? m.Value : method + "(" + m.Value + ")");
         }
         /// <summary>
         /// 检查文件格式
@@ -975,23 +975,23 @@ namespace CubeViewer
         //添加异常处理触发方法
         static void GetExceptionMsg(Exception ex, string backStr)
         {
-            StringBuilder emailContent = new StringBuilder();
-            emailContent.AppendLine("紧急异常：");
-            emailContent.AppendLine("****************************异常文本****************************");
-            emailContent.AppendLine("【出现时间】：" + DateTime.Now.ToString());
+            StringBuilder message = new StringBuilder();
+            message.AppendLine("紧急异常：");
+            message.AppendLine("****************************异常文本****************************");
+            message.AppendLine("【出现时间】：" + DateTime.Now.ToString());
             if (ex != null)
             {
-                emailContent.AppendLine("【异常类型】：" + ex.GetType().Name);
-                emailContent.AppendLine("【异常信息】：" + ex.Message);
-                emailContent.AppendLine("【堆栈调用】：" + ex.StackTrace);
+                message.AppendLine("【异常类型】：" + ex.GetType().Name);
+                message.AppendLine("【异常信息】：" + ex.Message);
+                message.AppendLine("【堆栈调用】：" + ex.StackTrace);
             }
             else
             {
-                emailContent.AppendLine("【未处理异常】：" + backStr);
+                message.AppendLine("【未处理异常】：" + backStr);
             }
-            emailContent.AppendLine("***************************************************************");
+            message.AppendLine("***************************************************************");
 
-            MessageBox.Show("出错了：" + emailContent.ToString());
+            MessageBox.Show("出错了：" + message.ToString());
         }
         private void tsb_PrintPreview_Click(object sender, EventArgs e)
         {
@@ -1081,7 +1081,7 @@ namespace CubeViewer
 
         private void showpic_Click(object sender, EventArgs e)
         {
-            ArrayList arr = new ArrayList();
+            ArrayList styles = new ArrayList();
             int start = axDCube1.SelStartRow;
             int end = axDCube1.SelEndRow;
             // IsNullOrEmpty already covers null.
@@ -1105,12 +1105,12 @@ namespace CubeViewer
                 for (int i = start; i <= end; i++)
                 {
                     DynamiCubeLib.IDataItem data = (DynamiCubeLib.IDataItem)axDCube1.get_RowHeading(i, styleField.Position + 1);
-                    if (arr.IndexOf(data.Caption) < 0)
+                    if (styles.IndexOf(data.Caption) < 0)
                     {
-                        arr.Add(data.Caption);
+                        styles.Add(data.Caption);
                     }
                 }
-                ShowPic sp = new ShowPic(axDCube1, arr);
+                ShowPic sp = new ShowPic(axDCube1, styles);
                 sp.ShowDialog();
             }
             else
@@ -1133,9 +1133,9 @@ namespace CubeViewer
             {
                 for (int i = 1; i <= axDCube1.GetRowDepth(e.cellAttrib.Row); i++)
                 {
-                    object obj = axDCube1.get_RowHeading(e.cellAttrib.Row, i);
+                    object heading = axDCube1.get_RowHeading(e.cellAttrib.Row, i);
                     // A heading comes back either as a string or as an IDataItem.
-                    String value = (obj is String ? obj as String : ((DynamiCubeLib.IDataItem)obj).Caption);
+                    String value = (heading is String ? heading as String : ((DynamiCubeLib.IDataItem)heading).Caption);
                     // This text must match the GroupFooterCaption set in Load for total rows to be
                     // coloured.
                     if (value == "合计")
