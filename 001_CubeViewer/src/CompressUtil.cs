@@ -11,9 +11,9 @@ namespace CubeViewer
     {
         private static SevenZip.SevenZipExtractor extractor;
 
-        public static String UnCompress(String oldFileName, String target)
+        public static String UnCompress(String archivePath, String target)
         {
-            extractor = new SevenZipExtractor(oldFileName);
+            extractor = new SevenZipExtractor(archivePath);
             try
             {
                 // Only the first entry's name is returned, though the whole archive is extracted.
