@@ -60,7 +60,7 @@ namespace CubeViewer
         /// <summary>
         /// sqlite数据库读者
         /// </summary>
-        static SQLiteDataReader da = null;
+        static SQLiteDataReader reader = null;
         /// <summary>
         /// 等待进度条
         /// </summary>
@@ -238,11 +238,11 @@ namespace CubeViewer
         {
             // This falls back to the default column when the row is missing, empty or holds the
             // text "null".
-            da = GetDataReader("select name,description,value from ad_cxtab_param where name='cubimagecolname'");
+            reader = GetDataReader("select name,description,value from ad_cxtab_param where name='cubimagecolname'");
             string returnValue = DEFAULT_SHOWIMAGE_COL_NAME;
-            if (da.Read())
+            if (reader.Read())
             {
-                returnValue = da["value"].ToString();
+                returnValue = reader["value"].ToString();
                 if (string.IsNullOrEmpty(returnValue) || "null".Equals(returnValue, StringComparison.OrdinalIgnoreCase))
                 {
                     returnValue = DEFAULT_SHOWIMAGE_COL_NAME;
@@ -299,25 +299,25 @@ namespace CubeViewer
             // from here on.
             filePath = CheckFileFormat(filePath);
 
-            da = DynamiCubeForm.GetDataReader(" select count(*) from sqlite_master where type='table' and name='ad_cxtab_param'");
-            if (da.Read())
+            reader = DynamiCubeForm.GetDataReader(" select count(*) from sqlite_master where type='table' and name='ad_cxtab_param'");
+            if (reader.Read())
             {
-                if (Convert.ToInt32(da[0].ToString()) != 0)
+                if (Convert.ToInt32(reader[0].ToString()) != 0)
                 {
-                    da = DynamiCubeForm.GetDataReader("select name,description,value from ad_cxtab_param where name='serverurl'");
-                    if (da.Read())
+                    reader = DynamiCubeForm.GetDataReader("select name,description,value from ad_cxtab_param where name='serverurl'");
+                    if (reader.Read())
                     {
                         // Thumbnails are requested only when the file carries a serverurl row.
                         thum = "Y";
-                        if (da["value"].ToString().ToLower().IndexOf("http://") >= 0)
+                        if (reader["value"].ToString().ToLower().IndexOf("http://") >= 0)
                         {
                             // The value is lowercased and its scheme dropped, so serverAddr holds
                             // only host[:port].
-                            serverAddr = da["value"].ToString().ToLower().Replace("http://", "");
+                            serverAddr = reader["value"].ToString().ToLower().Replace("http://", "");
                         }
-                        else if (da["value"].ToString().ToLower().IndexOf("https://") >= 0)
+                        else if (reader["value"].ToString().ToLower().IndexOf("https://") >= 0)
                         {
-                            serverAddr = da["value"].ToString().ToLower().Replace("https://", "");
+                            serverAddr = reader["value"].ToString().ToLower().Replace("https://", "");
                             // url is static, so once switched to https it stays so for the rest of
                             // the process.
                             url = url.Replace("http://", "https://");
@@ -341,18 +341,18 @@ namespace CubeViewer
             {
                 DynamiCubeForm.SetConfig("serverAddr", "");
             }
-            da = DynamiCubeForm.GetDataReader("select piid, name, filter, owner, creationdate,rowcnt,usr_sgrade,sql from ad_cxtab");
+            reader = DynamiCubeForm.GetDataReader("select piid, name, filter, owner, creationdate,rowcnt,usr_sgrade,sql from ad_cxtab");
             // Only the first ad_cxtab row is used. rowcnt and usr_sgrade must be non-null integers
             // or GetInt32 throws.
-            if (da.Read())
+            if (reader.Read())
             {
-                DynamiCubeForm.ad_cxtab_name = da[1].ToString();
-                ad_cxtab_filter = da[2].ToString();
-                ad_cxtab_owner = da[3].ToString();
-                ad_cxtab_rowcnt = da.GetInt32(5);
-                ad_cxtab_usr_sgrade = da.GetInt32(6);
-                ad_cxtab_creationdate = da[4].ToString();
-                ad_cxtab_sql = da[7].ToString();
+                DynamiCubeForm.ad_cxtab_name = reader[1].ToString();
+                ad_cxtab_filter = reader[2].ToString();
+                ad_cxtab_owner = reader[3].ToString();
+                ad_cxtab_rowcnt = reader.GetInt32(5);
+                ad_cxtab_usr_sgrade = reader.GetInt32(6);
+                ad_cxtab_creationdate = reader[4].ToString();
+                ad_cxtab_sql = reader[7].ToString();
             }
             else
             {
@@ -366,29 +366,29 @@ namespace CubeViewer
             //设置显示缩略图属性
             string imageColumnName = GetCubShowImageColumnName();
 
-            da = DynamiCubeForm.GetDataReader("select id, description, position_, hidehtml  from ad_cxtab_dimension where position_='V' order by orderno asc");
+            reader = DynamiCubeForm.GetDataReader("select id, description, position_, hidehtml  from ad_cxtab_dimension where position_='V' order by orderno asc");
             int count = 0;
-            while (da.Read())
+            while (reader.Read())
             {
                 count++;
-                field = axDCube1.Fields.Add("D" + da[0], da[1].ToString(), DynamiCubeLib.OrientationConstants.xlColumnField);
+                field = axDCube1.Fields.Add("D" + reader[0], reader[1].ToString(), DynamiCubeLib.OrientationConstants.xlColumnField);
                 field.GroupFooterCaption = "合计";
 
                 //开启合计项
                 field.GroupFooterVisible = count < 2 ? true : false;
                 #region 获取款式
                 // When several dimensions match the image column name, the last one read wins.
-                if (da[1].ToString().Length > 0 && da.GetString(1).Equals(imageColumnName))
+                if (reader[1].ToString().Length > 0 && reader.GetString(1).Equals(imageColumnName))
                 {
-                    DynamiCubeForm.style_columnID = "D" + Convert.ToString(da[0]);
+                    DynamiCubeForm.style_columnID = "D" + Convert.ToString(reader[0]);
                 }
-                if (da[1].ToString().Length > 0)
+                if (reader[1].ToString().Length > 0)
                 {
                     // A description containing IMGTABLE_ sets the image column passed as cl in
                     // GetUrl. An empty description resets it to the default.
-                    if (da.GetString(1).IndexOf("IMGTABLE_") >= 0)
+                    if (reader.GetString(1).IndexOf("IMGTABLE_") >= 0)
                     {
-                        style_imageinfos = da.GetString(1).Replace("IMGTABLE_", "");
+                        style_imageinfos = reader.GetString(1).Replace("IMGTABLE_", "");
                     }
                 }
                 else
@@ -398,43 +398,43 @@ namespace CubeViewer
                 #endregion
 
                 FieldInfo fieldinfo = new FieldInfo();
-                fieldinfo.FieldID = "D" + da[0];
-                fieldinfo.FieldName = da[1].ToString();
+                fieldinfo.FieldID = "D" + reader[0];
+                fieldinfo.FieldName = reader[1].ToString();
                 DynamiCubeForm.fieldInfos.Add(fieldinfo);
             }
 
-            da = DynamiCubeForm.GetDataReader("select id, description, position_, hidehtml  from ad_cxtab_dimension where position_='H' order by orderno asc");
+            reader = DynamiCubeForm.GetDataReader("select id, description, position_, hidehtml  from ad_cxtab_dimension where position_='H' order by orderno asc");
             count = 0;
-            while (da.Read())
+            while (reader.Read())
             {
                 count++;
-                field = axDCube1.Fields.Add("D" + da[0], da[1].ToString(), DynamiCubeLib.OrientationConstants.xlRowField);
+                field = axDCube1.Fields.Add("D" + reader[0], reader[1].ToString(), DynamiCubeLib.OrientationConstants.xlRowField);
                 field.GroupFooterCaption = "合计";
                 // Row dimensions start with their group totals hidden.
                 field.GroupFooterVisible = false;
                 FieldInfo fieldinfo = new FieldInfo();
-                fieldinfo.FieldID = "D" + da[0];
-                fieldinfo.FieldName = da[1].ToString();
+                fieldinfo.FieldID = "D" + reader[0];
+                fieldinfo.FieldName = reader[1].ToString();
                 DynamiCubeForm.fieldInfos.Add(fieldinfo);
             }
 
-            da = DynamiCubeForm.GetDataReader("select id, description, position_, hidehtml  from ad_cxtab_dimension where position_='P' order by orderno asc");
+            reader = DynamiCubeForm.GetDataReader("select id, description, position_, hidehtml  from ad_cxtab_dimension where position_='P' order by orderno asc");
             count = 0;
-            while (da.Read())
+            while (reader.Read())
             {
                 count++;
-                field = axDCube1.Fields.Add("D" + da[0], da[1].ToString(), DynamiCubeLib.OrientationConstants.xlPageField);
+                field = axDCube1.Fields.Add("D" + reader[0], reader[1].ToString(), DynamiCubeLib.OrientationConstants.xlPageField);
                 field.GroupFooterCaption = "合计";
                 #region 获取款式
-                if (da[1].ToString().Length > 0 && da.GetString(1).Equals(imageColumnName))
+                if (reader[1].ToString().Length > 0 && reader.GetString(1).Equals(imageColumnName))
                 {
-                    DynamiCubeForm.style_columnID = "D" + Convert.ToString(da[0]);
+                    DynamiCubeForm.style_columnID = "D" + Convert.ToString(reader[0]);
                 }
-                if (da[1].ToString().Length > 0)
+                if (reader[1].ToString().Length > 0)
                 {
-                    if (da.GetString(1).IndexOf("IMGTABLE_") >= 0)
+                    if (reader.GetString(1).IndexOf("IMGTABLE_") >= 0)
                     {
-                        style_imageinfos = da.GetString(1).Replace("IMGTABLE_", "");
+                        style_imageinfos = reader.GetString(1).Replace("IMGTABLE_", "");
                     }
                 }
                 else
@@ -443,8 +443,8 @@ namespace CubeViewer
                 }
                 #endregion
                 FieldInfo fieldinfo = new FieldInfo();
-                fieldinfo.FieldID = "D" + da[0];
-                fieldinfo.FieldName = da[1].ToString();
+                fieldinfo.FieldID = "D" + reader[0];
+                fieldinfo.FieldName = reader[1].ToString();
                 DynamiCubeForm.fieldInfos.Add(fieldinfo);
             }
 
@@ -453,16 +453,16 @@ namespace CubeViewer
             //定义总计数据的统计方式
             DynamiCubeLib.AggregateFunctions footerFunction = DynamiCubeLib.AggregateFunctions.xlSum;
 
-            da = DynamiCubeForm.GetDataReader("select id, description, function_, userfact,valuename,valueformat,sgrade from ad_cxtab_fact  order by orderno asc");
+            reader = DynamiCubeForm.GetDataReader("select id, description, function_, userfact,valuename,valueformat,sgrade from ad_cxtab_fact  order by orderno asc");
             count = 0;
             int sgrade;
-            while (da.Read())
+            while (reader.Read())
             {
                 count++;
                 // A fact with no sgrade is visible to every user grade.
-                if (da[6] is DBNull)
+                if (reader[6] is DBNull)
                 { sgrade = 0; }
-                else { sgrade = da.GetInt32(6); }
+                else { sgrade = reader.GetInt32(6); }
                 // Facts above the user's grade are skipped entirely. For visible ones
                 // footerVarName is reset, so only a SUM fact sets "groupsum".
                 if (sgrade <= ad_cxtab_usr_sgrade)
@@ -472,9 +472,9 @@ namespace CubeViewer
                     string varName;
                     string varAlias;
                     string numberFormat;
-                    if (!(da[4] is DBNull))
+                    if (!(reader[4] is DBNull))
                     {
-                        varName = da.GetString(4);
+                        varName = reader.GetString(4);
 
                         varAlias = varName;
                     }
@@ -482,35 +482,35 @@ namespace CubeViewer
                     {
                         // Without a valuename the field is named "M" plus its id. FetchData relies
                         // on this M prefix.
-                        varName = ""; varAlias = "M" + da.GetInt32(0);
+                        varName = ""; varAlias = "M" + reader.GetInt32(0);
                     }//if
 
-                    if (!(da[5] is DBNull))
+                    if (!(reader[5] is DBNull))
                     {
-                        numberFormat = da.GetString(5);
+                        numberFormat = reader.GetString(5);
                     }
                     else
                     {
                         numberFormat = "";
                     }
 
-                    if (!(da[3] is DBNull))
+                    if (!(reader[3] is DBNull))
                     {
                         // A userfact formula overrides the field name, with "=" removed.
-                        varName = da.GetString(3).Replace("=", "");
+                        varName = reader.GetString(3).Replace("=", "");
                     }
 
                     if ("".Equals(varName))
                     {
-                        varName = "M" + da.GetInt32(0);
+                        varName = "M" + reader.GetInt32(0);
                     }
-                    field = axDCube1.Fields.Add(varName, da.GetString(1), DynamiCubeLib.OrientationConstants.xlDataField);
+                    field = axDCube1.Fields.Add(varName, reader.GetString(1), DynamiCubeLib.OrientationConstants.xlDataField);
 
                     if (!"".Equals(numberFormat))
                     {
                         field.NumberFormat = numberFormat;
                     }
-                    switch (da.GetString(2))
+                    switch (reader.GetString(2))
                     {
                         case "COUNT": footerFunction = DynamiCubeLib.AggregateFunctions.xlCount; break;
                         case "AVG": footerFunction = DynamiCubeLib.AggregateFunctions.xlAverage; break;
@@ -530,14 +530,14 @@ namespace CubeViewer
                     {
                         field.VarName = varAlias;
                     }
-                    if (!(da[3] is DBNull))
+                    if (!(reader[3] is DBNull))
                     {
-                        if (!"".Equals(da.GetString(3)))
+                        if (!"".Equals(reader.GetString(3)))
                         {
                             field.Calculated = true;
                             // A calculated measure gets its footer expression set on every
                             // non-data field, with each operand summed per group.
-                            footerExpression = getMeasureExpr(da.GetString(3), "groupsum");
+                            footerExpression = getMeasureExpr(reader.GetString(3), "groupsum");
                             for (int i = 0; i < axDCube1.Fields.Count(); i++)
                             {
                                 DynamiCubeLib.Field f = axDCube1.Fields.Item(i);
@@ -595,10 +595,10 @@ namespace CubeViewer
         {
             int rowsCount = 0;
 
-            da = DynamiCubeForm.GetDataReader(ad_cxtab_sql);
-            int fieldLength = da.FieldCount;
+            reader = DynamiCubeForm.GetDataReader(ad_cxtab_sql);
+            int fieldLength = reader.FieldCount;
             object[] row = new object[fieldLength];
-            while (da.Read())
+            while (reader.Read())
             {
                 int i;
 
@@ -607,13 +607,13 @@ namespace CubeViewer
                     // Column i is checked against Fields.Item(i). The order in which
                     // DynamiCubeForm_Load adds fields (V, H and P dimensions, then facts)
                     // therefore has to line up with the column order of ad_cxtab_sql.
-                    row[i] = da[i];
+                    row[i] = reader[i];
                     //if字段名不是D或者不是M，并且字段值为空，则给字段值赋0
                     if (axDCube1.Fields.Item(i).VarName.IndexOf("D", 0) != 0
                         && axDCube1.Fields.Item(i).VarName.IndexOf("M", 0) != 0)
                     {
                         // DBNull.ToString() returns "", so database NULLs also become 0 here.
-                        if (da[i] == null || da[i].ToString() == "")
+                        if (reader[i] == null || reader[i].ToString() == "")
                         {
                             row[i] = 0;
                         }
@@ -672,12 +672,12 @@ namespace CubeViewer
         }
         private void CloseDB()
         {
-            if (da != null)
+            if (reader != null)
             {
                 // The command and connection are closed only when the reader is still open.
-                if (!da.IsClosed)
+                if (!reader.IsClosed)
                 {
-                    da.Close();
+                    reader.Close();
                     myCom.Dispose();
                     myCon.Close();
                 }
@@ -866,28 +866,28 @@ namespace CubeViewer
             int position = 0,sgrade;
             // Data fields are renumbered 0, 1, 2… in orderno order, counting only active facts the
             // user grade allows.
-            da = DynamiCubeForm.GetDataReader("select id, description, function_, userfact,valuename,valueformat,sgrade from ad_cxtab_fact where isactive='Y' order by orderno asc");
-            while (da.Read())
+            reader = DynamiCubeForm.GetDataReader("select id, description, function_, userfact,valuename,valueformat,sgrade from ad_cxtab_fact where isactive='Y' order by orderno asc");
+            while (reader.Read())
             {
-                if (!(da[6] is DBNull))
-                { sgrade = int.Parse(da[6].ToString()); }//if
+                if (!(reader[6] is DBNull))
+                { sgrade = int.Parse(reader[6].ToString()); }//if
                 else { sgrade = 0; }
                 if (sgrade <= ad_cxtab_usr_sgrade)
                 {
-                    if (!(da[4] is DBNull))
+                    if (!(reader[4] is DBNull))
                     {
-                        if (da[4].ToString() != "")
+                        if (reader[4].ToString() != "")
                         {
-                            varName = da[4].ToString();
+                            varName = reader[4].ToString();
                         }
                         else
                         {
-                            varName = "M" + da[0].ToString();
+                            varName = "M" + reader[0].ToString();
                         }
                     }//if
                     else
                     {
-                        varName = "M" + da[0].ToString();
+                        varName = "M" + reader[0].ToString();
                     }
 
                     axDCube1.DataFields.ItemByVarName(varName).Position = (short)position;
