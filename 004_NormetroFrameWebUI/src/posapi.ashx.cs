@@ -25,29 +25,29 @@ namespace Normetro.Frame.WebUI
         public void ProcessRequest(HttpContext context)
         {
             JsonData jsout = new JsonData();
-            string s = "";
+            string req = "";
             try
             {
                 if (context.Request.ContentType == "text/xml") { PayNotify(context); return; }
                 if (context.Request.ContentType == "application/x-www-form-urlencoded") { PayNotifyVsp(context); return; }
-                StreamReader m_reader = new StreamReader(context.Request.InputStream);
-                s = m_reader.ReadToEnd();
-                m_reader.Close();
-                if (s == null || s.Length == 0)
+                StreamReader reader = new StreamReader(context.Request.InputStream);
+                req = reader.ReadToEnd();
+                reader.Close();
+                if (req == null || req.Length == 0)
                 {
-                    s = context.Request.QueryString.ToString();
-                    if (s == null || s.Length == 0) return;
-                    s = context.Server.UrlDecode(s);
+                    req = context.Request.QueryString.ToString();
+                    if (req == null || req.Length == 0) return;
+                    req = context.Server.UrlDecode(req);
                 }
 
-                if (s == null || s.Length == 0) return;
+                if (req == null || req.Length == 0) return;
                 
-                JsonData jsin = JsonMapper.ToObject(s);
+                JsonData jsin = JsonMapper.ToObject(req);
                 string ccode = GetCid(jsin);
-                Tuple<XmlDocument, JsonData, bool> TT = APIFunc.Request(jsin, false);
-                XmlDocument xmlin = TT.Item1;
-                jsout = TT.Item2;
-                if (TT.Item3)
+                Tuple<XmlDocument, JsonData, bool> reqdata = APIFunc.Request(jsin, false);
+                XmlDocument xmlin = reqdata.Item1;
+                jsout = reqdata.Item2;
+                if (reqdata.Item3)
                 {
                     switch (GetXmlStr(xmlin, "api"))
                     {
@@ -126,7 +126,7 @@ namespace Normetro.Frame.WebUI
             }
             catch (Exception ex)
             {
-                log.Warn("微商城 接口异常：" + ex.Message + "\r\n请求数据：" + s);
+                log.Warn("微商城 接口异常：" + ex.Message + "\r\n请求数据：" + req);
                 jsout["code"] = "-1";
                 jsout["msg"] = Func.GetErrMsg(ex);
                 ResponseJson(jsout);
@@ -216,26 +216,26 @@ namespace Normetro.Frame.WebUI
                 string[] goodslist = new string[] { "cover_img", "url", "name", "price", "price2", "price_type" };
                 for (int a = 0; a < count; a++)
                 {
-                    JsonData r = js["room_info"][a];
-                    JsonData c = new JsonData();
+                    JsonData roominfo = js["room_info"][a];
+                    JsonData room = new JsonData();
                     foreach (string k in list)
-                        c[k.ToUpper()] = route.GetJsonVal(r, k);
+                        room[k.ToUpper()] = route.GetJsonVal(roominfo, k);
 
-                    int roomgoodscount = r["goods"].Count;
+                    int roomgoodscount = roominfo["goods"].Count;
                     //最多显示三个商品
                     roomgoodscount = roomgoodscount > 3 ? 3 : roomgoodscount;
                     for (int b = 0; b < roomgoodscount; b++)
                     {
-                        JsonData roomgoodinfo = r["goods"][b];
+                        JsonData roomgoodinfo = roominfo["goods"][b];
                         JsonData goodinfo = new JsonData();
                         foreach (string g in goodslist)
                         {
                             string key = "GOOD_" + (b + 1) + "_" + g.ToUpper();
-                            c[key] = route.GetJsonVal(roomgoodinfo, g);
-                            if (g.Equals("price")) c[key] = Func.ConvertStr(Func.ConvertMoney(c[key].ToString()) / 100);
+                            room[key] = route.GetJsonVal(roomgoodinfo, g);
+                            if (g.Equals("price")) room[key] = Func.ConvertStr(Func.ConvertMoney(room[key].ToString()) / 100);
                         }
                     }
-                    retjson.Add(c);
+                    retjson.Add(room);
                 }
                 RedisHelper.Add(cachekey, JsonMapper.ToJson(retjson), 5);//保留5分钟
             }
@@ -294,8 +294,8 @@ namespace Normetro.Frame.WebUI
                     d["storeid"] = attach.Substring(2);
 
                     string proc = attach.StartsWith("WS") ? "wsc_orderQuery" : "wsc_wxpayQuery";
-                    XmlDocument aaa = Func.JSON2XML(d);
-                    JsonData jsout = wsc_orderQuery(aaa,proc);
+                    XmlDocument xmlin = Func.JSON2XML(d);
+                    JsonData jsout = wsc_orderQuery(xmlin,proc);
                     context.Response.Write("success");
                 }
                 else Func.ThrowExp("trxstatus = " + trxstatus);
@@ -315,24 +315,24 @@ namespace Normetro.Frame.WebUI
             try
             {
                 Stream stream = HttpContext.Current.Request.InputStream;
-                byte[] bResult = new byte[stream.Length];
-                stream.Read(bResult, 0, (int)stream.Length);
-                string s = System.Text.Encoding.UTF8.GetString(bResult);
-                XmlDocument xx = new XmlDocument();
-                xx.XmlResolver = null;
-                xx.LoadXml(s);
-                XmlNode y = xx.LastChild;
+                byte[] postBytes = new byte[stream.Length];
+                stream.Read(postBytes, 0, (int)stream.Length);
+                string body = System.Text.Encoding.UTF8.GetString(postBytes);
+                XmlDocument doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(body);
+                XmlNode root = doc.LastChild;
 
                 JsonData d = new JsonData();
-                d["appid"] = y.SelectSingleNode("appid").InnerText;
-                d["order_no"] = y.SelectSingleNode("out_trade_no").InnerText;
+                d["appid"] = root.SelectSingleNode("appid").InnerText;
+                d["order_no"] = root.SelectSingleNode("out_trade_no").InnerText;
                 string ccode= GetCid(d);
-                if (y.SelectSingleNode("vipid") != null)
-                    d["vipid"] = y.SelectSingleNode("vipid").InnerText;//脏数据：老的客户端vipid为空
+                if (root.SelectSingleNode("vipid") != null)
+                    d["vipid"] = root.SelectSingleNode("vipid").InnerText;//脏数据：老的客户端vipid为空
                 else
-                    d["vipid"] = DB.ExecuteScalarStr("select id from defvip where cid=:1 and applet_openid=:2", d["cid"].ToString(),y.SelectSingleNode("openid").InnerText);
+                    d["vipid"] = DB.ExecuteScalarStr("select id from defvip where cid=:1 and applet_openid=:2", d["cid"].ToString(),root.SelectSingleNode("openid").InnerText);
 
-                string attach = y.SelectSingleNode("attach").InnerText;
+                string attach = root.SelectSingleNode("attach").InnerText;
                 d["attach"] = attach.Substring(0, 2);
                 d["storeid"] = attach.Substring(2);
 
@@ -355,9 +355,9 @@ namespace Normetro.Frame.WebUI
        
         JsonData wsc_wxtransfer(XmlDocument xmlin)
         {
-            string ye = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
+            string balance = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
             string amount = GetXmlStr(xmlin, "amount");
-            if (Func.ConvertInt(amount) > Func.ConvertInt(ye))
+            if (Func.ConvertInt(amount) > Func.ConvertInt(balance))
             {
                 Func.ThrowExp("可提现金额不足");
             }
@@ -368,12 +368,12 @@ namespace Normetro.Frame.WebUI
             datas.SetValue("amount", amount);
             datas.SetValue("desc", "返利提现");
             WxPayConfig cc = WxPayConfig(xmlin);
-            WxPayData pp = cc.Transfers(datas);
-            if (!pp.Success)
-                Func.ThrowExp(pp.ErrMsg);
-            AddXmlNode(xmlin, "masterid", pp.GetValue("partner_trade_no"));
-            AddXmlNode(xmlin, "orderid", pp.GetValue("payment_no"));
-            AddXmlNode(xmlin, "time", pp.GetValue("payment_time"));
+            WxPayData transfer = cc.Transfers(datas);
+            if (!transfer.Success)
+                Func.ThrowExp(transfer.ErrMsg);
+            AddXmlNode(xmlin, "masterid", transfer.GetValue("partner_trade_no"));
+            AddXmlNode(xmlin, "orderid", transfer.GetValue("payment_no"));
+            AddXmlNode(xmlin, "time", transfer.GetValue("payment_time"));
             DB.ExecuteNonQuery("wsc_wxtransfer", xmlin);
             return returnData(null);
         }
@@ -788,38 +788,38 @@ namespace Normetro.Frame.WebUI
 
             string pretype = jsout["data"]["PRETYPE"].ToString();
             cacheKey = string.Format("{0}_{1}", cacheKey, pretype);//加上pretype防止预售跟非预售用相同的缓存
-            Dictionary<string, string> qty = new Dictionary<string, string>();//qtycan
-            if (RedisHelper.Exists(cacheKey)) qty = RedisHelper.Get<Dictionary<string, string>>(cacheKey);
+            Dictionary<string, string> qtycan = new Dictionary<string, string>();
+            if (RedisHelper.Exists(cacheKey)) qtycan = RedisHelper.Get<Dictionary<string, string>>(cacheKey);
             else
             {
                 AddXmlNode(xmlin, "pretype", pretype);
                 foreach (DataRow dr in DB.ExecuteDataTable("wsc_goodsqty", xmlin).Rows)
-                    qty.Add(dr[0].ToString(), dr[1].ToString());
-                RedisHelper.Add(cacheKey, qty, new TimeSpan(0, 0, 5));
+                    qtycan.Add(dr[0].ToString(), dr[1].ToString());
+                RedisHelper.Add(cacheKey, qtycan, new TimeSpan(0, 0, 5));
             }
-            Dictionary<string, string> qty2 = new Dictionary<string, string>();//qtyexg
+            Dictionary<string, string> qtyexg = new Dictionary<string, string>();
             string exgname = jsout["data"]["EXGNAME"].ToString();
             if (exgname.Length > 0)
             {
                 cacheKey=cacheKey+"_EXG";
-                if (RedisHelper.Exists(cacheKey)) qty2 = RedisHelper.Get<Dictionary<string, string>>(cacheKey);
+                if (RedisHelper.Exists(cacheKey)) qtyexg = RedisHelper.Get<Dictionary<string, string>>(cacheKey);
                 else
                 {
                     AddXmlNode(xmlin, "isexg", "1");
                     foreach (DataRow dr in DB.ExecuteDataTable("wsc_goodsqty", xmlin).Rows)
-                        qty2.Add(dr[0].ToString(), dr[1].ToString());
-                    RedisHelper.Add(cacheKey, qty2, new TimeSpan(0, 0, 5));
+                        qtyexg.Add(dr[0].ToString(), dr[1].ToString());
+                    RedisHelper.Add(cacheKey, qtyexg, new TimeSpan(0, 0, 5));
                 }
             }
 
             for (int i = 0; i < jsout["color"].Count; i++)
             {
-                var js1 = jsout["color"][i]["SIZEDETAIL"];
-                for (int j = 0; j < js1.Count; j++)
+                var sizes = jsout["color"][i]["SIZEDETAIL"];
+                for (int j = 0; j < sizes.Count; j++)
                 {
-                    string barcodid = js1[j]["ID"].ToString();
-                    if (qty.ContainsKey(barcodid)) jsout["color"][i]["SIZEDETAIL"][j]["QTYCAN"] = qty[barcodid];
-                    if (qty2.ContainsKey(barcodid)) jsout["color"][i]["SIZEDETAIL"][j]["QTYEXG"] = qty2[barcodid];
+                    string barcodid = sizes[j]["ID"].ToString();
+                    if (qtycan.ContainsKey(barcodid)) jsout["color"][i]["SIZEDETAIL"][j]["QTYCAN"] = qtycan[barcodid];
+                    if (qtyexg.ContainsKey(barcodid)) jsout["color"][i]["SIZEDETAIL"][j]["QTYEXG"] = qtyexg[barcodid];
                 }
             }
 
