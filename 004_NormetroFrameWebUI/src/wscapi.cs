@@ -49,11 +49,11 @@ namespace Normetro.Frame.WebUI
                 }
                 if (strin == null || strin.Length == 0) return;
                 JsonData jsin = JsonMapper.ToObject(strin);
-                string CCODE = GetCid(jsin);
-                Tuple<XmlDocument, JsonData, bool> tmp = APIFunc.Request(jsin, false);
-                XmlDocument xmlin = tmp.Item1;
-                jsout = tmp.Item2;
-                if (tmp.Item3)
+                string ccode = GetCid(jsin);
+                Tuple<XmlDocument, JsonData, bool> reqdata = APIFunc.Request(jsin, false);
+                XmlDocument xmlin = reqdata.Item1;
+                jsout = reqdata.Item2;
+                if (reqdata.Item3)
                 {
                     switch (GetXmlStr(xmlin, "api"))
                     {
@@ -61,7 +61,7 @@ namespace Normetro.Frame.WebUI
                         case "wsc_immediatePay": jsout = wsc_immediatePay(xmlin); break;
                         case "wsc_orderQuery":
                             jsout = wsc_orderQuery(xmlin);
-                            wsc_order_task(CCODE, jsout);
+                            wsc_order_task(ccode, jsout);
                             break;
                         case "wsc_wxpay": jsout = wsc_wxpay(xmlin); break;
                         case "wsc_wxpayQuery": jsout = wsc_orderQuery(xmlin, "wsc_wxpayQuery"); break;
@@ -73,14 +73,14 @@ namespace Normetro.Frame.WebUI
                         case "wsc_userAdd": jsout = wsc_userAdd(xmlin); break;
                         case "wsc_getDelivery": jsout = wsc_getDelivery(xmlin); break;
                         case "wsc_removeCache":
-                            string uid = CCODE + "_" + GetJsonVal(jsin, "cachekey");
-                            if (RedisHelper.Exists(uid)) RedisHelper.Remove(uid);
+                            string key = ccode + "_" + GetJsonVal(jsin, "cachekey");
+                            if (RedisHelper.Exists(key)) RedisHelper.Remove(key);
                             break;
                         case "wsc_decryptData": jsout["data"] = WXHelper.DecryptData(GetXmlStr(xmlin, "encryptedData"), GetXmlStr(xmlin, "sessionKey"), GetXmlStr(xmlin, "iv")); break;
                         case "wsc_Encrypt": jsout["data"] = Func.EncryptImp(GetXmlStr(xmlin, "str")); break;
-                        case "wsc_token": jsout["data"] = APIFunc.GetWscToken(CCODE); break;
+                        case "wsc_token": jsout["data"] = APIFunc.GetWscToken(ccode); break;
                         case "wsc_acode":
-                            string token = APIFunc.GetWscToken(CCODE);
+                            string token = APIFunc.GetWscToken(ccode);
                             FileInfo file = new FileInfo(Func.getwxacode(token, GetXmlStr(xmlin, "param"), GetXmlStr(xmlin, "file")));
                             jsout["data"] = GetXmlStr(xmlin, "url") + "local/" + file.Name;
                             break;
@@ -150,8 +150,8 @@ namespace Normetro.Frame.WebUI
         {
             string api = GetXmlStr(xmlin, "api");
             string ccode = GetXmlStr(xmlin, "ccode");
-            string uid = ccode + "_" + api;
-            if (!RedisHelper.Exists(uid))
+            string cacheKey = ccode + "_" + api;
+            if (!RedisHelper.Exists(cacheKey))
             {
                 JsonData list = new JsonData();
                 list.SetJsonType(JsonType.Array);
@@ -190,9 +190,9 @@ namespace Normetro.Frame.WebUI
                     }
                     list.Add(item);
                 }
-                RedisHelper.Add(uid, JsonMapper.ToJson(list), 5);
+                RedisHelper.Add(cacheKey, JsonMapper.ToJson(list), 5);
             }
-            return JsonMapper.ToObject(RedisHelper.GetStr(uid));
+            return JsonMapper.ToObject(RedisHelper.GetStr(cacheKey));
         }
         public static JsonData CrmPost(string api, string ccode, string query = null)
         {
@@ -211,13 +211,13 @@ namespace Normetro.Frame.WebUI
         }
         public static string GetCrmUrl(string ccode)
         {
-            string uid = ccode + "_CrmUrl";
-            if (!RedisHelper.Exists(uid))
+            string cacheKey = ccode + "_CrmUrl";
+            if (!RedisHelper.Exists(cacheKey))
             {
                 string url = APIFunc.DB.ExecuteScalarStr("select a.parmvalue from sysparm a, syscompany b where a.cid=b.id and a.parmcode=4810 and b.companycode=:1", ccode);
-                RedisHelper.Add(uid, url + "/route.ashx");
+                RedisHelper.Add(cacheKey, url + "/route.ashx");
             }
-            return RedisHelper.GetStr(uid);
+            return RedisHelper.GetStr(cacheKey);
         }
         public void PayNotifyVsp(HttpContext context)
         {
@@ -256,9 +256,9 @@ namespace Normetro.Frame.WebUI
             string notify_xml = "<xml><return_code><![CDATA[{0}]]></return_code><return_msg><![CDATA[{1}]]></return_msg></xml>";
             try
             {
-                Stream str = HttpContext.Current.Request.InputStream;
-                byte[] byteArray = new byte[str.Length];
-                str.Read(byteArray, 0, (int)str.Length);
+                Stream stream = HttpContext.Current.Request.InputStream;
+                byte[] byteArray = new byte[stream.Length];
+                stream.Read(byteArray, 0, (int)stream.Length);
                 string notify_msg = System.Text.Encoding.UTF8.GetString(byteArray);
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
@@ -293,9 +293,9 @@ namespace Normetro.Frame.WebUI
         #region 微信提现
         private JsonData wsc_wxtransfer(XmlDocument xmlin)
         {
-            string mpin = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
+            string balance = DB.ExecuteScalarStr("select (mdin-mdout)*100 from defvip where id=:1 and applet_openid=:2", GetXmlStr(xmlin, "vipid"), GetXmlStr(xmlin, "openid"));
             string amount = GetXmlStr(xmlin, "amount");
-            if (Func.ConvertInt(amount) > Func.ConvertInt(mpin))
+            if (Func.ConvertInt(amount) > Func.ConvertInt(balance))
             {
                 Func.ThrowExp("可提现金额不足");
             }
@@ -360,12 +360,12 @@ namespace Normetro.Frame.WebUI
                 string transaction_id = rs["trxid"];
                 string time_end = rs["fintime"];
                 DataRow dr = DB.ExecuteDataRow(proc, xmlin, total_fee, "VSP" + transaction_id, time_end);
-                JsonData jsonZero = new JsonData();
-                jsonZero["code"] = "200";
-                jsonZero["msg"] = "success";
-                jsonZero["unionid"] = dr["unionid"].ToString();
-                jsonZero["orderid"] = dr["ID"].ToString();
-                jsonZero["selfcode"] = dr["selfcode"].ToString();
+                JsonData jsout = new JsonData();
+                jsout["code"] = "200";
+                jsout["msg"] = "success";
+                jsout["unionid"] = dr["unionid"].ToString();
+                jsout["orderid"] = dr["ID"].ToString();
+                jsout["selfcode"] = dr["selfcode"].ToString();
                 JsonData qdata = new JsonData();
                 qdata["trade_state"] = "SUCCESS";
                 qdata["trade_state_desc"] = "交易成功";
@@ -374,18 +374,18 @@ namespace Normetro.Frame.WebUI
                 qdata["total_fee"] = total_fee.ToString();
                 qdata["time_end"] = time_end.Substring(0, 4) + '/' + time_end.Substring(4, 2) + '/' + time_end.Substring(6, 2) + ' '
                     + time_end.Substring(8, 2) + ':' + time_end.Substring(10, 2) + ':' + time_end.Substring(12, 2);
-                jsonZero["data"] = qdata;
-                return jsonZero;
+                jsout["data"] = qdata;
+                return jsout;
             }
             else
             {
                 DataRow dr = DB.ExecuteDataRow(proc, xmlin, 0, "", "");
-                JsonData jsonZero = new JsonData();
-                jsonZero["code"] = "200";
-                jsonZero["msg"] = "success";
-                jsonZero["unionid"] = dr["unionid"].ToString();
-                jsonZero["orderid"] = dr["ID"].ToString();
-                jsonZero["selfcode"] = dr["selfcode"].ToString();
+                JsonData jsout = new JsonData();
+                jsout["code"] = "200";
+                jsout["msg"] = "success";
+                jsout["unionid"] = dr["unionid"].ToString();
+                jsout["orderid"] = dr["ID"].ToString();
+                jsout["selfcode"] = dr["selfcode"].ToString();
                 JsonData qdata = new JsonData();
                 qdata["trade_state"] = "USERPAYING";
                 qdata["trade_state_desc"] = rs["errmsg"];
@@ -393,8 +393,8 @@ namespace Normetro.Frame.WebUI
                 qdata["transaction_id"] = "";
                 qdata["total_fee"] = "0.00";
                 qdata["time_end"] = dr["createtime"].ToString();
-                jsonZero["data"] = qdata;
-                return jsonZero;
+                jsout["data"] = qdata;
+                return jsout;
             }
         }
         private JsonData EQuery_WX(XmlDocument xmlin, string proc)
@@ -413,12 +413,12 @@ namespace Normetro.Frame.WebUI
                     string transaction_id = rs.GetValue("transaction_id").ToString();
                     string time_end = rs.GetValue("time_end").ToString();
                     DataRow dr = DB.ExecuteDataRow(proc, xmlin, total_fee, transaction_id, time_end);
-                    JsonData jsonZero = new JsonData();
-                    jsonZero["code"] = "200";
-                    jsonZero["msg"] = "success";
-                    jsonZero["unionid"] = dr["unionid"].ToString();
-                    jsonZero["orderid"] = dr["ID"].ToString();
-                    jsonZero["selfcode"] = dr["selfcode"].ToString();
+                    JsonData jsout = new JsonData();
+                    jsout["code"] = "200";
+                    jsout["msg"] = "success";
+                    jsout["unionid"] = dr["unionid"].ToString();
+                    jsout["orderid"] = dr["ID"].ToString();
+                    jsout["selfcode"] = dr["selfcode"].ToString();
                     JsonData qdata = new JsonData();
                     qdata["trade_state"] = trade_state;
                     qdata["trade_state_desc"] = rs.GetValue("trade_state_desc").ToString();
@@ -427,18 +427,18 @@ namespace Normetro.Frame.WebUI
                     qdata["total_fee"] = total_fee.ToString();
                     qdata["time_end"] = time_end.Substring(0, 4) + '/' + time_end.Substring(4, 2) + '/' + time_end.Substring(6, 2) + ' '
                         + time_end.Substring(8, 2) + ':' + time_end.Substring(10, 2) + ':' + time_end.Substring(12, 2);
-                    jsonZero["data"] = qdata;
-                    return jsonZero;
+                    jsout["data"] = qdata;
+                    return jsout;
                 }
                 else if (trade_state == "USERPAYING" || trade_state == "NOTPAY")
                 {//支付中,未支付
                     DataRow dr = DB.ExecuteDataRow(proc, xmlin, 0, "", "");
-                    JsonData jsonZero = new JsonData();
-                    jsonZero["code"] = "200";
-                    jsonZero["msg"] = "success";
-                    jsonZero["unionid"] = dr["unionid"].ToString();
-                    jsonZero["orderid"] = dr["ID"].ToString();
-                    jsonZero["selfcode"] = dr["selfcode"].ToString();
+                    JsonData jsout = new JsonData();
+                    jsout["code"] = "200";
+                    jsout["msg"] = "success";
+                    jsout["unionid"] = dr["unionid"].ToString();
+                    jsout["orderid"] = dr["ID"].ToString();
+                    jsout["selfcode"] = dr["selfcode"].ToString();
                     JsonData qdata = new JsonData();
                     qdata["trade_state"] = trade_state;
                     qdata["trade_state_desc"] = rs.GetValue("trade_state_desc").ToString();
@@ -446,8 +446,8 @@ namespace Normetro.Frame.WebUI
                     qdata["transaction_id"] = "";
                     qdata["total_fee"] = "0.00";
                     qdata["time_end"] = dr["createtime"].ToString();
-                    jsonZero["data"] = qdata;
-                    return jsonZero;
+                    jsout["data"] = qdata;
+                    return jsout;
                 }
             }
             else Func.ThrowExp(rs.ErrMsg);
@@ -463,11 +463,11 @@ namespace Normetro.Frame.WebUI
             pmain["order"] = dr["masterid"].ToString();
             pmain["famount"] = dr["famount"].ToString();
             DEBUG("wsc_wxpay 返回：" + dr.Table.DataSet.GetXml());
-            JsonData p = new JsonData();
-            p["code"] = "200";
-            p["msg"] = "success";
-            p["data"] = EPay(xmlin, dr);
-            pmain["pay"] = p;
+            JsonData jsPay = new JsonData();
+            jsPay["code"] = "200";
+            jsPay["msg"] = "success";
+            jsPay["data"] = EPay(xmlin, dr);
+            pmain["pay"] = jsPay;
             return returnData(pmain);
         }
         private JsonData wsc_orderAdd(XmlDocument xmlin)
@@ -477,11 +477,11 @@ namespace Normetro.Frame.WebUI
             pmain["id"] = dr["id"].ToString();
             pmain["order"] = dr["masterid"].ToString();
             pmain["famount"] = dr["famount"].ToString();
-            JsonData p = new JsonData();
-            p["code"] = "200";
-            p["msg"] = "success";
-            p["data"] = EPay(xmlin, dr);
-            pmain["pay"] = p;
+            JsonData jsPay = new JsonData();
+            jsPay["code"] = "200";
+            jsPay["msg"] = "success";
+            jsPay["data"] = EPay(xmlin, dr);
+            pmain["pay"] = jsPay;
             return returnData(pmain);
         }
         private JsonData EPay(XmlDocument xmlin, DataRow dr)
@@ -498,23 +498,23 @@ namespace Normetro.Frame.WebUI
         private bool IsVsp(XmlDocument xmlin)
         {
             string storeid = GetXmlStr(xmlin, "storeid");
-            string uid = GetXmlStr(xmlin, "ccode") + "_EPay_IsVsp";
+            string cacheKey = GetXmlStr(xmlin, "ccode") + "_EPay_IsVsp";
             Dictionary<string, string> data = new Dictionary<string, string>();
-            if (!RedisHelper.Exists(uid) || RedisHelper.GetHash(uid, storeid) == null)
+            if (!RedisHelper.Exists(cacheKey) || RedisHelper.GetHash(cacheKey, storeid) == null)
             {
-                if (RedisHelper.Exists(uid))
-                    RedisHelper.Remove(uid);
+                if (RedisHelper.Exists(cacheKey))
+                    RedisHelper.Remove(cacheKey);
                 foreach (DataRow dr in DB.ExecuteDataTable("wsc_EPay_types", xmlin).Rows)
                     data.Add(dr[0].ToString(), dr[1].ToString());
-                RedisHelper.AddHash(uid, data, 1440);
+                RedisHelper.AddHash(cacheKey, data, 1440);
             }
-            uid = RedisHelper.GetHash(uid, storeid);
-            if (uid == null)
+            string passway = RedisHelper.GetHash(cacheKey, storeid);
+            if (passway == null)
             {
                 Func.ThrowExp("店铺没有定义支付方式");
                 return false;
             }
-            else return uid == "1";
+            else return passway == "1";
         }
         private JsonData EPay_VSP(XmlDocument xmlin, DataRow dr)
         {
@@ -568,26 +568,26 @@ namespace Normetro.Frame.WebUI
         }
         private VspPayConfig VspPayConfig(XmlDocument xmlin)
         {
-            string uid = GetXmlStr(xmlin, "ccode") + "_VspPayConfig_" + GetXmlStr(xmlin, "storeid");
-            if (RedisHelper.Exists(uid))
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<VspPayConfig>(RedisHelper.Get<string>(uid));
+            string cacheKey = GetXmlStr(xmlin, "ccode") + "_VspPayConfig_" + GetXmlStr(xmlin, "storeid");
+            if (RedisHelper.Exists(cacheKey))
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<VspPayConfig>(RedisHelper.Get<string>(cacheKey));
             VspPayConfig config = new VspPayConfig(DB, GetXmlInt(xmlin, "storeid"), true, false);
             config.NOTIFY_URL = HttpContext.Current.Request.Url.AbsoluteUri;
             if (config.NOTIFY_URL.Contains("?"))
                 config.NOTIFY_URL = config.NOTIFY_URL.Substring(0, config.NOTIFY_URL.IndexOf("?"));
-            RedisHelper.Add(uid, config.SerializeObject(), 1440);
+            RedisHelper.Add(cacheKey, config.SerializeObject(), 1440);
             return config;
         }
         private WxPayConfig WxPayConfig(XmlDocument xmlin)
         {
-            string uid = GetXmlStr(xmlin, "ccode") + "_WxPayConfig_" + GetXmlStr(xmlin, "storeid") + "_Cert";
-            if (RedisHelper.Exists(uid))
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<WxPayConfig>(RedisHelper.Get<string>(uid));
+            string cacheKey = GetXmlStr(xmlin, "ccode") + "_WxPayConfig_" + GetXmlStr(xmlin, "storeid") + "_Cert";
+            if (RedisHelper.Exists(cacheKey))
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<WxPayConfig>(RedisHelper.Get<string>(cacheKey));
             WxPayConfig config = new WxPayConfig(DB, GetXmlInt(xmlin, "storeid"), true, true, false);
             config.NOTIFY_URL = HttpContext.Current.Request.Url.AbsoluteUri;
             if (config.NOTIFY_URL.Contains("?"))
                 config.NOTIFY_URL = config.NOTIFY_URL.Substring(0, config.NOTIFY_URL.IndexOf("?"));
-            RedisHelper.Add(uid, config.SerializeObject(), 1440);
+            RedisHelper.Add(cacheKey, config.SerializeObject(), 1440);
             return config;
         }
         #endregion
@@ -601,12 +601,12 @@ namespace Normetro.Frame.WebUI
             string stylefav_key = string.Format("{0}_stylefav_{1}", ccode, styleid);
             #endregion
             JsonData js = APIFunc.GetDataSet(xmlin, 2, false, false, false);
-            JsonData dt = js["data"];
+            JsonData data = js["data"];
             #region 收藏数量Redis
             if (RedisHelper.Exists(stylefav_key))
-                RedisHelper.AddHashItem(stylefav_key, vipid, dt["ID"].ToString());
+                RedisHelper.AddHashItem(stylefav_key, vipid, data["ID"].ToString());
             #endregion
-            QYSendMsg(ccode, dt);
+            QYSendMsg(ccode, data);
             return js;
         }
         private void QYSendMsg(string ccode, DataTable dt)
@@ -676,48 +676,48 @@ namespace Normetro.Frame.WebUI
             string styleid = GetXmlStr(xmlin, "styleid");
             string seckill = GetXmlStr(xmlin, "seckill");
 
-            string uid = string.Format("{0}_style_{1}_{2}_{3}_{4}", ccode, storeid, viptypeid, styleid, seckill);
-            if (RedisHelper.Exists(uid))
-                js = RedisHelper.Get(uid);
+            string cacheKey = string.Format("{0}_style_{1}_{2}_{3}_{4}", ccode, storeid, viptypeid, styleid, seckill);
+            if (RedisHelper.Exists(cacheKey))
+                js = RedisHelper.Get(cacheKey);
             else
             {
                 string str = APIFunc.GetDataSet(xmlin, 4, false, false, false).ToJson();
-                RedisHelper.Add(uid, str, 3);
+                RedisHelper.Add(cacheKey, str, 3);
                 js = JsonMapper.ToObject(str);
             }
             string pretype = js["data"]["PRETYPE"].ToString();
-            uid = uid + "_" + pretype; //已定商品未定商品是不一样的
+            cacheKey = cacheKey + "_" + pretype; //已定商品未定商品是不一样的
                                        ///////////GoodsQty////////////////////////////////////////
-            Dictionary<string, string> dit1 = new Dictionary<string, string>();
-            if (RedisHelper.Exists(uid))
+            Dictionary<string, string> qtycan = new Dictionary<string, string>();
+            if (RedisHelper.Exists(cacheKey))
             {
-                dit1 = RedisHelper.Get<Dictionary<string, string>>(uid);
+                qtycan = RedisHelper.Get<Dictionary<string, string>>(cacheKey);
             }
             else
             {
                 APIFunc.AddXmlNode(xmlin, "pretype", pretype);
                 foreach (DataRow dr in DB.ExecuteDataTable("wsc_goodsqty", xmlin).Rows)
                 {
-                    dit1.Add(dr[0].ToString(), dr[1].ToString());
+                    qtycan.Add(dr[0].ToString(), dr[1].ToString());
                 }
-                RedisHelper.Add(uid, dit1, new TimeSpan(0, 0, 5));
+                RedisHelper.Add(cacheKey, qtycan, new TimeSpan(0, 0, 5));
             }
-            Dictionary<string, string> dit2 = new Dictionary<string, string>();
+            Dictionary<string, string> qtyexg = new Dictionary<string, string>();
             string exgname = js["data"]["EXGNAME"].ToString();
             if (exgname.Length > 0)
             {
-                uid = uid + "_EXG";
-                if (RedisHelper.Exists(uid))
+                cacheKey = cacheKey + "_EXG";
+                if (RedisHelper.Exists(cacheKey))
                 {
-                    dit2 = RedisHelper.Get<Dictionary<string, string>>(uid);
+                    qtyexg = RedisHelper.Get<Dictionary<string, string>>(cacheKey);
                 }
                 else {
                     APIFunc.AddXmlNode(xmlin, "isexg", "1");
                     foreach (DataRow dr in DB.ExecuteDataTable("wsc_goodsqty", xmlin).Rows)
                     {
-                        dit2.Add(dr[0].ToString(), dr[1].ToString());
+                        qtyexg.Add(dr[0].ToString(), dr[1].ToString());
                     }
-                    RedisHelper.Add(uid, dit2, new TimeSpan(0, 0, 5));
+                    RedisHelper.Add(cacheKey, qtyexg, new TimeSpan(0, 0, 5));
                 }
             }
             ///////////GoodsQty END////////////////////////////////////////
@@ -727,27 +727,27 @@ namespace Normetro.Frame.WebUI
                 for (int j = 0; j < sizedetailjs.Count; j++)
                 {
                     string sizedetailid = sizedetailjs[j]["ID"].ToString();
-                    if (dit1.ContainsKey(sizedetailid))
+                    if (qtycan.ContainsKey(sizedetailid))
                     {
-                        js["color"][i]["SIZEDETAIL"][j]["QTYCAN"] = dit1[sizedetailid];
+                        js["color"][i]["SIZEDETAIL"][j]["QTYCAN"] = qtycan[sizedetailid];
                     }
-                    if (dit2.ContainsKey(sizedetailid))
+                    if (qtyexg.ContainsKey(sizedetailid))
                     {
-                        js["color"][i]["SIZEDETAIL"][j]["QTYEXG"] = dit2[sizedetailid];
+                        js["color"][i]["SIZEDETAIL"][j]["QTYEXG"] = qtyexg[sizedetailid];
                     }
                 }
             }
 
             #region 收藏数量Redis
-            Dictionary<string, string> dit3 = new Dictionary<string, string>();
+            Dictionary<string, string> fav = new Dictionary<string, string>();
             string stylefav_key = string.Format("{0}_stylefav_{1}", ccode, styleid);
             if (!RedisHelper.Exists(stylefav_key))
             {
                 foreach (DataRow dr in DB.ExecuteDataSetStr("select vipid,id from wscollect where styleid=:1", styleid).Tables[0].Rows)
                 {
-                    dit3.Add(dr[0].ToString(), dr[1].ToString());
+                    fav.Add(dr[0].ToString(), dr[1].ToString());
                 }
-                RedisHelper.AddHash(stylefav_key, dit3, 1440);
+                RedisHelper.AddHash(stylefav_key, fav, 1440);
             }
             string collectid = RedisHelper.GetHash(stylefav_key, vipid);
             if (collectid != null)
@@ -832,7 +832,7 @@ namespace Normetro.Frame.WebUI
             string secret = GetXmlStr(xmlin, "secret");
             string js_code = GetXmlStr(xmlin, "js_code");
             bool iswork = APIFunc.HasXmlVal(xmlin, "iswork") && Func.ConvertFlg(GetXmlStr(xmlin, "iswork"));
-            JsonData veryPacket = new JsonData();
+            JsonData jsout = new JsonData();
             JsonData js = new JsonData();
             if (iswork)//企业微信换session_key
                 js = CrmPost("QYJSCODE", ccode, js_code);
@@ -843,13 +843,13 @@ namespace Normetro.Frame.WebUI
             }
             if (!route.QySuccess(js))
             {
-                veryPacket["code"] = "101";
-                veryPacket["wxcode"] = js["errcode"];
-                veryPacket["msg"] = js["errmsg"];
-                return veryPacket;
+                jsout["code"] = "101";
+                jsout["wxcode"] = js["errcode"];
+                jsout["msg"] = js["errmsg"];
+                return jsout;
             }
-            veryPacket["code"] = "200";
-            veryPacket["msg"] = "success";
+            jsout["code"] = "200";
+            jsout["msg"] = "success";
 
             string openid = GetJsonVal(js, "openid");
             string unionid = GetJsonVal(js, "unionid");
@@ -860,7 +860,7 @@ namespace Normetro.Frame.WebUI
             #region 3. 查询vip表openid  
             DataRow dr = DB.ExecuteDataRow("wsc_userinfo", xmlin, openid);
             JsonData dataout = new JsonData();
-            veryPacket["data"] = dataout;
+            jsout["data"] = dataout;
             if (dr != null)//找到有unionid的VIP 得到一个VIPID；
             {
                 dataout["VIPID"] = dr["ID"].ToString();
@@ -879,11 +879,11 @@ namespace Normetro.Frame.WebUI
                 dataout["cliend_id"] = GetXmlStr(xmlin, "cliend_id");
                 dataout["cid"] = cid;
                 dataout["uid"] = dataout["company"] + "_userInfo_" + dr["ID"];
-                if(cache != 0) RedisHelper.Add(uid, veryPacket, cache);
+                if(cache != 0) RedisHelper.Add(uid, jsout, cache);
             }
             else
             {//没找到
-                veryPacket["msg"] = "error,暂无该VIP";
+                jsout["msg"] = "error,暂无该VIP";
                 dataout["VIPID"] = "";
                 dataout["viptypeid"] = "";
                 dataout["viptype"] = "";
@@ -896,7 +896,7 @@ namespace Normetro.Frame.WebUI
                 dataout["cliend_id"] = GetXmlStr(xmlin, "cliend_id");
                 dataout["cid"] = cid;
             }
-            return veryPacket;
+            return jsout;
             #endregion
         }
         private void bindingVip(string applet_openid, string unionid, string vipid, string nickname, string avatarurl)
