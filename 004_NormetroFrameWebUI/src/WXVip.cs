@@ -107,14 +107,14 @@ namespace Normetro.Frame.WebUI
                     }
                     foreach (DataRow row in ds.Tables[2].Rows)
                     {
-                        WXVipStore menu = new WXVipStore();
-                        menu.StoreName = row["StoreName"].ToString();
-                        menu.Phone = row["Phone"].ToString();
-                        menu.Address = row["Address"].ToString();
-                        menu.Url = row["Url"].ToString();
-                        menu.Latitude = Func.ConvertStr(row["Latitude"]);
-                        menu.Longitude = Func.ConvertStr(row["Longitude"]);
-                        _WXVip.WXVipStores.Add(menu);
+                        WXVipStore store = new WXVipStore();
+                        store.StoreName = row["StoreName"].ToString();
+                        store.Phone = row["Phone"].ToString();
+                        store.Address = row["Address"].ToString();
+                        store.Url = row["Url"].ToString();
+                        store.Latitude = Func.ConvertStr(row["Latitude"]);
+                        store.Longitude = Func.ConvertStr(row["Longitude"]);
+                        _WXVip.WXVipStores.Add(store);
                     }
                 }
                 return _WXVip;
