@@ -19,12 +19,12 @@ namespace Normetro.Frame.WebUI
                     string reurl = Request.QueryString["reurl"];
                     string code = Request.QueryString["code"];
                     string cid = Request.QueryString["cid"];
-                    string Appleurl = Request.Url.AbsoluteUri;
-                    if (Request.Url.Port != 80) Appleurl = Appleurl.Replace(":" + Request.Url.Port, "");
+                    string redirectUrl = Request.Url.AbsoluteUri;
+                    if (Request.Url.Port != 80) redirectUrl = redirectUrl.Replace(":" + Request.Url.Port, "");
                     WXHelper wx = new WXHelper(cid);
                     if (string.IsNullOrEmpty(code))
                     {
-                        Response.Redirect((System.Configuration.ConfigurationManager.AppSettings["WeChatOpen"] ?? "https://open.weixin.qq.com") + "/connect/oauth2/authorize?appid=" + wx.AppId + "&redirect_uri=" + System.Web.HttpUtility.UrlEncode(Appleurl) + "&response_type=code&scope=snsapi_userinfo&state=1&connect_redirect=1#wechat_redirect");
+                        Response.Redirect((System.Configuration.ConfigurationManager.AppSettings["WeChatOpen"] ?? "https://open.weixin.qq.com") + "/connect/oauth2/authorize?appid=" + wx.AppId + "&redirect_uri=" + System.Web.HttpUtility.UrlEncode(redirectUrl) + "&response_type=code&scope=snsapi_userinfo&state=1&connect_redirect=1#wechat_redirect");
                     }
                     else
                     {
