@@ -20,9 +20,9 @@ namespace Normetro.Frame.WebUI
 
             try
             {
-                StreamReader arInputStream = new StreamReader(context.Request.InputStream);
-                req = arInputStream.ReadToEnd();
-                arInputStream.Close();
+                StreamReader reader = new StreamReader(context.Request.InputStream);
+                req = reader.ReadToEnd();
+                reader.Close();
 
                 req = req.Replace("logistics_interface=", "");
 
@@ -58,12 +58,12 @@ namespace Normetro.Frame.WebUI
         {
             try
             {
-                string data_req = Func.Serialize(ret);
+                string resp = Func.Serialize(ret);
 
                 HttpContext.Current.Response.ContentType = "application/xml";
-                HttpContext.Current.Response.Write(data_req);
+                HttpContext.Current.Response.Write(resp);
 
-                DB.ExecuteNonQuery("APILOG_ADD2", CID, req,data_req);
+                DB.ExecuteNonQuery("APILOG_ADD2", CID, req,resp);
             }
             catch (Exception ex)
             {
