@@ -342,8 +342,7 @@ namespace Normetro.Frame.WebUI
                  string trade_state = GetJsonVal(jsout["data"], "trade_state");
                  string trade_state_desc = GetJsonVal(jsout["data"], "trade_state_desc");
                 if (trade_state == "SUCCESS") trade_state_desc = "OK";
-                string ss = string.Format(responsetemplate, trade_state, trade_state_desc);
-                context.Response.Write(ss);
+                context.Response.Write(string.Format(responsetemplate, trade_state, trade_state_desc));
             }
             catch (Exception ex)
             {
@@ -425,10 +424,9 @@ namespace Normetro.Frame.WebUI
             Dictionary<string, string> dic = VspPayConfig(xmlin).query(order_no);
             if (dic["trxstatus"] == "0000")//查询交易成功  
             {
-                var pay = dic;
-                decimal total_fee = Func.ConvertMoney(pay["trxamt"]) / 100;
-                string out_trade_no = pay["trxid"];//通联流水单号
-                string time_end = pay["fintime"];//交易完成时间
+                decimal total_fee = Func.ConvertMoney(dic["trxamt"]) / 100;
+                string out_trade_no = dic["trxid"];//通联流水单号
+                string time_end = dic["fintime"];//交易完成时间
 
 
                 DataRow dr = DB.ExecuteDataRow(proc,
@@ -906,8 +904,7 @@ namespace Normetro.Frame.WebUI
             JsonData js= new JsonData();
             if (iswork) js = CrmPost("QYJSCODE", ccode, js_code);
             else {
-                string JSCODE = WXHelper.JSCODE;
-                String wxjson = WXHelper.GetWXJson(JSCODE, new object[] { appid, secret, js_code });
+                String wxjson = WXHelper.GetWXJson(WXHelper.JSCODE, new object[] { appid, secret, js_code });
                 js = JsonMapper.ToObject(wxjson);
             }
             JsonData jsout = new JsonData();

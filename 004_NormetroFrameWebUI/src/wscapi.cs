@@ -281,8 +281,7 @@ namespace Normetro.Frame.WebUI
                 string return_code = GetJsonVal(retdata["data"], "trade_state");//return_code是接口返回的SUCCESS，trade_state是微信支付结果单独应用(支付结果单独回调)，避免成功了再次回调
                 string return_msg = GetJsonVal(retdata["data"], "trade_state_desc");
                 if (return_code == "SUCCESS") return_msg = "OK";
-                string result_notify = string.Format(notify_xml, return_code, return_msg);
-                context.Response.Write(result_notify);
+                context.Response.Write(string.Format(notify_xml, return_code, return_msg));
             }
             catch (Exception ex)
             {
@@ -838,8 +837,7 @@ namespace Normetro.Frame.WebUI
                 js = CrmPost("QYJSCODE", ccode, js_code);
             else
             {//小程序换 session_key
-                string url = WXHelper.JSCODE;
-                js = JsonMapper.ToObject(WXHelper.GetWXJson(url,appid,secret,js_code));
+                js = JsonMapper.ToObject(WXHelper.GetWXJson(WXHelper.JSCODE,appid,secret,js_code));
             }
             if (!route.QySuccess(js))
             {
