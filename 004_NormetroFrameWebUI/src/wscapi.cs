@@ -769,7 +769,7 @@ namespace Normetro.Frame.WebUI
             jsonOK["msg"] = "success";
             log.Debug("wsc_useradd=" + xmlin.InnerXml);
             DataSet ds = DB.ExecuteDataSetMT("wsc_useradd", 2, xmlin);
-            jsonOK["data"] = Func.DT2JSONONE((DataTable)ds.Tables[0], false);
+            jsonOK["data"] = Func.DT2JSONONE(ds.Tables[0], false);
 
             #region 通过unionid 自动绑定vip + 新增导购中间层
             try
