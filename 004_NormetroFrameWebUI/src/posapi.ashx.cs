@@ -279,22 +279,22 @@ namespace Normetro.Frame.WebUI
             {
                 StreamReader str = new StreamReader(context.Request.InputStream);
                 string s = str.ReadToEnd();
-                JsonData d = new JsonData();
+                JsonData data = new JsonData();
                 string trxstatus = context.Request["trxstatus"];
                 if (trxstatus == "0000")
                 {
                     string[] arr = HttpUtility.UrlDecode(context.Request["trxreserved"]).Split(',');
                     string attach = arr[0];
-                    d["appid"] = arr[1];
-                    d["vipid"] = arr[2];
-                    d["order_no"] = context.Request["cusorderid"];
-                    string ccode = GetCid(d);
+                    data["appid"] = arr[1];
+                    data["vipid"] = arr[2];
+                    data["order_no"] = context.Request["cusorderid"];
+                    string ccode = GetCid(data);
                     
-                    d["attach"] = attach.Substring(0, 2);
-                    d["storeid"] = attach.Substring(2);
+                    data["attach"] = attach.Substring(0, 2);
+                    data["storeid"] = attach.Substring(2);
 
                     string proc = attach.StartsWith("WS") ? "wsc_orderQuery" : "wsc_wxpayQuery";
-                    XmlDocument xmlin = Func.JSON2XML(d);
+                    XmlDocument xmlin = Func.JSON2XML(data);
                     JsonData jsout = wsc_orderQuery(xmlin,proc);
                     context.Response.Write("success");
                 }
@@ -323,21 +323,21 @@ namespace Normetro.Frame.WebUI
                 doc.LoadXml(body);
                 XmlNode root = doc.LastChild;
 
-                JsonData d = new JsonData();
-                d["appid"] = root.SelectSingleNode("appid").InnerText;
-                d["order_no"] = root.SelectSingleNode("out_trade_no").InnerText;
-                string ccode= GetCid(d);
+                JsonData data = new JsonData();
+                data["appid"] = root.SelectSingleNode("appid").InnerText;
+                data["order_no"] = root.SelectSingleNode("out_trade_no").InnerText;
+                string ccode= GetCid(data);
                 if (root.SelectSingleNode("vipid") != null)
-                    d["vipid"] = root.SelectSingleNode("vipid").InnerText;//脏数据：老的客户端vipid为空
+                    data["vipid"] = root.SelectSingleNode("vipid").InnerText;//脏数据：老的客户端vipid为空
                 else
-                    d["vipid"] = DB.ExecuteScalarStr("select id from defvip where cid=:1 and applet_openid=:2", d["cid"].ToString(),root.SelectSingleNode("openid").InnerText);
+                    data["vipid"] = DB.ExecuteScalarStr("select id from defvip where cid=:1 and applet_openid=:2", data["cid"].ToString(),root.SelectSingleNode("openid").InnerText);
 
                 string attach = root.SelectSingleNode("attach").InnerText;
-                d["attach"] = attach.Substring(0, 2);
-                d["storeid"] = attach.Substring(2);
+                data["attach"] = attach.Substring(0, 2);
+                data["storeid"] = attach.Substring(2);
 
                 string proc = attach.StartsWith("WS") ? "wsc_orderQuery" : "wsc_wxpayQuery";
-                XmlDocument xmlin = Func.JSON2XML(d);
+                XmlDocument xmlin = Func.JSON2XML(data);
                 JsonData jsout = wsc_orderQuery(xmlin,proc);
                  string trade_state = GetJsonVal(jsout["data"], "trade_state");
                  string trade_state_desc = GetJsonVal(jsout["data"], "trade_state_desc");
