@@ -43,49 +43,49 @@ namespace Normetro.Frame.WebUI
                 {
                     //DB函数
                     case "ExecuteScalar":
-                        jsout.scale = DB.ExecuteScalar(jsin.query, (object[])jsin.args);
+                        jsout.scale = DB.ExecuteScalar(jsin.query, jsin.args);
                         break;
                     case "ExecuteScalarStr":
-                        jsout.scale = DB.ExecuteScalarStr(jsin.query, (object[])jsin.args);
+                        jsout.scale = DB.ExecuteScalarStr(jsin.query, jsin.args);
                         break;
                     case "ExecuteScalarSql":
-                        jsout.scale = DB.ExecuteScalarSql(jsin.query, (object[])jsin.args);
+                        jsout.scale = DB.ExecuteScalarSql(jsin.query, jsin.args);
                         break;
                     case "ExecuteNonQuery":
-                        jsout.scale = DB.ExecuteNonQuery(jsin.query, (object[])jsin.args).ToString();
+                        jsout.scale = DB.ExecuteNonQuery(jsin.query, jsin.args).ToString();
                         break;
                     case "ExecuteNonQueryStr":
-                        jsout.scale = DB.ExecuteNonQueryStr(jsin.query, (object[])jsin.args).ToString();
+                        jsout.scale = DB.ExecuteNonQueryStr(jsin.query, jsin.args).ToString();
                         break;
                     case "ExecuteDataSet":
-                        jsout.data = DB.ExecuteDataSet(jsin.query, (object[])jsin.args);
+                        jsout.data = DB.ExecuteDataSet(jsin.query, jsin.args);
                         break;
                     case "ExecuteDataSetMT":
-                        jsout.data = DB.ExecuteDataSetMT(jsin.query, jsin.rsts, (object[])jsin.args);
+                        jsout.data = DB.ExecuteDataSetMT(jsin.query, jsin.rsts, jsin.args);
                         break;
                     case "ExecuteDataSetStr":
-                        jsout.data = DB.ExecuteDataSetStr(jsin.query, (object[])jsin.args);
+                        jsout.data = DB.ExecuteDataSetStr(jsin.query, jsin.args);
                         break;
                     case "ExecuteDataSetStrMT":
                         jsout.data = DB.ExecuteDataSetStrMT(jsin.query);
                         break;
                     case "ExecuteDataSetSql":
-                        jsout.data = DB.ExecuteDataSetSql(jsin.query, (object[])jsin.args);
+                        jsout.data = DB.ExecuteDataSetSql(jsin.query, jsin.args);
                         break;
                     case "ExecuteDataSetSqlMT":
-                        jsout.data = DB.ExecuteDataSetSqlMT(jsin.query, jsin.rsts, (object[])jsin.args);
+                        jsout.data = DB.ExecuteDataSetSqlMT(jsin.query, jsin.rsts, jsin.args);
                         break;
                     case "ExecuteTrans":
-                        jsout.data = DB.ExecuteTrans(jsin.query, (object[])jsin.args);
+                        jsout.data = DB.ExecuteTrans(jsin.query, jsin.args);
                         break;
                     case "ExecuteTransMT":
-                        jsout.data = DB.ExecuteTransMT(jsin.query, jsin.rsts, (object[])jsin.args);
+                        jsout.data = DB.ExecuteTransMT(jsin.query, jsin.rsts, jsin.args);
                         break;
                     case "ExecuteTransSql":
-                        jsout.data = DB.ExecuteTransSql(jsin.query, (object[])jsin.args);
+                        jsout.data = DB.ExecuteTransSql(jsin.query, jsin.args);
                         break;
                     case "ExecuteTransSqlMT":
-                        jsout.data = DB.ExecuteTransSqlMT(jsin.query, jsin.rsts, (object[])jsin.args);
+                        jsout.data = DB.ExecuteTransSqlMT(jsin.query, jsin.rsts, jsin.args);
                         break;
                     //导出函数(sheetid###resid###condition###filter1,filter2,sp1,sp2)
                     case "SysExport":
@@ -147,8 +147,8 @@ namespace Normetro.Frame.WebUI
                         break;
                     //易宝sock心跳通迅超时机制
                     case "YBSHttp":
-                        if ((object[])jsin.args != null && ((object[])jsin.args).Length > 0)
-                            jsout.scale = Func.YBSPostHttp(jsin.query, ((object[])jsin.args)[0].ToString());
+                        if (jsin.args != null && jsin.args.Length > 0)
+                            jsout.scale = Func.YBSPostHttp(jsin.query, jsin.args[0].ToString());
                         else
                             jsout.scale = Func.YBSGetHttp(jsin.query);
                         break;
@@ -185,7 +185,7 @@ namespace Normetro.Frame.WebUI
                         break;
                     //企业微信推送
                     case "PostQy":
-                        jsout.scale = route.PostQy(jsin.query, ((object[])jsin.args)[0].ToString(), !(((object[])jsin.args).Length > 1 && !Func.IsNull(((object[])jsin.args)[1])) ? null : ((object[])jsin.args)[1].ToString()).ToJson();
+                        jsout.scale = route.PostQy(jsin.query, jsin.args[0].ToString(), !(jsin.args.Length > 1 && !Func.IsNull(jsin.args[1])) ? null : jsin.args[1].ToString()).ToJson();
                         break;
                     //趣盟推送
                     case "PostQM":
@@ -247,7 +247,7 @@ namespace Normetro.Frame.WebUI
             HttpContext context = HttpContext.Current;
             String path = context.Server.MapPath(context.Request.ApplicationPath.ToString());
             String fileName = Const.NOWEXT;
-            String distfile = string.Format(@"{0}\Server\{1}\{2}\{3}.{4}", path, ((object[])jsin.args)[0], ((object[])jsin.args)[1], fileName, ((object[])jsin.args)[2]);
+            String distfile = string.Format(@"{0}\Server\{1}\{2}\{3}.{4}", path, jsin.args[0], jsin.args[1], fileName, jsin.args[2]);
             String baseDir = Path.GetFullPath(Path.Combine(path, "Server")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(distfile).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 Func.ThrowExp("上传路径无效");
@@ -256,7 +256,7 @@ namespace Normetro.Frame.WebUI
             Func.WriteStream(str, distfile);
             path = context.Request.Url.AbsoluteUri;
             path = path.Substring(0, path.IndexOf(GetType().Name));
-            return string.Format("{0}/Server/{1}/{2}/{3}.{4}", path, ((object[])jsin.args)[0], ((object[])jsin.args)[1], fileName, ((object[])jsin.args)[2]);
+            return string.Format("{0}/Server/{1}/{2}/{3}.{4}", path, jsin.args[0], jsin.args[1], fileName, jsin.args[2]);
         }
 
         private int GetNewVer(JsonIn jsin)

@@ -23,40 +23,40 @@ namespace Normetro.Frame.WebUI
                     if (str == null || str.Length == 0) return;
                     JsonIn jsin = JsonConvert.DeserializeObject<JsonIn>(str);
                     if (!API.IsLoginCall(jsin)) DB.ExecuteNonQuery("CheckToken", jsin.token);
-                    if (jsin.query == "CheckLogin" || jsin.query == "PosCardChk") (jsin.args as object[])[2] = Func.Encrypt(Func.ConvertStr((jsin.args as object[])[2]));
+                    if (jsin.query == "CheckLogin" || jsin.query == "PosCardChk") jsin.args[2] = Func.Encrypt(Func.ConvertStr(jsin.args[2]));
                     jsout.success = true;
                     switch (jsin.type)
                     {
                         case "ExecuteScalar":
-                            jsout.scale = DB.ExecuteScalar(jsin.query, jsin.args as object[]); break;
+                            jsout.scale = DB.ExecuteScalar(jsin.query, jsin.args); break;
                         case "ExecuteScalarStr":
-                            jsout.scale = DB.ExecuteScalarStr(jsin.query, jsin.args as object[]); break;
+                            jsout.scale = DB.ExecuteScalarStr(jsin.query, jsin.args); break;
                         case "ExecuteScalarSql":
-                            jsout.scale = DB.ExecuteScalarSql(jsin.query, jsin.args as object[]); break;
+                            jsout.scale = DB.ExecuteScalarSql(jsin.query, jsin.args); break;
                         case "ExecuteNonQuery":
-                            jsout.scale = "" + DB.ExecuteNonQuery(jsin.query, jsin.args as object[]); break;
+                            jsout.scale = "" + DB.ExecuteNonQuery(jsin.query, jsin.args); break;
                         case "ExecuteNonQueryStr":
-                            jsout.scale = "" + DB.ExecuteNonQueryStr(jsin.query, jsin.args as object[]); break;
+                            jsout.scale = "" + DB.ExecuteNonQueryStr(jsin.query, jsin.args); break;
                         case "ExecuteDataSet":
-                            jsout.data = DB.ExecuteDataSet(jsin.query, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteDataSet(jsin.query, jsin.args); break;
                         case "ExecuteDataSetMT":
-                            jsout.data = DB.ExecuteDataSetMT(jsin.query, jsin.rsts, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteDataSetMT(jsin.query, jsin.rsts, jsin.args); break;
                         case "ExecuteDataSetStr":
-                            jsout.data = DB.ExecuteDataSetStr(jsin.query, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteDataSetStr(jsin.query, jsin.args); break;
                         case "ExecuteDataSetStrMT":
                             jsout.data = DB.ExecuteDataSetStrMT(jsin.query); break;
                         case "ExecuteDataSetSql":
-                            jsout.data = DB.ExecuteDataSetSql(jsin.query, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteDataSetSql(jsin.query, jsin.args); break;
                         case "ExecuteDataSetSqlMT":
-                            jsout.data = DB.ExecuteDataSetSqlMT(jsin.query, jsin.rsts, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteDataSetSqlMT(jsin.query, jsin.rsts, jsin.args); break;
                         case "ExecuteTrans":
-                            jsout.data = DB.ExecuteTrans(jsin.query, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteTrans(jsin.query, jsin.args); break;
                         case "ExecuteTransMT":
-                            jsout.data = DB.ExecuteTransMT(jsin.query, jsin.rsts, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteTransMT(jsin.query, jsin.rsts, jsin.args); break;
                         case "ExecuteTransSql":
-                            jsout.data = DB.ExecuteTransSql(jsin.query, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteTransSql(jsin.query, jsin.args); break;
                         case "ExecuteTransSqlMT":
-                            jsout.data = DB.ExecuteTransSqlMT(jsin.query, jsin.rsts, jsin.args as object[]); break;
+                            jsout.data = DB.ExecuteTransSqlMT(jsin.query, jsin.rsts, jsin.args); break;
                         case "SysCube":
                             jsout.scale = APIFunc.ExecuteCube(jsin); break;
                         case "GetNewVer":
