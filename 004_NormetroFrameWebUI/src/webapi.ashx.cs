@@ -256,7 +256,7 @@ namespace Normetro.Frame.WebUI
 
         }
 
-        #region å·¥å…·
+        #region 工具
 
         /// <param name="xmlin">在线参数集</param>
         /// <param name="key">变量名</param>
