@@ -268,8 +268,8 @@ namespace Normetro.Frame.WebUI
             ArrayList list = new ArrayList();
             foreach (String name in Func.GetFiles(srcdir, "*.zip"))
             {
-                string tt = new FileInfo(name).Name.ToLower().Replace(".zip", "");
-                int val = Func.ConvertInt(tt);
+                string verText = new FileInfo(name).Name.ToLower().Replace(".zip", "");
+                int val = Func.ConvertInt(verText);
                 list.Add(val);
             }
             list.Sort();
