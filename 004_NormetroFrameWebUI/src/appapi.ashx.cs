@@ -14,8 +14,8 @@ namespace Normetro.Frame.WebUI
             try
             {
                 string req;
-                using (ICSharpCode.SharpZipLib.GZip.GZipInputStream stream1 = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream))
-                using (StreamReader stream = new StreamReader(stream1))
+                using (ICSharpCode.SharpZipLib.GZip.GZipInputStream zipStream = new ICSharpCode.SharpZipLib.GZip.GZipInputStream(context.Request.InputStream))
+                using (StreamReader stream = new StreamReader(zipStream))
                     req = stream.ReadToEnd();
                 if (req == null || req.Length == 0) return;
                 //完成接口处理，同时记录日志
