@@ -39,8 +39,8 @@ namespace Normetro.Frame.WebUI
                             jsout["empId"] = Func.ConvertInt(ret_checklogin["id"]);
                             break;
                         case "changepswd":
-                            string usrid_changpswd = DB.ExecuteScalarStr("select count(1) from sysuser where id=:1 and loginpswd=:2", GetXmlStr(xmlin, "empid"), Func.Encrypt(GetXmlStr(xmlin, "old")));
-                            if (usrid_changpswd.Equals("1"))
+                            string matches = DB.ExecuteScalarStr("select count(1) from sysuser where id=:1 and loginpswd=:2", GetXmlStr(xmlin, "empid"), Func.Encrypt(GetXmlStr(xmlin, "old")));
+                            if (matches.Equals("1"))
                             {
                                 DB.ExecuteNonQueryStr("update sysuser set loginpswd=:1 where id=:2", Func.Encrypt(GetXmlStr(xmlin, "new")), GetXmlStr(xmlin, "empid"));
                             }
