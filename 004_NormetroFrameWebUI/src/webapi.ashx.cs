@@ -104,7 +104,7 @@ namespace Normetro.Frame.WebUI
                             if (!Func.IsNull(barcode))
                             {
 
-                                DataRow ntype_ = DB.ExecuteDataRowStr("select masterid,famount,storeid,createid,apos_paytype(id) type from tmpretail where id=:1", id);
+                                DataRow payOrder = DB.ExecuteDataRowStr("select masterid,famount,storeid,createid,apos_paytype(id) type from tmpretail where id=:1", id);
 
                                 string[] givesArr = GetXmlStr(xmlin, "giftamt").Split(',');
 
@@ -114,33 +114,33 @@ namespace Normetro.Frame.WebUI
                                     gift += Func.ConvertMoney(agift);
                                 }
 
-                                decimal famount = Func.ConvertMoney(ntype_["famount"]) - Func.ConvertMoney(GetXmlStr(xmlin, "cardamt")) - gift;
+                                decimal famount = Func.ConvertMoney(payOrder["famount"]) - Func.ConvertMoney(GetXmlStr(xmlin, "cardamt")) - gift;
                                 if (famount < 0) famount = 0;
 
-                                JsonOut msg_ = new JsonOut();
+                                JsonOut payResult = new JsonOut();
 
-                                if (ntype_["type"].Equals("通联支付"))
+                                if (payOrder["type"].Equals("通联支付"))
                                 {
-                                    msg_ = EPay("通联支付.Micropay", ntype_["createid"], ntype_["masterid"], famount, barcode, "自助收银", ntype_["storeid"], 0);
+                                    payResult = EPay("通联支付.Micropay", payOrder["createid"], payOrder["masterid"], famount, barcode, "自助收银", payOrder["storeid"], 0);
                                 }
-                                else if (ntype_["type"].Equals("通联分账"))
+                                else if (payOrder["type"].Equals("通联分账"))
                                 {
-                                    msg_ = EPay("通联分账.Pay", ntype_[3], famount.ToString(), ntype_["masterid"], barcode, "自助收银", ntype_["storeid"], 0);
+                                    payResult = EPay("通联分账.Pay", payOrder[3], famount.ToString(), payOrder["masterid"], barcode, "自助收银", payOrder["storeid"], 0);
                                 }
                                 else
                                     Func.ThrowExp("未设置店铺的自助收银支付方式");
 
-                                log.Debug("apos_pay " + msg_.scale);
+                                log.Debug("apos_pay " + payResult.scale);
 
-                                if (msg_.success)
+                                if (payResult.success)
                                 {
-                                    if ("Timer".Equals(msg_.scale))
+                                    if ("Timer".Equals(payResult.scale))
                                         jsout["msg"] = "Timer";
                                     else
-                                        YZAPI.UploadYZ(DB, xmlin, msg_);
+                                        YZAPI.UploadYZ(DB, xmlin, payResult);
                                 }
                                 else
-                                    Func.ThrowExp(msg_.error);
+                                    Func.ThrowExp(payResult.error);
                             }
                             else
                             {
@@ -150,19 +150,19 @@ namespace Normetro.Frame.WebUI
 
                         case "apos_query":
 
-                            DataRow _ntype = DB.ExecuteDataRowStr("select masterid,storeid,createid,apos_paytype(id) type from tmpretail where id=:1", id);
+                            DataRow queryOrder = DB.ExecuteDataRowStr("select masterid,storeid,createid,apos_paytype(id) type from tmpretail where id=:1", id);
 
-                            log.Debug("apos_query 开始" + _ntype[0]);
+                            log.Debug("apos_query 开始" + queryOrder[0]);
 
                             var msg = new JsonOut();
 
-                            if (_ntype["type"].Equals("通联支付"))
+                            if (queryOrder["type"].Equals("通联支付"))
                             {
-                                msg = EPay("通联支付.Query", _ntype[2], _ntype[0], _ntype[1], 0);
+                                msg = EPay("通联支付.Query", queryOrder[2], queryOrder[0], queryOrder[1], 0);
                             }
-                            else if (_ntype["type"].Equals("通联分账"))
+                            else if (queryOrder["type"].Equals("通联分账"))
                             {
-                                msg = EPay("通联分账.Query", _ntype[2], _ntype[0], _ntype[1], 0);
+                                msg = EPay("通联分账.Query", queryOrder[2], queryOrder[0], queryOrder[1], 0);
                             }
 
                             log.Debug("apos_query 返回" + msg.scale);
