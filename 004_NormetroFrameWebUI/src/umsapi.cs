@@ -51,14 +51,14 @@ namespace Normetro.Frame.WebUI
 
         public void ResponseJson(int cid, string req, ums jsout)
         {
-            string setting;
+            string json;
             try
             {
                 jsout.CreateSignature(DB.GetSysVar(3020, cid));
-                setting = JsonConvert.SerializeObject(jsout, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
+                json = JsonConvert.SerializeObject(jsout, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
                 HttpContext.Current.Response.ContentType = "application/json";
-                HttpContext.Current.Response.Write(setting);
-                DB.ExecuteNonQuery("APILOG_ADD2", cid, req, setting);
+                HttpContext.Current.Response.Write(json);
+                DB.ExecuteNonQuery("APILOG_ADD2", cid, req, json);
             }
             catch (Exception ex)
             {
