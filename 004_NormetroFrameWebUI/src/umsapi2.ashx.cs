@@ -12,7 +12,7 @@ namespace Normetro.Frame.WebUI
         {
             string req = "";
             int cid = 1;
-            ums rqq = new ums();//请求
+            ums request = new ums();//请求
             ums jso = new ums();//返回
             try
             {
@@ -26,13 +26,13 @@ namespace Normetro.Frame.WebUI
                     req = context.Server.UrlDecode(req);
                 }
                 //完成接口处理，同时记录日志
-                rqq = Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(req);
-                jso = rqq.Copy();
-                cid = Func.ConvertInt(DB.ExecuteScalar("tmpretail_getums", rqq.OrderInfo.OrderID, rqq.PayeeInfo.MerInfo.MerID));
-                string sign = rqq.Signature;
-                rqq.CreateSignature(DB.GetSysVar(3020, cid));
-                if (rqq.Signature != sign) Func.ThrowExp("签名错误");
-                cid = Func.ConvertInt(DB.ExecuteScalar("tmpretail_setums", rqq.OrderInfo.OrderID, rqq.TxnInfo.TxnID, rqq.PayeeInfo.TermInfo.TermID));
+                request = Newtonsoft.Json.JsonConvert.DeserializeObject<ums>(req);
+                jso = request.Copy();
+                cid = Func.ConvertInt(DB.ExecuteScalar("tmpretail_getums", request.OrderInfo.OrderID, request.PayeeInfo.MerInfo.MerID));
+                string sign = request.Signature;
+                request.CreateSignature(DB.GetSysVar(3020, cid));
+                if (request.Signature != sign) Func.ThrowExp("签名错误");
+                cid = Func.ConvertInt(DB.ExecuteScalar("tmpretail_setums", request.OrderInfo.OrderID, request.TxnInfo.TxnID, request.PayeeInfo.TermInfo.TermID));
                 ResponseJson(cid, req, jso);
             }
             catch (Exception ex)
@@ -54,9 +54,9 @@ namespace Normetro.Frame.WebUI
                 HttpContext.Current.Response.Write(str);
                 DB.ExecuteNonQuery("APILOG_ADD2", cid, req, str);
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                try { DB.ExecuteNonQuery("APILOG_ADD2", cid, req, e2.Message); }
+                try { DB.ExecuteNonQuery("APILOG_ADD2", cid, req, ex.Message); }
                 catch { }
             }
         }
