@@ -55,23 +55,23 @@ namespace Normetro.Frame.WebUI
                     else context.Response.Write(sReturnMsg);
                 }
                 else {
-                    StreamReader echartPars = new StreamReader(Request.InputStream);
-                    string sReqJson = echartPars.ReadToEnd();
-                    echartPars.Close();
-                    if (!string.IsNullOrEmpty(sReqJson)) {
+                    StreamReader reader = new StreamReader(Request.InputStream);
+                    string sReqXml = reader.ReadToEnd();
+                    reader.Close();
+                    if (!string.IsNullOrEmpty(sReqXml)) {
                         XmlDocument xmlin = new XmlDocument();
-                        xmlin.LoadXml(sReqJson);
-                        XmlNode ToUserName = xmlin.DocumentElement.SelectSingleNode("ToUserName"); //接受者
+                        xmlin.LoadXml(sReqXml);
+                        XmlNode node = xmlin.DocumentElement.SelectSingleNode("ToUserName"); //接受者
                        //赋值明文
-                        string cp = ToUserName != null ? ToUserName.InnerText : sSuiteID;
-                        error = new WXBizMsgCrypt(sToken, sEncodingAESKey, cp).DecryptMsg(msg_signature, timestamp, nonce, sReqJson, ref sMsg);
+                        string cp = node != null ? node.InnerText : sSuiteID;
+                        error = new WXBizMsgCrypt(sToken, sEncodingAESKey, cp).DecryptMsg(msg_signature, timestamp, nonce, sReqXml, ref sMsg);
                         if (error != 0) {
                             context.Response.Write(error);
                         } else {
                             xmlin.LoadXml(sMsg);
-                            ToUserName = xmlin.LastChild.SelectSingleNode("InfoType");
-                            if (ToUserName != null) {
-                                string infoType = ToUserName.InnerText;
+                            node = xmlin.LastChild.SelectSingleNode("InfoType");
+                            if (node != null) {
+                                string infoType = node.InnerText;
                                 switch (infoType) {
                                     case "suite_ticket":
                                         suite_ticket(xmlin);
@@ -165,14 +165,14 @@ namespace Normetro.Frame.WebUI
                                     }                             
                                 } else json += "}";
                                                
-                                JsonData result2 = route.PostQy("externalcontact/send_welcome_msg", GetTokenByCorp(cp), json);
+                                JsonData welcomeResult = route.PostQy("externalcontact/send_welcome_msg", GetTokenByCorp(cp), json);
 
-                                if (route.QySuccess(result2))
+                                if (route.QySuccess(welcomeResult))
                                 {
                                     p.ExecuteNonQueryStr("update crmfriend set iswelcome=1 where id=:1", cust);
 
                                 }
-                                else log.WarnFormat("send_welcome_msg = {0} empid={1}\r\n请求：{2}\r\n返回：{3}", cp2code[0], empid, json, JsonMapper.ToJson(result2));
+                                else log.WarnFormat("send_welcome_msg = {0} empid={1}\r\n请求：{2}\r\n返回：{3}", cp2code[0], empid, json, JsonMapper.ToJson(welcomeResult));
                             }
                             catch (Exception ex)
                             {
@@ -193,9 +193,9 @@ namespace Normetro.Frame.WebUI
                         JsonData jsonin = new JsonData();
                         jsonin["userid"] = cust;
                         jsonin["enable"] = 0;//禁用
-                        JsonData result3 = route.PostQy("user/update", Func.GetQyToken(p, cp2code[0], 1), jsonin);
-                        if (!route.QySuccess(result3))
-                             log.Warn("user/update = " + JsonMapper.ToJson(result3));
+                        JsonData updateResult = route.PostQy("user/update", Func.GetQyToken(p, cp2code[0], 1), jsonin);
+                        if (!route.QySuccess(updateResult))
+                             log.Warn("user/update = " + JsonMapper.ToJson(updateResult));
                     }
                     break;
             }
