@@ -148,7 +148,7 @@ namespace Normetro.Frame.WebUI
                         {
                             try
                             {
-                                result["UserID"] =(JsonData) empid;
+                                result["UserID"] = empid;
                                  cust = route.ExecuteScalarQyOut(p, "crm_friendadd", result);
                                 string welcode = GetXmlStr(xml, "WelcomeCode");
                                 //发送欢迎语
