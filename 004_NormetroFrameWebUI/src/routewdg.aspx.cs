@@ -47,13 +47,13 @@ namespace Normetro.Frame.WebUI
                 JsonData vipInfo = route.PostQy("service/getuserinfo3rd?suite_access_token=" + suiteAccessToken + "&code=" + code);
                 string sCorpId = route.GetJsonVal(vipInfo, "CorpId");
                 string corpId = route.GetCorpId(sCorpId, "WDG", vipInfo);
-                string[] cs = route.GetCodeByCorp(corpId);
-                ccode = cs[0];
+                string[] cp2code = route.GetCodeByCorp(corpId);
+                ccode = cp2code[0];
                 HttpProvider dp = GetDB(ccode);
 
                 string entry_userId = route.GetJsonVal(vipInfo, "UserId");
                 string open_userId = route.GetJsonVal(vipInfo, "open_userid");
-                string userid = GetUserId(dp, corpId, cs[1], entry_userId);
+                string userid = GetUserId(dp, corpId, cp2code[1], entry_userId);
                 if (Func.IsDigital(userid))
                 {
                     string token = dp.ExecuteScalar("CheckLogWdg", ccode, userid);
@@ -89,8 +89,8 @@ namespace Normetro.Frame.WebUI
         {
             if (Func.IsDigital(open_userid)) return open_userid;
             //加密
-            string ouid = open_userid.Length > 30 ? "qyopenid" : "qyuserid";
-            string userid = dp.ExecuteScalarStr("select max(id) id from defemp where cid=:1 and " + ouid + "=:2", cid, open_userid);
+            string idColumn = open_userid.Length > 30 ? "qyopenid" : "qyuserid";
+            string userid = dp.ExecuteScalarStr("select max(id) id from defemp where cid=:1 and " + idColumn + "=:2", cid, open_userid);
             JsonData newData = new JsonData();
             if (userid.IsNull())
             {
@@ -106,7 +106,7 @@ namespace Normetro.Frame.WebUI
                     newData = route.PostQy("batch/userid_to_openuserid", route.GetTokenByCorp(corpid), field);
                     dp.ExecuteNonQuery("crm_OpenUserId", cid, Func.JSON2XML(newData));
                 }
-                userid = dp.ExecuteScalarStr("select max(id) id from defemp where cid=:1 and " + ouid + "=:2", cid, open_userid);
+                userid = dp.ExecuteScalarStr("select max(id) id from defemp where cid=:1 and " + idColumn + "=:2", cid, open_userid);
                 if (userid.IsNull())
                 {
                     string ccode = route.GetCodeByCorp(corpid)[0];
