@@ -19,7 +19,7 @@ namespace Normetro.Frame.WebUI
         public void ProcessRequest(HttpContext context)
         {
             string appid = "";
-            string sLogs = "";
+            string sMsg = "";
             try
             {
                 HttpRequest request = context.Request;
@@ -42,12 +42,12 @@ namespace Normetro.Frame.WebUI
                         RedisHelper.Add(appid+"_App2Token", info["authorizer_access_token"].ToString(), Func.ConvertInt(info["expires_in"].ToString())/60);
                         RedisHelper.Add(appid + "_App2Fresh", info["authorizer_refresh_token"].ToString());
                         RedisHelper.Add(appid + "_App2Code", ccode);
-                        string apppid = route.YUN.ExecuteScalarStr("select appid from SYSCOMPANYAll where COMPANYCODE=:1", ccode);
-                        if (Func.IsNull(apppid))
+                        string boundAppid = route.YUN.ExecuteScalarStr("select appid from SYSCOMPANYAll where COMPANYCODE=:1", ccode);
+                        if (Func.IsNull(boundAppid))
                             context.Response.Write("账套 " + ccode + " 需要设置参数3600，微信公众号APPID");
-                        else if (apppid != appid)
+                        else if (boundAppid != appid)
                         {
-                            context.Response.Write("账套 " + ccode + " 绑定的 APPID 应该是 " + apppid + "，您选择了 " + appid + "，请重新选择");
+                            context.Response.Write("账套 " + ccode + " 绑定的 APPID 应该是 " + boundAppid + "，您选择了 " + appid + "，请重新选择");
                         }
                         else
                         {
@@ -69,14 +69,14 @@ namespace Normetro.Frame.WebUI
                 if (!string.IsNullOrEmpty(parm))
                 {
                     WXBizMsgCrypt wxcpt = new WXBizMsgCrypt(sToken, sEncodingAESKey, sAppID);
-                    int iret = wxcpt.DecryptMsg(msg_signature, timestamp, nonce, parm, ref sLogs);
+                    int iret = wxcpt.DecryptMsg(msg_signature, timestamp, nonce, parm, ref sMsg);
                     if (iret != 0)
                     {
                         context.Response.Write(iret);
                         return;
                     }
                     XmlDocument xmlreq = new XmlDocument();
-                    xmlreq.LoadXml(sLogs);
+                    xmlreq.LoadXml(sMsg);
                     appid =Func.ConvertStr( request["appid"]).Replace("/","");
                     if (!string.IsNullOrEmpty(appid))
                     {
@@ -99,7 +99,7 @@ namespace Normetro.Frame.WebUI
             catch (Exception ex)
             {
                 string[] ccode = route.GetCodeByApp(appid);
-                log.Warn("routewx异常:" + ccode[0]+"\r\n" + ex.Message+"\r\n请求："+sLogs);
+                log.Warn("routewx异常:" + ccode[0]+"\r\n" + ex.Message+"\r\n请求："+sMsg);
                 context.Response.Write(ex.Message);
             }
         }
@@ -138,7 +138,7 @@ namespace Normetro.Frame.WebUI
                                         {
                                             string sjson = "{\"touser\":\"{0}\",\"msgtype\":\"news\",\"news\":{\"articles\":[{\"title\":\"请添加您专属导购{1}的企业微信\",\"description\":\"长按二维码，添加企微好友，{1}，24小时竭诚为您服务\",\"url\":\"{2}\",\"picurl\":\"{2}\"}]}}";
                                             sjson = sjson.Replace("{0}", openid).Replace("{1}", row[0].ToString()).Replace("{2}", row[1].ToString());
-                                            JsonData before = route.PostWx("message/custom/send", route.GetTokenByApp(appid), sjson);
+                                            JsonData result = route.PostWx("message/custom/send", route.GetTokenByApp(appid), sjson);
                                         }
                                     }
                                 }
