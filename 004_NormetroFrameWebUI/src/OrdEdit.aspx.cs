@@ -121,10 +121,10 @@ namespace Normetro.Frame.WebUI
                 dt.Rows.Add(key, clrs[key]);
             foreach (DataRow row1 in ds.Tables[1].Rows)
             {
-                object clrId = Func.ConvertInt(row1[0]);
+                object skuId = Func.ConvertInt(row1[0]);
                 int qty = Func.ConvertInt(row1[1]);
                 int can = Func.ConvertInt(row1[2]);
-                string[] clrsize = skus.GetKey(clrId).ToString().Split(',');
+                string[] clrsize = skus.GetKey(skuId).ToString().Split(',');
 
                 if (qty != 0 || can != 0)
                 {
@@ -137,11 +137,11 @@ namespace Normetro.Frame.WebUI
                         index++;
                     }
                     // 查找颜色
-                    var row2 = dt.Select("ClrId=" + clrsize[0]);
-                    if (row2.Length == 1)
+                    var clrRows = dt.Select("ClrId=" + clrsize[0]);
+                    if (clrRows.Length == 1)
                     {
-                        row2[0]["Qty_" + index] = qty;
-                        row2[0]["QtyCan_" + index] = can;
+                        clrRows[0]["Qty_" + index] = qty;
+                        clrRows[0]["QtyCan_" + index] = can;
                     }
                 }
             }
@@ -331,12 +331,11 @@ namespace Normetro.Frame.WebUI
                     int qty = ratio == 0 ? 0: Func.ConvertInt(GetVal(grow, i))/ratio;
                     valQty += (Func.ConvertInt(GetVal(qty.ToString(), key, isOften)) * ratio) + ",";
                 }
-                var sizes1 = DB.ExecuteScalar("DefOrder_SaveRatio",
+                var savedQtys = DB.ExecuteScalar("DefOrder_SaveRatio",
                     Query, BespeakId, grow.DataKeys[0], valSize.TrimEnd(','), valQty.TrimEnd(','));
                 int index = 0;
-                foreach (var size in sizes1.ToString().Split(','))
+                foreach (var val in savedQtys.ToString().Split(','))
                 {
-                    string val = size;
                     SetVal(grow, index++, val == "0" ? "" : val);
                 }
                 txChange.Text = "1";
@@ -345,12 +344,12 @@ namespace Normetro.Frame.WebUI
             else
             {
                 string val = GetVal(grow, col - 1);
-                string val1 = GetVal(val, key, isOften);
-                if (val1 != "0")
+                string newVal = GetVal(val, key, isOften);
+                if (newVal != "0")
                 {
-                    DB.ExecuteNonQuery("DefOrder_SaveOne", Query, BespeakId, grow.DataKeys[0], sizes[col - 1], Func.ConvertInt(val1));
-                    if (val != val1)
-                        SetVal(grow, col - 1, val1);
+                    DB.ExecuteNonQuery("DefOrder_SaveOne", Query, BespeakId, grow.DataKeys[0], sizes[col - 1], Func.ConvertInt(newVal));
+                    if (val != newVal)
+                        SetVal(grow, col - 1, newVal);
                     txChange.Text = "1";
                     grid.UpdateTemplateFields();
                 }
