@@ -155,7 +155,7 @@ namespace Normetro.Frame.WebUI
 
                 StringBuilder sbMx = new StringBuilder();
 
-                int sizeby = 230;
+                int styleWidth = 230;
 
                 //按款遍历，显示行列表
                 foreach (DataRow drSizeGroup in ds.Tables[1].Rows)
@@ -164,12 +164,12 @@ namespace Normetro.Frame.WebUI
                     int tabWidth = Widths[4] * drSizes.Length;
                     for (int i = 3; i < Widths.Length; i++)
                         if (i != 4) tabWidth += Widths[i];
-                    tabWidth += sizeby;
+                    tabWidth += styleWidth;
 
                     sbMx.AppendFormat("<div style='height:25px; vertical-align:middle;line-height:25px;'>尺寸组：{0}</div>", drSizeGroup[1]);
 
                     sbMx.AppendLine("<table style='width:" + tabWidth + "px' class=Bill cellspacing=1 cellpadding=3 rules=all bordercolor=#000000 border=1 >");
-                    sbMx.AppendFormat("<TR align=center class=RowItem><td width={0}px>款号</td><td width={1}px>颜色</td>", sizeby, Widths[3]);
+                    sbMx.AppendFormat("<TR align=center class=RowItem><td width={0}px>款号</td><td width={1}px>颜色</td>", styleWidth, Widths[3]);
                     string noSize = "";
                     foreach (DataRow drSize in drSizes)
                     {
@@ -201,22 +201,22 @@ namespace Normetro.Frame.WebUI
                         sbMx.AppendLine("<TR align=center class=RowItem>");
                         if (!drStyle["ID"].Equals(oldID))       //款图标签
                         {
-                            sbMx.AppendFormat("<td rowspan={3}><table cellpadding=0 cellspacing=0  height=90 width={4} border=0><tr><td width=20 valign=top align=right style='line-height:20px'>{0}</td><td width=90>{1}</td><td width=5></td><td>{2}</td></tr></table></td>", btnFlag, btnImg, drStyle["StyleMemo"], drStyle["Clrs"], sizeby);
+                            sbMx.AppendFormat("<td rowspan={3}><table cellpadding=0 cellspacing=0  height=90 width={4} border=0><tr><td width=20 valign=top align=right style='line-height:20px'>{0}</td><td width=90>{1}</td><td width=5></td><td>{2}</td></tr></table></td>", btnFlag, btnImg, drStyle["StyleMemo"], drStyle["Clrs"], styleWidth);
                             oldID = drStyle["ID"];
                         }
 
                         sbMx.AppendFormat("<td>{0}</td>", drStyle["ClrName"]);
 
-                        int colby = 0;                  //尺码数量小计
+                        int qtySum = 0;                  //尺码数量小计
 
                         //遍历当前尺寸组尺寸
                         foreach (DataRow drSize in drSizes)
                         {
                             int cnt = Func.ConvertInt(drStyle[drSize["sizecol"].ToString()]);
-                            colby += cnt;
+                            qtySum += cnt;
                             sbMx.AppendFormat("<td><b>{0:#}</b></td>", cnt);
                         }
-                        sbMx.AppendFormat("<td>{0:#}</td><td align=right>{1:0.00}</td><td align=right>{2:0.00}</td></tr>", colby, drStyle["FPrice"], colby * Func.ConvertMoney(drStyle["FPrice"]));
+                        sbMx.AppendFormat("<td>{0:#}</td><td align=right>{1:0.00}</td><td align=right>{2:0.00}</td></tr>", qtySum, drStyle["FPrice"], qtySum * Func.ConvertMoney(drStyle["FPrice"]));
                         #endregion
                     }
                     #endregion
