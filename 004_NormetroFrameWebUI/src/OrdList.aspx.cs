@@ -6,7 +6,7 @@ namespace Normetro.Frame.WebUI
 {
     /// <summary>
     /// The styles of one list (ListType IsAll, IsMust, IsMain, IsStop, IsFavor, IsDone, IsUndo) of the open order
-    /// sheet, each opening the entry page OrdEdit.aspx. Absent from the first commit; written in its plainest form.
+    /// sheet, each opening the entry page OrdEdit.aspx.
     /// </summary>
     public class OrdList : PageBase
     {
