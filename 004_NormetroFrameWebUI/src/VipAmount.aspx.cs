@@ -29,12 +29,12 @@ namespace Normetro.Frame.WebUI
             decimal totalmin = 0;
             decimal totaladj = 0;
             decimal totalext = 0;
-            foreach (DataRow dt in ds.Tables[1].Rows)
+            foreach (DataRow dr in ds.Tables[1].Rows)
             {
-                str.AppendFormat("<tr><td>{0}</td> <td>{1}</td> <td>{2}</td> <td>{3}</td> <td>{4}</td> </tr>", dt.ItemArray);
-                totalmin += Func.ConvertMoney(dt[2]);
-                totaladj += Func.ConvertMoney(dt[3]);
-                totalext += Func.ConvertMoney(dt[4]);
+                str.AppendFormat("<tr><td>{0}</td> <td>{1}</td> <td>{2}</td> <td>{3}</td> <td>{4}</td> </tr>", dr.ItemArray);
+                totalmin += Func.ConvertMoney(dr[2]);
+                totaladj += Func.ConvertMoney(dr[3]);
+                totalext += Func.ConvertMoney(dr[4]);
             }
             litXFStr.Text = str.ToString();
             litttMin.Text = totalmin.ToString();
