@@ -23,8 +23,6 @@ namespace Normetro.Frame.WebUI
         /// </summary>
         private void bindMonthXFinfo(DataSet ds, int month)
         {
-            int y = DateTime.Now.Year;
-            int n = DateTime.Now.Month;
             StringBuilder str = new StringBuilder("");
             decimal totalmin = 0;
             decimal totaladj = 0;

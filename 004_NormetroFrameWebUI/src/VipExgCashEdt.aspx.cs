@@ -27,7 +27,6 @@ namespace Normetro.Frame.WebUI
                     pbold1 = "class=pbold";
                     break;
             }
-            System.Text.StringBuilder str = new System.Text.StringBuilder();
             string ID = WXBase.QueryString("ID");
             DataSet ds = DB.ExecuteDataSet("WXVipExgCashDt_Get", ID, isuse, WXBase.Vip.ID);
             ItemName = ds.Tables[0].Rows[0][0].ToString();
