@@ -21,12 +21,12 @@ namespace Normetro.Frame.WebUI
             {
                 OrdId = QueryString("ID");
                 string IsUse = QueryString("IsUse");
-                DataRow dd = DB.ExecuteDataRow("WXVipExgDt_Get", OrdId, IsUse, Vip.ID);
-                ItemName = dd[0].ToString();
-                Remark = Func.ConvertStr(dd[1]);
-                RemarkTag = Func.ConvertInt(dd[3]) == 4 ? "验收评价" : "会员留言";
+                DataRow row = DB.ExecuteDataRow("WXVipExgDt_Get", OrdId, IsUse, Vip.ID);
+                ItemName = row[0].ToString();
+                Remark = Func.ConvertStr(row[1]);
+                RemarkTag = Func.ConvertInt(row[3]) == 4 ? "验收评价" : "会员留言";
                 Hidden = IsUse == "2" ? @"style=""display:none""" : "";
-                Hidden2 = !(Func.ConvertFlg(dd[2]) && Func.ConvertInt(dd[3]) != 4) ? @"style=""display:none""" : "";
+                Hidden2 = !(Func.ConvertFlg(row[2]) && Func.ConvertInt(row[3]) != 4) ? @"style=""display:none""" : "";
             }
         }
 
