@@ -55,11 +55,11 @@ namespace Normetro.Frame.WebUI
             aAddr.HRef = WXVip.AddrUrl;
             aTel.HRef = "tel:" + WXVip.Tel;
 
-            Dictionary<int, string> dic = new Dictionary<int, string>();
+            Dictionary<int, string> counters = new Dictionary<int, string>();
             // Column 0 is a menu SortId and column 1 its counter text. A duplicate SortId makes
             // Add throw.
             foreach (DataRow dr in DB.ExecuteTrans("WXVipCount", Vip.ID).Tables[0].Rows)
-                dic.Add(Func.ConvertInt(dr[0]), dr[1].ToString());
+                counters.Add(Func.ConvertInt(dr[0]), dr[1].ToString());
 
             sb = new StringBuilder();
             sb.Append("<div class=\"jifen-box\"><ul class=\"zongjifen\">");
@@ -67,38 +67,38 @@ namespace Normetro.Frame.WebUI
             foreach (WXVipMenu menu in WXVip.WXVipHeads)
             {
                 // Every head item except the last gets the divider wrapper. Each head's SortId
-                // must be present in dic or the lookup throws.
+                // must be present in counters or the lookup throws.
                 if ((++index) < WXVip.WXVipHeads.Count)
                     sb.AppendFormat("<li><a href=\"{0}\"><div class=\"fengexian\"><p>{1}</p><span>{2}</span></div> </a></li>",
-                        menu.Url, menu.MenuName, dic[menu.SortId]);
+                        menu.Url, menu.MenuName, counters[menu.SortId]);
                 else
                     sb.AppendFormat("<li><a href=\"{0}\"><p>{1}</p><span>{2}</span> </a></li>",
-                        menu.Url, menu.MenuName, dic[menu.SortId]);
+                        menu.Url, menu.MenuName, counters[menu.SortId]);
             }
             sb.Append(" </ul><div class=\"clr\"></div></div>");
             litHead.Text = sb.ToString();
 
 
             sb = new StringBuilder();
-            int vv = 0;
+            int lastSortId = 0;
             string str;
             foreach (WXVipMenu menu in WXVip.WXVipMenus)
             {
                 // Menus are grouped into separate lists by tens of SortId. For example, 11 and 15
                 // share a list while 21 starts a new one. This relies on WXVipMenus being in
                 // SortId order.
-                if (menu.SortId / 10 != vv / 10)
+                if (menu.SortId / 10 != lastSortId / 10)
                 {
-                    // The first group has no list to close. vv starts at 0, so a SortId from 0 to
+                    // The first group has no list to close. lastSortId starts at 0, so a SortId from 0 to
                     // 9 does not open a list.
-                    if (vv > 0) sb.AppendLine("</ul>");
+                    if (lastSortId > 0) sb.AppendLine("</ul>");
                     sb.AppendLine("<ul class=\"round\">");
                 }
-                vv = menu.SortId;
+                lastSortId = menu.SortId;
                 str = "";
-                if (dic.ContainsKey(menu.SortId))
+                if (counters.ContainsKey(menu.SortId))
                 {
-                    str = dic[menu.SortId];
+                    str = counters[menu.SortId];
                     // Numeric counters show only when above zero. Non-numeric text is shown as is.
                     if (Func.IsDigital(str))
                     {
@@ -112,7 +112,7 @@ namespace Normetro.Frame.WebUI
             }
             sb.AppendLine("</ul>");
             litMenu.Text = sb.ToString();
-            litFoot.Text = GetVipFoot(dic);
+            litFoot.Text = GetVipFoot(counters);
 	    }
     }
 }
