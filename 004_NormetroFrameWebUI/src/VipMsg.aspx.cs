@@ -19,7 +19,7 @@ namespace Normetro.Frame.WebUI
         {
             StringBuilder sbHtml = new StringBuilder();
 
-            int top = 0;
+            int i = 0;
             foreach (DataRow dr in DB.ExecuteDataSet("WXVipMsg_Get", Vip.ID).Tables[0].Rows)
             {
                 string html = @"<div id='test{4}-header' class='accordion_headings {2}'>
@@ -32,9 +32,9 @@ namespace Normetro.Frame.WebUI
         </div>
     </div>
 </div>";
-                sbHtml.AppendFormat(html, dr[0], dr[1], (top == 0 ? "header_highlight" : ""), (top == 0 ? "block" : "none"), (top == 0 ? "" : top+""),Func.ConvertDate(dr[2]).ToString("yyyy年MM月dd日"));
+                sbHtml.AppendFormat(html, dr[0], dr[1], (i == 0 ? "header_highlight" : ""), (i == 0 ? "block" : "none"), (i == 0 ? "" : i+""),Func.ConvertDate(dr[2]).ToString("yyyy年MM月dd日"));
                 
-                top++;
+                i++;
             }
             litMsgs.Text = sbHtml.ToString();
             litFoot.Text = GetVipFoot(); 
