@@ -28,7 +28,7 @@ namespace Normetro.Frame.WebUI
             if (dr != null)
             {
                 double curLatitude = Convert.ToDouble(dr[0]);
-                double curlongitude = Convert.ToDouble(dr[1]);
+                double curLongitude = Convert.ToDouble(dr[1]);
                 int index = 0;
                 foreach (var store in stores)
                 {
@@ -36,7 +36,7 @@ namespace Normetro.Frame.WebUI
                     {
                         double latitude = Convert.ToDouble(store.Latitude);
                         double longitude = Convert.ToDouble(store.Longitude);
-                        store.Distance = GetDistance(curLatitude, curlongitude, latitude, longitude);
+                        store.Distance = GetDistance(curLatitude, curLongitude, latitude, longitude);
                     }
                     else
                         store.Distance = 100000000 + index++;
