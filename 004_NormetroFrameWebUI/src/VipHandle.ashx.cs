@@ -19,15 +19,15 @@ namespace Normetro.Frame.WebUI
             string message = "";
             try
             {
-                Vip vipI = (Vip)context.Session["LOGINVIP"];
-                int copId = QueryString("cid").ConvertInt();
+                Vip vip = (Vip)context.Session["LOGINVIP"];
+                int cid = QueryString("cid").ConvertInt();
                 // 执行会员会话处理
 
                 if (cmd == "VipLogin")
                 {
                     string mobile = QueryString("mobil");
                     string pswd = QueryString("vippswd");
-                    message = WXBase.VipLogin(copId, null, mobile, pswd.Encrypt());
+                    message = WXBase.VipLogin(cid, null, mobile, pswd.Encrypt());
                 }
                 else if (cmd == "VipVCode")
                 {
@@ -37,10 +37,10 @@ namespace Normetro.Frame.WebUI
                         context.Session.Remove("CHECKCODE");
                         string wechat = QueryString("openid");
                         string mobile = QueryString("mobil");
-                        string vcode = message = DB.ExecuteScalar("WXVipVCode", copId, wechat, mobile);
+                        string vcode = message = DB.ExecuteScalar("WXVipVCode", cid, wechat, mobile);
                         if (!message.StartsWith("无效"))
                         {
-                            message = Sms_API.SendSMS(WXHelper.GetSmsUrl(copId), mobile, vcode);
+                            message = Sms_API.SendSMS(WXHelper.GetSmsUrl(cid), mobile, vcode);
                         }
                     }
                     else message = "无效：图片校验码不匹配或已过期。";
@@ -52,34 +52,34 @@ namespace Normetro.Frame.WebUI
                     string mobile = QueryString("mobil");
                     string birthday = QueryString("birthday");
                     string vcode = QueryString("vcode");
-                    message = DB.ExecuteScalar("WXVipReg2", copId, wechat, mobile, vcode, vname, birthday);
+                    message = DB.ExecuteScalar("WXVipReg2", cid, wechat, mobile, vcode, vname, birthday);
                     if (message == "")// 退出前回写登录密码
                     {
-                        string pswd =  DB.ExecuteScalarStr("select vippswd from defvip where cid=:1 and mobil=:2", copId, mobile);
+                        string pswd =  DB.ExecuteScalarStr("select vippswd from defvip where cid=:1 and mobil=:2", cid, mobile);
                         result.Add("vippswd", pswd.Decrypt());
-                        message = WXBase.VipLogin(copId, wechat, null, null);
+                        message = WXBase.VipLogin(cid, wechat, null, null);
                     }
                 }
                 else if (cmd == "VipChagneInfo")
                 {
-                    string gid = vipI.ID.ToString();
+                    string vipId = vip.ID.ToString();
                     string vipname = QueryString("vipname");
                     string birthday = QueryString("birthday");
                     string sex = QueryString("sex");
                     string address = QueryString("address");
                     string cardno = QueryString("cardno");
-                    DB.ExecuteNonQuery("WXVipChagneInfo", gid, vipname, birthday, sex, address, cardno);
+                    DB.ExecuteNonQuery("WXVipChagneInfo", vipId, vipname, birthday, sex, address, cardno);
                 }
                 else if (cmd == "VipChangePswd")
                 {
-                    string gid = vipI.ID.ToString();
+                    string vipId = vip.ID.ToString();
                     string OrigPass = QueryString("origpass");
                     string DestPass = QueryString("destpass");
-                    DB.ExecuteNonQuery("WXVipChangePswd", gid, OrigPass.Encrypt(), DestPass.Encrypt());
+                    DB.ExecuteNonQuery("WXVipChangePswd", vipId, OrigPass.Encrypt(), DestPass.Encrypt());
                 }
                 else if (cmd == "VipSignAdd")
                 {
-                    message = DB.ExecuteScalar("WXVipSign_Add", vipI.ID);
+                    message = DB.ExecuteScalar("WXVipSign_Add", vip.ID);
                 }
                 else if (cmd == "VipOrderAdd")
                 {
@@ -89,18 +89,18 @@ namespace Normetro.Frame.WebUI
                     string billdate = QueryString("billdate");
                     string storeId = QueryString("storeid");
                     string remark = QueryString("remark");
-                    DB.ExecuteNonQuery("WXVipOrder_Add", masterId, vipI.ID, vipname, mobile, billdate, storeId, remark);
+                    DB.ExecuteNonQuery("WXVipOrder_Add", masterId, vip.ID, vipname, mobile, billdate, storeId, remark);
                 }
                 else if (cmd == "VipOrderEdt")
                 {
                     string ordId = QueryString("OrdId");
                     string remark = QueryString("remark");
-                    DB.ExecuteNonQuery("WXVipOrder_Edt", ordId, remark, vipI.ID);
+                    DB.ExecuteNonQuery("WXVipOrder_Edt", ordId, remark, vip.ID);
                 }
                 else if (cmd == "VipOrderDel")
                 {
                     string ordId = QueryString("OrdId");
-                    DB.ExecuteNonQuery("WXVipOrder_Del", ordId, vipI.ID);
+                    DB.ExecuteNonQuery("WXVipOrder_Del", ordId, vip.ID);
                 } 
                 else if (cmd == "VipExgAdd")
                 {
@@ -109,24 +109,24 @@ namespace Normetro.Frame.WebUI
                     string mobile = QueryString("mobil");
                     string address = QueryString("address");
                     string remark = QueryString("remark");
-                    DB.ExecuteNonQuery("WXVipExg_Add", masterId, vipI.ID, vipname, mobile, address, remark);
+                    DB.ExecuteNonQuery("WXVipExg_Add", masterId, vip.ID, vipname, mobile, address, remark);
                 }
                 else if (cmd == "VipExgEdt")
                 {
                     string ordId = QueryString("OrdId");
                     string remark = QueryString("Remark");
                     string remarktag = QueryString("RemarkTag");
-                    DB.ExecuteNonQuery("WXVipExg_Edt", ordId, remark, remarktag, vipI.ID);
+                    DB.ExecuteNonQuery("WXVipExg_Edt", ordId, remark, remarktag, vip.ID);
                 }
                 else if (cmd == "VipExgDel")
                 {
                     string ordId = QueryString("OrdId");
-                    DB.ExecuteNonQuery("WXVipExg_Del", ordId, vipI.ID);
+                    DB.ExecuteNonQuery("WXVipExg_Del", ordId, vip.ID);
                 }
                 else if (cmd == "VipExgCashAdd")
                 {
                     string p_MasterId = QueryString("p_MasterId");
-                    string p_VipId = vipI.ID.ToString();
+                    string p_VipId = vip.ID.ToString();
                     string p_MinCnt = QueryString("p_MinCnt");
                     string p_zhjf = QueryString("p_zhjf");
                     string p_dhjf = QueryString("p_dhjf");
