@@ -23,18 +23,16 @@ namespace Normetro.Frame.WebUI
         /// </summary>
         private void bindMonthXFinfo(DataSet ds, int month)
         {
-            int y = DateTime.Now.Year;
-            int n = DateTime.Now.Month;
             StringBuilder str = new StringBuilder("");
             decimal totalmin = 0;
             decimal totaladj = 0;
             decimal totalext = 0;
-            foreach (DataRow dt in ds.Tables[1].Rows)
+            foreach (DataRow dr in ds.Tables[1].Rows)
             {
-                str.AppendFormat("<tr><td>{0}</td> <td>{1}</td> <td>{2}</td> <td>{3}</td> <td>{4}</td> </tr>", dt.ItemArray);
-                totalmin += Func.ConvertMoney(dt[2]);
-                totaladj += Func.ConvertMoney(dt[3]);
-                totalext += Func.ConvertMoney(dt[4]);
+                str.AppendFormat("<tr><td>{0}</td> <td>{1}</td> <td>{2}</td> <td>{3}</td> <td>{4}</td> </tr>", dr.ItemArray);
+                totalmin += Func.ConvertMoney(dr[2]);
+                totaladj += Func.ConvertMoney(dr[3]);
+                totalext += Func.ConvertMoney(dr[4]);
             }
             litXFStr.Text = str.ToString();
             litttMin.Text = totalmin.ToString();
