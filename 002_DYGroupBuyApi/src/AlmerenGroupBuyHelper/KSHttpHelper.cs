@@ -51,8 +51,7 @@ namespace AlmerenGroupBuyHelper
         public static long GetTimestamp(DateTime dateTime)
         {
             TimeSpan ts = dateTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0);
-            long timestamp = Convert.ToInt64(ts.TotalSeconds);
-            return timestamp;
+            return Convert.ToInt64(ts.TotalSeconds);
         }
        
         public static string GenerateSignature(Dictionary<string, string> parameters)

@@ -20,9 +20,7 @@ namespace AlmerenGroupBuyHelper
                 string strToken = KSHttpHelper.GetAppToken(ref strMsg);
                 if (!string.IsNullOrEmpty(strToken))
                 {
-                    string resultStr = KSHttpHelper.HttpGet(parpareUrl, parpares);
-
-                    return resultStr;
+                    return KSHttpHelper.HttpGet(parpareUrl, parpares);
                 }
                 else
                 {
@@ -49,9 +47,7 @@ namespace AlmerenGroupBuyHelper
                 string strToken = KSHttpHelper.GetAppToken(ref strMsg);
                 if (!string.IsNullOrEmpty(strToken))
                 {
-                    string resultStr = KSHttpHelper.HttpPost(verifyUrl, JsonConvert.SerializeObject(verify));
-
-                    return resultStr;
+                    return KSHttpHelper.HttpPost(verifyUrl, JsonConvert.SerializeObject(verify));
                 }
                 else
                 {
@@ -79,9 +75,7 @@ namespace AlmerenGroupBuyHelper
                 string strToken = KSHttpHelper.GetAppToken(ref strMsg);
                 if (!string.IsNullOrEmpty(strToken))
                 {
-                    string resultStr = KSHttpHelper.HttpPost(cancelUrl, JsonConvert.SerializeObject(cancel));
-
-                    return resultStr;
+                    return KSHttpHelper.HttpPost(cancelUrl, JsonConvert.SerializeObject(cancel));
                 }
                 else
                 {

@@ -20,9 +20,7 @@ namespace DYGroupBuyApi
                 string strToken= DouyinHttpHelper.GetAppToken(ref strMsg);
                 if(!string.IsNullOrEmpty(strToken))
                 {
-                string resultStr= DouyinHttpHelper.HttpGet(parpareUrl,parpares);
-               
-                    return resultStr;
+                    return DouyinHttpHelper.HttpGet(parpareUrl,parpares);
                 }
                 else
                 {
@@ -48,9 +46,7 @@ namespace DYGroupBuyApi
                 string strToken = DouyinHttpHelper.GetAppToken(ref strMsg);
                 if (!string.IsNullOrEmpty(strToken))
                 {
-                    string resultStr = DouyinHttpHelper.HttpPost(verifyUrl, JsonConvert.SerializeObject(verify));
-
-                    return resultStr;
+                    return DouyinHttpHelper.HttpPost(verifyUrl, JsonConvert.SerializeObject(verify));
                 }
                 else
                 {
@@ -78,9 +74,7 @@ namespace DYGroupBuyApi
                 string strToken = DouyinHttpHelper.GetAppToken(ref strMsg);
                 if (!string.IsNullOrEmpty(strToken))
                 {
-                    string resultStr = DouyinHttpHelper.HttpPost(cancelUrl, JsonConvert.SerializeObject(cancel));
-
-                    return resultStr;
+                    return DouyinHttpHelper.HttpPost(cancelUrl, JsonConvert.SerializeObject(cancel));
                 }
                 else
                 {

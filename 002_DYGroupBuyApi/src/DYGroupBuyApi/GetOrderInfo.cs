@@ -59,8 +59,7 @@ namespace DYGroupBuyApi
                     { 
                    //调用保存订单的接口
 
-                    string ConversionsData = SerializeToXmlString(commonResponse.data.orders);
-                    DB.ExecuteNonQuery("dyordersAdd", CID, ConversionsData);
+                    DB.ExecuteNonQuery("dyordersAdd", CID, SerializeToXmlString(commonResponse.data.orders));
 
                         page.TotalPage = commonResponse.data.page.total % page.PageSize == 0 ? commonResponse.data.page.total / page.PageSize : commonResponse.data.page.total / page.PageSize + 1;
                     if (page.TotalPage == page.PageIndex)
