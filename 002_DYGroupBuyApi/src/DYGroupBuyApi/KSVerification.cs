@@ -96,13 +96,13 @@ namespace DYGroupBuyApi
                 //Json解析结果
 
 
-                var Citem = Newtonsoft.Json.JsonConvert.DeserializeObject<CommonResponse<Data>>(requestResult);
-                if (Citem.data.error_code == 0)
+                var prepareResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<CommonResponse<Data>>(requestResult);
+                if (prepareResponse.data.error_code == 0)
                 {
                     // Only the first certificate is shown, because the loop returns on its first
                     // pass. When the list is empty the loop body never runs and the count check
                     // below reports that no voucher is available.
-                    foreach (CertificatesItem cer in Citem.data.certificates)
+                    foreach (CertificatesItem cer in prepareResponse.data.certificates)
                     {
                         ls_encrypted_codes.Add(cer.encrypted_code);
                         decimal price = Func.ConvertMoney(cer.sku.market_price);
@@ -138,7 +138,7 @@ namespace DYGroupBuyApi
                 }
                 else
                 {
-                    ShowMessage("核销失败" + Citem.data.description);
+                    ShowMessage("核销失败" + prepareResponse.data.description);
                 }
             }
             catch (Exception ex)
@@ -194,17 +194,17 @@ namespace DYGroupBuyApi
                 Param.Add("poi_id", poi_id);
                 string requestResult = AlmerenGroupBuyHelper.KSVerify.parpareVerify(Param);
                 //Json解析结果
-                var Citem = Newtonsoft.Json.JsonConvert.DeserializeObject<CommonResponse<KSParpareResponse>>(requestResult);
+                var prepareResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<CommonResponse<KSParpareResponse>>(requestResult);
                 // Redemption takes two calls. The prepare call returns verify_token, order_id and
                 // the encrypted certificate codes, and the verify call below spends those codes.
-                if (Citem.data.error_code == 0)
+                if (prepareResponse.data.error_code == 0)
                 {
-                    if (Citem.data.certificates.Count > 0)
+                    if (prepareResponse.data.certificates.Count > 0)
                     {
-                        string verify_token = Citem.data.verify_token;
+                        string verify_token = prepareResponse.data.verify_token;
                         // The break keeps only the first certificate, so one voucher is redeemed
                         // per payment, matching the one-voucher-per-sale rule in btChk_Click.
-                        foreach (CertificatesItem cer in Citem.data.certificates)
+                        foreach (CertificatesItem cer in prepareResponse.data.certificates)
                         {
                             ls_encrypted_codes.Add(cer.encrypted_code);
                             decimal price = Func.ConvertMoney(cer.sku.market_price);
@@ -224,15 +224,15 @@ namespace DYGroupBuyApi
                         returnParam.Add(@"verify_token", verify_token);
                         returnParam.Add(@"poi_id", poi_id);
                         returnParam.Add(@"encrypted_codes", ls_encrypted_codes);
-                        returnParam.Add(@"order_id", Citem.data.order_id);
+                        returnParam.Add(@"order_id", prepareResponse.data.order_id);
                         requestResult = AlmerenGroupBuyHelper.KSVerify.GetVerify(returnParam);
                         //Json解析结果
-                        var VerifyResponse = JsonConvert.DeserializeObject<CommonResponse<VerifyResponse>>(requestResult);
+                        var verifyResponse = JsonConvert.DeserializeObject<CommonResponse<VerifyResponse>>(requestResult);
                         // A success code with no results is treated as a failure, because the
                         // record below reads verify_results[0].
-                        if (VerifyResponse.data.error_code == 0 && VerifyResponse.data.verify_results.Count > 0)
+                        if (verifyResponse.data.error_code == 0 && verifyResponse.data.verify_results.Count > 0)
                         {
-                            Logger(531, "快手验券成功", VerifyResponse.data.verify_results[0].origin_code + "-" + VerifyResponse.data.verify_results[0].certificate_id + "-" + VerifyResponse.data.verify_results[0].verify_id);
+                            Logger(531, "快手验券成功", verifyResponse.data.verify_results[0].origin_code + "-" + verifyResponse.data.verify_results[0].certificate_id + "-" + verifyResponse.data.verify_results[0].verify_id);
                             // The redemption is saved with its certificate_id and verify_id.
                             // Saving happens only after the platform confirms, and VerifyRefund
                             // later needs these ids to undo the redemption.
@@ -241,22 +241,22 @@ namespace DYGroupBuyApi
                                     CID,
                                     poi_id,
                                     docNo,
-                                    VerifyResponse.data.verify_results[0].origin_code,
-                                    VerifyResponse.data.verify_results[0].certificate_id,
-                                    VerifyResponse.data.verify_results[0].verify_id,
-                                    Citem.data.certificates[0].amount.pay_amount == 0?0: (double)Citem.data.certificates[0].amount.pay_amount/100,
-                                    Citem.data.certificates[0].sku.market_price == 0 ? 0 : (double)Citem.data.certificates[0].sku.market_price / 100,
-                                    Citem.data.certificates[0].sku.title,
-                                    VerifyResponse.data.verify_results[0].account_id,
-                                    VerifyResponse.data.verify_results[0].order_id,
-                                    Citem.data.certificates[0].sku.sku_id,
-                                    Citem.data.certificates[0].amount.original_amount ==0 ? 0: (double)Citem.data.certificates[0].amount.original_amount /100,
-                                    Citem.data.verify_token,
-                                    Citem.data.certificates[0].amount.merchant_ticket_amount == 0 ? 0 : (double)Citem.data.certificates[0].amount.merchant_ticket_amount / 100,
-                                    Citem.data.certificates[0].amount.payment_discount_amount == 0 ? 0 : (double)Citem.data.certificates[0].amount.payment_discount_amount / 100,
-                                    Citem.data.certificates[0].amount.coupon_pay_amount == 0 ? 0 : (double)Citem.data.certificates[0].amount.coupon_pay_amount / 100,
-                                    Citem.data.certificates[0].amount.platform_discount_amount==0 ? 0 : (double)Citem.data.certificates[0].amount.platform_discount_amount / 100,
-                                    Citem.data.certificates[0].encrypted_code,
+                                    verifyResponse.data.verify_results[0].origin_code,
+                                    verifyResponse.data.verify_results[0].certificate_id,
+                                    verifyResponse.data.verify_results[0].verify_id,
+                                    prepareResponse.data.certificates[0].amount.pay_amount == 0?0: (double)prepareResponse.data.certificates[0].amount.pay_amount/100,
+                                    prepareResponse.data.certificates[0].sku.market_price == 0 ? 0 : (double)prepareResponse.data.certificates[0].sku.market_price / 100,
+                                    prepareResponse.data.certificates[0].sku.title,
+                                    verifyResponse.data.verify_results[0].account_id,
+                                    verifyResponse.data.verify_results[0].order_id,
+                                    prepareResponse.data.certificates[0].sku.sku_id,
+                                    prepareResponse.data.certificates[0].amount.original_amount ==0 ? 0: (double)prepareResponse.data.certificates[0].amount.original_amount /100,
+                                    prepareResponse.data.verify_token,
+                                    prepareResponse.data.certificates[0].amount.merchant_ticket_amount == 0 ? 0 : (double)prepareResponse.data.certificates[0].amount.merchant_ticket_amount / 100,
+                                    prepareResponse.data.certificates[0].amount.payment_discount_amount == 0 ? 0 : (double)prepareResponse.data.certificates[0].amount.payment_discount_amount / 100,
+                                    prepareResponse.data.certificates[0].amount.coupon_pay_amount == 0 ? 0 : (double)prepareResponse.data.certificates[0].amount.coupon_pay_amount / 100,
+                                    prepareResponse.data.certificates[0].amount.platform_discount_amount==0 ? 0 : (double)prepareResponse.data.certificates[0].amount.platform_discount_amount / 100,
+                                    prepareResponse.data.certificates[0].encrypted_code,
                                     pos.MasterId
                                 });
                             return true;
@@ -264,7 +264,7 @@ namespace DYGroupBuyApi
                         else
                         {
                             Logger(531, "快手验券失败", requestResult);
-                            ShowMessage("快手验券失败:" + VerifyResponse.data.description);
+                            ShowMessage("快手验券失败:" + verifyResponse.data.description);
                         }
                     }
                     else
@@ -368,15 +368,15 @@ namespace DYGroupBuyApi
             // The raw JSON is read through the data object. When data or error_code is absent, the
             // indexer chain throws, and that exception reaches the caller because this method has
             // no catch.
-            var strdata = JObject.Parse(response);
-            if (strdata["data"]["error_code"].ToString() == "0")
+            var json = JObject.Parse(response);
+            if (json["data"]["error_code"].ToString() == "0")
             {
                 return true;
             }
             else
             {
                 Logger(531, "快手验券失败", response);
-                ShowWarning("快手退券失败：" + strdata["data"]["description"].ToString());
+                ShowWarning("快手退券失败：" + json["data"]["description"].ToString());
                 return false;
             }
         }
