@@ -12,7 +12,7 @@ namespace DYGroupBuyApi
     {
         string account_ids = "";
         Page<RecordsItem> page = new Page<RecordsItem>();
-        string compositeQuery = (System.Configuration.ConfigurationManager.AppSettings["DouyinOpenApi"] ?? "https://open.douyin.com") + "/goodlife/v1/trade/order/query/";
+        string orderQueryUrl = (System.Configuration.ConfigurationManager.AppSettings["DouyinOpenApi"] ?? "https://open.douyin.com") + "/goodlife/v1/trade/order/query/";
         public GetOrderInfo()
         {
             account_ids = DB.GetSysVar(5102, CID);
@@ -51,7 +51,7 @@ namespace DYGroupBuyApi
                 param.Add("update_order_start_time", DouyinHttpHelper.GetTimestamp(yesterdaystart));
                 param.Add("update_order_end_time", DouyinHttpHelper.GetTimestamp(yesterdayend));
                 //调用监听接口分页获取所有的信息开始时间为每天的开始时间到时结束为当天的结束时间
-                string result = DouyinHttpHelper.HttpGet(compositeQuery, param);
+                string result = DouyinHttpHelper.HttpGet(orderQueryUrl, param);
                 var commonResponse = JsonConvert.DeserializeObject<CommonResponse<Orders>>(result);
                 if (commonResponse != null && commonResponse.extra.error_code == 0)
                 {
