@@ -333,7 +333,7 @@ namespace DYGroupBuyApi
                         if (CancelVerify(certificate_id, verify_id))
                         {
                             PosMain pos = PosMain.Instance;
-                            ((FormBase)pos).DB.ExecuteNonQuery("dyVerifyRecord_update", new object[] { CID, docNo });
+                            pos.DB.ExecuteNonQuery("dyVerifyRecord_update", new object[] { CID, docNo });
                             return true;
                         }
                     }
