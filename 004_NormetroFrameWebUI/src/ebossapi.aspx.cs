@@ -465,7 +465,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_count();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = Func.ConvertRow(dr["masterid"]);
                 api.billdate = Func.ConvertRow(dr["billdate"]);
                 api.vipno = Func.ConvertRow(dr["vipno"]);
@@ -490,7 +490,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_vip();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.vipno = Func.ConvertRow(dr["vipno"]);
                 api.vipname = Func.ConvertRow(dr["vipname"]);
                 api.discount = Func.ConvertMoney(dr["discount"]);
@@ -659,7 +659,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api1 = new api_style();
-                ConvertRow(dr, (api_basein)api1);
+                ConvertRow(dr, api1);
                 api1.style = dr["style"].ToString();
                 api1.stylename = dr["stylename"].ToString();
                 api1.serialno = Func.ConvertRow(dr["serialno"]);
@@ -769,7 +769,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api1 = new api_retail();
-                ConvertRow(dr, (api_basein)api1);
+                ConvertRow(dr, api1);
                 api1.masterid = dr["masterid"].ToString();
                 api1.billdate = dr["billdate"].ToString();
                 api1.store = Func.ConvertRow(dr["store"]);
@@ -795,7 +795,7 @@ namespace Normetro.Frame.WebUI
                 api1.createtime = Func.ConvertRow(dr["createtime"]);
                 api1.submiter = Func.ConvertRow(dr["submiter"]);
                 api1.submitdate = Func.ConvertRow(dr["submitdate"]);
-                if (Exists(dr, "code")) ((api_basein)api1).code = Func.ConvertRow(dr["code"]);
+                if (Exists(dr, "code")) api1.code = Func.ConvertRow(dr["code"]);
                 if (Exists(dr, "antino")) api1.antino = Func.ConvertRow(dr["antino"]);
 
                 var dts = new List<api_retaildt>();
@@ -873,7 +873,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_pand();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.pandtype = dr["pandtype"].ToString();
@@ -919,7 +919,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_adj();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.adjtype = dr["adjtype"].ToString();
@@ -971,7 +971,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_tran();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.dateout = dr["dateout"].ToString();
@@ -991,7 +991,7 @@ namespace Normetro.Frame.WebUI
                 doc.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 doc.traffic = Func.ConvertRow(dr["traffic"]);
                 doc.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)doc).status = Func.ConvertRow(dr["status"]);
+                doc.status = Func.ConvertRow(dr["status"]);
                 doc.isanti = Func.ConvertFlg(dr["isanti"]);
                 doc.emp = Func.ConvertRow(dr["emp"]);
                 doc.empname = Func.ConvertRow(dr["empname"]);
@@ -1044,7 +1044,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_outin();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.doctype = dr["doctype"].ToString();
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
@@ -1073,7 +1073,7 @@ namespace Normetro.Frame.WebUI
                 doc.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 doc.traffic = Func.ConvertRow(dr["traffic"]);
                 doc.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)doc).status = Func.ConvertRow(dr["status"]);
+                doc.status = Func.ConvertRow(dr["status"]);
                 doc.picked = Func.ConvertRow(dr["picked"]);
                 doc.isanti = Func.ConvertFlg(dr["isanti"]);
                 doc.createtime = Func.ConvertRow(dr["createtime"]);
@@ -1156,7 +1156,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var sale = new api_sale();
-                ConvertRow(dr, (api_basein)sale);
+                ConvertRow(dr, sale);
                 sale.masterid = dr["masterid"].ToString();
                 sale.billdate = dr["billdate"].ToString();
                 sale.dateout = dr["dateout"].ToString();
@@ -1177,7 +1177,7 @@ namespace Normetro.Frame.WebUI
                 sale.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 sale.traffic = Func.ConvertRow(dr["traffic"]);
                 sale.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)sale).status = Func.ConvertRow(dr["status"]);
+                sale.status = Func.ConvertRow(dr["status"]);
                 sale.isanti = Func.ConvertFlg(dr["isanti"]);
                 sale.emp = Func.ConvertRow(dr["emp"]);
                 sale.empname = Func.ConvertRow(dr["empname"]);
@@ -1229,7 +1229,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var sale = new api_salret();
-                ConvertRow(dr, (api_basein)sale);
+                ConvertRow(dr, sale);
                 sale.masterid = dr["masterid"].ToString();
                 sale.billdate = dr["billdate"].ToString();
                 sale.dateout = dr["dateout"].ToString();
@@ -1251,7 +1251,7 @@ namespace Normetro.Frame.WebUI
                 sale.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 sale.traffic = Func.ConvertRow(dr["traffic"]);
                 sale.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)sale).status = Func.ConvertRow(dr["status"]);
+                sale.status = Func.ConvertRow(dr["status"]);
                 sale.isanti = Func.ConvertFlg(dr["isanti"]);
                 sale.emp = Func.ConvertRow(dr["emp"]);
                 sale.empname = Func.ConvertRow(dr["empname"]);
@@ -1296,7 +1296,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_pur();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.datein = dr["datein"].ToString();
@@ -1358,7 +1358,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_purret();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.dateout = dr["dateout"].ToString();
@@ -1422,7 +1422,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_accbuyer();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = dr["masterid"].ToString();
                 api.billdate = dr["billdate"].ToString();
                 api.buyer = dr["buyer"].ToString();
@@ -1464,7 +1464,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_accprovide();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = dr["masterid"].ToString();
                 api.billdate = dr["billdate"].ToString();
                 api.provide = dr["provide"].ToString();
@@ -1499,7 +1499,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defdep();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.dep = dr["dep"].ToString();
                 api.depname = dr["depname"].ToString();
                 api.pdep = dr["pdep"].ToString();
@@ -1523,7 +1523,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defemp();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.emp = dr["emp"].ToString();
                 api.empname = dr["empname"].ToString();
                 api.dep = dr["dep"].ToString();
@@ -1559,7 +1559,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defbuyer();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.buyer = dr["buyer"].ToString();
                 api.buyername = dr["buyername"].ToString();
                 api.orgtype = dr["orgtype"].ToString();
@@ -1584,7 +1584,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defprovide();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.provide = dr["provide"].ToString();
                 api.providename = dr["providename"].ToString();
                 api.providetype = dr["providetype"].ToString();
@@ -1607,7 +1607,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defstore();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.store = dr["store"].ToString();
                 api.storename = dr["storename"].ToString();
                 api.buyer = dr["buyer"].ToString();
@@ -1696,7 +1696,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defgift();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = dr["masterid"].ToString();
                 api.amount = Func.ConvertMoney(dr["amount"]);
                 api.qty = Func.ConvertInt(dr["qty"]);
@@ -1725,7 +1725,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defgiftdt();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.docno = Func.ConvertStr(dr["DocNo"]);
                 api.innno = Func.ConvertStr(dr["innno"]);
                 api.masterid = dr["masterid"].ToString();
