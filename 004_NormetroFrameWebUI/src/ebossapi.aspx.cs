@@ -799,9 +799,8 @@ namespace Normetro.Frame.WebUI
                 if (Exists(dr, "antino")) api1.antino = Func.ConvertRow(dr["antino"]);
 
                 var dts = new List<api_retaildt>();
-                foreach (var dr1 in ds.Tables[1].Select("masterid=" + dr["ID"]))
+                foreach (var row in ds.Tables[1].Select("masterid=" + dr["ID"]))
                 {
-                    var row = dr1;
                     var api = new api_retaildt();
                     ConvertRow(row, api);
                     api.sku = row["sku"].ToString();
@@ -819,9 +818,8 @@ namespace Normetro.Frame.WebUI
                 api1.dts = dts.ToArray();
 
                 var paytype = new List<api_retailpay>();
-                foreach (var dr1 in ds.Tables[2].Select("masterid=" + dr["ID"]))
+                foreach (var row in ds.Tables[2].Select("masterid=" + dr["ID"]))
                 {
-                    var row = dr1;
                     var api = new api_retailpay();
                     api.paytype = row["paytype"].ToString();
                     api.paytypename = row["paytypename"].ToString();
@@ -834,9 +832,8 @@ namespace Normetro.Frame.WebUI
                 api1.ms = GetMS(ds.Tables[3], dr["ID"]);
 
                 var empx = new List<api_retailemp>();
-                foreach (var dr1 in ds.Tables[4].Select("masterid=" + dr["ID"]))
+                foreach (var row in ds.Tables[4].Select("masterid=" + dr["ID"]))
                 {
-                    var row = dr1;
                     var api = new api_retailemp();
                     api.emp = row["emp"].ToString();
                     api.empname = row["empname"].ToString();
@@ -1088,9 +1085,8 @@ namespace Normetro.Frame.WebUI
                 if (isout)
                 {
                     var dts = new List<api_outdt>();
-                    foreach (var dr1 in ds.Tables[1].Select("masterid=" + dr["ID"]))
+                    foreach (var row in ds.Tables[1].Select("masterid=" + dr["ID"]))
                     {
-                        var row = dr1;
                         var api = new api_outdt();
                         ConvertRow(row, api);
                         api.sku = row["sku"].ToString();
@@ -1109,9 +1105,8 @@ namespace Normetro.Frame.WebUI
                 else
                 {
                     var dts = new List<api_indt>();
-                    foreach (var dr1 in ds.Tables[1].Select("masterid=" + dr["ID"]))
+                    foreach (var row in ds.Tables[1].Select("masterid=" + dr["ID"]))
                     {
-                        var row = dr1;
                         var api = new api_indt();
                         ConvertRow(row, api);
                         api.sku = row["sku"].ToString();
