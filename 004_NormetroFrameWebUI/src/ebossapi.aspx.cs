@@ -419,22 +419,22 @@ namespace Normetro.Frame.WebUI
 
         private api_baseout apistock_get(string req)
         {
-            var jsin1 = Newtonsoft.Json.JsonConvert.DeserializeObject<api_stockin>(req);
-            var ds = DB.ExecuteTrans("apistock_get", jsin1.ToString());
+            var jsin = Newtonsoft.Json.JsonConvert.DeserializeObject<api_stockin>(req);
+            var ds = DB.ExecuteTrans("apistock_get", jsin.ToString());
             var list = new List<api_stock>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var jsin = new api_stock();
-                jsin.x1 = ConvertRow(dr, "x1");
-                jsin.x2 = ConvertRow(dr, "x2");
-                jsin.x3 = ConvertRow(dr, "x3");
-                jsin.store = Func.ConvertRow(dr["store"]);
-                jsin.sku = Func.ConvertRow(dr["sku"]);
-                if (dr.Table.Columns.Contains("style")) jsin.style = Func.ConvertRow(dr["style"]);
-                jsin.qty = Func.ConvertInt(dr["qty"]);
-                jsin.qtyout = Func.ConvertInt(dr["qtyout"]);
-                jsin.qtyin = Func.ConvertInt(dr["qtyin"]);
-                list.Add(jsin);
+                var stock = new api_stock();
+                stock.x1 = ConvertRow(dr, "x1");
+                stock.x2 = ConvertRow(dr, "x2");
+                stock.x3 = ConvertRow(dr, "x3");
+                stock.store = Func.ConvertRow(dr["store"]);
+                stock.sku = Func.ConvertRow(dr["sku"]);
+                if (dr.Table.Columns.Contains("style")) stock.style = Func.ConvertRow(dr["style"]);
+                stock.qty = Func.ConvertInt(dr["qty"]);
+                stock.qtyout = Func.ConvertInt(dr["qtyout"]);
+                stock.qtyin = Func.ConvertInt(dr["qtyin"]);
+                list.Add(stock);
             }
 
             return new api_stocks { stocks = list.ToArray() }; ;
@@ -442,16 +442,16 @@ namespace Normetro.Frame.WebUI
 
         private api_baseout apifob_get(string req)
         {
-            var jsin1 = Newtonsoft.Json.JsonConvert.DeserializeObject<api_fobin>(req);
-            var ds = DB.ExecuteTrans("apifob_get", jsin1.ToString());
+            var jsin = Newtonsoft.Json.JsonConvert.DeserializeObject<api_fobin>(req);
+            var ds = DB.ExecuteTrans("apifob_get", jsin.ToString());
             var list = new List<api_fob>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var jsin = new api_fob();
-                jsin.style = Func.ConvertRow(dr["style"]);
-                jsin.buyer = Func.ConvertRow(dr["buyer"]);
-                jsin.fob = Func.ConvertMoney(dr["fob"]);
-                list.Add(jsin);
+                var fob = new api_fob();
+                fob.style = Func.ConvertRow(dr["style"]);
+                fob.buyer = Func.ConvertRow(dr["buyer"]);
+                fob.fob = Func.ConvertMoney(dr["fob"]);
+                list.Add(fob);
             }
 
             return new api_fobs { fobs = list.ToArray() }; ;
