@@ -40,8 +40,7 @@ namespace Normetro.Frame.WebUI
         {
             IntPtr api = GetProcAddress(hLib, APIName); //参数: (链接库指针，C++内部映射的函数名) 
             //为保证函数指针的可操作性，我们使用 marshal. GetDelegateForFunctionPointer 方法将函数地址转换成可以调用的委托。
-            Delegate d = System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(api, t);
-            return d;
+            return System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(api, t);
         }
     }
 }

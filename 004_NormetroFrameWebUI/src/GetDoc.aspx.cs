@@ -22,8 +22,7 @@ namespace Normetro.Frame.WebUI
             {
                 // Any "type" other than the two named below, including a missing one, falls
                 // through to the barcode list.
-                string str = this.Get("type");
-                switch (str)
+                switch (this.Get("type"))
                 {
                     case "GetDocStyle":
                         this.GetDocStyle();

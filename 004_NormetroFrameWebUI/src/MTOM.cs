@@ -207,8 +207,7 @@ namespace Normetro.Frame.WebUI
             {
                 hash = md5.ComputeHash(stream);
             }
-            string s = BitConverter.ToString(hash);
-            return s;
+            return BitConverter.ToString(hash);
         }
 
         /// <summary> 获取上传目录下的文件物理路径，路径必须位于上传目录内

@@ -59,7 +59,6 @@ namespace Normetro.Frame.WebUI
                 jsout = ret.Item2;
                 if (ret.Item3 == true)
                 {
-                    string s = GetXmlStr(xmlin, "api");
                     Func.ThrowExp("缺少查询类型 " + GetXmlStr(xmlin, "api"));
                 }
 
