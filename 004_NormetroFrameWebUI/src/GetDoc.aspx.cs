@@ -78,10 +78,9 @@ namespace Normetro.Frame.WebUI
             dt = set.Tables[1];
             if (dt.Rows.Count > 0)
             {
-                DataTable table3 = set.Tables[2];
-                DataTable table4 = set.Tables[3];
+                DataTable sizes = set.Tables[2];
+                DataTable colours = set.Tables[3];
                 sb.AppendLine("<table width=\"100%\" border=\"0\" cellpadding=\"0\" cellspacing=\"0\" class=\"doc_table\"> <tbody>");
-                DataRow row2;
                 foreach (DataRow row in dt.Rows)
                 {
                     string styleImg = this.GetStyleImg(row, companyCode, "bgStyle2");
@@ -90,22 +89,20 @@ namespace Normetro.Frame.WebUI
                     sb.AppendLine("<tr><td> </td>");
                     // Sizes are filtered by styleid. The same filter is repeated below so that
                     // header cells and value cells come out in the same order.
-                    foreach (DataRow row3 in table3.Select("styleid=" + row["styleid"]))
+                    foreach (DataRow size in sizes.Select("styleid=" + row["styleid"]))
                     {
-                        row2 = row3;
-                        sb.AppendFormat("<td style=\"text-align:center;\">{0}</td>", Html(row2["sizename"]));
+                        sb.AppendFormat("<td style=\"text-align:center;\">{0}</td>", Html(size["sizename"]));
                     }
                     sb.AppendLine("<tr>");
-                    foreach (DataRow row4 in table4.Select("styleid=" + row["styleid"]))
+                    foreach (DataRow colour in colours.Select("styleid=" + row["styleid"]))
                     {
-                        sb.AppendFormat("<tr><td style=\"text-align:center;\">{0}</td>", Html(row4["clrname"]));
-                        foreach (DataRow row5 in table3.Select("styleid=" + row["styleid"]))
+                        sb.AppendFormat("<tr><td style=\"text-align:center;\">{0}</td>", Html(colour["clrname"]));
+                        foreach (DataRow size in sizes.Select("styleid=" + row["styleid"]))
                         {
-                            row2 = row5;
                             // The colour row has one column per size, named by that size's
                             // "sizecol". A size row whose column is absent from table 3 makes the
                             // column lookup throw.
-                            sb.AppendFormat("<td style=\"text-align:center;\">{0}</td>", Html(row4[row2["sizecol"].ToString()]));
+                            sb.AppendFormat("<td style=\"text-align:center;\">{0}</td>", Html(colour[size["sizecol"].ToString()]));
                         }
                         sb.AppendLine("<tr>");
                     }
@@ -130,16 +127,16 @@ namespace Normetro.Frame.WebUI
             dt = set.Tables[1];
             if (dt.Rows.Count > 0)
             {
-                DataTable table3 = set.Tables[2];
+                DataTable lines = set.Tables[2];
                 sb.AppendLine("<table width=\"100%\" border=\"0\" cellpadding=\"0\" cellspacing=\"0\" class=\"doc_table\"> <tbody>");
                 foreach (DataRow row in dt.Rows)
                 {
                     string styleImg = this.GetStyleImg(row, companyCode, "bgStyle");
                     sb.AppendFormat("<tr><td style=\"width:50%\"><b>{0}<br/>{1}</b></td> <td style=\"width:10%\">{2}</td> <td style=\"text-align:right;width:40%;\"><b>{3}<br/>{4}</b></td> </tr>", new object[] { Html(row["style"]), Html(row["stylename"]), styleImg, Html(row["qty"]), Html(row["famount"]) });
                     sb.AppendLine("<tr><td colspan=4><table width=\"100%\" border=\"0\" cellpadding=\"0\" cellspacing=\"0\" class=\"doc_table\"> <tbody>");
-                    foreach (DataRow row2 in table3.Select("styleid=" + row["styleid"]))
+                    foreach (DataRow line in lines.Select("styleid=" + row["styleid"]))
                     {
-                        sb.AppendFormat("<tr><td style=\"width:30%\">{0}</td> <td style=\"width:30%\">{1}</td> <td style=\"text-align:right;width:20%;\">{2}</td> <td style=\"text-align:right;width:20%;\">{3}</td> </tr>", new object[] { Html(row2["clrname"]), Html(row2["sizename"]), Html(row2["famount"]), Html(row2["qty"]) });
+                        sb.AppendFormat("<tr><td style=\"width:30%\">{0}</td> <td style=\"width:30%\">{1}</td> <td style=\"text-align:right;width:20%;\">{2}</td> <td style=\"text-align:right;width:20%;\">{3}</td> </tr>", new object[] { Html(line["clrname"]), Html(line["sizename"]), Html(line["famount"]), Html(line["qty"]) });
                     }
                     sb.AppendLine("</tbody></table></td> </tr>");
                 }
@@ -155,7 +152,7 @@ namespace Normetro.Frame.WebUI
         /// </summary>
         private string GetStyleImg(DataRow dr, string code, string bgStyle)
         {
-            string str = "";
+            string src = "";
             string upath = Func.ConvertStr(dr["image1_path"]);
             if (!Func.IsNull(upath))
             {
@@ -163,14 +160,14 @@ namespace Normetro.Frame.WebUI
                 // image path when both exist.
                 if (!Func.IsNull(dr["imgMini"]))
                 {
-                    str = string.Format("./Server/{0}/DefStyle/0/{1}", code, dr["imgMini"]);
+                    src = string.Format("./Server/{0}/DefStyle/0/{1}", code, dr["imgMini"]);
                 }
                 else
                 {
-                    str = string.Format("./Server{0}", upath);
+                    src = string.Format("./Server{0}", upath);
                 }
             }
-            return string.Format("<a href=\"GetDoc.aspx?tid=327&id={0}&appkey={1}&type=GetDocImg\"><img class={2} src='{3}'/></a>", new object[] { HttpUtility.UrlEncode(Convert.ToString(dr["styleid"])), HttpUtility.UrlEncode(this.Get("appkey")), bgStyle, Html(str) });
+            return string.Format("<a href=\"GetDoc.aspx?tid=327&id={0}&appkey={1}&type=GetDocImg\"><img class={2} src='{3}'/></a>", new object[] { HttpUtility.UrlEncode(Convert.ToString(dr["styleid"])), HttpUtility.UrlEncode(this.Get("appkey")), bgStyle, Html(src) });
         }
 
         /// <summary>
@@ -179,7 +176,7 @@ namespace Normetro.Frame.WebUI
         /// </summary>
         private string GetCompanyCode(DataTable dt)
         {
-            string upath = this.Get("appkey");
+            string appkey = this.Get("appkey");
             if (dt.Rows.Count > 0)
             {
                 foreach (DataRow row in dt.Rows)
@@ -187,7 +184,7 @@ namespace Normetro.Frame.WebUI
                     string s = Func.ConvertStr(row["key"]);
                     if (Func.IsDigital(s) && (s.Length == 6))
                     {
-                        if (!row["val"].Equals(upath))
+                        if (!row["val"].Equals(appkey))
                         {
                             // Throws, so a wrong key stops the page before any document lines are
                             // written.
@@ -226,11 +223,11 @@ namespace Normetro.Frame.WebUI
         {
             // Tab links carry the same tid, id and appkey, so switching views keeps the document
             // and the key check.
-            string str = string.Format("GetDoc.aspx?tid={0}&id={1}&appkey={2}&type=", HttpUtility.UrlEncode(this.Get("tid")), HttpUtility.UrlEncode(this.Get("id")), HttpUtility.UrlEncode(this.Get("appkey")));
+            string link = string.Format("GetDoc.aspx?tid={0}&id={1}&appkey={2}&type=", HttpUtility.UrlEncode(this.Get("tid")), HttpUtility.UrlEncode(this.Get("id")), HttpUtility.UrlEncode(this.Get("appkey")));
             sb.AppendLine("<div class=\"jifen-box\">");
             sb.AppendLine("<ul class=\"zongjifen\">");
-            sb.AppendFormat("<li><a href=\"{0}GetDocSku\"><div class=\"fengexian\"><p {1}>条码模式</p></div> </a></li>", str, (index == 0) ? "class=pbold" : "");
-            sb.AppendFormat("<li><a href=\"{0}GetDocStyle\"><div class=\"fengexian\"><p {1}>矩阵模式</p></div> </a></li>", str, (index == 1) ? "class=pbold" : "");
+            sb.AppendFormat("<li><a href=\"{0}GetDocSku\"><div class=\"fengexian\"><p {1}>条码模式</p></div> </a></li>", link, (index == 0) ? "class=pbold" : "");
+            sb.AppendFormat("<li><a href=\"{0}GetDocStyle\"><div class=\"fengexian\"><p {1}>矩阵模式</p></div> </a></li>", link, (index == 1) ? "class=pbold" : "");
             sb.AppendLine("</ul><div class=\"clr\"></div></div>");
         }
 
