@@ -22,12 +22,12 @@ namespace Normetro.Frame.WebUI
             try
             {
                 string shopid = context.Request["shopId"];
-                string qsql = context.Request["keyword"];
+                string mobile = context.Request["keyword"];
 
-                DataRow dr1 = DB.ExecuteDataRowStr(@"select vipno from defvip where cid=1 and mobil=:1", qsql);
-                if (dr1 != null)
+                DataRow vip = DB.ExecuteDataRowStr(@"select vipno from defvip where cid=1 and mobil=:1", mobile);
+                if (vip != null)
                 {
-                    jsout.data.cardNo = dr1["vipno"].ToString();
+                    jsout.data.cardNo = vip["vipno"].ToString();
                     jsout.data.cardLevel = 0;
                     jsout.data.result = 1;
                     
