@@ -24,14 +24,14 @@ namespace Normetro.Frame.WebUI
                 int id = Func.ConvertInt(QueryString("id"));
                 System.Text.StringBuilder sbDetail = new System.Text.StringBuilder();
                 var row = DB.ExecuteDataRow("GetTraffic", tableId, id);
-                string userJson = AliYun.GetTraffic(row["type"].ToString(), row["no"].ToString(), row["mobil"].ToString());
-                aliyun_kdi kdi = Newtonsoft.Json.JsonConvert.DeserializeObject<aliyun_kdi>(userJson);
+                string trafficJson = AliYun.GetTraffic(row["type"].ToString(), row["no"].ToString(), row["mobil"].ToString());
+                aliyun_kdi kdi = Newtonsoft.Json.JsonConvert.DeserializeObject<aliyun_kdi>(trafficJson);
                 if (kdi.status == "0")
                 {
                     ItemName = "物流公司：" + HttpUtility.HtmlEncode(kdi.result.expName)+ "<Br/>快递单号：" + row["no"];
-                    foreach (aliyun_kdi_list list in kdi.result.list)
+                    foreach (aliyun_kdi_list step in kdi.result.list)
                     {
-                        sbDetail.AppendFormat("<li class='dandanb'>{0}<br/>{1}</li> ", HttpUtility.HtmlEncode(list.status), HttpUtility.HtmlEncode(list.time));
+                        sbDetail.AppendFormat("<li class='dandanb'>{0}<br/>{1}</li> ", HttpUtility.HtmlEncode(step.status), HttpUtility.HtmlEncode(step.time));
                     }
                     litDetail.Text = sbDetail.ToString();
                 }
