@@ -11,8 +11,8 @@ namespace Normetro.Frame.WebUI
 	{
 		protected void Application_Start(object sender, EventArgs e)
 		{
-            string threadId = System.Environment.GetEnvironmentVariable("APP_POOL_ID", System.EnvironmentVariableTarget.Process) + "_" + Process.GetCurrentProcess().Id.ToString();
-            log4net.GlobalContext.Properties["fname"] = threadId;
+            string logName = System.Environment.GetEnvironmentVariable("APP_POOL_ID", System.EnvironmentVariableTarget.Process) + "_" + Process.GetCurrentProcess().Id.ToString();
+            log4net.GlobalContext.Properties["fname"] = logName;
             log4net.Config.XmlConfigurator.Configure();
         }
 
