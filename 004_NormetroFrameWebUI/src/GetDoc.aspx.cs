@@ -188,13 +188,13 @@ namespace Normetro.Frame.WebUI
                         {
                             // Throws, so a wrong key stops the page before any document lines are
                             // written.
-                            Func.ThrowExp("密钥不正确", new object[0]);
+                            Func.ThrowExp("密钥不正确");
                         }
                         return s;
                     }
                 }
             }
-            Func.ThrowExp("无法获取公司ID", new object[0]);
+            Func.ThrowExp("无法获取公司ID");
             // Never reached when ThrowExp throws; it is only there to satisfy the return type.
             return "";
         }
