@@ -19,14 +19,14 @@ namespace Normetro.Frame.WebUI
             //default master and slaves config for local test host
             string[] WriteServerList ;
             string[] ReadServerList;
-            string rsp;
+            string slaves;
 
             WriteServerList = new string[] { "REDIS_PASSWORD@127.0.0.1:6379?db=1" };
             ReadServerList = new string[] { "REDIS_PASSWORD@127.0.0.1:6379?db=1" };
 
             //get server list from Web.config 
-            rsp = ConfigurationManager.AppSettings["RedisSlaves"];
-            if (rsp != null) ReadServerList = rsp.Split(',');
+            slaves = ConfigurationManager.AppSettings["RedisSlaves"];
+            if (slaves != null) ReadServerList = slaves.Split(',');
 
             //支持读写分离均衡负载 
             pool = new PooledRedisClientManager(WriteServerList, ReadServerList,
