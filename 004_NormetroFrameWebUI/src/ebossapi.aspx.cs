@@ -654,111 +654,111 @@ namespace Normetro.Frame.WebUI
         private api_baseout apistyle_get(api_basein jsin)
         {
             var ds = DB.ExecuteTransMT("apistyle_get", 2, jsin.ToString());
-            var list1 = new List<api_style>();
+            var styles = new List<api_style>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var api1 = new api_style();
-                ConvertRow(dr, api1);
-                api1.style = dr["style"].ToString();
-                api1.stylename = dr["stylename"].ToString();
-                api1.serialno = Func.ConvertRow(dr["serialno"]);
-                api1.provide = Func.ConvertRow(dr["provide"]);
-                api1.attrib1 = Func.ConvertRow(dr["attrib1"]);
-                api1.attrib2 = Func.ConvertRow(dr["attrib2"]);
-                api1.attrib3 = Func.ConvertRow(dr["attrib3"]);
-                api1.attrib4 = Func.ConvertRow(dr["attrib4"]);
-                api1.attrib5 = Func.ConvertRow(dr["attrib5"]);
-                api1.attrib6 = Func.ConvertRow(dr["attrib6"]);
-                api1.attrib7 = Func.ConvertRow(dr["attrib7"]);
-                api1.attrib8 = Func.ConvertRow(dr["attrib8"]);
-                api1.attrib9 = Func.ConvertRow(dr["attrib9"]);
+                var style = new api_style();
+                ConvertRow(dr, style);
+                style.style = dr["style"].ToString();
+                style.stylename = dr["stylename"].ToString();
+                style.serialno = Func.ConvertRow(dr["serialno"]);
+                style.provide = Func.ConvertRow(dr["provide"]);
+                style.attrib1 = Func.ConvertRow(dr["attrib1"]);
+                style.attrib2 = Func.ConvertRow(dr["attrib2"]);
+                style.attrib3 = Func.ConvertRow(dr["attrib3"]);
+                style.attrib4 = Func.ConvertRow(dr["attrib4"]);
+                style.attrib5 = Func.ConvertRow(dr["attrib5"]);
+                style.attrib6 = Func.ConvertRow(dr["attrib6"]);
+                style.attrib7 = Func.ConvertRow(dr["attrib7"]);
+                style.attrib8 = Func.ConvertRow(dr["attrib8"]);
+                style.attrib9 = Func.ConvertRow(dr["attrib9"]);
 
                 if (Exists(dr, "attrib10"))
                 {
-                    api1.attrib10 = Func.ConvertRow(dr["attrib10"]);
-                    api1.attrib11 = Func.ConvertRow(dr["attrib11"]);
-                    api1.attrib12 = Func.ConvertRow(dr["attrib12"]);
-                    api1.attrib13 = Func.ConvertRow(dr["attrib13"]);
-                    api1.attrib14 = Func.ConvertRow(dr["attrib14"]);
-                    api1.attrib15 = Func.ConvertRow(dr["attrib15"]);
-                    api1.attrib16 = Func.ConvertRow(dr["attrib16"]);
-                    api1.attrib17 = Func.ConvertRow(dr["attrib17"]);
-                    api1.attrib18 = Func.ConvertRow(dr["attrib18"]);
-                    api1.attrib19 = Func.ConvertRow(dr["attrib19"]);
-                    api1.attrib20 = Func.ConvertRow(dr["attrib20"]);
+                    style.attrib10 = Func.ConvertRow(dr["attrib10"]);
+                    style.attrib11 = Func.ConvertRow(dr["attrib11"]);
+                    style.attrib12 = Func.ConvertRow(dr["attrib12"]);
+                    style.attrib13 = Func.ConvertRow(dr["attrib13"]);
+                    style.attrib14 = Func.ConvertRow(dr["attrib14"]);
+                    style.attrib15 = Func.ConvertRow(dr["attrib15"]);
+                    style.attrib16 = Func.ConvertRow(dr["attrib16"]);
+                    style.attrib17 = Func.ConvertRow(dr["attrib17"]);
+                    style.attrib18 = Func.ConvertRow(dr["attrib18"]);
+                    style.attrib19 = Func.ConvertRow(dr["attrib19"]);
+                    style.attrib20 = Func.ConvertRow(dr["attrib20"]);
 
-                    api1.attrib1code = Func.ConvertRow(dr["attrib1code"]);
-                    api1.attrib2code = Func.ConvertRow(dr["attrib2code"]);
-                    api1.attrib3code = Func.ConvertRow(dr["attrib3code"]);
-                    api1.attrib4code = Func.ConvertRow(dr["attrib4code"]);
-                    api1.attrib5code = Func.ConvertRow(dr["attrib5code"]);
-                    api1.attrib6code = Func.ConvertRow(dr["attrib6code"]);
-                    api1.attrib7code = Func.ConvertRow(dr["attrib7code"]);
-                    api1.attrib8code = Func.ConvertRow(dr["attrib8code"]);
-                    api1.attrib9code = Func.ConvertRow(dr["attrib9code"]);
-                    api1.attrib10code = Func.ConvertRow(dr["attrib10code"]);
-                    api1.attrib11code = Func.ConvertRow(dr["attrib11code"]);
-                    api1.attrib12code = Func.ConvertRow(dr["attrib12code"]);
-                    api1.attrib13code = Func.ConvertRow(dr["attrib13code"]);
-                    api1.attrib14code = Func.ConvertRow(dr["attrib14code"]);
-                    api1.attrib15code = Func.ConvertRow(dr["attrib15code"]);
-                    api1.attrib16code = Func.ConvertRow(dr["attrib16code"]);
-                    api1.attrib17code = Func.ConvertRow(dr["attrib17code"]);
-                    api1.attrib18code = Func.ConvertRow(dr["attrib18code"]);
-                    api1.attrib19code = Func.ConvertRow(dr["attrib19code"]);
-                    api1.attrib20code = Func.ConvertRow(dr["attrib20code"]);
+                    style.attrib1code = Func.ConvertRow(dr["attrib1code"]);
+                    style.attrib2code = Func.ConvertRow(dr["attrib2code"]);
+                    style.attrib3code = Func.ConvertRow(dr["attrib3code"]);
+                    style.attrib4code = Func.ConvertRow(dr["attrib4code"]);
+                    style.attrib5code = Func.ConvertRow(dr["attrib5code"]);
+                    style.attrib6code = Func.ConvertRow(dr["attrib6code"]);
+                    style.attrib7code = Func.ConvertRow(dr["attrib7code"]);
+                    style.attrib8code = Func.ConvertRow(dr["attrib8code"]);
+                    style.attrib9code = Func.ConvertRow(dr["attrib9code"]);
+                    style.attrib10code = Func.ConvertRow(dr["attrib10code"]);
+                    style.attrib11code = Func.ConvertRow(dr["attrib11code"]);
+                    style.attrib12code = Func.ConvertRow(dr["attrib12code"]);
+                    style.attrib13code = Func.ConvertRow(dr["attrib13code"]);
+                    style.attrib14code = Func.ConvertRow(dr["attrib14code"]);
+                    style.attrib15code = Func.ConvertRow(dr["attrib15code"]);
+                    style.attrib16code = Func.ConvertRow(dr["attrib16code"]);
+                    style.attrib17code = Func.ConvertRow(dr["attrib17code"]);
+                    style.attrib18code = Func.ConvertRow(dr["attrib18code"]);
+                    style.attrib19code = Func.ConvertRow(dr["attrib19code"]);
+                    style.attrib20code = Func.ConvertRow(dr["attrib20code"]);
                 }
 
-                api1.dprice = Func.ConvertMoney(dr["dprice"]);
-                api1.dprice2 = Func.ConvertMoney(dr["dprice2"]);
-                api1.unit = Func.ConvertRow(dr["unit"]);
-                api1.marketdate = Func.ConvertRow(dr["marketdate"]);
-                api1.createtime = Func.ConvertRow(dr["createtime"]);
-                api1.modifytime = Func.ConvertRow(dr["modifytime"]);
+                style.dprice = Func.ConvertMoney(dr["dprice"]);
+                style.dprice2 = Func.ConvertMoney(dr["dprice2"]);
+                style.unit = Func.ConvertRow(dr["unit"]);
+                style.marketdate = Func.ConvertRow(dr["marketdate"]);
+                style.createtime = Func.ConvertRow(dr["createtime"]);
+                style.modifytime = Func.ConvertRow(dr["modifytime"]);
 
                 if (Exists(dr, "isdel"))
                 {
-                    api1.createid = Func.ConvertRow(dr["createid"]);
-                    api1.modifyid = Func.ConvertRow(dr["modifyid"]);
-                    api1.styletypename = Func.ConvertRow(dr["styletypename"]);
-                    api1.sizegname = Func.ConvertRow(dr["sizegname"]);
-                    api1.fob = Func.ConvertMoney(dr["fob"]);
-                    api1.purprice = Func.ConvertMoney(dr["purprice"]);
-                    api1.remark = Func.ConvertRow(dr["remark"]);
-                    api1.nostock = Func.ConvertFlg(dr["nostock"]);
-                    api1.isms = Func.ConvertFlg(dr["isms"]);
-                    api1.isdel = Func.ConvertFlg(dr["isdel"]);
+                    style.createid = Func.ConvertRow(dr["createid"]);
+                    style.modifyid = Func.ConvertRow(dr["modifyid"]);
+                    style.styletypename = Func.ConvertRow(dr["styletypename"]);
+                    style.sizegname = Func.ConvertRow(dr["sizegname"]);
+                    style.fob = Func.ConvertMoney(dr["fob"]);
+                    style.purprice = Func.ConvertMoney(dr["purprice"]);
+                    style.remark = Func.ConvertRow(dr["remark"]);
+                    style.nostock = Func.ConvertFlg(dr["nostock"]);
+                    style.isms = Func.ConvertFlg(dr["isms"]);
+                    style.isdel = Func.ConvertFlg(dr["isdel"]);
                 }
                 if (Exists(dr, "isec"))
                 {
-                    api1.isec = Func.ConvertFlg(dr["isec"]);
-                    api1.noprice = Func.ConvertFlg(dr["noprice"]);
-                    api1.fab1 = Func.ConvertRow(dr["fab1"]);
-                    api1.fab2 = Func.ConvertRow(dr["fab2"]);
-                    api1.fab3 = Func.ConvertRow(dr["fab3"]);
-                    api1.qbcode = Func.ConvertRow(dr["qbcode"]);
-                    api1.gbcode = Func.ConvertRow(dr["gbcode"]);
-                    api1.barcode = Func.ConvertRow(dr["barcode"]);
-                    api1.image1 = Func.ConvertRow(dr["image1"]);
+                    style.isec = Func.ConvertFlg(dr["isec"]);
+                    style.noprice = Func.ConvertFlg(dr["noprice"]);
+                    style.fab1 = Func.ConvertRow(dr["fab1"]);
+                    style.fab2 = Func.ConvertRow(dr["fab2"]);
+                    style.fab3 = Func.ConvertRow(dr["fab3"]);
+                    style.qbcode = Func.ConvertRow(dr["qbcode"]);
+                    style.gbcode = Func.ConvertRow(dr["gbcode"]);
+                    style.barcode = Func.ConvertRow(dr["barcode"]);
+                    style.image1 = Func.ConvertRow(dr["image1"]);
                 }
 
-                var list2 = new List<api_sku>();
+                var skus = new List<api_sku>();
                 foreach (DataRow dr2 in ds.Tables[1].Select("styleid=" + dr["ID"]))
                 {
-                    var api2 = new api_sku();
-                    api2.sku = dr2["sku"].ToString();
-                    api2.clrcode = dr2["clrcode"].ToString();
-                    api2.clrname = dr2["clrname"].ToString();
-                    api2.sizecode = dr2["sizecode"].ToString();
-                    api2.sizename = dr2["sizename"].ToString();
-                    api2.skuout = Func.ConvertRow(dr2["skuout"]);
-                    list2.Add(api2);
+                    var sku = new api_sku();
+                    sku.sku = dr2["sku"].ToString();
+                    sku.clrcode = dr2["clrcode"].ToString();
+                    sku.clrname = dr2["clrname"].ToString();
+                    sku.sizecode = dr2["sizecode"].ToString();
+                    sku.sizename = dr2["sizename"].ToString();
+                    sku.skuout = Func.ConvertRow(dr2["skuout"]);
+                    skus.Add(sku);
                 }
-                api1.skus = list2.ToArray();
-                list1.Add(api1);
+                style.skus = skus.ToArray();
+                styles.Add(style);
             }
 
-            return new api_styles { styles = list1.ToArray() }; ;
+            return new api_styles { styles = styles.ToArray() }; ;
         }
 
         private api_baseout apiretail_get(api_basein jsin)
@@ -767,35 +767,35 @@ namespace Normetro.Frame.WebUI
             var retails = new List<api_retail>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var api1 = new api_retail();
-                ConvertRow(dr, api1);
-                api1.masterid = dr["masterid"].ToString();
-                api1.billdate = dr["billdate"].ToString();
-                api1.store = Func.ConvertRow(dr["store"]);
-                api1.storename = Func.ConvertRow(dr["storename"]);
-                api1.vipno = Func.ConvertRow(dr["vipno"]);
-                api1.vipname = Func.ConvertRow(dr["vipname"]);
-                api1.mobil = Func.ConvertRow(dr["mobil"]);
-                api1.qty = Func.ConvertInt(dr["qty"]);
-                api1.ramount = Func.ConvertMoney(dr["ramount"]);
-                api1.famount = Func.ConvertMoney(dr["famount"]);
-                api1.remark = Func.ConvertRow(dr["remark"]);
-                api1.statusret = Func.ConvertRow(dr["statusret"]);
-                api1.isanti = Func.ConvertFlg(dr["isanti"]);
-                api1.isbatch = Func.ConvertFlg(dr["isbatch"]);
-                api1.orgno = Func.ConvertRow(dr["orgno"]);
-                api1.emps = Func.ConvertRow(dr["emps"]);
-                api1.postfee = Func.ConvertMoney(dr["postfee"]);
+                var retail = new api_retail();
+                ConvertRow(dr, retail);
+                retail.masterid = dr["masterid"].ToString();
+                retail.billdate = dr["billdate"].ToString();
+                retail.store = Func.ConvertRow(dr["store"]);
+                retail.storename = Func.ConvertRow(dr["storename"]);
+                retail.vipno = Func.ConvertRow(dr["vipno"]);
+                retail.vipname = Func.ConvertRow(dr["vipname"]);
+                retail.mobil = Func.ConvertRow(dr["mobil"]);
+                retail.qty = Func.ConvertInt(dr["qty"]);
+                retail.ramount = Func.ConvertMoney(dr["ramount"]);
+                retail.famount = Func.ConvertMoney(dr["famount"]);
+                retail.remark = Func.ConvertRow(dr["remark"]);
+                retail.statusret = Func.ConvertRow(dr["statusret"]);
+                retail.isanti = Func.ConvertFlg(dr["isanti"]);
+                retail.isbatch = Func.ConvertFlg(dr["isbatch"]);
+                retail.orgno = Func.ConvertRow(dr["orgno"]);
+                retail.emps = Func.ConvertRow(dr["emps"]);
+                retail.postfee = Func.ConvertMoney(dr["postfee"]);
 
-                api1.emp = Func.ConvertRow(dr["emp"]);
-                api1.empname = Func.ConvertRow(dr["empname"]);
-                api1.dep = Func.ConvertRow(dr["dep"]);
-                api1.depname = Func.ConvertRow(dr["depname"]);
-                api1.createtime = Func.ConvertRow(dr["createtime"]);
-                api1.submiter = Func.ConvertRow(dr["submiter"]);
-                api1.submitdate = Func.ConvertRow(dr["submitdate"]);
-                if (Exists(dr, "code")) api1.code = Func.ConvertRow(dr["code"]);
-                if (Exists(dr, "antino")) api1.antino = Func.ConvertRow(dr["antino"]);
+                retail.emp = Func.ConvertRow(dr["emp"]);
+                retail.empname = Func.ConvertRow(dr["empname"]);
+                retail.dep = Func.ConvertRow(dr["dep"]);
+                retail.depname = Func.ConvertRow(dr["depname"]);
+                retail.createtime = Func.ConvertRow(dr["createtime"]);
+                retail.submiter = Func.ConvertRow(dr["submiter"]);
+                retail.submitdate = Func.ConvertRow(dr["submitdate"]);
+                if (Exists(dr, "code")) retail.code = Func.ConvertRow(dr["code"]);
+                if (Exists(dr, "antino")) retail.antino = Func.ConvertRow(dr["antino"]);
 
                 var dts = new List<api_retaildt>();
                 foreach (var row in ds.Tables[1].Select("masterid=" + dr["ID"]))
@@ -814,7 +814,7 @@ namespace Normetro.Frame.WebUI
                     if (Exists(row, "createtime"))api.createtime = Func.ConvertRow(row["createtime"]);
                     dts.Add(api);
                 }
-                api1.dts = dts.ToArray();
+                retail.dts = dts.ToArray();
 
                 var paytype = new List<api_retailpay>();
                 foreach (var row in ds.Tables[2].Select("masterid=" + dr["ID"]))
@@ -826,9 +826,9 @@ namespace Normetro.Frame.WebUI
                     api.docno = Func.ConvertRow(row["docno"]);
                     paytype.Add(api);
                 }
-                api1.pays = paytype.ToArray();
+                retail.pays = paytype.ToArray();
 
-                api1.ms = GetMS(ds.Tables[3], dr["ID"]);
+                retail.ms = GetMS(ds.Tables[3], dr["ID"]);
 
                 var empx = new List<api_retailemp>();
                 foreach (var row in ds.Tables[4].Select("masterid=" + dr["ID"]))
@@ -839,9 +839,9 @@ namespace Normetro.Frame.WebUI
                     api.discount = Func.ConvertMoney(row["discount"]);
                     empx.Add(api);
                 }
-                api1.empx = empx.ToArray();
+                retail.empx = empx.ToArray();
 
-                retails.Add(api1);
+                retails.Add(retail);
             }
 
             return new api_retails { retails = retails.ToArray() }; ;
