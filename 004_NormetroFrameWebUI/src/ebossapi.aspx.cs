@@ -59,7 +59,6 @@ namespace Normetro.Frame.WebUI
                 jsout = ret.Item2;
                 if (ret.Item3 == true)
                 {
-                    string s = GetXmlStr(xmlin, "api");
                     Func.ThrowExp("缺少查询类型 " + GetXmlStr(xmlin, "api"));
                 }
 
@@ -419,22 +418,22 @@ namespace Normetro.Frame.WebUI
 
         private api_baseout apistock_get(string req)
         {
-            var jsin1 = Newtonsoft.Json.JsonConvert.DeserializeObject<api_stockin>(req);
-            var ds = DB.ExecuteTrans("apistock_get", jsin1.ToString());
+            var jsin = Newtonsoft.Json.JsonConvert.DeserializeObject<api_stockin>(req);
+            var ds = DB.ExecuteTrans("apistock_get", jsin.ToString());
             var list = new List<api_stock>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var jsin = new api_stock();
-                jsin.x1 = ConvertRow(dr, "x1");
-                jsin.x2 = ConvertRow(dr, "x2");
-                jsin.x3 = ConvertRow(dr, "x3");
-                jsin.store = Func.ConvertRow(dr["store"]);
-                jsin.sku = Func.ConvertRow(dr["sku"]);
-                if (dr.Table.Columns.Contains("style")) jsin.style = Func.ConvertRow(dr["style"]);
-                jsin.qty = Func.ConvertInt(dr["qty"]);
-                jsin.qtyout = Func.ConvertInt(dr["qtyout"]);
-                jsin.qtyin = Func.ConvertInt(dr["qtyin"]);
-                list.Add(jsin);
+                var stock = new api_stock();
+                stock.x1 = ConvertRow(dr, "x1");
+                stock.x2 = ConvertRow(dr, "x2");
+                stock.x3 = ConvertRow(dr, "x3");
+                stock.store = Func.ConvertRow(dr["store"]);
+                stock.sku = Func.ConvertRow(dr["sku"]);
+                if (dr.Table.Columns.Contains("style")) stock.style = Func.ConvertRow(dr["style"]);
+                stock.qty = Func.ConvertInt(dr["qty"]);
+                stock.qtyout = Func.ConvertInt(dr["qtyout"]);
+                stock.qtyin = Func.ConvertInt(dr["qtyin"]);
+                list.Add(stock);
             }
 
             return new api_stocks { stocks = list.ToArray() }; ;
@@ -442,16 +441,16 @@ namespace Normetro.Frame.WebUI
 
         private api_baseout apifob_get(string req)
         {
-            var jsin1 = Newtonsoft.Json.JsonConvert.DeserializeObject<api_fobin>(req);
-            var ds = DB.ExecuteTrans("apifob_get", jsin1.ToString());
+            var jsin = Newtonsoft.Json.JsonConvert.DeserializeObject<api_fobin>(req);
+            var ds = DB.ExecuteTrans("apifob_get", jsin.ToString());
             var list = new List<api_fob>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var jsin = new api_fob();
-                jsin.style = Func.ConvertRow(dr["style"]);
-                jsin.buyer = Func.ConvertRow(dr["buyer"]);
-                jsin.fob = Func.ConvertMoney(dr["fob"]);
-                list.Add(jsin);
+                var fob = new api_fob();
+                fob.style = Func.ConvertRow(dr["style"]);
+                fob.buyer = Func.ConvertRow(dr["buyer"]);
+                fob.fob = Func.ConvertMoney(dr["fob"]);
+                list.Add(fob);
             }
 
             return new api_fobs { fobs = list.ToArray() }; ;
@@ -465,7 +464,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_count();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = Func.ConvertRow(dr["masterid"]);
                 api.billdate = Func.ConvertRow(dr["billdate"]);
                 api.vipno = Func.ConvertRow(dr["vipno"]);
@@ -490,7 +489,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_vip();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.vipno = Func.ConvertRow(dr["vipno"]);
                 api.vipname = Func.ConvertRow(dr["vipname"]);
                 api.discount = Func.ConvertMoney(dr["discount"]);
@@ -655,111 +654,111 @@ namespace Normetro.Frame.WebUI
         private api_baseout apistyle_get(api_basein jsin)
         {
             var ds = DB.ExecuteTransMT("apistyle_get", 2, jsin.ToString());
-            var list1 = new List<api_style>();
+            var styles = new List<api_style>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var api1 = new api_style();
-                ConvertRow(dr, (api_basein)api1);
-                api1.style = dr["style"].ToString();
-                api1.stylename = dr["stylename"].ToString();
-                api1.serialno = Func.ConvertRow(dr["serialno"]);
-                api1.provide = Func.ConvertRow(dr["provide"]);
-                api1.attrib1 = Func.ConvertRow(dr["attrib1"]);
-                api1.attrib2 = Func.ConvertRow(dr["attrib2"]);
-                api1.attrib3 = Func.ConvertRow(dr["attrib3"]);
-                api1.attrib4 = Func.ConvertRow(dr["attrib4"]);
-                api1.attrib5 = Func.ConvertRow(dr["attrib5"]);
-                api1.attrib6 = Func.ConvertRow(dr["attrib6"]);
-                api1.attrib7 = Func.ConvertRow(dr["attrib7"]);
-                api1.attrib8 = Func.ConvertRow(dr["attrib8"]);
-                api1.attrib9 = Func.ConvertRow(dr["attrib9"]);
+                var style = new api_style();
+                ConvertRow(dr, style);
+                style.style = dr["style"].ToString();
+                style.stylename = dr["stylename"].ToString();
+                style.serialno = Func.ConvertRow(dr["serialno"]);
+                style.provide = Func.ConvertRow(dr["provide"]);
+                style.attrib1 = Func.ConvertRow(dr["attrib1"]);
+                style.attrib2 = Func.ConvertRow(dr["attrib2"]);
+                style.attrib3 = Func.ConvertRow(dr["attrib3"]);
+                style.attrib4 = Func.ConvertRow(dr["attrib4"]);
+                style.attrib5 = Func.ConvertRow(dr["attrib5"]);
+                style.attrib6 = Func.ConvertRow(dr["attrib6"]);
+                style.attrib7 = Func.ConvertRow(dr["attrib7"]);
+                style.attrib8 = Func.ConvertRow(dr["attrib8"]);
+                style.attrib9 = Func.ConvertRow(dr["attrib9"]);
 
                 if (Exists(dr, "attrib10"))
                 {
-                    api1.attrib10 = Func.ConvertRow(dr["attrib10"]);
-                    api1.attrib11 = Func.ConvertRow(dr["attrib11"]);
-                    api1.attrib12 = Func.ConvertRow(dr["attrib12"]);
-                    api1.attrib13 = Func.ConvertRow(dr["attrib13"]);
-                    api1.attrib14 = Func.ConvertRow(dr["attrib14"]);
-                    api1.attrib15 = Func.ConvertRow(dr["attrib15"]);
-                    api1.attrib16 = Func.ConvertRow(dr["attrib16"]);
-                    api1.attrib17 = Func.ConvertRow(dr["attrib17"]);
-                    api1.attrib18 = Func.ConvertRow(dr["attrib18"]);
-                    api1.attrib19 = Func.ConvertRow(dr["attrib19"]);
-                    api1.attrib20 = Func.ConvertRow(dr["attrib20"]);
+                    style.attrib10 = Func.ConvertRow(dr["attrib10"]);
+                    style.attrib11 = Func.ConvertRow(dr["attrib11"]);
+                    style.attrib12 = Func.ConvertRow(dr["attrib12"]);
+                    style.attrib13 = Func.ConvertRow(dr["attrib13"]);
+                    style.attrib14 = Func.ConvertRow(dr["attrib14"]);
+                    style.attrib15 = Func.ConvertRow(dr["attrib15"]);
+                    style.attrib16 = Func.ConvertRow(dr["attrib16"]);
+                    style.attrib17 = Func.ConvertRow(dr["attrib17"]);
+                    style.attrib18 = Func.ConvertRow(dr["attrib18"]);
+                    style.attrib19 = Func.ConvertRow(dr["attrib19"]);
+                    style.attrib20 = Func.ConvertRow(dr["attrib20"]);
 
-                    api1.attrib1code = Func.ConvertRow(dr["attrib1code"]);
-                    api1.attrib2code = Func.ConvertRow(dr["attrib2code"]);
-                    api1.attrib3code = Func.ConvertRow(dr["attrib3code"]);
-                    api1.attrib4code = Func.ConvertRow(dr["attrib4code"]);
-                    api1.attrib5code = Func.ConvertRow(dr["attrib5code"]);
-                    api1.attrib6code = Func.ConvertRow(dr["attrib6code"]);
-                    api1.attrib7code = Func.ConvertRow(dr["attrib7code"]);
-                    api1.attrib8code = Func.ConvertRow(dr["attrib8code"]);
-                    api1.attrib9code = Func.ConvertRow(dr["attrib9code"]);
-                    api1.attrib10code = Func.ConvertRow(dr["attrib10code"]);
-                    api1.attrib11code = Func.ConvertRow(dr["attrib11code"]);
-                    api1.attrib12code = Func.ConvertRow(dr["attrib12code"]);
-                    api1.attrib13code = Func.ConvertRow(dr["attrib13code"]);
-                    api1.attrib14code = Func.ConvertRow(dr["attrib14code"]);
-                    api1.attrib15code = Func.ConvertRow(dr["attrib15code"]);
-                    api1.attrib16code = Func.ConvertRow(dr["attrib16code"]);
-                    api1.attrib17code = Func.ConvertRow(dr["attrib17code"]);
-                    api1.attrib18code = Func.ConvertRow(dr["attrib18code"]);
-                    api1.attrib19code = Func.ConvertRow(dr["attrib19code"]);
-                    api1.attrib20code = Func.ConvertRow(dr["attrib20code"]);
+                    style.attrib1code = Func.ConvertRow(dr["attrib1code"]);
+                    style.attrib2code = Func.ConvertRow(dr["attrib2code"]);
+                    style.attrib3code = Func.ConvertRow(dr["attrib3code"]);
+                    style.attrib4code = Func.ConvertRow(dr["attrib4code"]);
+                    style.attrib5code = Func.ConvertRow(dr["attrib5code"]);
+                    style.attrib6code = Func.ConvertRow(dr["attrib6code"]);
+                    style.attrib7code = Func.ConvertRow(dr["attrib7code"]);
+                    style.attrib8code = Func.ConvertRow(dr["attrib8code"]);
+                    style.attrib9code = Func.ConvertRow(dr["attrib9code"]);
+                    style.attrib10code = Func.ConvertRow(dr["attrib10code"]);
+                    style.attrib11code = Func.ConvertRow(dr["attrib11code"]);
+                    style.attrib12code = Func.ConvertRow(dr["attrib12code"]);
+                    style.attrib13code = Func.ConvertRow(dr["attrib13code"]);
+                    style.attrib14code = Func.ConvertRow(dr["attrib14code"]);
+                    style.attrib15code = Func.ConvertRow(dr["attrib15code"]);
+                    style.attrib16code = Func.ConvertRow(dr["attrib16code"]);
+                    style.attrib17code = Func.ConvertRow(dr["attrib17code"]);
+                    style.attrib18code = Func.ConvertRow(dr["attrib18code"]);
+                    style.attrib19code = Func.ConvertRow(dr["attrib19code"]);
+                    style.attrib20code = Func.ConvertRow(dr["attrib20code"]);
                 }
 
-                api1.dprice = Func.ConvertMoney(dr["dprice"]);
-                api1.dprice2 = Func.ConvertMoney(dr["dprice2"]);
-                api1.unit = Func.ConvertRow(dr["unit"]);
-                api1.marketdate = Func.ConvertRow(dr["marketdate"]);
-                api1.createtime = Func.ConvertRow(dr["createtime"]);
-                api1.modifytime = Func.ConvertRow(dr["modifytime"]);
+                style.dprice = Func.ConvertMoney(dr["dprice"]);
+                style.dprice2 = Func.ConvertMoney(dr["dprice2"]);
+                style.unit = Func.ConvertRow(dr["unit"]);
+                style.marketdate = Func.ConvertRow(dr["marketdate"]);
+                style.createtime = Func.ConvertRow(dr["createtime"]);
+                style.modifytime = Func.ConvertRow(dr["modifytime"]);
 
                 if (Exists(dr, "isdel"))
                 {
-                    api1.createid = Func.ConvertRow(dr["createid"]);
-                    api1.modifyid = Func.ConvertRow(dr["modifyid"]);
-                    api1.styletypename = Func.ConvertRow(dr["styletypename"]);
-                    api1.sizegname = Func.ConvertRow(dr["sizegname"]);
-                    api1.fob = Func.ConvertMoney(dr["fob"]);
-                    api1.purprice = Func.ConvertMoney(dr["purprice"]);
-                    api1.remark = Func.ConvertRow(dr["remark"]);
-                    api1.nostock = Func.ConvertFlg(dr["nostock"]);
-                    api1.isms = Func.ConvertFlg(dr["isms"]);
-                    api1.isdel = Func.ConvertFlg(dr["isdel"]);
+                    style.createid = Func.ConvertRow(dr["createid"]);
+                    style.modifyid = Func.ConvertRow(dr["modifyid"]);
+                    style.styletypename = Func.ConvertRow(dr["styletypename"]);
+                    style.sizegname = Func.ConvertRow(dr["sizegname"]);
+                    style.fob = Func.ConvertMoney(dr["fob"]);
+                    style.purprice = Func.ConvertMoney(dr["purprice"]);
+                    style.remark = Func.ConvertRow(dr["remark"]);
+                    style.nostock = Func.ConvertFlg(dr["nostock"]);
+                    style.isms = Func.ConvertFlg(dr["isms"]);
+                    style.isdel = Func.ConvertFlg(dr["isdel"]);
                 }
                 if (Exists(dr, "isec"))
                 {
-                    api1.isec = Func.ConvertFlg(dr["isec"]);
-                    api1.noprice = Func.ConvertFlg(dr["noprice"]);
-                    api1.fab1 = Func.ConvertRow(dr["fab1"]);
-                    api1.fab2 = Func.ConvertRow(dr["fab2"]);
-                    api1.fab3 = Func.ConvertRow(dr["fab3"]);
-                    api1.qbcode = Func.ConvertRow(dr["qbcode"]);
-                    api1.gbcode = Func.ConvertRow(dr["gbcode"]);
-                    api1.barcode = Func.ConvertRow(dr["barcode"]);
-                    api1.image1 = Func.ConvertRow(dr["image1"]);
+                    style.isec = Func.ConvertFlg(dr["isec"]);
+                    style.noprice = Func.ConvertFlg(dr["noprice"]);
+                    style.fab1 = Func.ConvertRow(dr["fab1"]);
+                    style.fab2 = Func.ConvertRow(dr["fab2"]);
+                    style.fab3 = Func.ConvertRow(dr["fab3"]);
+                    style.qbcode = Func.ConvertRow(dr["qbcode"]);
+                    style.gbcode = Func.ConvertRow(dr["gbcode"]);
+                    style.barcode = Func.ConvertRow(dr["barcode"]);
+                    style.image1 = Func.ConvertRow(dr["image1"]);
                 }
 
-                var list2 = new List<api_sku>();
+                var skus = new List<api_sku>();
                 foreach (DataRow dr2 in ds.Tables[1].Select("styleid=" + dr["ID"]))
                 {
-                    var api2 = new api_sku();
-                    api2.sku = dr2["sku"].ToString();
-                    api2.clrcode = dr2["clrcode"].ToString();
-                    api2.clrname = dr2["clrname"].ToString();
-                    api2.sizecode = dr2["sizecode"].ToString();
-                    api2.sizename = dr2["sizename"].ToString();
-                    api2.skuout = Func.ConvertRow(dr2["skuout"]);
-                    list2.Add(api2);
+                    var sku = new api_sku();
+                    sku.sku = dr2["sku"].ToString();
+                    sku.clrcode = dr2["clrcode"].ToString();
+                    sku.clrname = dr2["clrname"].ToString();
+                    sku.sizecode = dr2["sizecode"].ToString();
+                    sku.sizename = dr2["sizename"].ToString();
+                    sku.skuout = Func.ConvertRow(dr2["skuout"]);
+                    skus.Add(sku);
                 }
-                api1.skus = list2.ToArray();
-                list1.Add(api1);
+                style.skus = skus.ToArray();
+                styles.Add(style);
             }
 
-            return new api_styles { styles = list1.ToArray() }; ;
+            return new api_styles { styles = styles.ToArray() }; ;
         }
 
         private api_baseout apiretail_get(api_basein jsin)
@@ -768,40 +767,39 @@ namespace Normetro.Frame.WebUI
             var retails = new List<api_retail>();
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
-                var api1 = new api_retail();
-                ConvertRow(dr, (api_basein)api1);
-                api1.masterid = dr["masterid"].ToString();
-                api1.billdate = dr["billdate"].ToString();
-                api1.store = Func.ConvertRow(dr["store"]);
-                api1.storename = Func.ConvertRow(dr["storename"]);
-                api1.vipno = Func.ConvertRow(dr["vipno"]);
-                api1.vipname = Func.ConvertRow(dr["vipname"]);
-                api1.mobil = Func.ConvertRow(dr["mobil"]);
-                api1.qty = Func.ConvertInt(dr["qty"]);
-                api1.ramount = Func.ConvertMoney(dr["ramount"]);
-                api1.famount = Func.ConvertMoney(dr["famount"]);
-                api1.remark = Func.ConvertRow(dr["remark"]);
-                api1.statusret = Func.ConvertRow(dr["statusret"]);
-                api1.isanti = Func.ConvertFlg(dr["isanti"]);
-                api1.isbatch = Func.ConvertFlg(dr["isbatch"]);
-                api1.orgno = Func.ConvertRow(dr["orgno"]);
-                api1.emps = Func.ConvertRow(dr["emps"]);
-                api1.postfee = Func.ConvertMoney(dr["postfee"]);
+                var retail = new api_retail();
+                ConvertRow(dr, retail);
+                retail.masterid = dr["masterid"].ToString();
+                retail.billdate = dr["billdate"].ToString();
+                retail.store = Func.ConvertRow(dr["store"]);
+                retail.storename = Func.ConvertRow(dr["storename"]);
+                retail.vipno = Func.ConvertRow(dr["vipno"]);
+                retail.vipname = Func.ConvertRow(dr["vipname"]);
+                retail.mobil = Func.ConvertRow(dr["mobil"]);
+                retail.qty = Func.ConvertInt(dr["qty"]);
+                retail.ramount = Func.ConvertMoney(dr["ramount"]);
+                retail.famount = Func.ConvertMoney(dr["famount"]);
+                retail.remark = Func.ConvertRow(dr["remark"]);
+                retail.statusret = Func.ConvertRow(dr["statusret"]);
+                retail.isanti = Func.ConvertFlg(dr["isanti"]);
+                retail.isbatch = Func.ConvertFlg(dr["isbatch"]);
+                retail.orgno = Func.ConvertRow(dr["orgno"]);
+                retail.emps = Func.ConvertRow(dr["emps"]);
+                retail.postfee = Func.ConvertMoney(dr["postfee"]);
 
-                api1.emp = Func.ConvertRow(dr["emp"]);
-                api1.empname = Func.ConvertRow(dr["empname"]);
-                api1.dep = Func.ConvertRow(dr["dep"]);
-                api1.depname = Func.ConvertRow(dr["depname"]);
-                api1.createtime = Func.ConvertRow(dr["createtime"]);
-                api1.submiter = Func.ConvertRow(dr["submiter"]);
-                api1.submitdate = Func.ConvertRow(dr["submitdate"]);
-                if (Exists(dr, "code")) ((api_basein)api1).code = Func.ConvertRow(dr["code"]);
-                if (Exists(dr, "antino")) api1.antino = Func.ConvertRow(dr["antino"]);
+                retail.emp = Func.ConvertRow(dr["emp"]);
+                retail.empname = Func.ConvertRow(dr["empname"]);
+                retail.dep = Func.ConvertRow(dr["dep"]);
+                retail.depname = Func.ConvertRow(dr["depname"]);
+                retail.createtime = Func.ConvertRow(dr["createtime"]);
+                retail.submiter = Func.ConvertRow(dr["submiter"]);
+                retail.submitdate = Func.ConvertRow(dr["submitdate"]);
+                if (Exists(dr, "code")) retail.code = Func.ConvertRow(dr["code"]);
+                if (Exists(dr, "antino")) retail.antino = Func.ConvertRow(dr["antino"]);
 
                 var dts = new List<api_retaildt>();
-                foreach (var dr1 in ds.Tables[1].Select("masterid=" + dr["ID"]))
+                foreach (var row in ds.Tables[1].Select("masterid=" + dr["ID"]))
                 {
-                    var row = dr1;
                     var api = new api_retaildt();
                     ConvertRow(row, api);
                     api.sku = row["sku"].ToString();
@@ -816,12 +814,11 @@ namespace Normetro.Frame.WebUI
                     if (Exists(row, "createtime"))api.createtime = Func.ConvertRow(row["createtime"]);
                     dts.Add(api);
                 }
-                api1.dts = dts.ToArray();
+                retail.dts = dts.ToArray();
 
                 var paytype = new List<api_retailpay>();
-                foreach (var dr1 in ds.Tables[2].Select("masterid=" + dr["ID"]))
+                foreach (var row in ds.Tables[2].Select("masterid=" + dr["ID"]))
                 {
-                    var row = dr1;
                     var api = new api_retailpay();
                     api.paytype = row["paytype"].ToString();
                     api.paytypename = row["paytypename"].ToString();
@@ -829,23 +826,22 @@ namespace Normetro.Frame.WebUI
                     api.docno = Func.ConvertRow(row["docno"]);
                     paytype.Add(api);
                 }
-                api1.pays = paytype.ToArray();
+                retail.pays = paytype.ToArray();
 
-                api1.ms = GetMS(ds.Tables[3], dr["ID"]);
+                retail.ms = GetMS(ds.Tables[3], dr["ID"]);
 
                 var empx = new List<api_retailemp>();
-                foreach (var dr1 in ds.Tables[4].Select("masterid=" + dr["ID"]))
+                foreach (var row in ds.Tables[4].Select("masterid=" + dr["ID"]))
                 {
-                    var row = dr1;
                     var api = new api_retailemp();
                     api.emp = row["emp"].ToString();
                     api.empname = row["empname"].ToString();
                     api.discount = Func.ConvertMoney(row["discount"]);
                     empx.Add(api);
                 }
-                api1.empx = empx.ToArray();
+                retail.empx = empx.ToArray();
 
-                retails.Add(api1);
+                retails.Add(retail);
             }
 
             return new api_retails { retails = retails.ToArray() }; ;
@@ -873,7 +869,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_pand();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.pandtype = dr["pandtype"].ToString();
@@ -919,7 +915,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_adj();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.adjtype = dr["adjtype"].ToString();
@@ -971,7 +967,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_tran();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.dateout = dr["dateout"].ToString();
@@ -991,7 +987,7 @@ namespace Normetro.Frame.WebUI
                 doc.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 doc.traffic = Func.ConvertRow(dr["traffic"]);
                 doc.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)doc).status = Func.ConvertRow(dr["status"]);
+                doc.status = Func.ConvertRow(dr["status"]);
                 doc.isanti = Func.ConvertFlg(dr["isanti"]);
                 doc.emp = Func.ConvertRow(dr["emp"]);
                 doc.empname = Func.ConvertRow(dr["empname"]);
@@ -1044,7 +1040,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_outin();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.doctype = dr["doctype"].ToString();
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
@@ -1073,7 +1069,7 @@ namespace Normetro.Frame.WebUI
                 doc.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 doc.traffic = Func.ConvertRow(dr["traffic"]);
                 doc.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)doc).status = Func.ConvertRow(dr["status"]);
+                doc.status = Func.ConvertRow(dr["status"]);
                 doc.picked = Func.ConvertRow(dr["picked"]);
                 doc.isanti = Func.ConvertFlg(dr["isanti"]);
                 doc.createtime = Func.ConvertRow(dr["createtime"]);
@@ -1088,9 +1084,8 @@ namespace Normetro.Frame.WebUI
                 if (isout)
                 {
                     var dts = new List<api_outdt>();
-                    foreach (var dr1 in ds.Tables[1].Select("masterid=" + dr["ID"]))
+                    foreach (var row in ds.Tables[1].Select("masterid=" + dr["ID"]))
                     {
-                        var row = dr1;
                         var api = new api_outdt();
                         ConvertRow(row, api);
                         api.sku = row["sku"].ToString();
@@ -1109,9 +1104,8 @@ namespace Normetro.Frame.WebUI
                 else
                 {
                     var dts = new List<api_indt>();
-                    foreach (var dr1 in ds.Tables[1].Select("masterid=" + dr["ID"]))
+                    foreach (var row in ds.Tables[1].Select("masterid=" + dr["ID"]))
                     {
-                        var row = dr1;
                         var api = new api_indt();
                         ConvertRow(row, api);
                         api.sku = row["sku"].ToString();
@@ -1156,7 +1150,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var sale = new api_sale();
-                ConvertRow(dr, (api_basein)sale);
+                ConvertRow(dr, sale);
                 sale.masterid = dr["masterid"].ToString();
                 sale.billdate = dr["billdate"].ToString();
                 sale.dateout = dr["dateout"].ToString();
@@ -1177,7 +1171,7 @@ namespace Normetro.Frame.WebUI
                 sale.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 sale.traffic = Func.ConvertRow(dr["traffic"]);
                 sale.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)sale).status = Func.ConvertRow(dr["status"]);
+                sale.status = Func.ConvertRow(dr["status"]);
                 sale.isanti = Func.ConvertFlg(dr["isanti"]);
                 sale.emp = Func.ConvertRow(dr["emp"]);
                 sale.empname = Func.ConvertRow(dr["empname"]);
@@ -1229,7 +1223,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var sale = new api_salret();
-                ConvertRow(dr, (api_basein)sale);
+                ConvertRow(dr, sale);
                 sale.masterid = dr["masterid"].ToString();
                 sale.billdate = dr["billdate"].ToString();
                 sale.dateout = dr["dateout"].ToString();
@@ -1251,7 +1245,7 @@ namespace Normetro.Frame.WebUI
                 sale.trafficremark = Func.ConvertRow(dr["trafficremark"]);
                 sale.traffic = Func.ConvertRow(dr["traffic"]);
                 sale.trafficno = Func.ConvertRow(dr["trafficno"]);
-                ((api_basein)sale).status = Func.ConvertRow(dr["status"]);
+                sale.status = Func.ConvertRow(dr["status"]);
                 sale.isanti = Func.ConvertFlg(dr["isanti"]);
                 sale.emp = Func.ConvertRow(dr["emp"]);
                 sale.empname = Func.ConvertRow(dr["empname"]);
@@ -1296,7 +1290,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_pur();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.datein = dr["datein"].ToString();
@@ -1358,7 +1352,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var doc = new api_purret();
-                ConvertRow(dr, (api_basein)doc);
+                ConvertRow(dr, doc);
                 doc.masterid = dr["masterid"].ToString();
                 doc.billdate = dr["billdate"].ToString();
                 doc.dateout = dr["dateout"].ToString();
@@ -1422,7 +1416,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_accbuyer();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = dr["masterid"].ToString();
                 api.billdate = dr["billdate"].ToString();
                 api.buyer = dr["buyer"].ToString();
@@ -1464,7 +1458,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_accprovide();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = dr["masterid"].ToString();
                 api.billdate = dr["billdate"].ToString();
                 api.provide = dr["provide"].ToString();
@@ -1499,7 +1493,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defdep();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.dep = dr["dep"].ToString();
                 api.depname = dr["depname"].ToString();
                 api.pdep = dr["pdep"].ToString();
@@ -1523,7 +1517,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defemp();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.emp = dr["emp"].ToString();
                 api.empname = dr["empname"].ToString();
                 api.dep = dr["dep"].ToString();
@@ -1559,7 +1553,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defbuyer();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.buyer = dr["buyer"].ToString();
                 api.buyername = dr["buyername"].ToString();
                 api.orgtype = dr["orgtype"].ToString();
@@ -1584,7 +1578,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defprovide();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.provide = dr["provide"].ToString();
                 api.providename = dr["providename"].ToString();
                 api.providetype = dr["providetype"].ToString();
@@ -1607,7 +1601,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defstore();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.store = dr["store"].ToString();
                 api.storename = dr["storename"].ToString();
                 api.buyer = dr["buyer"].ToString();
@@ -1696,7 +1690,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defgift();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.masterid = dr["masterid"].ToString();
                 api.amount = Func.ConvertMoney(dr["amount"]);
                 api.qty = Func.ConvertInt(dr["qty"]);
@@ -1725,7 +1719,7 @@ namespace Normetro.Frame.WebUI
             foreach (DataRow dr in ds.Tables[0].Rows)
             {
                 var api = new api_defgiftdt();
-                ConvertRow(dr, (api_basein)api);
+                ConvertRow(dr, api);
                 api.docno = Func.ConvertStr(dr["DocNo"]);
                 api.innno = Func.ConvertStr(dr["innno"]);
                 api.masterid = dr["masterid"].ToString();
